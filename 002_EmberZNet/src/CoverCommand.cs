@@ -1,0 +1,12 @@
+namespace EmberZNet;
+
+/// <summary>
+/// Cover actions; GoToLiftPercentage needs a percentage sent with it.
+/// </summary>
+public enum CoverCommand
+{
+    Open,
+    Close,
+    Stop,
+    GoToLiftPercentage,
+}
