@@ -104,7 +104,7 @@ public static class AlarmCodeMap
                     // kept. The order the dictionary is enumerated in therefore decides ties. For
                     // example, UnknownEvent has trigger entries from the System domain (QA, High)
                     // and from the Unknown domain (UA, High), and the one scanned first wins.
-                    if (entry.Severity > row.MaxSeverity)
+                    if (entry.Severity < row.MaxSeverity) // Critical is 0: lower is more severe
                     {
                         // Severity and domain are updated together so the row's Domain always
                         // belongs to its highest-severity trigger, not to a lower-level code of

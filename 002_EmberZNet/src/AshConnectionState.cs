@@ -1,11 +1,12 @@
 namespace EmberZNet;
 
 /// <summary>
-/// Lifecycle of the serial link to the coordinator; only these three states exist.
+/// Lifecycle of the serial link to the coordinator; only these four states exist.
 /// </summary>
 public enum AshConnectionState
 {
     Disconnected,
     Connecting,
     Connected,
+    Failed, // link lost to read or port errors; the coordinator then reconnects
 }

@@ -475,7 +475,8 @@ public partial class AshLayer : IDisposable
     private void SendShortFrame(byte ctrl)
     {
         ushort crc = Crc16(new[] { ctrl }); // CRC over CTRL byte only
-        byte[] frame = [ctrl, (byte)(crc >> 8), (byte)(crc & 0xFF), Ash.FLAG];
+        // Stuffed like any frame: NAK 0xA0 has CRC 0x541A, whose low byte is CANCEL.
+        byte[] frame = [.. Stuff([ctrl, (byte)(crc >> 8), (byte)(crc & 0xFF)]), Ash.FLAG];
         WriteRaw(frame, 0, frame.Length);
     }
 

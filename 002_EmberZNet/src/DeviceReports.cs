@@ -36,7 +36,7 @@ internal static class DeviceReports
             {
                 // Failed reads and values that did not decode are skipped so that one bad record
                 // does not hide the others.
-                if (r.Status != ZclStatus.Success || r.Value is null)
+                if (r.Status != (byte)ZclStatus.Success || r.Value is null)
                     continue;
                 yield return Make(DeviceReportKind.Attribute,
                     r.AttributeId, r.DataType, r.Value,

@@ -329,7 +329,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
     {
         // Value is written low byte first; for example 7680 (0x1E00) goes out as 0x00, 0x1E.
         var payload = new byte[] { configId, (byte)(value & 0xFF), (byte)(value >> 8) };
-        var resp = await _ezsp.SendAsync(EzspCommands.SetConfigurationValue, payload,
+        var resp = await _ezsp.SendAsync(EzspCmd.SetConfigurationValue, payload,
             timeoutMs: 3000, ct: ct).ConfigureAwait(false);
         if (resp.Parameters.Length > 0 && resp.Parameters[0] != 0)
             _log?.LogWarning("SetConfig(0x{Id:X2}={V}) returned status 0x{S:X2} — skipping (may be compile-time constant)",
@@ -339,7 +339,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
     /// <summary>Read an EZSP configuration value.</summary>
     public async Task<ushort> GetConfigAsync(byte configId, CancellationToken ct = default)
     {
-        var resp = await _ezsp.SendAsync(EzspCommands.GetConfigurationValue, [configId],
+        var resp = await _ezsp.SendAsync(EzspCmd.GetConfigurationValue, [configId],
             timeoutMs: 3000, ct: ct).ConfigureAwait(false);
         CheckStatus(resp, $"GetConfig(0x{configId:X2})");
         // The value follows the one-byte status.
@@ -349,7 +349,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
     /// <summary>Set an EZSP policy decision (e.g. allow join/key requests).</summary>
     public async Task SetPolicyAsync(byte policyId, byte decisionId, CancellationToken ct = default)
     {
-        var resp = await _ezsp.SendAsync(EzspCommands.SetPolicy,
+        var resp = await _ezsp.SendAsync(EzspCmd.SetPolicy,
             [policyId, decisionId], timeoutMs: 3000, ct: ct).ConfigureAwait(false);
         if (resp.Parameters.Length > 0 && resp.Parameters[0] != 0)
             _log?.LogWarning("SetPolicy(0x{P:X2}=0x{D:X2}) returned status 0x{S:X2}",
@@ -386,7 +386,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
         foreach (var c in inputClusters) { EzspEncoding.WriteU16(payload, o, c); o += 2; }
         foreach (var c in outputClusters) { EzspEncoding.WriteU16(payload, o, c); o += 2; }
 
-        var resp = await _ezsp.SendAsync(EzspCommands.AddEndpoint, payload,
+        var resp = await _ezsp.SendAsync(EzspCmd.AddEndpoint, payload,
             timeoutMs: 3000, ct: ct).ConfigureAwait(false);
         if (resp.Parameters.Length > 0 && resp.Parameters[0] != 0)
             _log?.LogWarning("AddEndpoint({E}) returned 0x{S:X2} — skipping (endpoint may be pre-registered in firmware)",
@@ -415,7 +415,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
         {
             // A 2-byte bitmask body is required for v13+; older builds accept a 1-byte body.
             int bodyLen = _ezsp.EzspVersion >= 13 ? 2 : 1;
-            var initResp = await _ezsp.SendAsync(EzspCommands.NetworkInit,
+            var initResp = await _ezsp.SendAsync(EzspCmd.NetworkInit,
                 new byte[bodyLen], timeoutMs: 3000, ct: ct).ConfigureAwait(false);
             // An empty reply reads as 0x00 and so counts as a possibly-up network.
             var initStatus = (EmberStatus)(initResp.Parameters.Length > 0 ? initResp.Parameters[0] : (byte)0);
@@ -517,7 +517,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
             NetworkKeySequenceNumber = 0,
         };
 
-        var resp = await _ezsp.SendAsync(EzspCommands.SetInitialSecurityState,
+        var resp = await _ezsp.SendAsync(EzspCmd.SetInitialSecurityState,
             state.Serialize(), timeoutMs: 3000, ct: ct).ConfigureAwait(false);
 
         if (resp.Parameters.Length > 0 && resp.Parameters[0] != 0)
@@ -540,7 +540,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
     public async Task FormNetworkAsync(EmberNetworkParameters nwkParams, CancellationToken ct = default)
     {
         var payload = nwkParams.Serialize();
-        CheckStatus(await _ezsp.SendAsync(EzspCommands.FormNetwork, payload,
+        CheckStatus(await _ezsp.SendAsync(EzspCmd.FormNetwork, payload,
             timeoutMs: 10_000, ct: ct).ConfigureAwait(false), "FormNetwork");
 
         _log?.LogInformation("Network formed on channel={C} PAN=0x{P:X4}",
@@ -549,13 +549,13 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
 
     public async Task LeaveNetworkAsync(CancellationToken ct = default)
     {
-        CheckStatus(await _ezsp.SendAsync(EzspCommands.LeaveNetwork,
+        CheckStatus(await _ezsp.SendAsync(EzspCmd.LeaveNetwork,
             timeoutMs: 3000, ct: ct).ConfigureAwait(false), "LeaveNetwork");
     }
 
     public async Task<EmberNetworkStatus> GetNetworkStatusAsync(CancellationToken ct = default)
     {
-        var resp = await _ezsp.SendAsync(EzspCommands.NetworkState, timeoutMs: 3000, ct: ct)
+        var resp = await _ezsp.SendAsync(EzspCmd.NetworkState, timeoutMs: 3000, ct: ct)
             .ConfigureAwait(false);
         return resp.Parameters.Length > 0
             ? (EmberNetworkStatus)(resp.Parameters[0] <= 4 ? resp.Parameters[0] : 0)
@@ -565,7 +565,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
     public async Task PermitJoiningAsync(byte durationSeconds, CancellationToken ct = default)
     {
         byte[] payload = [durationSeconds];
-        CheckStatus(await _ezsp.SendAsync(EzspCommands.PermitJoining, payload,
+        CheckStatus(await _ezsp.SendAsync(EzspCmd.PermitJoining, payload,
             timeoutMs: 3000, ct: ct).ConfigureAwait(false), "PermitJoining");
 
         _log?.LogInformation(durationSeconds == 0 ? "Permit joining CLOSED" :
@@ -581,7 +581,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
         // Trust-center policy: allow joins and rejoins for the duration of the window.
         await SetPolicyAsync(0x00, 0x03, ct).ConfigureAwait(false);
 
-        CheckStatus(await _ezsp.SendAsync(EzspCommands.PermitJoining, [durationSeconds],
+        CheckStatus(await _ezsp.SendAsync(EzspCmd.PermitJoining, [durationSeconds],
             timeoutMs: 3000, ct: ct).ConfigureAwait(false), "PermitJoining");
 
         // Broadcast Mgmt_Permit_Joining_req with the same duration so all routers open too.
@@ -622,7 +622,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
     {
         // The status is not checked here, so closing goes on to the routers and the policy even if
         // the coordinator refuses.
-        await _ezsp.SendAsync(EzspCommands.PermitJoining, [0x00], timeoutMs: 3000, ct: ct);
+        await _ezsp.SendAsync(EzspCmd.PermitJoining, [0x00], timeoutMs: 3000, ct: ct);
 
         byte[] mgmtPermit = [NextZdoSeq(), 0x00, 0x01];
         await SendBroadcastAsync(BroadcastAllRouters, 0x00, 0x00, ZdoProfileId, 0x0036,
@@ -658,21 +658,21 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
 
     public async Task<ushort> GetNodeIdAsync(CancellationToken ct = default)
     {
-        var resp = await _ezsp.SendAsync(EzspCommands.GetNodeId, timeoutMs: 3000, ct: ct)
+        var resp = await _ezsp.SendAsync(EzspCmd.GetNodeId, timeoutMs: 3000, ct: ct)
             .ConfigureAwait(false);
         return EzspEncoding.ReadU16(resp.Parameters, 0);
     }
 
     public async Task<ulong> GetEui64Async(CancellationToken ct = default)
     {
-        var resp = await _ezsp.SendAsync(EzspCommands.GetEui64, timeoutMs: 3000, ct: ct)
+        var resp = await _ezsp.SendAsync(EzspCmd.GetEui64, timeoutMs: 3000, ct: ct)
             .ConfigureAwait(false);
         return EzspEncoding.ReadU64(resp.Parameters, 0);
     }
 
     public async Task<EmberNetworkParameters> GetNetworkParametersAsync(CancellationToken ct = default)
     {
-        var resp = await _ezsp.SendAsync(EzspCommands.GetNetworkParameters, timeoutMs: 3000, ct: ct)
+        var resp = await _ezsp.SendAsync(EzspCmd.GetNetworkParameters, timeoutMs: 3000, ct: ct)
             .ConfigureAwait(false);
 
         var p = resp.Parameters;
@@ -719,7 +719,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
         apsFrame[i++] = (byte)payloadLen;
         Buffer.BlockCopy(payload, 0, apsFrame, i, payloadLen);
 
-        var resp = await _ezsp.SendAsync(EzspCommands.SendUnicast, apsFrame,
+        var resp = await _ezsp.SendAsync(EzspCmd.SendUnicast, apsFrame,
             timeoutMs: 3000, ct: ct).ConfigureAwait(false);
 
         var status = resp.Parameters.Length > 0
@@ -762,7 +762,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
         apsFrame[i + 0] = (byte)payloadLen;
         Buffer.BlockCopy(payload, 0, apsFrame, i + 1, payloadLen);
 
-        var resp = await _ezsp.SendAsync(EzspCommands.SendBroadcast, apsFrame,
+        var resp = await _ezsp.SendAsync(EzspCmd.SendBroadcast, apsFrame,
             timeoutMs: 3000, ct: ct).ConfigureAwait(false);
 
         return resp.Parameters.Length > 0
@@ -991,7 +991,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
         EzspEncoding.WriteU32(payload, 1, channelMask);
         payload[5] = scanDuration;
 
-        CheckStatus(await _ezsp.SendAsync(EzspCommands.StartScan, payload,
+        CheckStatus(await _ezsp.SendAsync(EzspCmd.StartScan, payload,
             timeoutMs: 5000, ct: ct).ConfigureAwait(false), "StartScan");
     }
 
@@ -1567,7 +1567,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
         apsFrame[i++] = (byte)payloadLen;
         Buffer.BlockCopy(zclPayload, 0, apsFrame, i, payloadLen);
 
-        var resp = await _ezsp.SendAsync(EzspCommands.SendUnicast, apsFrame,
+        var resp = await _ezsp.SendAsync(EzspCmd.SendUnicast, apsFrame,
             timeoutMs: 3000, ct: ct);
 
         var status = resp.Parameters.Length > 0

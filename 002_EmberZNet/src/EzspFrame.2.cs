@@ -39,6 +39,7 @@ public enum EmberStatus : byte
     SecurityDataInvalid = 0xBD,
     KeyNotAuthorized = 0xBE,
     SecurityConfigurationInvalid = 0x5C,
+    InternalError = 0xFF, // host-side: reply had no status byte; 0xF0-0xFF is app-error space
 }
 
 public enum EmberIncomingMessageType : byte
