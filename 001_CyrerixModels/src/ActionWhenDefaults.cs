@@ -107,7 +107,7 @@ public class CreateIncidentConfig
     /// <summary>Null defaults to <see cref="IncidentSeverity.Info"/>.</summary>
     public IncidentSeverity? Severity { get; set; }
 
-    /// <summary>Stepper starting level; null defaults to <see cref="IncidentConfidence.Tentative"/>.
+    /// <summary>Stepper starting level; null defaults to <see cref="IncidentConfidence.C1_Unconfirmed"/>.
     /// Operator confirmation de-escalates (false alarm) or escalates, so 0% is not a rule outcome.</summary>
     public IncidentConfidence? InitialConfidence { get; set; }
 

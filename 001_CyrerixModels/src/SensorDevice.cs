@@ -192,6 +192,13 @@ public enum SensorType
     // Context / measurement sensors
     Illuminance,
     PowerMeter,
+
+    // Not catalogued: Unknown stands for "no sensor" (a context without one)
+    Unknown,
+    WeatherPublic,
+    Rain,
+    TamperSensor,
+    AlarmSensor,
 }
 
 public enum SensorStatus { Online, Offline, Warning, Unknown }

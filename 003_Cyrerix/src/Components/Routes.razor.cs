@@ -10,8 +10,8 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Cyrerix.Components.Account.Shared;
 using Cyrerix.Components.Layout;
-using Cyrerix.Core.Models;
-using Cyrerix.Data.Store;
+using Cyrerix.Models;
+using Cyrerix.Data;
 using Cyrerix.Services;
 
 namespace Cyrerix.Components;

@@ -1173,14 +1173,14 @@ WHERE TenantId = 0 AND EXISTS (SELECT 1 FROM Rules r WHERE r.Id = Incidents.Rule
 			var persons = bfCtx.Persons.ToList();
 			foreach (var person in persons)
 			{
-				var hasSensor = bfCtx.Sensors.Any(s => s.PersonId == person.Id && s.Type == SensorType.Person);
+				var hasSensor = bfCtx.Sensors.Any(s => s.PersonId == person.Id && s.Type == SensorType.PulseTracker);
 				if (!hasSensor)
 				{
 					bfCtx.Sensors.Add(new Sensor
 					{
 						Name = person.Name,
-						Type = SensorType.Person,
-						Status = SensorStatus.Active,
+						Type = SensorType.PulseTracker,
+						Status = SensorStatus.Online,
 						Unit = "",
 						PersonId = person.Id,
 						Token = Guid.NewGuid()

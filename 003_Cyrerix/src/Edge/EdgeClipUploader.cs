@@ -58,7 +58,7 @@ internal sealed class EdgeClipUploader
     public IClipTap Tap { get; }
 
     internal static Uri ClipUrl(string cyrerixUrl, Guid token, int clipId)
-        => EdgeServerUrl.Http(cyrerixUrl, $"edge/clip/{token}/{clipId.ToString(CultureInfo.InvariantCulture)}", upgradeInsecure: false);
+        => EdgeServerUrl.Http(cyrerixUrl, $"edge/clip/{token}/{clipId.ToString(CultureInfo.InvariantCulture)}", keepBasePath: false);
 
     public async Task RunAsync(CancellationToken stopping)
     {

@@ -241,7 +241,7 @@ public sealed class EdgeConnectionService : BackgroundService
     }
 
     private string BuildWsUrl(Guid token) =>
-        EdgeServerUrl.WebSocket(_cyrerixUrl, $"edge/{token}", includeFingerprint: false).AbsoluteUri;
+        EdgeServerUrl.WebSocket(_cyrerixUrl, $"edge/{token}", keepBasePath: false).AbsoluteUri;
 
     private static async Task SendLockedAsync(
         WebSocket ws, SemaphoreSlim sendLock, byte[] bytes, WebSocketMessageType type, CancellationToken ct)
@@ -265,7 +265,7 @@ public sealed class EdgeConnectionService : BackgroundService
             announced.Capabilities,
             3,
             RuntimeInformation.RuntimeIdentifier,
-            TypeName: "hello",
+            Type: "hello",
             Detector: announced.Detector));
         return SendLockedAsync(ws, sendLock, Encoding.UTF8.GetBytes(hello), WebSocketMessageType.Text, ct);
     }

@@ -238,14 +238,14 @@ internal sealed class EdgeDetectionRunner
         // outside it.
         lock (_gate)
             snapshot = new EdgeState.CameraDetection(
-                Configured: _config is not null,
-                Active: _config is not null && _detector.IsAvailable,
+                Requested: _config is not null,
+                Running: _config is not null && _detector.IsAvailable,
                 IntervalSeconds: _config is { } c ? IntervalOf(c).TotalSeconds : null,
                 MinScore: _config?.MinScore,
                 Analysed: _analysed,
                 AverageMs: Math.Round(_averageMs, 1),
                 LastAnalysedUtc: _lastAnalysedUtc,
-                LastObjects: _lastObjects,
+                LastObjectCount: _lastObjects,
                 Failures: _failures,
                 LastError: _lastError,
                 LastErrorUtc: _lastErrorUtc);

@@ -264,7 +264,7 @@ public sealed class EdgeZigbeeCoordinator(
         }
         else if (_radio is null)
         {
-            result = new ZigbeeLink.Result(cmd.Id, ZclStatus.NotConfigured, "The coordinator is not running.");
+            result = new ZigbeeLink.Result(cmd.Id, ZclStatus.NoRoute, "The coordinator is not running.");
         }
         else
         {

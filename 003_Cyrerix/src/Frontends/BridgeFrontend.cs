@@ -113,7 +113,7 @@ public static class BridgeFrontend
             var data = markScope.ServiceProvider.GetRequiredService<SensorDataService>();
             // Status is written before the config push, so the sensor shows as connected even if
             // the send below fails.
-            await data.UpdateSensorStatusAsync(cached.Id, SensorStatus.Connected);
+            await data.UpdateSensorStatusAsync(cached.Id, SensorStatus.Online);
 
             // The live RTSP source comes from the live camera config; the detection config is
             // re-read from the cache so toggles made since the snapshot reach the edge in this push.
@@ -155,7 +155,7 @@ public static class BridgeFrontend
 
             using var scope = scopeFactory.CreateScope();
             var data = scope.ServiceProvider.GetRequiredService<SensorDataService>();
-            await data.UpdateSensorStatusAsync(cached.Id, SensorStatus.Disconnected);
+            await data.UpdateSensorStatusAsync(cached.Id, SensorStatus.Offline);
             await updateService.NotifyAsync(cached.TenantId, cached.Id);
 
             log.LogInformation("[Edge] {Token} disconnected.", token.ToString()[..8]);
@@ -321,7 +321,7 @@ public static class BridgeFrontend
             Version: hello.Version,
             Protocol: protocol,
             Rid: hello.Rid,
-            SeenUtc: DateTime.UtcNow,
+            ConnectedAtUtc: DateTime.UtcNow,
             Capabilities: capabilities,
             Detector: detector));
         await updateService.NotifyAsync(cached.TenantId, cached.Id);
@@ -539,9 +539,9 @@ public static class BridgeFrontend
         BridgeConnectionManager bridgeManager, ILogger<BridgeConnectionManager> log)
     {
         var cached = sensorCache.GetById(sensorId);
-        // Only sensors of type Trap have a viewer stream; any other type is answered with 404, so
+        // Only live cameras have a viewer stream; any other type is answered with 404, so
         // its existence is not revealed.
-        if (cached == null || cached.Type != SensorType.Trap)
+        if (cached == null || cached.Type != SensorType.LiveCamera)
         {
             ctx.Response.StatusCode = 404;
             return;

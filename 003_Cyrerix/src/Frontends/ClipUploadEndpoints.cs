@@ -44,7 +44,7 @@ public static class ClipUploadEndpoints
         // so only credential faults say "unauthorized".
         var auth = await EdgeAuth.VerifyCameraAsync(ctx, token, log, "clip upload");
         if (!auth.Ok)
-            return auth.Status is EdgeAuthStatus.UnknownTenant or EdgeAuthStatus.WrongCamera
+            return auth.Status is EdgeAuthStatus.UnknownToken or EdgeAuthStatus.NotLiveCamera
                 ? Results.NotFound()
                 : Results.Unauthorized();
         var camera = auth.Camera!;

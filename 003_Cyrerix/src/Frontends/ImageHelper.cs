@@ -19,9 +19,9 @@ internal static class ImageHelper
     const int MaxWidth   = 1920;
     const int JpegQuality = 85;
 
-    // Decode limits: one frame, metadata skipped; the pixel cap is checked against the header before the full decode.
+    // Decode limits: metadata skipped (a JPEG is one frame); the pixel cap is checked against the header before the full decode.
     // A process-wide gate bounds concurrent decodes at the core count.
-    static readonly DecoderOptions Decoder = new() { MaxFrames = 1, SkipMetadata = true };
+    static readonly Configuration Decoder = SkipJpegMetadata(Configuration.Default.Clone());
     /// <summary>
     /// Initial and maximum count are equal, so an extra Release would throw instead of widening the
     /// gate.
@@ -38,8 +38,8 @@ internal static class ImageHelper
 
         // Identify reads only the header, so format and pixel checks run before any full bitmap is
         // allocated.
-        var info = Image.Identify(Decoder, bytes); // throws InvalidImageContentException on undecodable content
-        if (info.Metadata.DecodedImageFormat is not JpegFormat)
+        var info = Image.Identify(Decoder, bytes, out var format); // throws InvalidImageContentException on undecodable content
+        if (info is null || format is not JpegFormat)
             throw new InvalidOperationException("Snapshots must be JPEG images.");
         // Widened to long before multiplying so large header dimensions cannot overflow int;
         // 6000×4000 is exactly 24,000,000 and passes.
@@ -67,7 +67,7 @@ internal static class ImageHelper
 
         // Checked again here because this path can be reached without Identify; unlike Identify it
         // does not reject non-JPEG formats.
-        var info = Image.Identify(Decoder, bytes);
+        var info = Image.Identify(Decoder, bytes, out _) ?? throw new InvalidOperationException("The image format is not recognised.");
         if ((long)info.Width * info.Height > MaxPixels)
             throw new InvalidOperationException($"Image dimensions {info.Width}×{info.Height} exceed the maximum of {MaxPixels / 1_000_000} megapixels.");
 
@@ -85,5 +85,11 @@ internal static class ImageHelper
         using var ms = new MemoryStream();
         image.Save(ms, new JpegEncoder { Quality = JpegQuality });
         return (ms.ToArray(), outW, outH);
+    }
+
+    static Configuration SkipJpegMetadata(Configuration config)
+    {
+        config.ImageFormatsManager.SetDecoder(JpegFormat.Instance, new JpegDecoder { IgnoreMetadata = true });
+        return config;
     }
 }

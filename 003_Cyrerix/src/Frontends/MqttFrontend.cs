@@ -508,7 +508,7 @@ public sealed class MqttFrontend : BackgroundService, IDeviceTransport
             }, CancellationToken.None);
         }
 
-        return TransportResult.Sent(cmd.Output.Mqtt.Format == MqttPayloadFormat.Raw);
+        return TransportResult.Sent(cmd.Output.Mqtt.Format == MqttPayloadFormat.Plain);
     }
 
     /// <summary>

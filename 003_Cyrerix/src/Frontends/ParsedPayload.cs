@@ -4,10 +4,6 @@ using System.Text.Json;
 
 namespace Cyrerix.Frontends;
 
-// What a frontend made of a raw request. Image and Raw are here because an
-// HTTP device can send an image or nothing event-shaped at all.
-public enum ParsedPayloadKind { Number, Device, Image, Raw }
-
 // Frontend-neutral result of decoding a payload.
 public record ParsedPayload(
     ParsedPayloadKind Kind,
@@ -104,13 +100,13 @@ public static class PayloadParser
             unit = un.GetString();
 
         if (root.TryGetProperty("value", out var val) && val.ValueKind == JsonValueKind.Number)
-            return new ParsedPayload(ParsedPayloadKind.Number, Value: val.GetDouble(),
+            return new ParsedPayload(ParsedPayloadKind.SensorReading, Value: val.GetDouble(),
                 ImageBytes: imageBytes, RawBody: rawBody, EventCode: eventCode, Unit: unit);
 
-        // A numeric "value" wins over "eventType": a body with both becomes a Number, and its
+        // A numeric "value" wins over "eventType": a body with both becomes a SensorReading, and its
         // location and deviceInfo are not read.
         if (root.TryGetProperty("eventType", out var et) && et.ValueKind == JsonValueKind.String)
-            return new ParsedPayload(ParsedPayloadKind.Device, EventType: et.GetString() ?? "Keepalive",
+            return new ParsedPayload(ParsedPayloadKind.PersonEvent, EventType: et.GetString() ?? "Keepalive",
                 Latitude: root.TryGetProperty("latitude", out var lat) && lat.ValueKind == JsonValueKind.Number ? lat.GetDouble() : null,
                 Longitude: root.TryGetProperty("longitude", out var lon) && lon.ValueKind == JsonValueKind.Number ? lon.GetDouble() : null,
                 DeviceInfo: root.TryGetProperty("deviceInfo", out var di) && di.ValueKind == JsonValueKind.String ? di.GetString() : null,
@@ -119,7 +115,7 @@ public static class PayloadParser
         // Only reached when neither a numeric value nor a string eventType is present; the stored
         // body then becomes the size note alone, dropping every other field.
         if (imageBytes is not null)
-            return new ParsedPayload(ParsedPayloadKind.Image,
+            return new ParsedPayload(ParsedPayloadKind.CameraImage,
                 ImageBytes: imageBytes, RawBody: $"<base64 image, {imageBytes.Length} bytes>");
 
         return MakeRaw(rawBody);
@@ -155,7 +151,7 @@ public static class PayloadParser
         // Invariant culture, so "65.5" parses the same on every server locale; "65,5" does not
         // parse as a number.
         if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var num))
-            return new ParsedPayload(ParsedPayloadKind.Number, Value: num, RawBody: text);
+            return new ParsedPayload(ParsedPayloadKind.SensorReading, Value: num, RawBody: text);
 
         // Arduino clients send JSON as text/plain: salvage an embedded
         // object rather than storing `{"Value":65}` as a device event.
@@ -167,7 +163,7 @@ public static class PayloadParser
         // A short bare word with no spaces or digits, at most 32 chars such as "Keepalive", is
         // read as a device event type.
         if (!text.Contains(' ') && !text.Any(char.IsDigit) && text.Length <= 32)
-            return new ParsedPayload(ParsedPayloadKind.Device, EventType: text, RawBody: text);
+            return new ParsedPayload(ParsedPayloadKind.PersonEvent, EventType: text, RawBody: text);
 
         return MakeRaw(text);
     }
@@ -185,12 +181,12 @@ public static class PayloadParser
 
         if (form.TryGetValue("value", out var v) &&
             double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var num))
-            return new ParsedPayload(ParsedPayloadKind.Number, Value: num, RawBody: body,
+            return new ParsedPayload(ParsedPayloadKind.SensorReading, Value: num, RawBody: body,
                 EventCode: form.GetValueOrDefault("eventcode"),
                 Unit: form.GetValueOrDefault("unit"));
 
         if (form.TryGetValue("eventtype", out var et))
-            return new ParsedPayload(ParsedPayloadKind.Device, EventType: et,
+            return new ParsedPayload(ParsedPayloadKind.PersonEvent, EventType: et,
                 Latitude: TryParseDouble(form, "latitude"),
                 Longitude: TryParseDouble(form, "longitude"),
                 DeviceInfo: form.GetValueOrDefault("deviceinfo"), RawBody: body);
@@ -199,7 +195,7 @@ public static class PayloadParser
     }
 
     private static ParsedPayload ParseRawImage(byte[] data, string mimeType) =>
-        new(ParsedPayloadKind.Image, ImageBytes: data, ImageMimeType: mimeType,
+        new(ParsedPayloadKind.CameraImage, ImageBytes: data, ImageMimeType: mimeType,
             RawBody: $"<{mimeType}, {data.Length} bytes>");
 
     // Wi-Fi/BLE clients post binary bytes with no Content-Type. Sniff before

@@ -228,9 +228,9 @@ internal sealed class Store(IServiceScopeFactory scopes, ILogger log, IngestRate
             if (rlTenantId is { } tenantId && tenants.ShouldLog(tenantId))
                 log.LogWarning("SMTP: ingest rate limit of tenant {TenantId} ({Limit}/s) reached — mail from '{From}' deferred",
                     tenantId, tenants.PerSecond, from);
-            // MailboxBusy is a temporary reply, so well-behaved senders queue the mail and retry
+            // 450 (Unavailable, mailbox busy) is a temporary reply, so well-behaved senders queue the mail and retry
             // instead of losing it.
-            return new SmtpServer.Protocol.SmtpResponse(SmtpServer.Protocol.SmtpReplyCode.MailboxBusy, "Rate limit exceeded, try again later");
+            return new SmtpServer.Protocol.SmtpResponse(SmtpServer.Protocol.SmtpReplyCode.Unavailable, "Rate limit exceeded, try again later");
         }
 
         var (bodyBytes, contentType) = ExtractBodyAndContentType(buffer);
@@ -269,7 +269,7 @@ internal sealed class Store(IServiceScopeFactory scopes, ILogger log, IngestRate
             log.LogError(ex, "SMTP: unhandled error processing mail from {From}", from);
             // Processing errors get a temporary failure code, so the sender retries. The rate
             // limit slot has already been consumed by then.
-            return new SmtpServer.Protocol.SmtpResponse(SmtpServer.Protocol.SmtpReplyCode.ErrorInProcessing,
+            return new SmtpServer.Protocol.SmtpResponse(SmtpServer.Protocol.SmtpReplyCode.Aborted,
                 "Temporary processing failure, try again later");
         }
         return SmtpServer.Protocol.SmtpResponse.Ok;

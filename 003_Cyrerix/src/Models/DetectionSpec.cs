@@ -23,7 +23,7 @@ public sealed class DetectionSpec
     public const int MaxClearAfterSeconds = 86400;
 
     /// <summary>The kinds of object a new spec watches for.</summary>
-    public static readonly IReadOnlyList<DetectionGroup> DefaultGroups = [DetectionGroup.Person, DetectionGroup.Vehicle];
+    public static readonly IReadOnlyList<DetectionGroup> DefaultGroups = [DetectionGroup.People, DetectionGroup.Vehicles];
 
     public bool Enabled { get; set; }
 

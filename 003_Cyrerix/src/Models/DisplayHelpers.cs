@@ -58,7 +58,7 @@ public static class DisplayHelpers
         IncidentSeverity.High          => "sev-high",
         IncidentSeverity.Medium        => "sev-medium",
         IncidentSeverity.Low           => "sev-low",
-        IncidentSeverity.Informational => "sev-info",
+        IncidentSeverity.Info => "sev-info",
         _                              => "sev-none",
     };
 
@@ -78,7 +78,7 @@ public static class DisplayHelpers
         IncidentSeverity.High          => "bi-exclamation-triangle-fill",
         IncidentSeverity.Medium        => "bi-exclamation-circle",
         IncidentSeverity.Low           => "bi-info-circle",
-        IncidentSeverity.Informational => "bi-info-circle",
+        IncidentSeverity.Info => "bi-info-circle",
         _                              => "bi-dash-circle",
     };
 
@@ -95,7 +95,7 @@ public static class DisplayHelpers
     /// Any other value, even one not defined, shows its enum name.
     /// </summary>
     public static string SeverityLabel(IncidentSeverity s) =>
-        s == IncidentSeverity.Unknown ? "Unclassified" : s.ToString();
+        s == IncidentSeverity.Unclassified ? "Unclassified" : s.ToString();
 
     public static string SeverityColor(IncidentSeverity s) => s switch
     {
@@ -103,7 +103,7 @@ public static class DisplayHelpers
         IncidentSeverity.High          => "var(--danger)",
         IncidentSeverity.Medium        => "var(--warning)",
         IncidentSeverity.Low           => "var(--neutral)",
-        IncidentSeverity.Informational => "var(--offline)",
+        IncidentSeverity.Info => "var(--offline)",
         _                              => "var(--border-light)",
     };
 
@@ -185,7 +185,7 @@ public static class DisplayHelpers
     public static (string Badge, string Icon, string Label) PersonStatusBadgeParts(PersonStatus s) => s switch
     {
         PersonStatus.Online  => ("st-online",  "bi-check-circle-fill",          "Online"),
-        PersonStatus.Panic   => ("st-panic",   "bi-exclamation-octagon-fill",   "Panic alarm"),
+        PersonStatus.PanicAlarm   => ("st-panic",   "bi-exclamation-octagon-fill",   "Panic alarm"),
         PersonStatus.Offline => ("st-offline", "bi-x-circle-fill",              "Offline"),
         _                    => ("st-unknown", "bi-question-circle",            "Unknown"),
     };
@@ -214,11 +214,11 @@ public static class DisplayHelpers
     /// </summary>
     public static (string Short, string Colour, string Tooltip) Confidence(IncidentConfidence c) => c switch
     {
-        IncidentConfidence.C1 => ("C1", "sev-info", "C1 Unconfirmed: single unverified report"),
-        IncidentConfidence.C2 => ("C2", "sev-medium", "C2 Suspected: some corroborating signal"),
-        IncidentConfidence.C3 => ("C3", "sev-low",    "C3 Probable: multiple consistent sources"),
-        IncidentConfidence.C4 => ("C4", "st-online",  "C4 Confirmed: verified by an operator"),
-        IncidentConfidence.C5 => ("C5", "st-online",  "C5 Verified: independently verified"),
+        IncidentConfidence.C1_Unconfirmed => ("C1", "sev-info", "C1 Unconfirmed: single unverified report"),
+        IncidentConfidence.C2_Suspected => ("C2", "sev-medium", "C2 Suspected: some corroborating signal"),
+        IncidentConfidence.C3_Probable => ("C3", "sev-low",    "C3 Probable: multiple consistent sources"),
+        IncidentConfidence.C4_Confirmed => ("C4", "st-online",  "C4 Confirmed: verified by an operator"),
+        IncidentConfidence.C5_Verified => ("C5", "st-online",  "C5 Verified: independently verified"),
         _                     => (c.ToString(), "sev-info", c.ToString()),
     };
 

@@ -17,25 +17,25 @@ public static class MeasurementCatalog
     [
         // Security ----------------------------------------------------
         new("motion", "Motion", "Security", "boolean", null,
-            [SensorType.Motion, SensorType.Presence, SensorType.Occupancy, SensorType.Radar, SensorType.Pir]),
+            [SensorType.Motion, SensorType.MicrowaveMotion, SensorType.UltrasonicMotion, SensorType.RadarMotion, SensorType.PirMotion]),
         new("door_state", "Door State", "Security", "boolean", null,
-            [SensorType.Contact, SensorType.Door, SensorType.Window, SensorType.Garage, SensorType.Lock,
-             SensorType.Barrier, SensorType.Shutter, SensorType.Hatch, SensorType.Cabinet]),
-        new("vibration", "Vibration", "Security", "g", "0 to 16", [SensorType.Shock, SensorType.Vibration, SensorType.Tilt]),
-        new("glass_break", "Glass Break", "Security", "dB", "60 to 120", [SensorType.GlassBreak, SensorType.Acoustic]),
+            [SensorType.DoorContact, SensorType.Door, SensorType.WindowContact, SensorType.GarageDoor, SensorType.Lock,
+             SensorType.VehicleGate, SensorType.Cover, SensorType.DoorPosition, SensorType.CabinetOpen]),
+        new("vibration", "Vibration", "Security", "g", "0 to 16", [SensorType.ShockVibration, SensorType.BuildingVibration, SensorType.EquipmentTilt]),
+        new("glass_break", "Glass Break", "Security", "dB", "60 to 120", [SensorType.GlassBreak, SensorType.GlassVibration]),
 
         // HVAC / environment ------------------------------------------
-        new("temperature_celsius", "Temperature", "HVAC", "°C", "-40 to 85", [SensorType.Temperature, SensorType.TemperatureProbe]),
-        new("humidity_rh", "Humidity", "HVAC", "%RH", "0 to 100", [SensorType.Humidity, SensorType.Moisture]),
-        new("co2_ppm", "CO₂", "HVAC", "ppm", "400 to 5000", [SensorType.CO2]),
-        new("voc_aqi", "VOC / AQI", "HVAC", "AQI", "0 to 500", [SensorType.Air]),
-        new("pressure_hpa", "Air Pressure", "HVAC", "hPa", "870 to 1084", [SensorType.Pressure]),
-        new("airflow_ms", "Air Flow", "HVAC", "m/s", "0 to 20", [SensorType.Flow]),
+        new("temperature_celsius", "Temperature", "HVAC", "°C", "-40 to 85", [SensorType.Temperature, SensorType.FreezerTemperature]),
+        new("humidity_rh", "Humidity", "HVAC", "%RH", "0 to 100", [SensorType.Humidity, SensorType.ServerRoomHumidity]),
+        new("co2_ppm", "CO₂", "HVAC", "ppm", "400 to 5000", [SensorType.CarbonDioxide]),
+        new("voc_aqi", "VOC / AQI", "HVAC", "AQI", "0 to 500", [SensorType.AirQuality]),
+        new("pressure_hpa", "Air Pressure", "HVAC", "hPa", "870 to 1084", [SensorType.AirPressure]),
+        new("airflow_ms", "Air Flow", "HVAC", "m/s", "0 to 20", [SensorType.Airflow]),
 
         // Air quality -------------------------------------------------
-        new("pm25_ugm3", "PM2.5", "AirQuality", "µg/m³", "0 to 500", [SensorType.ParticleMatter]),
-        new("pm10_ugm3", "PM10", "AirQuality", "µg/m³", "0 to 600", [SensorType.ParticleMatter]),
-        new("co_ppm", "CO", "AirQuality", "ppm", "0 to 1000", [SensorType.CO]),
+        new("pm25_ugm3", "PM2.5", "AirQuality", "µg/m³", "0 to 500", [SensorType.ParticulateMatter]),
+        new("pm10_ugm3", "PM10", "AirQuality", "µg/m³", "0 to 600", [SensorType.ParticulateMatter]),
+        new("co_ppm", "CO", "AirQuality", "ppm", "0 to 1000", [SensorType.CarbonMonoxide]),
 
         // Weather -----------------------------------------------------
         new("rainfall_mm", "Rainfall", "Weather", "mm", "0 to 500", [SensorType.Rain]),
@@ -43,21 +43,21 @@ public static class MeasurementCatalog
         new("uv_index", "UV Index", "Weather", "UVI", "0 to 11+", []),
 
         // Water / utilities -------------------------------------------
-        new("water_level_mm", "Water Level", "Water", "mm", "0 to 10000", [SensorType.Rain, SensorType.WaterLevel]),
+        new("water_level_mm", "Water Level", "Water", "mm", "0 to 10000", [SensorType.Rain, SensorType.Flood]),
         new("flow_rate_lpm", "Flow Rate", "Water", "L/min", "0 to 500", []),
         new("water_ph", "pH", "Water", "pH", "0 to 14", []),
 
         // Industrial / gas --------------------------------------------
-        new("methane_ppm", "Methane (CH₄)", "Industrial", "ppm", "0 to 10000", [SensorType.CH4]),
-        new("lpg_ppm", "LPG", "Industrial", "ppm", "0 to 10000", [SensorType.LPG]),
-        new("ammonia_ppm", "Ammonia (NH₃)", "Industrial", "ppm", "0 to 500", [SensorType.NH3]),
-        new("h2s_ppm", "Hydrogen Sulfide", "Industrial", "ppm", "0 to 100", [SensorType.H2S]),
+        new("methane_ppm", "Methane (CH₄)", "Industrial", "ppm", "0 to 10000", [SensorType.MethaneGas]),
+        new("lpg_ppm", "LPG", "Industrial", "ppm", "0 to 10000", [SensorType.PropaneGas]),
+        new("ammonia_ppm", "Ammonia (NH₃)", "Industrial", "ppm", "0 to 500", [SensorType.AmmoniaGas]),
+        new("h2s_ppm", "Hydrogen Sulfide", "Industrial", "ppm", "0 to 100", [SensorType.HydrogenSulfide]),
         new("radiation_usvh", "Radiation", "Industrial", "µSv/h", null, [SensorType.Radiation]),
 
         // Structural --------------------------------------------------
-        new("strain_microstrain", "Strain", "Structural", "µε", null, [SensorType.Strain]),
-        new("crack_mm", "Crack Width", "Structural", "mm", "0 to 50", [SensorType.Crack]),
-        new("displacement_mm", "Displacement", "Structural", "mm", null, [SensorType.Displacement]),
+        new("strain_microstrain", "Strain", "Structural", "µε", null, [SensorType.StrainGauge]),
+        new("crack_mm", "Crack Width", "Structural", "mm", "0 to 50", [SensorType.CrackMonitoring]),
+        new("displacement_mm", "Displacement", "Structural", "mm", null, [SensorType.FoundationMovement]),
 
         // Power / electrical ------------------------------------------
         new("voltage_v", "Voltage", "Power", "V", "0 to 480", []),
@@ -65,7 +65,7 @@ public static class MeasurementCatalog
         new("power_w", "Power", "Power", "W", "0 to 100000", []),
 
         // Device battery (every device) -------------------------------
-        new("battery_pct", "Battery Level", "Power", "%", "0 to 100", [SensorType.Battery]),
+        new("battery_pct", "Battery Level", "Power", "%", "0 to 100", [SensorType.UpsBattery]),
 
         // IT / system -------------------------------------------------
         new("cpu_pct", "CPU Usage", "IT", "%", "0 to 100", []),

@@ -29,10 +29,10 @@ public class NormalizedEvent
     public string EventType { get; set; } = "UnknownEvent";
 
     /// <summary>
-    /// Unknown is the default for both, so an unmapped event still has valid enum values.
+    /// Status and Info are the defaults, so an unmapped event still has valid enum values.
     /// </summary>
-    public EventNature Nature { get; set; } = EventNature.Unknown;
-    public EventSeverity Severity { get; set; } = EventSeverity.Unknown;
+    public EventNature Nature { get; set; } = EventNature.Status;
+    public EventSeverity Severity { get; set; } = EventSeverity.Info;
 
     /// <summary>
     /// Free-text zone label; ZoneNumber holds the numeric zone when the source gives one.

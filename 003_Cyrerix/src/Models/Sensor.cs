@@ -56,6 +56,9 @@ public partial class Sensor
 
     public double? LimitHysteresis { get; set; }
 
+    /// <summary>True when a high or a low limit is set.</summary>
+    public bool HasLimits => HighLimit != null || LowLimit != null;
+
     public ICollection<SensorReading> Readings { get; set; } = [];
 
     // The count is shown with its units: a live value is "3.62 °C",

@@ -1,7 +1,3 @@
-using Cyrerix.Core.Domain.Engine.Dtos;
-using Cyrerix.Core.Domains.Engine.Dtos;
-using Cyrerix.Core.Domains.Lib.Common.DTOs;
-
 namespace Cyrerix.Services;
 
 public sealed record ApiPanelList(IReadOnlyList<ApiPanel> Panels);

@@ -133,7 +133,7 @@ public sealed class CyrerixHealthCheck(
                     data: data);
         }
 
-        if (diskLevel is DiskLevel.Warning or DiskLevel.Critical)
+        if (diskLevel is DiskLevel.Low or DiskLevel.Critical)
             degraded.Add("low disk space");
 
         // Clock jump (backward or large forward) observed by the heartbeat.

@@ -75,9 +75,9 @@ public class CyrerixWorker : BackgroundService
             .Include(s => s.Site)
             .Where(s => s.MonitorUptime
                      && s.UptimeThresholdMinutes != null
-                     && s.Status != SensorStatus.Down
+                     && s.Status != SensorStatus.Offline
                      && s.Status != SensorStatus.Unknown
-                     && s.Type != SensorType.Health)
+                     && s.Type != SensorType.PulseTracker)
             .ToListAsync(ct);
 
         var markedOffline = new List<Sensor>();
@@ -89,7 +89,7 @@ public class CyrerixWorker : BackgroundService
             if (now < s.LastSeen.AddMinutes(s.UptimeThresholdMinutes!.Value))
                 continue;
 
-            s.Status = SensorStatus.Down;
+            s.Status = SensorStatus.Offline;
             markedOffline.Add(s);
         }
 
@@ -169,7 +169,7 @@ public class CyrerixWorker : BackgroundService
         var stale = await db.Persons
             .Where(p => (!p.PulseEnabled || !p.MonitorUptime)
                      && p.Status != PersonStatus.Unknown
-                     && p.Status != PersonStatus.Paused)
+                     && p.Status != PersonStatus.Unknown)
             .ToListAsync(ct);
 
         foreach (var p in stale)

@@ -39,7 +39,7 @@ public static class DashboardSensors
     static int Rank(SensorStatus status) => status switch
     {
         Models.SensorStatus.Offline => 0,
-        Models.SensorStatus.Alarm => 1,
+        Models.SensorStatus.Warning => 1,
         _ => 2,
     };
 }

@@ -26,11 +26,11 @@ public static class DashboardStatsBuilder
         {
             TotalSites = sites.Count,
             TotalSensors = allSensors.Count,
-            OnlineSensors = allSensors.Count(s => s.Status == SensorStatus.Active),
+            OnlineSensors = allSensors.Count(s => s.Status == SensorStatus.Online),
             OfflineSensors = allSensors.Count(s => s.Status == SensorStatus.Offline),
             TotalPersons = persons.Count,
             PersonsOnline = persons.Count(p => p.Status == PersonStatus.Online),
-            PersonsWithAlarm = persons.Count(p => p.Status == PersonStatus.Alarm),
+            PersonsWithAlarm = persons.Count(p => p.Status == PersonStatus.PanicAlarm),
             ActiveSiteIncidents = incidents?.SiteTotal ?? 0,
             ActivePersonIncidents = incidents?.PersonTotal ?? 0,
             LastIncidentAt = lastIncidentAt,

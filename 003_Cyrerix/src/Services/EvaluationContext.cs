@@ -84,4 +84,7 @@ public record EvaluationContext(
     /// on this rather than on Kind directly, keeping the two timer kinds together.
     /// </summary>
     public bool IsTick => Kind is EvaluationKind.Tick or EvaluationKind.ScheduleEdge;
+
+    /// <summary>False when the event has no sensor behind it (its type is Unknown).</summary>
+    public bool HasSensorType => SensorType != SensorType.Unknown;
 }

@@ -303,12 +303,12 @@ public class EventIngestionService
 
             await EvaluateRulesSafeAsync(new EvaluationContext(
                 cached.Type, value, cached.Name, cached.Unit,
-                now, cached.TenantId, cached.SiteId, sensorId: cached.Id,
-                normalizedEventId: eventId,
-                nature: normalized.Nature, eventType: normalized.EventType,
-                category: normalized.Category, severity: normalized.Severity,
-                readingId: readingId > 0 ? readingId : null,
-                causedByRuleId: _commandTracker.CausedByRule(cached.Id)), $"output {cached.Id}");
+                now, cached.TenantId, cached.SiteId, SensorId: cached.Id,
+                NormalizedEventId: eventId,
+                Nature: normalized.Nature, EventType: normalized.EventType,
+                Category: normalized.Category, EventSeverity: normalized.Severity,
+                ReadingId: readingId > 0 ? readingId : null,
+                CausedByRuleId: _commandTracker.CausedByRule(cached.Id)), $"output {cached.Id}");
 
             await _sensorUpdates.NotifyAsync(cached.TenantId, cached.Id);
         }
@@ -409,11 +409,11 @@ public class EventIngestionService
 
         await EvaluateRulesSafeAsync(new EvaluationContext(
             cached.Type, value, cached.Name, unit ?? cached.Unit,
-            now, cached.TenantId, cached.SiteId, sensorId: cached.Id,
-            nature: normalized.Nature, eventType: normalized.EventType,
-            category: normalized.Category, severity: normalized.Severity,
-            normalizedEventId: normalized.Id > 0 ? normalized.Id : null,
-            readingId: readingId), $"sensor {cached.Id}");
+            now, cached.TenantId, cached.SiteId, SensorId: cached.Id,
+            Nature: normalized.Nature, EventType: normalized.EventType,
+            Category: normalized.Category, EventSeverity: normalized.Severity,
+            NormalizedEventId: normalized.Id > 0 ? normalized.Id : null,
+            ReadingId: readingId), $"sensor {cached.Id}");
 
         // The snapshot is stored after the rules have run, so rules never wait on image encoding.
         // Its failures are logged inside StoreSnapshotAsync and never fail the reading.
@@ -460,22 +460,22 @@ public class EventIngestionService
     {
         if (_limits is null || !SensorMeta.SupportsLimits(sensor.Type)) return;
 
-        if (!sensor.HasLimits)
+        if (sensor.HighLimit is null && sensor.LowLimit is null)
         {
             // Still observed: if limits are declared later, the edge logic
             // has state to compare the first observation to.
             _limits.Observe(sensor.Id, value, null, null, 0);
             return;
         }
-        // Captured before the reset below. An incoming alarm severity stronger than Warning, such
-        // as Error or Critical, is kept as the ceiling for a later exceed.
-        var prior = ev.Nature is EventNature.Alarm ? ev.Severity : EventSeverity.Warning;
+        // Captured before the reset below. An incoming alarm severity stronger than Medium, such
+        // as High or Critical, is kept as the ceiling for a later exceed.
+        var prior = ev.Nature is EventNature.Alarm ? ev.Severity : EventSeverity.Medium;
         // On a limited sensor, any classification from the normalizer is reset to a plain reading
         // first. Only a limit edge can raise it again.
         if (ev.EventType != "SensorReading")
         {
             ev.EventType = "SensorReading";
-            ev.Nature    = EventNature.System;
+            ev.Nature    = EventNature.Status;
             ev.Severity  = EventSeverity.Info;
         }
 
@@ -498,20 +498,20 @@ public class EventIngestionService
         if (change.Kind is LimitChangeKind.Exceeded)
         {
             ev.Nature   = EventNature.Alarm;
-            // The lower of prior and Warning by enum order. Given how prior is set, the result is
-            // Warning unless the incoming event was an alarm with a severity ranked below Warning.
-            ev.Severity = prior < EventSeverity.Warning ? prior : EventSeverity.Warning;
+            // The lower of prior and Medium by enum order. Given how prior is set, the result is
+            // Medium unless the incoming event was an alarm with a severity ranked below Medium.
+            ev.Severity = prior < EventSeverity.Medium ? prior : EventSeverity.Medium;
         }
         else // Returned: still a threshold event, but back to normal
         {
-            ev.Nature   = EventNature.Normal;
+            ev.Nature   = EventNature.Restore;
             ev.Severity = EventSeverity.Info;
         }
     }
 
     /// <summary>
-    /// Default nature+severity for specific event codes. Safe code → Info + Normal.
-    /// Warning-level codes → Warning + Alarm. Critical codes → Error/Critical + Alarm.
+    /// Default nature+severity for specific event codes. Safe code → Info + Restore.
+    /// Warning-level codes → Medium + Alarm. Critical codes → High/Critical + Alarm.
     /// </summary>
     private static (EventNature Nature, EventSeverity Severity) NatureAndSeverityForCode(string code) => code switch
     {
@@ -519,28 +519,28 @@ public class EventIngestionService
         "FireAlarm" or "SmokeDetected" or "FlameDetected" or
         "HeatDetected" or "FireVerified" or "CODetected"
           => (EventNature.Alarm, EventSeverity.Critical),
-        // Security/medical codes → Error + Alarm
+        // Security/medical codes → High + Alarm
         "BurglaryAlarm" or "AudiblePanic" or "MedicalAlarm" or "FallDetected" or
         "AccessDenied" or "GlassBreak" or "FenceDisturbance" or "BurglaryVerified" or
         "TamperAlarm" or "DuressAlarm" or "SilentPanic" or "GasDetected" or
         "DoorForcedOpen" or "ManDown"
-          => (EventNature.Alarm, EventSeverity.Error),
-        // Warning level → Warning + Alarm
+          => (EventNature.Alarm, EventSeverity.High),
+        // Warning level → Medium + Alarm
         "WaterLeak" or "WaterFlow" or "FloodDetected" or "InfraredTrip" or
         "DoorHeldOpen" or "MotionDetected" or "ObjectDetected" or "LowTemp" or
         "VibrationDetected" or "ThresholdExceeded" or "SprinklerActivated" or "HighTemp"
-          => (EventNature.Alarm, EventSeverity.Warning),
+          => (EventNature.Alarm, EventSeverity.Medium),
         // A transition to `clear` is back to normal by definition.
-        "ObjectCleared" => (EventNature.Normal, EventSeverity.Info),
-        // Fault codes → Fault
+        "ObjectCleared" => (EventNature.Restore, EventSeverity.Info),
+        // Fault codes → Trouble
         "ZoneFault" or "SelfTestFail" or "MainsFailure" or "LowBattery" or "CommFailure"
-          => (EventNature.Fault, EventSeverity.Warning),
+          => (EventNature.Trouble, EventSeverity.Medium),
         "MainsRestored" or "CommRestored" or "BatteryRestored"
-          => (EventNature.Normal, EventSeverity.Info),
+          => (EventNature.Restore, EventSeverity.Info),
         "RequestToExit" or "ValidAccess"
-          => (EventNature.Access, EventSeverity.Info),
-        // Unknown/unmapped codes → Info + System
-        _ => (EventNature.System, EventSeverity.Info)
+          => (EventNature.Status, EventSeverity.Info),
+        // Unknown/unmapped codes → Info + Status
+        _ => (EventNature.Status, EventSeverity.Info)
     };
 
     // --- Person/tablet event ---
@@ -603,15 +603,15 @@ public class EventIngestionService
         await StoreNormalizedEventSafeAsync(normalized);
 
         await EvaluateRulesSafeAsync(new EvaluationContext(
-            SensorType.Person,
+            SensorType.PulseTracker,
             null, person.Name, string.Empty, now, person.TenantId, null,
-            personId: person.Id, personName: person.Name,
-            latitude: lat, longitude: lng,
-            nature: normalized.Nature, eventType: normalized.EventType,
-            category: normalized.Category, severity: normalized.Severity,
-            normalizedEventId: normalized.Id > 0 ? normalized.Id : null,
-            readingId: reading.SensorId > 0 ? reading.Id : null,
-            kind: EvaluationKind.PersonEvent
+            PersonId: person.Id, PersonName: person.Name,
+            Latitude: lat, Longitude: lng,
+            Nature: normalized.Nature, EventType: normalized.EventType,
+            Category: normalized.Category, EventSeverity: normalized.Severity,
+            NormalizedEventId: normalized.Id > 0 ? normalized.Id : null,
+            ReadingId: reading.SensorId > 0 ? reading.Id : null,
+            Kind: EvaluationKind.PersonEvent
         ), $"person {person.Id}");
 
         await _personUpdates.NotifyAsync(person.TenantId, person.Id);
@@ -685,11 +685,11 @@ public class EventIngestionService
 
         await EvaluateRulesSafeAsync(new EvaluationContext(
             cached.Type, 1.0, cached.Name, string.Empty,
-            now, cached.TenantId, cached.SiteId, sensorId: cached.Id,
-            nature: normalized.Nature, eventType: normalized.EventType,
-            category: normalized.Category, severity: normalized.Severity,
-            normalizedEventId: normalized.Id > 0 ? normalized.Id : null,
-            kind: EvaluationKind.CameraImage
+            now, cached.TenantId, cached.SiteId, SensorId: cached.Id,
+            Nature: normalized.Nature, EventType: normalized.EventType,
+            Category: normalized.Category, EventSeverity: normalized.Severity,
+            NormalizedEventId: normalized.Id > 0 ? normalized.Id : null,
+            Kind: EvaluationKind.CameraImage
         ), $"camera {cached.Id}");
 
         await _sensorUpdates.NotifyAsync(cached.TenantId, cached.Id);
@@ -775,14 +775,14 @@ public class EventIngestionService
         // Rules see the detected objects themselves.
         await EvaluateRulesSafeAsync(new EvaluationContext(
             sensor.Type, normalized.NumericValue ?? 0, sensor.Name, string.Empty,
-            now, sensor.TenantId, sensor.SiteId, sensorId: sensor.Id,
-            nature: normalized.Nature,
-            eventType: normalized.EventType,
-            category: normalized.Category,
-            severity: normalized.Severity,
-            normalizedEventId: eventId,
-            kind: EvaluationKind.Detection,
-            detectedObjects: payload.ToDetectedObjects()
+            now, sensor.TenantId, sensor.SiteId, SensorId: sensor.Id,
+            Nature: normalized.Nature,
+            EventType: normalized.EventType,
+            Category: normalized.Category,
+            EventSeverity: normalized.Severity,
+            NormalizedEventId: eventId,
+            Kind: EvaluationKind.Detection,
+            Detections: payload.ToDetectedObjects()
         ), $"detection on camera {sensor.Id}");
 
         await _sensorUpdates.NotifyAsync(sensor.TenantId, sensor.Id);
@@ -908,13 +908,13 @@ public class EventIngestionService
     {
         source = Bounded(source);
 
-        // An unknown SIA code still produces an event, classified as Unknown/UnknownEvent, System,
+        // An unknown SIA code still produces an event, classified as Unknown/UnknownEvent, Status,
         // Info.
         AlarmCodeMap.Sia.TryGetValue(parsed.EventCode, out var siaEntry);
         var d   = siaEntry?.Domain   ?? EventDomain.Unknown;
         var cat = siaEntry?.Category ?? "Unknown";
         var et  = siaEntry?.EventType ?? "UnknownEvent";
-        var nat = siaEntry?.Nature   ?? EventNature.System;
+        var nat = siaEntry?.Nature   ?? EventNature.Status;
         var sev = siaEntry?.Severity ?? EventSeverity.Info;
         bool isVerified = siaEntry?.IsVerifiedAlarm ?? false;
 
@@ -950,8 +950,8 @@ public class EventIngestionService
         var et  = cidEntry?.EventType ?? "UnknownEvent";
         var sev = cidEntry?.Severity ?? EventSeverity.Info;
         // In Contact ID the nature comes from the qualifier, not from the code map: 3 means
-        // Normal, 6 means System, and any other value means Alarm.
-        var nat = parsed.Qualifier switch { 3 => EventNature.Normal, 6 => EventNature.System, _ => EventNature.Alarm };
+        // Restore, 6 means Status, and any other value means Alarm.
+        var nat = parsed.Qualifier switch { 3 => EventNature.Restore, 6 => EventNature.Status, _ => EventNature.Alarm };
         // Verified only when the mapped code says so and the event is an actual alarm, so a
         // restore of a verified code is not verified.
         bool isVerified = cidEntry?.IsVerifiedAlarm == true && nat == EventNature.Alarm;
@@ -1027,9 +1027,9 @@ public class EventIngestionService
             Severity                = severity,
             IsActive                = nature == EventNature.Alarm,
             ActiveSince             = nature == EventNature.Alarm ? ev.Timestamp : DateTime.MinValue,
-            RestoredAt              = nature == EventNature.Normal  ? ev.Timestamp : null,
+            RestoredAt              = nature == EventNature.Restore  ? ev.Timestamp : null,
             AlarmNormalizedEventId  = nature == EventNature.Alarm   ? ev.Id        : null,
-            RestoreNormalizedEventId = nature == EventNature.Normal ? ev.Id        : null,
+            RestoreNormalizedEventId = nature == EventNature.Restore ? ev.Id        : null,
             TenantId                = panel.TenantId,
             SiteId                  = panel.SiteId,
         });
@@ -1054,12 +1054,12 @@ public class EventIngestionService
             r.Zone?.ZoneName ?? zoneSensor?.Name ?? $"{r.Panel.Name} zone {r.ZoneNumber}",
             zoneSensor?.Unit ?? "",
             DateTime.UtcNow, r.Panel.TenantId, r.Panel.SiteId,
-            sensorId: zoneSensor?.Id, alarmPanelId: r.Panel.Id,
-            domain: r.Domain.ToString(), nature: r.Nature, eventType: r.EventType,
-            category: r.Category, severity: r.Severity,
-            normalizedEventId: r.NormalizedEventId,
-            kind: EvaluationKind.PanelEvent,
-            zoneNumber: r.ZoneNumber, isVerifiedAlarm: r.IsVerified
+            SensorId: zoneSensor?.Id, PanelId: r.Panel.Id,
+            EventDomain: r.Domain.ToString(), Nature: r.Nature, EventType: r.EventType,
+            Category: r.Category, EventSeverity: r.Severity,
+            NormalizedEventId: r.NormalizedEventId,
+            Kind: EvaluationKind.PanelEvent,
+            ZoneNumber: r.ZoneNumber, IsVerifiedAlarm: r.IsVerified
         ), $"panel {r.Panel.Id} zone {r.ZoneNumber}");
 
         // Anonymous zones notify under the negated panel id, so they can't collide with a positive

@@ -137,7 +137,7 @@ public class EventNormalizationService
         Domain          = "Video",
         Category        = "Camera",
         EventType       = "CameraOnline",
-        Nature          = EventNature.Normal,
+        Nature          = EventNature.Status,
         Severity        = EventSeverity.Info,
         Protocol        = source.Protocol,
         SourceName      = sensor.Name,
@@ -157,7 +157,7 @@ public class EventNormalizationService
     /// camera thumbnail. <see cref="DetectionEventPayload.Kind"/> decides whether this is an
     /// <see cref="NormalizedEvent.EventType">ObjectDetected</see> or an
     /// <see cref="NormalizedEvent.EventType">ObjectCleared</see>; severity depends on whether
-    /// <see cref="DetectionGroup.Intrusion"/> is present when the scene began, and is Info when
+    /// <see cref="DetectionGroup.People"/> is present when the scene began, and is Info when
     /// it's just clearing.
     /// </summary>
     public NormalizedEvent NormalizeFromDetection(Sensor sensor, DetectionEventPayload payload, IngestSource source)
@@ -165,11 +165,11 @@ public class EventNormalizationService
         // Only the exact, case-sensitive string "detected" counts as a start. Any other Kind,
         // including null or "Detected", is handled as a clear.
         var started  = payload.Kind == "detected";
-        // A clear is always Info. A start containing the Intrusion group maps to Warning, and any
-        // other start maps to Error.
+        // A clear is always Info. A start containing the People group maps to Medium, and any
+        // other start maps to High.
         var severity = !started ? EventSeverity.Info
-                     : payload.Groups.Contains(DetectionGroup.Intrusion) ? EventSeverity.Warning
-                     : EventSeverity.Error;
+                     : payload.Groups.Contains(DetectionGroup.People) ? EventSeverity.Medium
+                     : EventSeverity.High;
 
         // RawPayload is serialized from the parsed payload rather than taken from source.Body.
         // NumericValue is the highest object score, set only on a start with at least one object,
@@ -236,7 +236,7 @@ public class EventNormalizationService
             Domain         = "Unknown",
             Category       = "Unknown",
             EventType      = "UnknownEvent",
-            Nature         = EventNature.Normal,
+            Nature         = EventNature.Status,
             Severity       = EventSeverity.Info,
             Protocol       = source.Protocol,
             RawPayload     = rawPayload,
@@ -253,143 +253,143 @@ public class EventNormalizationService
         SensorType type, double value)
         => SensorMeta.GetCategory(type) switch
         {
-            SensorCategory.Intrusion => type switch
+            SensorCategory.IntrusionDetection => type switch
             {
-                SensorType.Generic     => ("Intrusion",     "Interior",    "MotionDetected",  NatureFromBinary(value), EventSeverity.Error),
-                SensorType.Door        => ("AccessControl", "Door",        "DoorForcedOpen",  NatureFromBinary(value, isDoorType: true), EventSeverity.Error),
-                SensorType.Mot
-                or SensorType.Pir
-                or SensorType.DualTech
-                or SensorType.Microwave
-                or SensorType.Curtain
-                or SensorType.Ceiling  => ("Intrusion",     "Interior",    "MotionDetected",  EventNature.Alarm,   EventSeverity.Error),
-                SensorType.GlassBreak  => ("Intrusion",     "Perimeter",   "GlassBreak",      EventNature.Alarm,   EventSeverity.Warning),
-                SensorType.Vib         => ("Intrusion",     "Interior",    "VibrationDetected",EventNature.Alarm,  EventSeverity.Error),
-                SensorType.Contact
-                or SensorType.Window
-                or SensorType.Shutter  => ("Intrusion",     "Perimeter",   "BurglaryAlarm",   NatureFromBinary(value, isDoorType: true), EventSeverity.Warning),
-                SensorType.Ir
-                or SensorType.Beam     => ("Intrusion",     "Interior",    "InfraredTrip",    EventNature.Alarm,   EventSeverity.Error),
-                SensorType.Fence
-                or SensorType.TautWire => ("Intrusion",     "Perimeter",   "FenceDisturbance",EventNature.Alarm,   EventSeverity.Warning),
-                SensorType.Panic       => ("Panic",         "Emergency",   "AudiblePanic",    NatureFromBinary(value), EventSeverity.Critical),
-                _                      => ("Unknown",       "Unknown",     "UnknownEvent",    EventNature.Normal,  EventSeverity.Info)
+                SensorType.Motion     => ("Intrusion",     "Interior",    "MotionDetected",  NatureFromBinary(value), EventSeverity.High),
+                SensorType.Door        => ("AccessControl", "Door",        "DoorForcedOpen",  NatureFromBinary(value, isDoorType: true), EventSeverity.High),
+                SensorType.UltrasonicMotion
+                or SensorType.PirMotion
+                or SensorType.DualTechMotion
+                or SensorType.MicrowaveMotion
+                or SensorType.PressureMat
+                or SensorType.CapacitanceProximity  => ("Intrusion",     "Interior",    "MotionDetected",  EventNature.Alarm,   EventSeverity.High),
+                SensorType.GlassBreak  => ("Intrusion",     "Perimeter",   "GlassBreak",      EventNature.Alarm,   EventSeverity.Medium),
+                SensorType.ShockVibration         => ("Intrusion",     "Interior",    "VibrationDetected",EventNature.Alarm,  EventSeverity.High),
+                SensorType.DoorContact
+                or SensorType.WindowContact
+                or SensorType.DoorTilt  => ("Intrusion",     "Perimeter",   "BurglaryAlarm",   NatureFromBinary(value, isDoorType: true), EventSeverity.Medium),
+                SensorType.PhotoelectricBeam
+                or SensorType.LaserBeam     => ("Intrusion",     "Interior",    "InfraredTrip",    EventNature.Alarm,   EventSeverity.High),
+                SensorType.FenceVibration
+                or SensorType.FiberOpticFence => ("Intrusion",     "Perimeter",   "FenceDisturbance",EventNature.Alarm,   EventSeverity.Medium),
+                SensorType.PanicButton       => ("Panic",         "Emergency",   "AudiblePanic",    NatureFromBinary(value), EventSeverity.Critical),
+                _                      => ("Unknown",       "Unknown",     "UnknownEvent",    EventNature.Status,  EventSeverity.Info)
             },
             SensorCategory.Perimeter => type switch
             {
-                SensorType.FenceCable  => ("Intrusion",     "Perimeter",   "FenceDisturbance",EventNature.Alarm,   EventSeverity.Error),
-                _                      => ("Intrusion",     "Perimeter",   "BurglaryAlarm",   EventNature.Alarm,   EventSeverity.Warning)
+                SensorType.BuriedCable  => ("Intrusion",     "Perimeter",   "FenceDisturbance",EventNature.Alarm,   EventSeverity.High),
+                _                      => ("Intrusion",     "Perimeter",   "BurglaryAlarm",   EventNature.Alarm,   EventSeverity.Medium)
             },
-            SensorCategory.VideoAnalytics => type switch
+            SensorCategory.VideoOptical => type switch
             {
-                SensorType.CrossingLine                 => ("Video", "Analytics", "LineCross",       EventNature.Alarm,    EventSeverity.Error),
-                SensorType.ObjectLeft                   => ("Video", "Analytics", "ObjectLeft",      EventNature.Alarm,    EventSeverity.Error),
-                SensorType.ObjectRemoved                => ("Video", "Analytics", "ObjectRemoved",   EventNature.Alarm,    EventSeverity.Error),
-                SensorType.FaceMotion
-                or SensorType.PlateRecognition          => ("Video", "Analytics", "ValidAccess",     EventNature.Normal,   EventSeverity.Info),
-                SensorType.CameraLine
-                or SensorType.CameraDegradation         => ("Video", "Camera",    "CameraTamper",    EventNature.Alarm,    EventSeverity.Error),
+                SensorType.LineCrossing                 => ("Video", "Analytics", "LineCross",       EventNature.Alarm,    EventSeverity.High),
+                SensorType.ObjectLeftBehind                   => ("Video", "Analytics", "ObjectLeft",      EventNature.Alarm,    EventSeverity.High),
+                SensorType.ObjectRemoval                => ("Video", "Analytics", "ObjectRemoved",   EventNature.Alarm,    EventSeverity.High),
+                SensorType.FacialRecognition
+                or SensorType.LicensePlate          => ("Video", "Analytics", "ValidAccess",     EventNature.Status,   EventSeverity.Info),
+                SensorType.CameraTamper
+                or SensorType.CameraDefocus         => ("Video", "Camera",    "CameraTamper",    EventNature.Alarm,    EventSeverity.High),
                 SensorType.Camera
-                or SensorType.CameraServerLine          => ("Video", "Camera",    "CameraOnline",    EventNature.Normal,   EventSeverity.Info),
-                _                                       => ("Video", "Analytics", "MotionDetected",  EventNature.Alarm,    EventSeverity.Error)
+                or SensorType.LiveCamera          => ("Video", "Camera",    "CameraOnline",    EventNature.Status,   EventSeverity.Info),
+                _                                       => ("Video", "Analytics", "MotionDetected",  EventNature.Alarm,    EventSeverity.High)
             },
-            SensorCategory.AlarmPanel => type switch
+            SensorCategory.Acoustic => type switch
             {
-                SensorType.PanelBurglary
-                or SensorType.PanelHoldUp
-                or SensorType.PanelDuress    => ("Intrusion",    "General",     "BurglaryAlarm",   EventNature.Alarm,   EventSeverity.Critical),
-                SensorType.PanelInterior
-                or SensorType.PanelFollower  => ("Intrusion",    "Interior",    "MotionDetected",  EventNature.Alarm,   EventSeverity.Error),
-                SensorType.PanelGlassBreak   => ("Intrusion",    "Perimeter",   "GlassBreak",      EventNature.Alarm,   EventSeverity.Warning),
-                SensorType.PanelPerimeter    => ("Intrusion",    "Perimeter",   "BurglaryAlarm",   EventNature.Alarm,   EventSeverity.Warning),
-                _                            => ("Unknown",      "Unknown",     "UnknownEvent",    EventNature.Normal,  EventSeverity.Info)
+                SensorType.GunShot
+                or SensorType.AggressionAudio
+                or SensorType.ExplosionAcoustic    => ("Intrusion",    "General",     "BurglaryAlarm",   EventNature.Alarm,   EventSeverity.Critical),
+                SensorType.VehicleCrash
+                or SensorType.MachinerySound  => ("Intrusion",    "Interior",    "MotionDetected",  EventNature.Alarm,   EventSeverity.High),
+                SensorType.GlassVibration   => ("Intrusion",    "Perimeter",   "GlassBreak",      EventNature.Alarm,   EventSeverity.Medium),
+                SensorType.DroneAcoustic    => ("Intrusion",    "Perimeter",   "BurglaryAlarm",   EventNature.Alarm,   EventSeverity.Medium),
+                _                            => ("Unknown",      "Unknown",     "UnknownEvent",    EventNature.Status,  EventSeverity.Info)
             },
-            SensorCategory.Supervision => type switch
+            SensorCategory.RfWireless => type switch
             {
-                SensorType.Tamper
-                or SensorType.EnclosureTamper           => ("System",         "Tamper",      "TamperAlarm",    EventNature.Alarm,  EventSeverity.Warning),
-                SensorType.CardReader
-                or SensorType.Keypad
-                or SensorType.AutomaticAccessControl    => ("AccessControl",  "Credential",  "ValidAccess",    EventNature.Normal, EventSeverity.Info),
-                SensorType.CommLink                     => ("System",         "Supervision", "CommFailure",    EventNature.Normal, EventSeverity.Notice),
-                _                                       => ("Unknown",        "Unknown",     "UnknownEvent",   EventNature.Normal, EventSeverity.Info)
+                SensorType.RfJammer
+                or SensorType.UnauthorizedWireless           => ("System",         "Tamper",      "TamperAlarm",    EventNature.Alarm,  EventSeverity.Medium),
+                SensorType.BluetoothBeacon
+                or SensorType.UwbAssetTracking
+                or SensorType.RfidGate    => ("AccessControl",  "Credential",  "ValidAccess",    EventNature.Status, EventSeverity.Info),
+                SensorType.CellularSignal                     => ("System",         "Supervision", "CommFailure",    EventNature.Status, EventSeverity.Low),
+                _                                       => ("Unknown",        "Unknown",     "UnknownEvent",   EventNature.Status, EventSeverity.Info)
             },
-            SensorCategory.Fire => type switch
+            SensorCategory.LifeSafety => type switch
             {
-                SensorType.Smoke
-                or SensorType.BeamSmoke         => ("Fire",         "Detection",       "SmokeDetected",   EventNature.Alarm,   EventSeverity.Critical),
-                SensorType.Heat
-                or SensorType.RateOfRise        => ("Fire",         "Detection",       "HeatDetected",    EventNature.Alarm,   EventSeverity.Critical),
-                SensorType.Flame
+                SensorType.PhotoelectricSmoke
+                or SensorType.IonizationSmoke         => ("Fire",         "Detection",       "SmokeDetected",   EventNature.Alarm,   EventSeverity.Critical),
+                SensorType.FixedTempHeat
+                or SensorType.RateOfRiseHeat        => ("Fire",         "Detection",       "HeatDetected",    EventNature.Alarm,   EventSeverity.Critical),
+                SensorType.FlameUv
                 or SensorType.FlameIr           => ("Fire",         "Detection",       "FlameDetected",   EventNature.Alarm,   EventSeverity.Critical),
                 SensorType.CarbonMonoxide       => ("Environmental","Air",             "CODetected",      EventNature.Alarm,   EventSeverity.Critical),
-                SensorType.CarbonMonoxideLow    => ("Environmental","Air",             "CODetected",      EventNature.Alarm,   EventSeverity.Warning),
-                SensorType.NaturalGas
-                or SensorType.Propane
-                or SensorType.Hydrogen          => ("Environmental","Air",             "GasDetected",     EventNature.Alarm,   EventSeverity.Critical),
-                _                               => ("Unknown",      "Unknown",         "UnknownEvent",    EventNature.Normal,  EventSeverity.Info)
+                SensorType.CarbonDioxide    => ("Environmental","Air",             "CODetected",      EventNature.Alarm,   EventSeverity.Medium),
+                SensorType.MethaneGas
+                or SensorType.PropaneGas
+                or SensorType.HydrogenGas          => ("Environmental","Air",             "GasDetected",     EventNature.Alarm,   EventSeverity.Critical),
+                _                               => ("Unknown",      "Unknown",         "UnknownEvent",    EventNature.Status,  EventSeverity.Info)
             },
             SensorCategory.Environmental => type switch
             {
                 SensorType.WaterLeak
-                or SensorType.Flood             => ("Environmental","Water",           "WaterLeak",       EventNature.Alarm,   EventSeverity.Warning),
-                SensorType.GasLeak              => ("Environmental","Air",             "GasDetected",     EventNature.Alarm,   EventSeverity.Warning),
+                or SensorType.Flood             => ("Environmental","Water",           "WaterLeak",       EventNature.Alarm,   EventSeverity.Medium),
+                SensorType.RefrigerantLeak              => ("Environmental","Air",             "GasDetected",     EventNature.Alarm,   EventSeverity.Medium),
                 SensorType.Temperature
-                or SensorType.Freezer           => ("Environmental","Temperature",     "SensorReading",   EventNature.Normal,  EventSeverity.Info),
-                _                               => ("Environmental","Air",             "SensorReading",   EventNature.Normal,  EventSeverity.Info)
+                or SensorType.FreezerTemperature           => ("Environmental","Temperature",     "SensorReading",   EventNature.Status,  EventSeverity.Info),
+                _                               => ("Environmental","Air",             "SensorReading",   EventNature.Status,  EventSeverity.Info)
             },
-            SensorCategory.Power => type switch
+            SensorCategory.Structural => type switch
             {
-                SensorType.MainsPower           => ("Environmental","Power",           "MainsFailure",    EventNature.Alarm,   EventSeverity.Warning),
-                SensorType.Battery              => ("System",       "Battery",         "LowBattery",      NatureFromBinary(value, false), EventSeverity.Info),
-                SensorType.MainsRestore         => ("Environmental","Power",           "MainsRestored",   EventNature.Normal,  EventSeverity.Info),
-                SensorType.Seismic
-                or SensorType.Shock
-                or SensorType.Tilt
-                or SensorType.SafeVibration     => ("System",       "Supervision",     "VibrationDetected",EventNature.Alarm,  EventSeverity.Error),
-                SensorType.DoorHeld
-                or SensorType.GateHeld          => ("AccessControl","Door",            "DoorHeldOpen",    EventNature.Alarm,   EventSeverity.Error),
-                _                               => ("Unknown",      "Unknown",         "UnknownEvent",    EventNature.Normal,  EventSeverity.Info)
+                SensorType.PowerFailure           => ("Environmental","Power",           "MainsFailure",    EventNature.Alarm,   EventSeverity.Medium),
+                SensorType.UpsBattery              => ("System",       "Battery",         "LowBattery",      NatureFromBinary(value, false), EventSeverity.Info),
+                SensorType.GeneratorStatus         => ("Environmental","Power",           "MainsRestored",   EventNature.Status,  EventSeverity.Info),
+                SensorType.FoundationMovement
+                or SensorType.BuildingVibration
+                or SensorType.StrainGauge
+                or SensorType.CrackMonitoring     => ("System",       "Supervision",     "VibrationDetected",EventNature.Alarm,  EventSeverity.High),
+                SensorType.ElevatorDoor
+                or SensorType.EscalatorSafety          => ("AccessControl","Door",            "DoorHeldOpen",    EventNature.Alarm,   EventSeverity.High),
+                _                               => ("Unknown",      "Unknown",         "UnknownEvent",    EventNature.Status,  EventSeverity.Info)
             },
-            SensorCategory.AirQuality => type switch
+            SensorCategory.ChemicalHazard => type switch
             {
-                SensorType.Ammonia              => ("Environmental","Air",             "GasDetected",     EventNature.Alarm,   EventSeverity.Critical),
-                SensorType.Chlorine
-                or SensorType.Refrigerant
-                or SensorType.Voc               => ("Environmental","Air",             "GasDetected",     EventNature.Alarm,   EventSeverity.Critical),
-                SensorType.CoDetector           => ("Environmental","Air",             "CODetected",      EventNature.Alarm,   EventSeverity.Critical),
-                SensorType.Co2                  => ("Environmental","Air",             "SensorReading",   EventNature.Normal,  EventSeverity.Info),
-                _                               => ("Unknown",      "Unknown",         "UnknownEvent",    EventNature.Normal,  EventSeverity.Info)
+                SensorType.AmmoniaGas              => ("Environmental","Air",             "GasDetected",     EventNature.Alarm,   EventSeverity.Critical),
+                SensorType.IndustrialChemical
+                or SensorType.HydrogenSulfide
+                or SensorType.Radiation               => ("Environmental","Air",             "GasDetected",     EventNature.Alarm,   EventSeverity.Critical),
+                SensorType.OxygenDeficiency           => ("Environmental","Air",             "CODetected",      EventNature.Alarm,   EventSeverity.Critical),
+                SensorType.DustConcentration                  => ("Environmental","Air",             "SensorReading",   EventNature.Status,  EventSeverity.Info),
+                _                               => ("Unknown",      "Unknown",         "UnknownEvent",    EventNature.Status,  EventSeverity.Info)
+            },
+            SensorCategory.AssetEquipment => type switch
+            {
+                SensorType.ServerRackDoor
+                or SensorType.EquipmentTilt
+                or SensorType.CabinetOpen
+                or SensorType.WeaponLocker
+                or SensorType.CashDrawer        => ("AccessControl","Door",            "DoorForcedOpen",  EventNature.Alarm,   EventSeverity.Medium),
+                SensorType.AtmVibration
+                or SensorType.SafeDoor          => ("Intrusion",    "Interior",        "VibrationDetected",EventNature.Alarm,  EventSeverity.Medium),
+                SensorType.AssetRemoval        => ("Intrusion",    "General",         "BurglaryAlarm",   EventNature.Alarm,   EventSeverity.Medium),
+                SensorType.PowerMeter               => ("Environmental","Power",           "SensorReading",   EventNature.Status,  EventSeverity.Info),
+                _                               => ("Unknown",      "Unknown",         "UnknownEvent",    EventNature.Status,  EventSeverity.Info)
             },
             SensorCategory.AccessControl => type switch
             {
-                SensorType.DoorContact
-                or SensorType.Turnstile
-                or SensorType.Gate
-                or SensorType.Barrier
-                or SensorType.RollerDoor        => ("AccessControl","Door",            "DoorForcedOpen",  EventNature.Alarm,   EventSeverity.Warning),
-                SensorType.Vault
-                or SensorType.SafeDoor          => ("Intrusion",    "Interior",        "VibrationDetected",EventNature.Alarm,  EventSeverity.Warning),
-                SensorType.ArmingStation        => ("Intrusion",    "General",         "BurglaryAlarm",   EventNature.Alarm,   EventSeverity.Warning),
-                SensorType.Buzzer               => ("Environmental","Power",           "SensorReading",   EventNature.Normal,  EventSeverity.Info),
-                _                               => ("Unknown",      "Unknown",         "UnknownEvent",    EventNature.Normal,  EventSeverity.Info)
+                SensorType.DoorPosition
+                or SensorType.VehicleGate    => ("AccessControl", "Door",       "DoorForcedOpen",  EventNature.OpenClose,  EventSeverity.High),
+                SensorType.DoorForcedOpen         => ("AccessControl", "Door",       "DoorForcedOpen",  EventNature.Alarm,   EventSeverity.Medium),
+                SensorType.DoorHeldOpen         => ("AccessControl", "Door",       "DoorHeldOpen",    EventNature.Alarm,   EventSeverity.High),
+                SensorType.RequestToExit           => ("AccessControl", "Door",       "RequestToExit",   EventNature.Status,  EventSeverity.Info),
+                SensorType.ParkingOccupancy          => ("AccessControl", "General",    "ValidAccess",     EventNature.Status,  EventSeverity.Info),
+                _                               => ("Unknown",       "Unknown",    "UnknownEvent",    EventNature.Status,  EventSeverity.Info)
             },
-            SensorCategory.OutputControl => type switch
+            SensorCategory.Control => type switch
             {
-                SensorType.Keyswitch
-                or SensorType.OverrideSwitch    => ("AccessControl", "Door",       "DoorForcedOpen",  EventNature.Tamper,  EventSeverity.Error),
-                SensorType.DoorActuator         => ("AccessControl", "Door",       "DoorForcedOpen",  EventNature.Alarm,   EventSeverity.Warning),
-                SensorType.HoldActuator         => ("AccessControl", "Door",       "DoorHeldOpen",    EventNature.Alarm,   EventSeverity.Error),
-                SensorType.ExitButton           => ("AccessControl", "Door",       "RequestToExit",   EventNature.Normal,  EventSeverity.Info),
-                SensorType.AccessRelay          => ("AccessControl", "General",    "ValidAccess",     EventNature.Normal,  EventSeverity.Info),
-                _                               => ("Unknown",       "Unknown",    "UnknownEvent",    EventNature.Normal,  EventSeverity.Info)
+                SensorType.SceneButton => ("Automation","Output",           "ButtonPressed",   EventNature.Status,  EventSeverity.Info),
+                _                      => ("Automation",   "Output",          "OutputChanged",   EventNature.Status,  EventSeverity.Info)
             },
-            SensorCategory.Automation => type switch
-            {
-                SensorType.VirtualButton => ("Automation","Output",           "ButtonPressed",   EventNature.Normal,  EventSeverity.Info),
-                _                      => ("Automation",   "Output",          "OutputChanged",   EventNature.Normal,  EventSeverity.Info)
-            },
-            _ => ("Unknown", "Unknown", "UnknownEvent", EventNature.Normal, EventSeverity.Info)
+            _ => ("Unknown", "Unknown", "UnknownEvent", EventNature.Status, EventSeverity.Info)
         };
 
     /// <summary>
@@ -401,20 +401,20 @@ public class EventNormalizationService
         PersonEventType eventType)
         => eventType switch
         {
-            PersonEventType.Panic    => ("Person","Emergency",  "AudiblePanic",   EventNature.Alarm,   EventSeverity.Critical),
-            PersonEventType.Moved    => ("Person","Location",   "PersonMovement", EventNature.Normal,  EventSeverity.Info),
-            PersonEventType.Keepalive=> ("Person","Tracking",   "PersonKeepalive",EventNature.Normal,  EventSeverity.Info),
-            _                        => ("Unknown","Unknown",   "UnknownEvent",   EventNature.Normal,  EventSeverity.Info)
+            PersonEventType.PanicAlarm    => ("Person","Emergency",  "AudiblePanic",   EventNature.Alarm,   EventSeverity.Critical),
+            PersonEventType.Movement    => ("Person","Location",   "PersonMovement", EventNature.Status,  EventSeverity.Info),
+            PersonEventType.Keepalive=> ("Person","Tracking",   "PersonKeepalive",EventNature.Status,  EventSeverity.Info),
+            _                        => ("Unknown","Unknown",   "UnknownEvent",   EventNature.Status,  EventSeverity.Info)
         };
 
     /// <summary>
-    /// With isDoorType true the result is always Tamper, whatever the value. Otherwise only an
+    /// With isDoorType true the result is always OpenClose, whatever the value. Otherwise only an
     /// exact 1.0 gives Alarm, and any other value (0, 0.5, NaN) gives Restore. For example, 1.0
     /// gives Alarm and 0.99 gives Restore.
     /// </summary>
     private static EventNature NatureFromBinary(double value,
         bool isDoorType = false)
         => isDoorType
-            ? EventNature.Tamper
+            ? EventNature.OpenClose
             : (value == 1.0 ? EventNature.Alarm : EventNature.Restore);
 }

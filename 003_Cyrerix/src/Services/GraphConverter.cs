@@ -110,7 +110,7 @@ public sealed class GraphConverter
         var trigger = triggers.FirstOrDefault();
 
         // 4. split into conditions and actions
-        var conditionNodes = byId.Values.Where(n => n.Def.Kind is RuleNodeKind.Logical or RuleNodeKind.Condition).ToList();
+        var conditionNodes = byId.Values.Where(n => n.Def.Kind is RuleNodeKind.Group or RuleNodeKind.Condition).ToList();
         // Actions are ordered top to bottom, then left to right, so the canvas layout decides the
         // order of the then and else lists.
         var actionNodes = byId.Values.Where(n => n.Def.Kind == RuleNodeKind.Action).OrderBy(n => n.Y).ThenBy(n => n.X).ToList();
@@ -122,8 +122,8 @@ public sealed class GraphConverter
         {
             // Only edges into a logic group establish membership; edges into actions are handled
             // later.
-            var outgoing = edges.Where(e => e.From == c.Id && byId[e.To].Def.Kind == RuleNodeKind.Logical).ToList();
-            foreach (var _ in outgoing.Where(e => e.FromPort == GroupElse && c.Def.Kind == RuleNodeKind.Logical))
+            var outgoing = edges.Where(e => e.From == c.Id && byId[e.To].Def.Kind == RuleNodeKind.Group).ToList();
+            foreach (var _ in outgoing.Where(e => e.FromPort == GroupElse && c.Def.Kind == RuleNodeKind.Group))
                 issues.Add(new GraphIssue(c.Id, "The else output can only connect to actions.", IsError: true));
             // A condition may wire into several groups: the first becomes its parent and the rest
             // only produce the error.
@@ -191,7 +191,7 @@ public sealed class GraphConverter
             }
             // A condition with no group hands off on its own output; a group hands
             // off per branch (output_1 then, output_2 else).
-            if (incoming[0].FromPort == GroupElse && source.Def.Kind == RuleNodeKind.Logical) elseActions.Add(BuildAction(action, issues));
+            if (incoming[0].FromPort == GroupElse && source.Def.Kind == RuleNodeKind.Group) elseActions.Add(BuildAction(action, issues));
             else thenActions.Add(BuildAction(action, issues));
         }
 
@@ -254,7 +254,7 @@ public sealed class GraphConverter
 
     private static ConditionNode? BuildCondition(GraphNode node, Dictionary<string, List<GraphNode>> children, List<GraphIssue> issues)
     {
-        if (node.Def.Kind == RuleNodeKind.Logical)
+        if (node.Def.Kind == RuleNodeKind.Group)
         {
             // If the group's settings fail to read, a default group is used so its members are
             // still built and checked.

@@ -3,19 +3,6 @@ using Cyrerix.Models;
 namespace Cyrerix.Services;
 
 /// <summary>
-/// What a timeline entry points into.
-/// </summary>
-public enum IncidentTimelineKind
-{
-	/// <summary>The incident existing — the anchor for when the incident started.</summary>
-	Created,
-	Event,
-	/// <summary>A free-standing note.</summary>
-	Note,
-	Resolution,
-}
-
-/// <summary>
 /// One step on the unified timeline. A value, so merging and ordering it allocates tuples rather
 /// than a wrapper class per entry.
 /// </summary>

@@ -76,6 +76,13 @@ public sealed class IngestRateLimiter : IDisposable
 	}
 
 	/// <summary>
+	/// Whether the tenant behind a token has no permit left right now. Takes no permit; a token
+	/// that maps to no tenant is never throttled.
+	/// </summary>
+	public bool IsThrottled(Guid token)
+		=> TenantOf(token) is { } id && For(id).GetStatistics()?.CurrentAvailablePermits <= 0;
+
+	/// <summary>
 	/// True at most once per interval per tenant. A flood is exactly when every 429 would
 	/// otherwise be logged.
 	/// </summary>

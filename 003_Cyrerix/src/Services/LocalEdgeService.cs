@@ -153,7 +153,7 @@ public sealed class LocalEdgeService : BackgroundService, ILocalClipCameras
             // one is marked inactive and paused.
             var token = inst.DeviceTokens[0];
             _bridges.GetOrCreate(token).SetLocalActive(false);
-            await SetStatusAsync(token, SensorStatus.Paused);
+            await SetStatusAsync(token, SensorStatus.Unknown);
         }
     }
 
@@ -412,7 +412,7 @@ public sealed class LocalEdgeService : BackgroundService, ILocalClipCameras
                 if (!instance.IsRunning)
                 {
                     _lastHeartbeat.TryRemove(token, out _);
-                    await SetStatusAsync(token, SensorStatus.Paused);
+                    await SetStatusAsync(token, SensorStatus.Unknown);
                 }
             }
             catch (Exception ex)

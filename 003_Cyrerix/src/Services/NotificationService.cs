@@ -110,7 +110,7 @@ public sealed class NotificationService
 
         if (incident != null)
         {
-            detailRows.Add(("Severity", incident.Severity.SeverityLabel()));
+            detailRows.Add(("Severity", DisplayHelpers.SeverityLabel(incident.Severity)));
             // The event count appears only once an incident has grouped more than one event; the
             // heading below uses the same test.
             if (incident.EventCount > 1)

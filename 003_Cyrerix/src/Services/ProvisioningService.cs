@@ -391,7 +391,7 @@ public sealed class ProvisioningService
             trackers = created.Select(p => new Sensor
             {
                 Name = p.Name,
-                Type = SensorType.Tracker,
+                Type = SensorType.PulseTracker,
                 Status = SensorStatus.Offline,
                 Unit = "",
                 PersonId = p.Id,
@@ -422,7 +422,7 @@ public sealed class ProvisioningService
         // People with several trackers get the token of the lowest-Id tracker. People with none
         // get their own Person.Token.
         var tokens = (await db.Sensors.AsNoTracking()
-                .Where(s => s.Type == SensorType.Tracker && s.PersonId != null && ids.Contains(s.PersonId.Value))
+                .Where(s => s.Type == SensorType.PulseTracker && s.PersonId != null && ids.Contains(s.PersonId.Value))
                 .OrderBy(s => s.Id)
                 .Select(s => new { PersonId = s.PersonId!.Value, s.Token })
                 .ToListAsync(ct))

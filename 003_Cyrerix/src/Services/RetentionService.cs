@@ -80,9 +80,9 @@ namespace Cyrerix.Services
         {
             // The loop wakes every minute after a two-minute start-up delay; RunIfDueAsync decides
             // whether a full pass actually happens.
-            return ResilientLoop.RunAsync(LoopName, LoopImportance.Optional, period: WakeInterval,
-                runPassAsync: RunIfDueAsync, log: _log, ct: ct, liveness: _liveness, clock: _clock,
-                startupDelay: TimeSpan.FromMinutes(2), Interval);
+            return ResilientLoop.RunAsync(LoopName, LoopImportance.Optional, interval: WakeInterval,
+                pass: RunIfDueAsync, log: _log, stopping: ct, liveness: _liveness, clock: _clock,
+                startDelay: TimeSpan.FromMinutes(2), Interval);
         }
 
         /// <summary>

@@ -93,8 +93,8 @@ public sealed class RuleActionExecutor
     /// background queue, or a quick local one that is executed on the calling thread.
     /// </summary>
     internal static bool IsExternal(ActionType type) =>
-        type is ActionType.Email or ActionType.Webhook or ActionType.Sms
-             or ActionType.ZoneAlarm or ActionType.ZoneDisarm;
+        type is ActionType.EmailNotification or ActionType.WebhookCall or ActionType.SmsNotification
+             or ActionType.ArmZone or ActionType.DisarmZone;
 
     public async Task ExecuteAsync(
         IReadOnlyList<RuleActionItem> actions,
@@ -151,7 +151,7 @@ public sealed class RuleActionExecutor
     /// best-effort in-process lane.
     /// </summary>
     internal static bool IsDurable(ActionType type) =>
-        type is ActionType.Email or ActionType.Webhook;
+        type is ActionType.EmailNotification or ActionType.WebhookCall;
 
     /// <summary>
     /// Stores the action e-mails and webhooks as <see cref="OutboundDelivery"/> rows of the tenant's
@@ -167,7 +167,7 @@ public sealed class RuleActionExecutor
             {
                 // Only Email and Webhook reach here, because the list was filtered by IsDurable;
                 // anything not an e-mail is treated as a webhook.
-                OutboundDelivery? row = action.ActionType == ActionType.Email
+                OutboundDelivery? row = action.ActionType == ActionType.EmailNotification
                     ? MailDelivery(action.GetConfig<EmailActionConfig>(), incident, ctx)
                     : WebhookDelivery(action.GetConfig<WebhookActionConfig>(), incident, ctx);
                 if (row is not null) rows.Add(row);
@@ -285,16 +285,16 @@ public sealed class RuleActionExecutor
                     if (incident is not null)
                         await EscalateIncidentAsync(action.GetConfig<EscalateIncidentConfig>(), incident, ctx);
                     break;
-                case ActionType.SendDeviceCommand:
+                case ActionType.DeviceCommand:
                     await DeviceCommandAsync(action.GetConfig<DeviceCommandConfig>(), ctx);
                     break;
-                case ActionType.ArmZone:
+                case ActionType.ArmPlace:
                     await ArmingAsync(action.GetConfig<ArmPlaceConfig>(), arm: true, ctx);
                     break;
-                case ActionType.DisarmZone:
+                case ActionType.DisarmPlace:
                     await ArmingAsync(action.GetConfig<ArmPlaceConfig>(), arm: false, ctx);
                     break;
-                case ActionType.None:
+                case ActionType.CreateIncident:
                     break;
                 default:
                     _log.LogWarning("RuleActionExecutor: unsupported local action {Type}", action.ActionType);
@@ -320,20 +320,20 @@ public sealed class RuleActionExecutor
         {
             switch (action.ActionType)
             {
-                case ActionType.Email:
+                case ActionType.EmailNotification:
                     await _email.SendIncidentEmailAsync(
                         action.GetConfig<EmailActionConfig>(), incident, ctx, _timeZones.Get(ctx.TenantId));
                     break;
-                case ActionType.Webhook:
+                case ActionType.WebhookCall:
                     await ExecuteWebhookAsync(action.GetConfig<WebhookActionConfig>(), incident, ctx, ct);
                     break;
-                case ActionType.Sms:
+                case ActionType.SmsNotification:
                     ExecuteSms(action.GetConfig<SmsActionConfig>(), incident, ctx);
                     break;
-                case ActionType.ZoneAlarm:
+                case ActionType.ArmZone:
                     await ExecuteZoneControlAsync(action.GetConfig<ZoneControlConfig>(), "arm", ct);
                     break;
-                case ActionType.ZoneDisarm:
+                case ActionType.DisarmZone:
                     await ExecuteZoneControlAsync(action.GetConfig<ZoneControlConfig>(), "disarm", ct);
                     break;
             }
@@ -567,7 +567,7 @@ public sealed class RuleActionExecutor
         // two rules closing the same incident resolve it only once and only one note is written.
         int updated = await db.Incidents
             .Where(i => i.Id == incident.Id && i.TenantId == ctx.TenantId
-                        && i.Status == IncidentStatus.Open)
+                        && i.Status == IncidentStatus.Ongoing)
             .ExecuteUpdateAsync(s => s
                 .SetProperty(i => i.Status, IncidentStatus.Resolved)
                 .SetProperty(i => i.ResolvedAt, ctx.UtcNow)
@@ -656,12 +656,12 @@ public sealed class RuleActionExecutor
         {
             DeviceCommandTarget.Sensor when cfg.SensorId is int id => [id],
             // By site: the cached outputs of the event's site of the given type.
-            DeviceCommandTarget.ByType when ctx.SiteId is int siteId && cfg.OutputType is { } t =>
+            DeviceCommandTarget.SiteOutputs when ctx.SiteId is int siteId && cfg.OutputType is { } t =>
                 _sensors.All.Where(s => s.TenantId == ctx.TenantId && s.SiteId == siteId && s.Type == t)
                             .Select(s => s.Id).ToList(),
             // By zone: every output the zone holds at any site of the tenant; `cfg.OutputType`
             // narrows by type — without it, the output must support the command.
-            DeviceCommandTarget.ByZone when cfg.ZoneId is int zoneId =>
+            DeviceCommandTarget.ZoneOutputs when cfg.ZoneId is int zoneId =>
                 await ZoneOutputIdsAsync(cfg, zoneId, ctx.TenantId),
             _ => [],
         };
@@ -720,7 +720,7 @@ public sealed class RuleActionExecutor
         // Arming is not forced, so a profile that ArmingService refuses stays disarmed and the
         // refusal is only logged.
         ArmingResult result = arm
-            ? await _arming.ArmAsync(profileId, actor, force: false)
+            ? await _arming.ArmAsync(profileId, actor, confirmBypass: false)
             : await _arming.DisarmAsync(profileId, actor);
         if (!result.Succeeded)
             _log.LogInformation("Rule {RuleId}: {Verb} profile {ProfileId} not done: {Message}",

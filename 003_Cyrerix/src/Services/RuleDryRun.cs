@@ -50,7 +50,7 @@ public sealed class RuleDryRun
         // same values.
         var variables = await RuleEvaluationEngine.LoadVariablesAsync(db, new EvaluationContext(
             SensorType.Unknown, null, "", "", DateTime.UtcNow, tenantId, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null,
-            EvaluationKind.Telemetry, null, false, null, null, null, null, null, null));
+            EvaluationKind.SensorReading, null, false, null, null, null, null, null, null));
 
         // If the rule opens with an AND group, its operands are what a user means by "each condition" — name each one against the event and
         // show what it said, not only what the whole came to.
@@ -157,7 +157,7 @@ public sealed class RuleDryRun
             var ev = new NormalizedEvent
             {
                 TenantId = tenantId, Timestamp = t.AtUtc, SourceName = s.Name,
-                EventType = ScheduleEvents.EventType(t.Edge), Nature = EventNature.Transition, Domain = "Automation", SiteId = compiled.SiteId,
+                EventType = ScheduleEvents.EventType(t.Edge), Nature = EventNature.OpenClose, Domain = "Automation", SiteId = compiled.SiteId,
             };
             var ctx = ScheduleEvents.ContextFor(compiled, s, t);
             // A switch outside the rule's scope is reported as not in scope, not as a miss.
@@ -208,20 +208,20 @@ public sealed class RuleDryRun
         // and an event with both a panel and a person is classified as Panel.
         var kind = detections is not null ? EvaluationKind.Detection
             : TriggerScope.ArmingEventTypes.Contains(ev.EventType, StringComparer.OrdinalIgnoreCase) ? EvaluationKind.Arming
-            : ev.PanelId is not null ? EvaluationKind.Panel
-            : ev.PersonId is not null ? EvaluationKind.Person
-            : ev.CameraImageId is not null ? EvaluationKind.CarDetection
-            : EvaluationKind.Telemetry;
+            : ev.PanelId is not null ? EvaluationKind.PanelEvent
+            : ev.PersonId is not null ? EvaluationKind.PersonEvent
+            : ev.CameraImageId is not null ? EvaluationKind.CameraImage
+            : EvaluationKind.SensorReading;
 
-        // Any nature other than Event or State leaves the value null rather than guessing one.
-        double? byNature = ev.Nature == EventNature.Event ? 1 : ev.Nature == EventNature.State ? 0 : null;
-        // A stored numeric value wins; otherwise the best detection score; otherwise Event reads
-        // as 1 and State as 0. Example: detections scored 0.4 and 0.9 give 0.9. An empty detection
+        // Any nature other than Alarm or Restore leaves the value null rather than guessing one.
+        double? byNature = ev.Nature == EventNature.Alarm ? 1 : ev.Nature == EventNature.Restore ? 0 : null;
+        // A stored numeric value wins; otherwise the best detection score; otherwise Alarm reads
+        // as 1 and Restore as 0. Example: detections scored 0.4 and 0.9 give 0.9. An empty detection
         // list falls through to the nature value.
         var value = ev.NumericValue ?? (detections is { Count: > 0 } ? detections.Max(d => d.Score) : byNature);
 
         return new EvaluationContext(
-            entry?.Type ?? (ev.PersonId is not null ? SensorType.Person : SensorType.Unknown),
+            entry?.Type ?? (ev.PersonId is not null ? SensorType.PulseTracker : SensorType.Unknown),
             value,
             ev.SourceName ?? entry?.Name ?? "",
             ev.NumericUnit ?? entry?.Unit ?? "",

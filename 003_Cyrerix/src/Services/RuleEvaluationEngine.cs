@@ -212,9 +212,9 @@ public sealed partial class RuleEvaluationEngine
     private static bool ShouldRun(RuleActionItem action, Incident? incident, bool isNewIncident) =>
         action.EffectiveWhen switch
         {
-            ActionWhen.New => incident is null || isNewIncident,
-            ActionWhen.Always => true,
-            ActionWhen.IncidentResolved => false, // runs at resolution
+            ActionWhen.OnNewIncident => incident is null || isNewIncident,
+            ActionWhen.OnEveryEvent => true,
+            ActionWhen.OnResolve => false, // runs at resolution
             _ => true
         };
 
@@ -259,7 +259,7 @@ public sealed partial class RuleEvaluationEngine
             TriggeredAt = ctx.UtcNow, LastEventAt = ctx.UtcNow,
             Severity = cfg.Severity ?? MapSeverity(ctx.EventSeverity),
             // A verified alarm opens a verified incident; otherwise the action's initial confidence applies.
-            Confidence = ctx.IsVerifiedAlarm ? IncidentConfidence.Verified : cfg.InitialConfidence.GetValueOrDefault(),
+            Confidence = ctx.IsVerifiedAlarm ? IncidentConfidence.C5_Verified : cfg.InitialConfidence.GetValueOrDefault(),
             DistinctSourceCount = 1,
             SourceIdsJson = System.Text.Json.JsonSerializer.Serialize(new[] { scopeKey })
         };
@@ -321,10 +321,10 @@ public sealed partial class RuleEvaluationEngine
         // Each distinct scope key counts once. For example, the sources ["s:1", "s:2"] give 2 and
         // reach Supported, and a third distinct key reaches Corroborated. A confidence already
         // above the level is kept.
-        if (distinct >= 3 && target < IncidentConfidence.Corroborated) target = IncidentConfidence.Corroborated;
-        else if (distinct >= 2 && target < IncidentConfidence.Supported) target = IncidentConfidence.Supported;
+        if (distinct >= 3 && target < IncidentConfidence.C3_Probable) target = IncidentConfidence.C3_Probable;
+        else if (distinct >= 2 && target < IncidentConfidence.C2_Suspected) target = IncidentConfidence.C2_Suspected;
         // A verified alarm always lands on Verified, whatever the source count.
-        if (ctx.IsVerifiedAlarm) target = IncidentConfidence.Verified;
+        if (ctx.IsVerifiedAlarm) target = IncidentConfidence.C5_Verified;
 
         // The counter is incremented in SQL rather than written from the read copy. Two webhooks
         // merging at once therefore both count. Confidence is compared server-side, so it is only
@@ -428,7 +428,7 @@ public sealed partial class RuleEvaluationEngine
         // On-resolve actions come from the THEN branch only. FireAsync never runs them, because
         // ShouldRun returns false for IncidentResolved.
         var onResolve = rule.Then.Where(a => a.ActionType != ActionType.CreateIncident
-            && a.EffectiveWhen == ActionWhen.IncidentResolved).ToList();
+            && a.EffectiveWhen == ActionWhen.OnResolve).ToList();
         if (onResolve.Count > 0)
             foreach (var i in incidents)
                 await _actions.ExecuteAsync(onResolve, i, ctx, variables);
@@ -438,11 +438,11 @@ public sealed partial class RuleEvaluationEngine
 
     internal static IncidentSeverity MapSeverity(EventSeverity? s) => s switch
     {
-        EventSeverity.Panic => IncidentSeverity.Emergency,
-        EventSeverity.Critical => IncidentSeverity.Danger,
-        EventSeverity.Alert => IncidentSeverity.Alert,
-        EventSeverity.Warning => IncidentSeverity.Warning,
-        EventSeverity.Information => IncidentSeverity.Information,
+        EventSeverity.Critical => IncidentSeverity.Critical,
+        EventSeverity.High => IncidentSeverity.High,
+        EventSeverity.Medium => IncidentSeverity.Medium,
+        EventSeverity.Low => IncidentSeverity.Low,
+        EventSeverity.Info => IncidentSeverity.Info,
         _ => default
     };
 
@@ -643,6 +643,66 @@ public sealed partial class RuleEvaluationEngine
         if (sensors.Count == 0 && ss.State is not ("Armed" or "Disarmed" or "InAlarm" or "Restored"))
             return false;
         return await MatchesStateAsync(db, ctx, ss.State, sensors, ss.SensorId);
+    }
+
+    /// <summary>
+    /// Whether any of <paramref name="sensors"/> is in <paramref name="state"/>. Online and Offline
+    /// read the sensors' status, the triggering sensor of an event counting as online. InAlarm and
+    /// Restored read the mapped panel zones and binary alarm readings; with no sensors, the zones of
+    /// the context's panel. Armed and Disarmed take the newest arm or disarm of the panel behind the
+    /// context, the sensors' panels or the site, within <see cref="ArmingWindow"/>; none there
+    /// matches neither.
+    /// </summary>
+    private static async Task<bool> MatchesStateAsync(Data.ApplicationDbContext db, EvaluationContext ctx,
+        string state, List<SensorSnapshot> sensors, int? sensorId)
+    {
+        switch (state)
+        {
+            case SensorStates.Online:
+                return sensors.Any(s => s.Status == SensorStatus.Online || (s.Id == ctx.SensorId && !ctx.IsTick));
+            case SensorStates.Offline:
+                return sensors.Any(s => s.Status == SensorStatus.Offline && (s.Id != ctx.SensorId || ctx.IsTick));
+            case SensorStates.InAlarm:
+            case SensorStates.Restored:
+            {
+                var active = state == SensorStates.InAlarm;
+                if (sensors.Count == 0)
+                {
+                    if (ctx.PanelId is not { } panel) return false;
+                    var restoredAfter = ctx.UtcNow - RestoredWindow;
+                    return await db.SensorStates.AsNoTracking().AnyAsync(st => st.TenantId == ctx.TenantId && st.PanelId == panel
+                        && (ctx.ZoneNumber == null || st.ZoneNumber == ctx.ZoneNumber)
+                        && (active ? st.IsActive : !st.IsActive && st.RestoredAt != null && st.RestoredAt >= restoredAfter));
+                }
+                var zoneIds = await ZoneStateSensorIdsAsync(db, ctx, sensors.Select(s => s.Id), active);
+                return sensors.Any(s => zoneIds.Contains(s.Id)
+                    || (active && SensorMeta.CountsAsAlarm(s.Type, s.HasLimits) && s.CurrentValue == 1));
+            }
+            case SensorStates.Armed:
+            case SensorStates.Disarmed:
+            {
+                var since = ctx.UtcNow - ArmingWindow;
+                var q = db.NormalizedEvents.AsNoTracking().Where(e => e.TenantId == ctx.TenantId
+                    && e.Nature == EventNature.OpenClose && e.Timestamp >= since && e.Timestamp <= ctx.UtcNow
+                    && (e.EventType.StartsWith("Armed") || e.EventType.StartsWith("Disarmed")));
+                if (ctx.PanelId is { } panel)
+                    q = q.Where(e => e.PanelId == panel);
+                else if (sensors.Count > 0)
+                {
+                    var ids = sensors.Select(s => s.Id).ToList();
+                    var panels = db.AlarmPanelZones.Where(z => z.SensorId != null && ids.Contains(z.SensorId.Value)).Select(z => z.PanelId);
+                    q = q.Where(e => e.PanelId != null && panels.Contains(e.PanelId.Value));
+                }
+                else if (ctx.SiteId is { } site)
+                    q = q.Where(e => e.SiteId == site);
+                else
+                    return false;
+                var last = await q.OrderByDescending(e => e.Timestamp).Select(e => e.EventType).FirstOrDefaultAsync();
+                return last is not null && last.StartsWith("Armed") == (state == SensorStates.Armed);
+            }
+            default:
+                return false;
+        }
     }
 
     private static async Task<bool> EvalSensorOfflineDuration(SensorOfflineDurationCondition so, EvaluationContext ctx, Data.ApplicationDbContext db)
@@ -1014,7 +1074,7 @@ public sealed partial class RuleEvaluationEngine
         else if (ctx.IsTick && ctx.PersonId is { } target) q = q.Where(p => p.Id == target);
         return ps.State switch
         {
-            "Online" => await q.AnyAsync(p => p.Status == PersonStatus.Active),
+            "Online" => await q.AnyAsync(p => p.Status == PersonStatus.Online),
             "Offline" => await q.AnyAsync(p => p.Status == PersonStatus.Offline),
             "PanicAlarm" => await q.AnyAsync(p => p.Status == PersonStatus.PanicAlarm),
             _ => false
@@ -1036,7 +1096,7 @@ public sealed partial class RuleEvaluationEngine
         foreach (var pid in ids)
         {
             var sensorId = await db.Sensors.AsNoTracking()
-                .Where(s => s.PersonId == pid && s.Type == SensorType.GpsLocation)
+                .Where(s => s.PersonId == pid && s.Type == SensorType.PulseTracker)
                 .Select(s => (int?)s.Id)
                 .FirstOrDefaultAsync();
             // A person without a GPS sensor, or with no fix from before the window, cannot be

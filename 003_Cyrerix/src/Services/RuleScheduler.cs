@@ -162,7 +162,7 @@ public sealed class RuleScheduler : BackgroundService
                             _log.LogDebug("Rule {RuleId}: tick firing for {Scope} suppressed shortly after downtime",
                                 rule.Id, key.ScopeKey);
                         else
-                            await SafeAsync(() => _engine.FireAsync(rule, ctx, db, variables, isTimerFiring: true), db, rule);
+                            await SafeAsync(() => _engine.FireAsync(rule, ctx, db, variables, result: true), db, rule);
                     }
                     else if (!result && wasResult && rule.Rule.ResolveOnRestore)
                         await SafeAsync(() => _engine.ResolveOngoingAsync(rule, ctx, db, "system:restore", variables), db, rule);
@@ -236,14 +236,14 @@ public sealed class RuleScheduler : BackgroundService
                 // Geolocation sensors are skipped; person-targeted rules cover positions. A null
                 // scope covers every sensor of the tenant or of the rule's site.
                 var sensors = _sensors.All.Where(s =>
-                    s.TenantId == rule.TenantId && s.Type is not SensorType.Geolocation &&
+                    s.TenantId == rule.TenantId && s.Type is not SensorType.PulseTracker &&
                     (rule.SiteId == null || s.SiteId == rule.SiteId) &&
                     (rule.Scope?.CoversSensor(s.Id, s.Type, s.SiteId) ?? true));
                 foreach (var e in sensors)
                     contexts.Add(new EvaluationContext(
-                        SensorType: e.Type, LastReading: null,
+                        SensorType: e.Type, Value: null,
                         SensorName: e.Name, Unit: e.Unit,
-                        MeasuredAt: now, TenantId: rule.TenantId,
+                        UtcNow: now, TenantId: rule.TenantId,
                         SiteId: e.SiteId, SensorId: e.Id));
                 break;
 
@@ -255,9 +255,9 @@ public sealed class RuleScheduler : BackgroundService
                 foreach (var p in people)
                     if (rule.Scope?.CoversPerson(p.Id) ?? true)
                         contexts.Add(new EvaluationContext(
-                            SensorType.Geolocation, null, p.Name, "",
+                            SensorType.PulseTracker, null, p.Name, "",
                             now, rule.TenantId, PersonId: p.Id, PersonName: p.Name,
-                            PersonLatitude: p.LastLatitude, PersonLongitude: p.LastLongitude));
+                            Latitude: p.LastLatitude, Longitude: p.LastLongitude));
                 break;
 
             default:

@@ -92,7 +92,7 @@ public static class RuleSecrets
             {
                 switch (a.ActionType)
                 {
-                    case ActionType.Webhook:
+                    case ActionType.WebhookCall:
                     {
                         var config = a.GetConfig<WebhookActionConfig>();
                         return config.Headers.Values.Any(v => v == Mask) || IsMaskedUrl(config.Url);
@@ -127,7 +127,7 @@ public static class RuleSecrets
         {
             switch (action.ActionType)
             {
-                case ActionType.Webhook:
+                case ActionType.WebhookCall:
                     var config = action.GetConfig<WebhookActionConfig>();
                     config.Url = MaskUrl(config.Url);
                     // Header names stay readable and every value is replaced, which keeps the

@@ -186,7 +186,7 @@ public static class RuleSummarizer
         var text = a.ActionType switch
         {
             ActionType.CreateIncident => CreatePhrase(a.GetConfig<CreateIncidentConfig>()!),
-            ActionType.ResolveIncident => "resolve the incident",
+            ActionType.SuppressIncident => "resolve the incident",
             _ => Lower(RuleText.Describe(a, names))
         };
 
@@ -194,8 +194,8 @@ public static class RuleSummarizer
         if (a.When is { } w && ActionWhenDefaults.Applies(a.ActionType) && w != ActionWhenDefaults.For(a.ActionType))
             text += w switch
             {
-                ActionWhen.EveryMatchingEvent => " on every event",
-                ActionWhen.OnClearOrResolve => " when it resolves",
+                ActionWhen.OnEveryEvent => " on every event",
+                ActionWhen.OnResolve => " when it resolves",
                 _ => " for new incidents only"
             };
         return text;
@@ -204,10 +204,10 @@ public static class RuleSummarizer
     private static string CreatePhrase(CreateIncidentConfig c)
     {
         // An Unknown severity is left out rather than printed, giving "an incident".
-        var severity = c.Severity is { } s && s != IncidentSeverity.Unknown ? $"a {s} incident" : "an incident";
+        var severity = c.Severity is { } s && s != IncidentSeverity.Unclassified ? $"a {s} incident" : "an incident";
         var text = "create " + severity;
         if (c.InitialConfidence is { } conf)
-            text += " at " + DisplayHelpers.Confidence(conf).Text;
+            text += " at " + DisplayHelpers.Confidence(conf).Short;
         return text;
     }
 

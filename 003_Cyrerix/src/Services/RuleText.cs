@@ -118,7 +118,7 @@ public static class RuleText
                 return (c.EventDomain ?? "An") + " incident ongoing ≥ " + Minutes(c.MinMinutes);
 
             case IncidentConfidenceCondition c:
-                return DomainLabel(c.EventDomain) + " incident confidence ≥ " + DisplayHelpers.Confidence(c.MinConfidence).Label;
+                return DomainLabel(c.EventDomain) + " incident confidence ≥ " + DisplayHelpers.Confidence(c.MinConfidence).Short;
 
             case PersonStateCondition c:
             {
@@ -381,14 +381,14 @@ public static class RuleText
             {
                 var c = action.GetConfig<CreateIncidentConfig>();
                 var parts = new List<string> { "Create incident" };
-                // Warning is the severity assumed when none is named, so it is left out of the
+                // Medium is the severity assumed when none is named, so it is left out of the
                 // text.
-                if (c.Severity is { } s && s != IncidentSeverity.Warning) parts[0] = $"Create {s} incident";
-                if (c.InitialConfidence is { } cf) parts.Add(DisplayHelpers.Confidence(cf).Label);
+                if (c.Severity is { } s && s != IncidentSeverity.Medium) parts[0] = $"Create {s} incident";
+                if (c.InitialConfidence is { } cf) parts.Add(DisplayHelpers.Confidence(cf).Short);
                 return string.Join(", ", parts);
             }
 
-            case ActionType.SendEmail:
+            case ActionType.EmailNotification:
             {
                 var c = action.GetConfig<EmailActionConfig>();
                 // Only the first email recipient is named, and the rest are counted. Example:
@@ -401,7 +401,7 @@ public static class RuleText
                 };
             }
 
-            case ActionType.CallWebhook:
+            case ActionType.WebhookCall:
             {
                 var c = action.GetConfig<WebhookActionConfig>();
                 return string.IsNullOrWhiteSpace(c.Url)
@@ -409,7 +409,7 @@ public static class RuleText
                     : c.Method.ToUpperInvariant() + " " + Host(c.Url);
             }
 
-            case ActionType.SendSms:
+            case ActionType.SmsNotification:
             {
                 var c = action.GetConfig<SmsActionConfig>();
                 return c.To.Count == 0 ? "SMS (no recipients)" : $"SMS to {c.To.Count} number{(c.To.Count == 1 ? "" : "s")}";
@@ -420,7 +420,7 @@ public static class RuleText
                 var c = action.GetConfig<SetVariableConfig>();
                 if (string.IsNullOrWhiteSpace(c.Key)) return "Set variable (unset)";
                 // Add is shown as "+="; every other operation is shown as plain assignment.
-                var op = c.Operation == VariableOperation.Add ? $"{c.Key} += {c.Value}" : $"{c.Key} = {c.Value}";
+                var op = c.Operation == VariableOperation.Increment ? $"{c.Key} += {c.Value}" : $"{c.Key} = {c.Value}";
                 // A time-to-live, when set, is shown through Minutes. Example: 120 reads " for 2
                 // h".
                 return op + (c.TtlMinutes is int t ? " for " + Minutes(t) : "");
@@ -432,7 +432,7 @@ public static class RuleText
                 return string.IsNullOrWhiteSpace(c.Key) ? "Clear variable (unset)" : "Clear " + c.Key;
             }
 
-            case ActionType.ResolveIncident:
+            case ActionType.SuppressIncident:
                 return "Resolve incident";
 
             case ActionType.EscalateIncident:
@@ -442,7 +442,7 @@ public static class RuleText
                 var c = action.GetConfig<EscalateIncidentConfig>();
                 var parts = new List<string>();
                 if (c.Severity is { } s) parts.Add($"severity ≥ {s}");
-                if (c.Confidence is { } cf) parts.Add("confidence ≥ " + DisplayHelpers.Confidence(cf).Label);
+                if (c.Confidence is { } cf) parts.Add("confidence ≥ " + DisplayHelpers.Confidence(cf).Short);
                 return parts.Count == 0 ? "Escalate (no change set)" : "Escalate to " + string.Join(", ", parts);
             }
 
@@ -470,10 +470,10 @@ public static class RuleText
                 // target that is not set.
                 var on = c.Target switch
                 {
-                    DeviceCommandTarget.Place => c.OutputType is { } pt
+                    DeviceCommandTarget.SiteOutputs => c.OutputType is { } pt
                         ? $"every {SensorMeta.GetName(pt)} at the place"
                         : "(no output kind)",
-                    DeviceCommandTarget.Zone => c.ZoneId is int z
+                    DeviceCommandTarget.ZoneOutputs => c.ZoneId is int z
                         ? "every " + (c.OutputType is { } zt ? SensorMeta.GetName(zt) : "output")
                           + " in zone " + names.ZoneName(z)
                         : "(no zone)",

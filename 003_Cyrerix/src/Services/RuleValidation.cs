@@ -151,9 +151,9 @@ public sealed class RuleFormModel
         }
 
         // The switch applies only when a timer is needed and the condition reads no event. Scopes
-        // that already start on a held condition, a schedule or a timer set by an action are left
+        // that already start on a held condition, a schedule or an arming change are left
         // alone.
-        if (model.Scope.Kind is not (TriggerKind.WhenConditionHolds or TriggerKind.Schedule or TriggerKind.SetByRuleTimer)
+        if (model.Scope.Kind is not (TriggerKind.Condition or TriggerKind.Schedule or TriggerKind.Arming)
             && RuleAnalysis.NeedsTimer(condition, model.Scope) && !RuleAnalysis.EventLeaves(condition).Any())
         {
             model.Scope.WhenConditionHolds = true;
@@ -419,17 +419,17 @@ public static class RuleValidation
     /// </summary>
     internal static IEnumerable<string> ValidateDeviceCommand(DeviceCommandConfig c)
     {
-        if (c.Target == DeviceCommandTarget.OutputAtPlace && c.SensorId is null)
+        if (c.Target == DeviceCommandTarget.Sensor && c.SensorId is null)
         {
             yield return "The Operate device action needs an output.";
         }
 
-        if (c.Target == DeviceCommandTarget.OutputsOfType && (c.OutputType is not { } pinnedOutputType || !OutputCatalog.IsOutput(pinnedOutputType)))
+        if (c.Target == DeviceCommandTarget.SiteOutputs && (c.OutputType is not { } pinnedOutputType || !OutputCatalog.IsOutput(pinnedOutputType)))
         {
             yield return "The Operate device action needs the kind of output to operate at the place.";
         }
 
-        if (c.Target == DeviceCommandTarget.AllOutputsInZone)
+        if (c.Target == DeviceCommandTarget.ZoneOutputs)
         {
             if (c.ZoneId is null)
             {
@@ -454,8 +454,8 @@ public static class RuleValidation
 
         // The settings are checked only when the pinned kind of output resolves. A single output
         // at a place has no kind to check them against here.
-        if ((c.Target is DeviceCommandTarget.OutputsOfType or DeviceCommandTarget.AllOutputsInZone)
-            && c.OutputType is { } argsOutputType && OutputCatalog.Resolve(argsOutputType) is { } resolvedOutput)
+        if ((c.Target is DeviceCommandTarget.SiteOutputs or DeviceCommandTarget.ZoneOutputs)
+            && c.OutputType is { } argsOutputType && OutputCatalog.Resolve(argsOutputType, (OutputSpec?)null) is { } resolvedOutput)
         {
             // The command's own settings (a level from 0 to 100, a colour temperature, …):
             // pre-validating them here means a rule cannot be saved whose first run then fails.
@@ -468,7 +468,7 @@ public static class RuleValidation
 
         // Without a kind of output the command's own settings have nothing to be checked against,
         // so only the plain commands work, since only they do on any output.
-        if (c.Target == DeviceCommandTarget.AllOutputsInZone && c.OutputType is null && !OutputCommands.IsPlain(c.Command))
+        if (c.Target == DeviceCommandTarget.ZoneOutputs && c.OutputType is null && !OutputCommands.IsPlain(c.Command))
         {
             yield return $"Operate device: choose a kind of output to “{OutputCommands.Label(c.Command)}”, or use a command without settings (turn on, turn off, lock …).";
         }
@@ -492,14 +492,14 @@ public static class RuleValidation
     {
         switch (a.ActionType)
         {
-            case ActionType.SendEmail:
+            case ActionType.EmailNotification:
                 if (a.GetConfig<EmailActionConfig>().To.Count == 0)
                 {
                     yield return "The Email action has no recipients.";
                 }
 
                 break;
-            case ActionType.Webhook:
+            case ActionType.WebhookCall:
                 var url = a.GetConfig<WebhookActionConfig>().Url;
                 // The URL is trimmed before parsing, as MaskUrl does. The scheme match is exact,
                 // which is fine because Uri reports schemes in lower case.

@@ -146,7 +146,7 @@ public sealed class SensorCache
         // output, detection or limits; a sensor with both a site and a person is registered twice
         // and this second entry wins, taking the person's tenant.
         var personPairs = await db.Sensors
-            .Where(s => s.PersonId != null && s.Type == SensorType.DistressButton && s.Token != Guid.Empty)
+            .Where(s => s.PersonId != null && s.Type == SensorType.PanicButton && s.Token != Guid.Empty)
             .Select(s => new { s.Id, s.Token, s.Name, s.Type, s.SiteId, TenantId = s.Person!.TenantId, s.PersonId, s.Unit, s.MonitorUptime })
             .ToListAsync();
         foreach (var p in personPairs)

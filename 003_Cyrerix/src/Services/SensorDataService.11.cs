@@ -4,12 +4,6 @@ namespace Cyrerix.Services;
 
 public partial class SensorDataService
 {
-	/// <summary>
-	/// Zones need not have a sensor: SensorId and SensorName come from the zone's mapped sensor,
-	/// and a null SensorId never matches in IsAffectedBy.
-	/// </summary>
-	public record AlarmPanelZoneRow(int ZoneNumber, string ZoneName, int? SensorId, string SensorName);
-
 	/// <summary>A panel plus its alarm-zone → sensor map.</summary>
 	public sealed class AlarmPanelDetailModel {
 		public int Id { get; init; }

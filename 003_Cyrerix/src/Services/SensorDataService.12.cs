@@ -19,7 +19,7 @@ public partial class SensorDataService
     /// sensor reading carrying the event's position when the person has a
     /// presence sensor.
     /// </summary>
-    public async Task<SensorReading> RecordPersonEvent(int personId, PersonEventType eventType, double? lat, double? lng)
+    public async Task<SensorReading> AddPersonEventAsync(int personId, PersonEventType eventType, double? lat, double? lng)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
         // An unknown id throws before anything is written.
@@ -27,8 +27,8 @@ public partial class SensorDataService
         person.LastSeen = DateTime.UtcNow;
         // Pulse off: last-seen ticks, status untouched.
         if (person.PulseEnabled)
-            person.Status = eventType == PersonEventType.Badge
-                ? PersonStatus.Present : PersonStatus.Away;
+            person.Status = eventType == PersonEventType.PanicAlarm
+                ? PersonStatus.PanicAlarm : PersonStatus.Online;
         // A missing coordinate leaves the stored last position unchanged, but the reading below
         // records the nulls as given.
         if (lat.HasValue) person.LastLatitude = lat;
@@ -36,7 +36,7 @@ public partial class SensorDataService
 
         // Only the first presence sensor linked to the person is updated; the cast compares enum
         // values as integers.
-        var sensor = await db.Sensors.FirstOrDefaultAsync(s => s.PersonId == personId && (int)s.Type == (int)SensorType.PersonPresence);
+        var sensor = await db.Sensors.FirstOrDefaultAsync(s => s.PersonId == personId && (int)s.Type == (int)SensorType.PulseTracker);
         SensorReading? reading = null;
         if (sensor != null)
         {
@@ -51,7 +51,7 @@ public partial class SensorDataService
             db.SensorReadings.Add(reading);
             sensor.LastSeen = DateTime.UtcNow;
             sensor.CurrentValue = reading.Value;
-            sensor.Status = eventType == PersonEventType.Badge ? SensorStatus.Active : SensorStatus.Inactive;
+            sensor.Status = eventType == PersonEventType.PanicAlarm ? SensorStatus.Warning : SensorStatus.Online;
         }
         // Person and sensor changes and the new reading commit together in one save.
         await db.SaveChangesAsync();

@@ -51,44 +51,4 @@ public partial class SensorDataService
             _tokenCache.Remove(t.Token);
         }
     }
-
-    public async Task DeleteSiteAsync(int id, int tenantId)
-    {
-        using var db = await _dbFactory.CreateDbContextAsync();
-        var site = await db.Sites.FirstOrDefaultAsync(s => s.Id == id && s.TenantId == tenantId);
-        if (site == null) return;
-
-        var sensorInfo = await db.Sensors
-            .Where(s => s.SiteId == id)
-            .Select(s => new { s.Id, s.Token })
-            .ToListAsync();
-        var sensorIds = sensorInfo.Select(s => s.Id).ToList();
-
-        await using var tx = await db.Database.BeginTransactionAsync();
-
-        // Dependent rows go before their sensors, then sensors, rules and the site itself; all run
-        // inside one transaction, so a failure leaves nothing half removed.
-        await db.AlertLogs.Where(l => sensorIds.Contains(l.SensorId)).ExecuteDeleteAsync();
-        await db.Readings.Where(r => sensorIds.Contains(r.SensorId)).ExecuteDeleteAsync();
-        await db.SensorHealthSnapshots.Where(h => sensorIds.Contains(h.SensorId)).ExecuteDeleteAsync();
-        // Sensors elsewhere in the tenant that point to a removed sensor as parent are detached
-        // first, so the delete leaves no dangling parent ids.
-        await db.Sensors
-            .Where(s => s.TenantId == tenantId && s.ParentSensorId != null && sensorIds.Contains(s.ParentSensorId.Value))
-            .ExecuteUpdateAsync(s => s.SetProperty(x => x.ParentSensorId, (int?)null));
-        await db.Sensors.Where(x => x.SiteId == id).ExecuteDeleteAsync();
-        await db.AlertRules.Where(r => r.SiteId == id).ExecuteDeleteAsync();
-        await db.Sites.Where(s => s.Id == id).ExecuteDeleteAsync();
-
-        await tx.CommitAsync();
-
-        if (_incidentUpdates != null) await _incidentUpdates.NotifyAsync(tenantId);
-
-        foreach (var s in sensorInfo)
-        {
-            _sensorCache.Invalidate(s.Id);
-            _tokenCache.Remove(s.Token);
-        }
-        _siteCache.Invalidate(id);
-    }
 }

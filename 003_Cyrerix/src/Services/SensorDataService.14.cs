@@ -4,7 +4,7 @@ using Cyrerix.Models;
 
 namespace Cyrerix.Services {
 	public partial class SensorDataService {
-		public async Task DeleteSiteAsync(int id, Guid tenantId) {
+		public async Task DeleteSiteAsync(int id, int tenantId) {
 			using var db = await _dbFactory.CreateDbContextAsync();
 			var site = await db.Sites.FirstOrDefaultAsync(s => s.Id == id && s.TenantId == tenantId);
 			if (site is null) return;
@@ -51,7 +51,7 @@ namespace Cyrerix.Services {
 				await _incidentUpdates.NotifyAsync(tenantId);
 
 			if (_arming is not null)
-				await _arming.RefreshAsync(tenantId, new { SiteId = id });
+				await _arming.RefreshAsync(tenantId, new[] { id });
 
 			// Cache, image and clip cleanup runs only after commit. A failed image delete is
 			// logged and the loop continues.

@@ -12,7 +12,7 @@ public partial class SensorDataService
     /// matched by account code, case-insensitively and ignoring leading zeros. When two panels share
     /// a normalized code, the conflict is logged and the oldest panel is used.
     /// </summary>
-    public async Task<AlarmPanel?> GetPanelsByAccountCodeAsync(string accountCode)
+    public async Task<AlarmPanel?> GetAlarmPanelByAccountCodeAsync(string accountCode)
     {
         var normalized = NormalizeAccountCode(accountCode);
         // When normalization yields "0", compare against an empty string, since the database
@@ -42,7 +42,7 @@ public partial class SensorDataService
         return panels.FirstOrDefault();
     }
 			
-    public async Task<AlarmPanelDetailModel?> GetAlarmPanelAsync(int id, int tenantId)
+    public async Task<AlarmPanelDetailModel?> GetAlarmPanelDetailAsync(int id, int tenantId)
 	{
 		await using var db = await _dbFactory.CreateDbContextAsync();
 

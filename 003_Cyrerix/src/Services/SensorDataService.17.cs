@@ -66,38 +66,4 @@ public partial class SensorDataService
             ExternalReference = r.ExternalReference
         };
     }
-
-    /// <summary>Fetch events belonging to an incident time-window.</summary>
-    public async Task<List<NormalizedEvent>> GetEventsForIncidentAsync(int incidentId, int tenantId, int limit = 500)
-    {
-        await using var db = await _dbFactory.CreateDbContextAsync();
-        var incident = await db.Incidents
-            .AsNoTracking()
-            .Where(i => i.Id == incidentId && i.TenantId == tenantId)
-            .Select(i => new { i.PersonId, i.SiteId, i.EventDomain, i.TriggeredAt, i.LastEventAt })
-            .FirstOrDefaultAsync();
-
-        // A missing incident or one from another tenant yields an empty list, not null.
-        if (incident == null) return new();
-
-        // Both window bounds are inclusive, so events stamped exactly at TriggeredAt or
-        // LastEventAt are listed.
-        IQueryable<NormalizedEvent> q = db.NormalizedEvents
-            .AsNoTracking()
-            .Where(e => e.TenantId == tenantId
-                     && e.EventDomain == incident.EventDomain
-                     && e.Timestamp >= incident.TriggeredAt
-                     && e.Timestamp <= incident.LastEventAt);
-
-        // Narrow to the incident's own source. With neither a person nor a site linked, the filter
-        // is skipped and every event in the domain and window counts.
-        if (incident.PersonId.HasValue)
-            q = q.Where(e => e.PersonId == incident.PersonId.Value);
-        else if (incident.SiteId.HasValue)
-            q = q.Where(e => e.SiteId == incident.SiteId.Value);
-
-        // Newest first, so the limit keeps the latest events and drops the earliest. For example,
-        // with 700 matches and the default limit of 500, the 200 oldest are left out.
-        return await q.OrderByDescending(e => e.Timestamp).Take(limit).ToListAsync();
-    }
 }

@@ -46,7 +46,7 @@ public partial class SensorDataService
         // An active incident can still receive events, so its window runs to five minutes past
         // now. A closed incident ends five minutes after its last event. For example, a
         // LastEventAt of 10:00 gives 10:05.
-        var to = incident.Status == IncidentStatus.Active
+        var to = incident.Status == IncidentStatus.Ongoing
             ? DateTime.UtcNow.AddMinutes(5)
             : incident.LastEventAt.AddMinutes(5);
 

@@ -1,7 +1,6 @@
 using Cyrerix.Data;
 using Cyrerix.Models;
 using Microsoft.EntityFrameworkCore;
-using Serilog;
 
 namespace Cyrerix.Services;
 
@@ -10,7 +9,7 @@ public partial class SensorDataService
     /// <summary>
     /// Fetches N most-recent SensorState rows for a panel, newest first.
     /// </summary>
-    public async Task<List<Cyrerix.Models.SensorState>> GetStatesForPanelAsync(int panelId, int tenantId, int limit = 10)
+    public async Task<List<Cyrerix.Models.SensorState>> GetPanelStateHistoryAsync(int panelId, int tenantId, int limit = 10)
     {
         using var db = await _dbFactory.CreateDbContextAsync();
         // The tenant check runs inside the query, so a panel of another tenant yields an empty
@@ -35,7 +34,7 @@ public partial class SensorDataService
         // Sensors without a token (Guid.Empty) are skipped, as are all types other than
         // CameraStream; no tenant filter applies.
         var rows = await db.Sensors
-            .Where(s => s.Type == SensorType.CameraStream && s.Token != Guid.Empty)
+            .Where(s => s.Type == SensorType.LiveCamera && s.Token != Guid.Empty)
             .Select(s => new
             {
                 s.Id,
@@ -65,7 +64,7 @@ public partial class SensorDataService
         var rows = await db.Incidents
             .AsNoTracking()
             .Where(i => i.TenantId == tenantId
-                     && i.Status == IncidentStatus.Open
+                     && i.Status == IncidentStatus.Ongoing
                      && (i.SiteId != null || i.PersonId != null))
             .GroupBy(i => new { i.SiteId, i.PersonId })
             .Select(g => new

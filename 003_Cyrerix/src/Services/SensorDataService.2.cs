@@ -135,7 +135,7 @@ GROUP BY SensorId, Slot", siteId, cutoff).ToListAsync();
     {
         sensor.RtspUrl = NormalizeRtspUrl(sensor.RtspUrl);
         // SSRF guard — the camera address must pass the address policy.
-        if (_cameraPolicy != null) await _cameraPolicy.EnsureAllowedAsync(sensor.RtspUrl, isEdgeSource: sensor.EdgeSecretHash != null);
+        if (_cameraPolicy != null) await _cameraPolicy.EnsureAllowedAsync(sensor.RtspUrl, hasEdgeSecret: sensor.EdgeSecretHash != null);
         await using var db = await _dbFactory.CreateDbContextAsync();
         // The site must belong to the caller's organisation.
         if (sensor.SiteId is null
@@ -164,7 +164,7 @@ GROUP BY SensorId, Slot", siteId, cutoff).ToListAsync();
         if (!string.Equals(existing.RtspUrl, sensor.RtspUrl, StringComparison.Ordinal))
         {
             sensor.RtspUrl = NormalizeRtspUrl(sensor.RtspUrl);
-            if (_cameraPolicy != null) await _cameraPolicy.EnsureAllowedAsync(sensor.RtspUrl, isEdgeSource: existing.EdgeSecretHash != null);
+            if (_cameraPolicy != null) await _cameraPolicy.EnsureAllowedAsync(sensor.RtspUrl, hasEdgeSecret: existing.EdgeSecretHash != null);
         }
         sensor.SnapshotIntervalSeconds = sensor.SnapshotIntervalSeconds is > 0 ? Math.Max(1, sensor.SnapshotIntervalSeconds.Value) : null;
         if (sensor.SnapshotArchiveIntervalSeconds is < 0) sensor.SnapshotArchiveIntervalSeconds = null;
@@ -228,7 +228,7 @@ GROUP BY SensorId, Slot", siteId, cutoff).ToListAsync();
                 sensorId, tenantId);
             throw new UnauthorizedAccessException("Sensor not found.");
         }
-        if (_cameraPolicy != null) await _cameraPolicy.EnsureAllowedAsync(normalized, isEdgeSource: sensor.EdgeSecretHash != null);
+        if (_cameraPolicy != null) await _cameraPolicy.EnsureAllowedAsync(normalized, hasEdgeSecret: sensor.EdgeSecretHash != null);
         sensor.RtspUrl = normalized;
         await db.SaveChangesAsync();
     }
@@ -258,7 +258,7 @@ GROUP BY SensorId, Slot", siteId, cutoff).ToListAsync();
         await using var db = await _dbFactory.CreateDbContextAsync();
         var person = await db.Persons.FirstOrDefaultAsync(p => p.Id == personId && p.TenantId == tenantId);
         if (person == null) throw new UnauthorizedAccessException("Person not found.");
-        var trackers = await db.Sensors.Where(s => s.PersonId == personId && s.Type == SensorType.PersonTracker)
+        var trackers = await db.Sensors.Where(s => s.PersonId == personId && s.Type == SensorType.PulseTracker)
             .OrderBy(s => s.Id).ToListAsync();
         var oldPersonToken = person.Token;
         var oldTrackerTokens = trackers.Select(t => t.Token).ToList();

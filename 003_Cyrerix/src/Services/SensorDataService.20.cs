@@ -18,7 +18,7 @@ public partial class SensorDataService
         // deterministic.
         return await db.Sensors
             .AsNoTracking()
-            .Where(s => s.PersonId == personId && s.Type == SensorType.Pulse &&
+            .Where(s => s.PersonId == personId && s.Type == SensorType.PulseTracker &&
                         db.Persons.Any(p => p.Id == personId && p.TenantId == tenantId))
             .OrderBy(s => s.Id)
             .Select(s => new PersonPulseSensor(s.Id, s.Token))

@@ -4,20 +4,13 @@ using Microsoft.EntityFrameworkCore;
 using Cyrerix.Data;
 using Cyrerix.Models;
 
-public class SensorDataService
+public partial class SensorDataService
 {
-    private readonly IDbContextFactory<ApplicationDbContext> _dbFactory;
-
-    public SensorDataService(IDbContextFactory<ApplicationDbContext> dbFactory)
-    {
-        _dbFactory = dbFactory;
-    }
-
     /// <summary>
     /// Compute event statistics for the given sensor relative to the current clock.
     /// All values are counts of readings in the current and previous hour, day and week (UTC, weeks start on Monday).
     /// </summary>
-    public async Task<EventStats> GetEventStatsAsync(int sensorId)
+    public async Task<EventStats> GetSensorEventStatsAsync(int sensorId)
     {
         var now = DateTime.UtcNow;
         // Truncates to the start of the current hour and keeps the UTC kind.

@@ -6,7 +6,7 @@ namespace Cyrerix.Services;
 public partial class SensorDataService
 {
     // Reading counts for the current UTC hour, the current UTC day and all time, counted server-side in one query.
-    public async Task<(int hour, int today, int total)> GetRandomRandomAsync(int sensorId)
+    public async Task<(int hour, int today, int total)> GetSensorReadingCountsAsync(int sensorId)
     {
         using ApplicationDbContext db = await _dbFactory.CreateDbContextAsync();
         // The clock is read once so the hour and day boundaries come from the same instant.

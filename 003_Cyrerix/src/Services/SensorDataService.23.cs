@@ -11,7 +11,7 @@ public partial class SensorDataService
 {
     /// <param name="tenantId">Tenant the caller is entitled to read from. Any sensor outside
     /// it reads as absent (null unit), exactly like a nonexistent sensor.</param>
-    public async Task<ReadingStats?> GetStatsAsync(int sensorId, int tenantId, TimeSpan period)
+    public async Task<ReadingStats?> GetSensorReadingStatsAsync(int sensorId, int tenantId, TimeSpan period)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
 
@@ -49,8 +49,8 @@ public partial class SensorDataService
             agg.Count > StatsSampleCap);
     }
 
-    public async Task<(List<SensorReading> Page, Dictionary<int, int> FirstEventIdByReadingId)>
-        GetReadingPageAsync(int sensorId, int page, int pageSize)
+    public async Task<(List<SensorReading> Readings, Dictionary<int, int> NormalizedIds)>
+        GetSensorReadingsPageAsync(int sensorId, int page, int pageSize)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
         // The Id tiebreak keeps the Skip ordering stable across pages when timestamps tie.

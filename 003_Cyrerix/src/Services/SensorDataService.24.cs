@@ -40,26 +40,18 @@ public partial class SensorDataService
             bySite.TryGetValue(s.Id, out var rows);
             // A site with no sensors gets an empty list, so all its counts come out zero.
             rows ??= [];
-            var online = rows.Where(r => r.Status != SensorStatus.Offline).Sum(r => r.Count);
-            var warning = rows.Where(r => r.Status == SensorStatus.Warning).Sum(r => r.Count);
-            var alert = rows.Where(r => r.Status == SensorStatus.Alert).Sum(r => r.Count);
-            var offline = rows.Where(r => r.Status == SensorStatus.Offline).Sum(r => r.Count);
+            // Counted as the status pills count: online, warning or offline, and any other status.
+            var total = rows.Sum(r => r.Count);
+            var online = rows.Where(r => r.Status == SensorStatus.Online).Sum(r => r.Count);
+            var problem = rows.Where(r => r.Status is SensorStatus.Warning or SensorStatus.Offline).Sum(r => r.Count);
             // The cast to nullable makes Max return null for a site with no sensors, where a
             // non-nullable Max would throw on an empty sequence.
             var lastSeen = rows.Select(r => (DateTime?)r.LastSeen).Max();
-            return new SiteSummary(s.Id, s.Name, s.Description, online + warning + alert + offline, online, warning, alert, offline, lastSeen);
+            return new SiteSummary
+            {
+                Id = s.Id, Name = s.Name, Description = s.Description, SensorCount = total, OnlineSensors = online,
+                ProblemSensors = problem, UnknownSensors = total - online - problem, LastSeen = lastSeen
+            };
         }).ToList();
-    }
-
-    public async Task<List<Sensor>> GetSensorsByZoneAsync(int zoneId, int siteId, int tenantId)
-    {
-        using var db = await _dbFactory.CreateDbContextAsync();
-        var rows = await db.Sensors.AsNoTracking()
-            .Where(s => s.ZoneId == zoneId && s.SiteId == siteId && s.Site!.TenantId == tenantId)
-            .OrderBy(s => s.SerialNumber)
-            .Select(s => new { s.Id, s.Name, s.Type, s.Status, s.DataValue, s.DataUnit })
-            .ToListAsync();
-        // Only the projected columns are filled; other Sensor properties keep their defaults.
-        return rows.Select(r => new Sensor { Id = r.Id, Name = r.Name, Type = r.Type, Status = r.Status, DataValue = r.DataValue, DataUnit = r.DataUnit }).ToList();
     }
 }

@@ -89,7 +89,7 @@ public partial class SensorDataService
         return db.NormalizedEvents.FromSql(FormattableStringFactory.Create(finalSql, args.ToArray()));
     }
 
-    public async Task SaveSensorDetectionSpecAsync(int sensorId, int tenantId, DetectionSpec spec)
+    public async Task UpdateDetectionSpecAsync(int sensorId, int tenantId, DetectionSpec spec)
     {
         var errors = spec?.Validate();
         if (errors != null && errors.Count > 0)

@@ -10,7 +10,7 @@ public partial class SensorDataService
     /// <summary>
     /// Updates the output configuration of a sensor.
     /// </summary>
-    public async Task UpdateOutputAsync(int sensorId, int tenantId, OutputSpec spec)
+    public async Task UpdateOutputSpecAsync(int sensorId, int tenantId, OutputSpec spec)
     {
         // Both topics are checked for format before the database is opened, so a malformed topic
         // is rejected without a query; a missing topic is passed through to the validator as it

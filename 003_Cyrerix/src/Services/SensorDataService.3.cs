@@ -119,41 +119,6 @@ namespace Cyrerix.Services
         internal static string HashEdgeSecret(string secret) =>
             Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(secret)));
 
-        /// <summary>Resolves a camera token to its stream config (drives the cameras'
-        /// media stream). Served from the sensor/token caches, so the cameras' polls
-        /// do not hit the database.</summary>
-        public async Task<LiveCameraConfig?> GetLiveCameraConfigAsync(Guid token)
-        {
-            // On a cache hit the database is not touched, even when the answer is null because the
-            // sensor is not a camera or has no stream URL.
-            var entry = _sensorCache.GetByToken(token);
-            if (entry != null)
-                return entry.Type == SensorType.Camera && !string.IsNullOrEmpty(entry.RtspUrl)
-                    ? new LiveCameraConfig(entry.Id, entry.RtspUrl, entry.SnapshotIntervalSeconds)
-                    : null;
-
-            using var db = await _dbFactory.CreateDbContextAsync();
-            var sensor = await db.Sensors.Include(s => s.Site)
-                .FirstOrDefaultAsync(s => s.Token == token);
-            if (sensor is null) return null;
-            // A sensor without a site is cached under tenant 0.
-            _sensorCache.Register(SensorCache.Entry.For(sensor, sensor.Site?.TenantId ?? 0));
-            _tokenCache.Register(token, sensor.Site?.TenantId ?? 0);
-            return sensor.Type == SensorType.Camera && !string.IsNullOrEmpty(sensor.RtspUrl)
-                ? new LiveCameraConfig(sensor.Id, sensor.RtspUrl, sensor.SnapshotIntervalSeconds)
-                : null;
-        }
-
-        /// <summary>All configured cameras with tokens (for the grabber loop).</summary>
-        public async Task<List<LiveCameraConfig>> GetLiveCameraConfigsAsync()
-        {
-            using var db = await _dbFactory.CreateDbContextAsync();
-            return await db.Sensors
-                .Where(s => s.Type == SensorType.Camera && s.RtspUrl != null && s.RtspUrl != "")
-                .Select(s => new LiveCameraConfig(s.Id, s.RtspUrl!, s.SnapshotIntervalSeconds))
-                .ToListAsync();
-        }
-
         public async Task UpdateSensorStatusAsync(int sensorId, SensorStatus status)
         {
             using var db = await _dbFactory.CreateDbContextAsync();
@@ -199,7 +164,7 @@ namespace Cyrerix.Services
 
             // A sensor leaving a profile changes what that site can rely on.
             if (leftProfiles > 0 && _arming is not null && sensor.SiteId is int sid)
-                await _arming.RefreshAsync(tenantId, sid);
+                await _arming.RefreshAsync(tenantId, new[] { sid });
 
             // Caches and stored files are cleared only after the commit, so a failed delete leaves
             // them matching the database.
@@ -270,7 +235,7 @@ namespace Cyrerix.Services
             // The bytes go to the blob layer off the request thread.
             var imageId = await Task.Run(() => _blobs.Add(
                 sensorId, sensor?.SiteId ?? 0, sensor?.Site?.TenantId ?? 0,
-                sensor?.Name ?? "", sensor?.Type ?? SensorType.Generic, data, contentType, width, height));
+                sensor?.Name ?? "", sensor?.Type ?? SensorType.Unknown, data, contentType, width, height));
             return imageId;
         }
 

@@ -30,7 +30,7 @@ public partial class SensorDataService
             .ExecuteUpdateAsync(s => s
                 .SetProperty(x => x.CurrentValue, value)
                 .SetProperty(x => x.LastSeen, at)
-                .SetProperty(x => x.Status, SensorStatus.Ok));
+                .SetProperty(x => x.Status, SensorStatus.Online));
     }
 
     public async Task<int> AddReadingAsync(int sensorId, double value, bool monitorUptime = true, double? latitude = null, double? longitude = null, string? unit = null)
@@ -139,12 +139,16 @@ public partial class SensorDataService
         // A rule without entries falls back to defaults: no last firing, and (0, 0) incident
         // counts from the default tuple. A SiteId whose site is not in this tenant's names yields
         // a null site name.
-        return rules.Select(r => new RuleListEntry(
-            r,
-            r.SiteId.HasValue && siteNames.TryGetValue(r.SiteId.Value, out var sn) ? sn : null,
-            lastFired.GetValueOrDefault(r.Id),
-            incidents.GetValueOrDefault(r.Id).Ongoing,
-            incidents.GetValueOrDefault(r.Id).Recent)).ToList();
+        // A rule needs attention when it is enabled but has no condition and no actions.
+        return rules.Select(r => new RuleListEntry
+        {
+            Rule = r,
+            SiteName = r.SiteId.HasValue && siteNames.TryGetValue(r.SiteId.Value, out var sn) ? sn : null!,
+            LastFiredAt = lastFired.TryGetValue(r.Id, out var at) ? at : null,
+            OngoingIncidents = incidents.GetValueOrDefault(r.Id).Ongoing,
+            IncidentsLast24h = incidents.GetValueOrDefault(r.Id).Recent,
+            NeedsAttention = r.IsEnabled && !r.HasCondition && r.ThenActionsJson.Trim() is "[]" or ""
+        }).ToList();
     }
 
     public async Task<Rule> CreateRuleAsync(Rule rule)

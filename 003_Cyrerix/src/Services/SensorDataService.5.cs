@@ -44,7 +44,7 @@ public partial class SensorDataService
         // even when several are open for the same site and domain.
         var incident = await db.Incidents
             .Where(i => i.TenantId == tenantId && i.SiteId == siteId.Value &&
-                        i.EventDomain == eventDomain && i.Status == IncidentStatus.Open &&
+                        i.EventDomain == eventDomain && i.Status == IncidentStatus.Ongoing &&
                         i.Confidence < minimumConfidence)
             .OrderByDescending(i => i.TriggeredAt)
             .FirstOrDefaultAsync();
@@ -86,7 +86,7 @@ public partial class SensorDataService
     public async Task<Person?> GetPersonByTokenAsync(Guid token)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
-        var sensor = await db.Sensors.FirstOrDefaultAsync(s => s.Token == token && s.Type == SensorType.PersonTag && s.PersonId != null);
+        var sensor = await db.Sensors.FirstOrDefaultAsync(s => s.Token == token && s.Type == SensorType.PulseTracker && s.PersonId != null);
         if (sensor != null)
         {
             var personViaSensor = await db.Persons.FirstOrDefaultAsync(p => p.Id == sensor.PersonId);
@@ -116,7 +116,7 @@ public partial class SensorDataService
         var sensor = new Sensor
         {
             Name = person.Name,
-            Type = SensorType.PersonTag,
+            Type = SensorType.PulseTracker,
             Status = SensorStatus.Online,
             Unit = "",
             PersonId = person.Id,
@@ -182,7 +182,7 @@ public partial class SensorDataService
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
         return await db.Sensors.AsNoTracking()
-            .FirstOrDefaultAsync(s => s.PersonId == personId && s.Type == SensorType.PersonTag);
+            .FirstOrDefaultAsync(s => s.PersonId == personId && s.Type == SensorType.PulseTracker);
     }
 
     public async Task<(List<SensorReading> Readings, int Total, Dictionary<int, int> NormalizedIds)> GetPersonSensorReadingsAsync(
@@ -238,7 +238,7 @@ public partial class SensorDataService
         await using var db = await _dbFactory.CreateDbContextAsync();
         return await db.Incidents
             .AsNoTracking()
-            .Where(i => i.TenantId == tenantId && i.Status == IncidentStatus.Open && (i.SiteId != null || i.PersonId != null))
+            .Where(i => i.TenantId == tenantId && i.Status == IncidentStatus.Ongoing && (i.SiteId != null || i.PersonId != null))
             .Select(i => new IncidentListEntry
             {
                 Id = i.Id,
@@ -272,6 +272,6 @@ public partial class SensorDataService
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
         return await db.Incidents.CountAsync(i =>
-            i.TenantId == tenantId && i.Status == IncidentStatus.Open && (i.SiteId != null || i.PersonId != null));
+            i.TenantId == tenantId && i.Status == IncidentStatus.Ongoing && (i.SiteId != null || i.PersonId != null));
     }
 }

@@ -12,7 +12,7 @@ public partial class SensorDataService
         var ids = personIds.ToList();
         // Persons with no active incidents are absent from the dictionary rather than mapped to 0.
         return await db.Incidents
-            .Where(i => i.PersonId != null && ids.Contains(i.PersonId!.Value) && i.Status == IncidentStatus.Active)
+            .Where(i => i.PersonId != null && ids.Contains(i.PersonId!.Value) && i.Status == IncidentStatus.Ongoing)
             .GroupBy(i => i.PersonId!.Value)
             .Select(g => new { g.Key, Count = g.Count() })
             .ToDictionaryAsync(x => x.Key, x => x.Count);
@@ -27,8 +27,8 @@ public partial class SensorDataService
 
         // Tenant scoping comes through the site and person id lists loaded above, not through
         // Incident.TenantId.
-        var siteCount = await db.Incidents.CountAsync(i => i.SiteId != null && siteIds.Contains(i.SiteId.Value) && i.Status == IncidentStatus.Active);
-        var personCount = await db.Incidents.CountAsync(i => i.PersonId != null && personIds.Contains(i.PersonId.Value) && i.Status == IncidentStatus.Active);
+        var siteCount = await db.Incidents.CountAsync(i => i.SiteId != null && siteIds.Contains(i.SiteId.Value) && i.Status == IncidentStatus.Ongoing);
+        var personCount = await db.Incidents.CountAsync(i => i.PersonId != null && personIds.Contains(i.PersonId.Value) && i.Status == IncidentStatus.Ongoing);
 
         return (siteCount, personCount);
     }
@@ -205,21 +205,6 @@ public partial class SensorDataService
         // An empty, blank or all-zero code normalizes to "0" rather than to an empty string. So
         // "000" and "0" match each other.
         return normalized.Length == 0 ? "0" : normalized;
-    }
-
-    public async Task<AlarmPanel?> GetAlarmPanelByAccountCodeAsync(string accountCode)
-    {
-        using var db = _dbFactory.CreateDbContext();
-        var canonical = NormalizeAccountCode(accountCode);
-        // Normalization cannot be expressed in SQL here, so all panels with a non-empty code are
-        // loaded and compared in memory. Cost grows with the total number of panels across all
-        // tenants.
-        var panels = await db.AlarmPanels.Include(p => p.Zones)
-            .Where(p => p.AccountCode != "")
-            .ToListAsync();
-        // The query has no tenant filter, so the first panel whose normalized code matches is
-        // returned from any organisation.
-        return panels.FirstOrDefault(p => NormalizeAccountCode(p.AccountCode) == canonical);
     }
 
     public async Task<bool> IsAccountCodeInUseAsync(string accountCode, int? excludePanelId = null)

@@ -6,18 +6,6 @@ namespace Cyrerix.Services
 {
   public partial class SensorDataService
   {
-    public async Task<List<SensorState>> GetPanelStateHistoryAsync(int panelId, int tenantId, int limit = 50)
-    {
-      using var db = await _dbFactory.CreateDbContextAsync();
-      // The panel id is matched against SensorId. At most the newest limit states are returned.
-      return await db.SensorStates
-        .AsNoTracking()
-        .Where(s => s.SensorId == panelId && s.Sensor!.Site!.TenantId == tenantId)
-        .OrderByDescending(s => s.Timestamp)
-        .Take(limit)
-        .ToListAsync();
-    }
-
     public async Task<Site?> GetSiteHeaderAsync(int siteId, int tenantId)
     {
       using var db = await _dbFactory.CreateDbContextAsync();
@@ -74,31 +62,6 @@ namespace Cyrerix.Services
       RegisterInCache(sensor, tenantId);
     }
 
-    public async Task<ReadingStats> GetSensorReadingStatsAsync(int sensorId, int tenantId, TimeSpan period)
-    {
-      using var db = await _dbFactory.CreateDbContextAsync();
-      // The cutoff is computed from the UTC clock.
-      var cutoff = DateTime.UtcNow - period;
-      var values = db.SensorStates
-          .AsNoTracking()
-          .Where(s => s.SensorId == sensorId && s.Sensor!.Site!.TenantId == tenantId
-                 && s.Timestamp >= cutoff && s.Value != null)
-          .Select(s => s.Value!.Value);
-      // Counting first means Min, Max, Average and the percentiles only run when there is at least
-      // one value, since Min and Max over an empty non-nullable sequence throw. Each statistic is
-      // its own database query over the same filter.
-      var count = await values.CountAsync();
-      return new ReadingStats
-      {
-        Count = count,
-        Min = count == 0 ? null : await values.MinAsync(),
-        Max = count == 0 ? null : await values.MaxAsync(),
-        Average = count == 0 ? null : await values.AverageAsync(),
-        Median = count == 0 ? null : await Percentile(values, count, 0.5),
-        P95 = count == 0 ? null : await Percentile(values, count, 0.95),
-      };
-    }
-
     /// <summary>
     /// Picks the sorted value at index floor((count - 1) * fraction) without interpolating. With 10
     /// values and 0.95 that is index 8, the ninth smallest. With 4 values the median is index 1,
@@ -109,8 +72,8 @@ namespace Cyrerix.Services
             .Select(v => (double?)v).FirstOrDefaultAsync();
 
     /// <summary>
-    /// The log query with every filter applied. Search matches the source,
-    /// the category, the event code and the message. The domain list keeps
+    /// The log query with every filter applied. Search matches the source
+    /// and the event type through the search index. The domain list keeps
     /// only the categories that are ticked, and the date, site and sensor
     /// filters only apply when one is given.
     /// </summary>
@@ -118,9 +81,9 @@ namespace Cyrerix.Services
         ApplicationDbContext db, int tenantId, string? search, DateTime? from, DateTime? to,
         string[]? domains, int? siteId, int? sensorId)
     {
-      var query = NormalizedEventsQuery(db, tenantId);
+      var query = db.NormalizedEvents.AsNoTracking().Where(e => e.TenantId == tenantId);
       if (!string.IsNullOrWhiteSpace(search))
-        query = await SearchNormalizedEventsAsync(db, tenantId, search);
+        query = await SearchMatchedEventsQueryAsync(tenantId, search, db);
       // Both date bounds are inclusive.
       if (from != null) query = query.Where(e => e.Timestamp >= from);
       if (to != null) query = query.Where(e => e.Timestamp <= to);
@@ -129,20 +92,6 @@ namespace Cyrerix.Services
       if (siteId != null) query = query.Where(e => e.SiteId == siteId);
       if (sensorId != null) query = query.Where(e => e.SensorId == sensorId);
       return query;
-    }
-
-    /// <summary>
-    /// Substring search over the source, category, code and message.
-    /// </summary>
-    private static async Task<IQueryable<NormalizedEvent>> SearchNormalizedEventsAsync(
-        ApplicationDbContext db, int tenantId, string? search)
-    {
-      var query = NormalizedEventsQuery(db, tenantId);
-      return query.Where(e =>
-          e.SourceName.Contains(search!) ||
-          e.Category.Contains(search!) ||
-          e.Code.Contains(search!) ||
-          e.Message.Contains(search!));
     }
 
     /// <summary>

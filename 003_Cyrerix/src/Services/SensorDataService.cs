@@ -403,12 +403,12 @@ public partial class SensorDataService
         // bucket of the same position further down. Single-bound calls count from the start time
         // onward; two-bound calls count up to the end time.
         var imgs = await Task.Run(() => (
-            _blobs.CountAllForSite(siteId, hourStart),
-            _blobs.CountAllForSite(siteId, dayStart),
-            _blobs.CountAllForSite(siteId, weekStart),
-            _blobs.CountAllForSite(siteId, prevHourStart, hourStart),
-            _blobs.CountAllForSite(siteId, yesterdayStart, dayStart),
-            _blobs.CountAllForSite(siteId, lastWeekStart, weekStart)
+            _blobs.CountBySiteId(siteId, hourStart),
+            _blobs.CountBySiteId(siteId, dayStart),
+            _blobs.CountBySiteId(siteId, weekStart),
+            _blobs.CountBySiteId(siteId, prevHourStart, hourStart),
+            _blobs.CountBySiteId(siteId, yesterdayStart, dayStart),
+            _blobs.CountBySiteId(siteId, lastWeekStart, weekStart)
         ));
 
         // The 7-day hourly count is served from the count cache's per-site
@@ -429,4 +429,8 @@ public partial class SensorDataService
 
         return new EventStats(total, today, last7, prevHour, yest, prevWeek);
     }
+
+    // Adds up the counts of the hourly rows on or after from and, if given, before until.
+    private static int CountBucket(List<SlotRow> hours, DateTime from, DateTime? until) =>
+        hours.Where(h => h.Last >= from && (until is null || h.Last < until)).Sum(h => h.Count);
 }

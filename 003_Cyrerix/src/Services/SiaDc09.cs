@@ -19,8 +19,6 @@ public sealed record Dc09Frame(string Token, bool Encrypted, string Sequence, st
 /// </summary>
 public sealed record Dc09Opened(Dc09Frame Frame, DateTime Timestamp, byte[] Key);
 
-public enum Dc09FrameStatus { Ok, Malformed, BadCrc, Empty }
-
 public static class SiaDc09
 {
     public const string TokenSia = "SIA-DCS";

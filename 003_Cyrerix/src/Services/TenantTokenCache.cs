@@ -55,7 +55,7 @@ public sealed class TenantTokenCache
         // Person trackers are read in a second pass. A token that also matched a site above is
         // overwritten with the person's tenant.
         var people = await db.Sensors
-            .Where(s => s.Token != Guid.Empty && s.PersonId != null && s.Type == SensorType.PersonTracker)
+            .Where(s => s.Token != Guid.Empty && s.PersonId != null && s.Type == SensorType.PulseTracker)
             .Select(s => new { s.Token, TenantId = s.Person!.TenantId })
             .ToListAsync();
         // Rows whose tenant id is 0 are skipped, matching the rule in Register.

@@ -19,8 +19,8 @@ public static class FileOwnership
     {
         if (OperatingSystem.IsWindows()) return;
         // Links are kept even when their target is missing, because File.Exists follows the link
-        // and would skip a dangling one.
-        foreach (string file in files.Where(f => File.Exists(f) || SafeFiles.IsLink(f)))
+        // and would skip a dangling one; folders are kept too.
+        foreach (string file in files.Where(f => File.Exists(f) || Directory.Exists(f) || SafeFiles.IsLink(f)))
         {
             string? parent = Path.GetDirectoryName(Path.GetFullPath(file));
             try

@@ -144,7 +144,7 @@ public sealed class ManifestVerifier
 }
 
 /// <summary>A verification failure an update cannot proceed past, and that the caller must not silently continue from.</summary>
-public sealed class UpdateException : Exception
+public class UpdateException : Exception
 {
     public UpdateException(string message, Exception? inner = null) : base(message, inner) { }
 }

@@ -67,9 +67,9 @@ public sealed partial class UpdateRunner(
         {
             try
             {
-                // The first source that answers decides the outcome. Later sources are only tried
-                // after a transport failure.
-                return await CheckOneAsync(source, installAllowedNow, ct);
+                // The first source with an update to act on decides the outcome. Later sources are
+                // tried when one offers nothing newer, or after a transport failure.
+                if (await CheckOneAsync(source, installAllowedNow, ct) is { } outcome) return outcome;
             }
             catch (UpdateException e)
             {
@@ -94,14 +94,14 @@ public sealed partial class UpdateRunner(
                 });
             }
         }
-        // It is reached only when every source was unreachable. Status then holds the last
-        // source's error.
-        return RunOutcome.Failed;
+        // Reached when no source offers an update to act on. Status then holds the last source's
+        // answer, or its error when it could not be reached.
+        return _status.State == UpdaterState.Failed ? RunOutcome.Failed : RunOutcome.Nothing;
     }
 
     ManifestChecks ChecksFor(IReleaseSource source) => new(
         source.EnforcesExpiry,
-        ExpectedChannel: source.EnforcesChannel && _options.Role == UpdaterRole.Live ? _options.Channel : null,
+        Channel: source.EnforcesChannel && _options.Role == UpdateRole.Server ? _options.Channel : null,
         Replay: _replay,
         EnforceNewest: source.EnforcesNewest);
 
@@ -116,33 +116,32 @@ public sealed partial class UpdateRunner(
         var backup = BackupData(m);
 
         // 1. Unpack into releases/ and only switch `current` once everything is in place.
-        if (m.Artifacts.TryGetValue(_rid, out var artifact) && artifact.ExeName is not null)
+        if (m.Artifacts.TryGetValue(_rid, out var artifact))
         {
             Report(s => s with { State = UpdaterState.Downloading, Message = $"Downloading {target} ({_rid})." });
-            // The archive goes under Pending/<version>/, the same folder that is deleted after a
+            // The archive goes under Downloads/<version>/, the same folder that is deleted after a
             // successful install.
-            var archive = Path.Combine(_files.Pending, target, ArchiveName(artifact.Url, _rid, target));
-            await source.DownloadAsync(artifact.Url, archive, ct);
+            var archive = Path.Combine(_files.Downloads, target, ArchiveName(artifact.Url, _rid, target));
+            await source.DownloadAsync(m, _rid, archive, ct);
             // A hash or size mismatch is thrown as an integrity failure. It is not reported as an
             // install failure, and nothing is unpacked.
             if (!Matches(archive, artifact))
                 throw new IntegrityException($"Downloaded file for {_rid} does not match the manifest.");
 
-            UnpackRelease(archive, target, artifact);
+            _layout.Stage(archive, target);
         }
 
-        // 2. Preflight a migration against a copy before anything irreversible writes the live files.
-        if (m.Migration is { } migration && backup is not null &&
-            !string.IsNullOrEmpty(migration.PreflightCommand))
+        // 2. Preflight the new release against a copy before anything irreversible writes the live files.
+        if (_preflight is not null && backup is not null && m.Artifacts.ContainsKey(_rid))
         {
             Report(s => s with { State = UpdaterState.Preflight, Message = "Testing " + target + " against a copy of the database." });
-            var dll = _layout.Executable(m.Artifacts[_rid]);
-            await using var pre = _files.Migrations(target).OpenWrite();
-            var code = await _preflight.RunAsync(dll, backup, pre, ct);
             // Preflight failure is not marked bad, because no live file has changed yet. Only the
             // status and history record it.
-            if (code != 0)
-                return Fail(previous, target, $"Preflight failed for {target} (exit {code}). Nothing was installed.", markBad: false);
+            try { await _preflight.RunAsync(_layout.Executable(target), target, ct); }
+            catch (UpdateException e)
+            {
+                return Fail(previous, target, $"Preflight failed for {target}: {e.Message} Nothing was installed.", markBad: false);
+            }
         }
 
         // 3. Switch the service over to the new release, then wait for its healthy signal.
@@ -152,7 +151,7 @@ public sealed partial class UpdateRunner(
             // A manifest without an artifact for this runtime switches nothing. The health wait
             // then expects the running service to already report the target version.
             if (m.Artifacts.ContainsKey(_rid))
-                _service.SwitchTo(_rid, target);
+                await SwitchToAsync(target, ct);
 
             Report(s => s with { State = UpdaterState.HealthCheck, Message = "Waiting for " + target + " to report healthy." });
             // Healthy means a healthy reply carrying exactly the target version. A healthy reply
@@ -178,12 +177,13 @@ public sealed partial class UpdateRunner(
             History = Append(s.History, new UpdateHistoryEntry(Now, previous, target, "Installed", null))
         });
 
-        TryDelete(Path.Combine(_files.Pending, target));
+        TryDelete(Path.Combine(_files.Downloads, target));
         PruneBackups();
-        // A viewer using a room at that moment was given an "unavailable" version string for a few
-        // seconds; remembering it keeps the next start quiet instead of warning about our own update.
-        _files.RememberHealthy(target);
-        return RunOutcome.Updated;
+        // The signed manifest of what now runs is kept, for the server to offer to its edges; the
+        // release folders beyond KeepReleases go, sparing the one just left.
+        _files.WriteInstalledManifest(verified.ManifestBytes, verified.SignatureBytes);
+        _layout.Prune(_options.KeepReleases, target, previous!);
+        return RunOutcome.Installed;
     }
 
     /// <summary>
@@ -203,12 +203,15 @@ public sealed partial class UpdateRunner(
             {
                 // The service is stopped before the files are replaced, so the running process
                 // does not hold or rewrite the database during the copy.
-                _service.Stop();
+                await _service.StopAsync(ct);
                 RestoreSqlite(backup, _data.SqliteFile);
             }
-            // Mirrors the switch in InstallAsync: it only switches back if it switched forward.
+            // Mirrors the switch in InstallAsync: it only switches back if it switched forward;
+            // otherwise a service stopped for the restore is started again as it was.
             if (m.Artifacts.ContainsKey(_rid))
-                _service.SwitchTo(_rid, previous);
+                await SwitchToAsync(previous, ct);
+            else if (backup is not null && m.Migration is not null)
+                await _service.StartAsync(ct);
             var message = reason + " Rolled back to " + previous + ".";
             Report(s => s with
             {

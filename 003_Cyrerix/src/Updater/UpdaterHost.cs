@@ -1,3 +1,5 @@
+using Serilog;
+
 namespace Cyrerix.Updater;
 
 public static class UpdaterHost

@@ -40,11 +40,11 @@ internal sealed class UpdaterService(
             await Task.Delay(Timeout.Infinite, ct).ContinueWith(_ => { }, TaskScheduler.Default);
             return;
         }
-        var (runner, _) = built.Value;
+        var (runner, layout) = built.Value;
         log.LogInformation(
             "Cyrerix updater {Version}: role {Role}, mode {Mode}, channel {Channel}, window {Window}, root {Root}, state {State}",
             AppInfo.Version, options.Role, options.EffectiveMode, options.Channel,
-            options.Window ?? "any time", runner.Layout.Root, files.StateDir);
+            options.Window ?? "any time", layout.Root, files.StateDir);
 
         // Starting at the current time makes the first loop iteration run a pass immediately.
         var nextCheck = time.GetUtcNow().UtcDateTime; // first pass right away
@@ -110,7 +110,7 @@ internal sealed class UpdaterService(
                         log.LogInformation("{Version} will be installed in {Minutes:0} min (spread across the fleet)", pending, jitter.TotalMinutes);
                     }
                 }
-                else if (outcome is RunOutcome.UpToDate or RunOutcome.GatedCompatibility)
+                else if (outcome is RunOutcome.Nothing)
                     _installNotBefore.Clear(); // whatever it was for is no longer pending
                 // The interval is clamped to at least 5 minutes, so a configured 0 or a negative
                 // value cannot turn this into a busy loop. Example: 1 becomes 5 and 60 stays 60.
@@ -165,7 +165,7 @@ internal sealed class UpdaterService(
         IPreflight? preflight = null;
         if (options.Role == UpdateRole.Edge)
         {
-            var edge = config.GetSection(AppInfo.EdgeSection);
+            var edge = config.GetSection("CyrerixEdge");
             var camera = edge.GetSection("Cameras").GetChildren().FirstOrDefault();
             var serverUrl = edge["CyrerixUrl"];
             // All three values are required: a server URL, a camera token that parses as a GUID,
@@ -175,7 +175,7 @@ internal sealed class UpdaterService(
             {
                 // A URL that fails the check still leaves the inbox source in place, so manual
                 // updates keep working.
-                var check = EdgeServerUrl.Check(serverUrl, edge.GetValue(nameof(EdgeOptions.AllowInsecure), false));
+                var check = EdgeServerUrl.Check(serverUrl, config.GetValue(EdgeServerUrl.AllowInsecureKey, false));
                 if (check.Warning is not null) log.LogWarning("Edge updater: {Warning}", check.Warning);
                 if (check.Ok) sources.Add(new ServerReleaseSource(httpFactory.CreateClient("updater-edge"), serverUrl!, token, secret));
                 else log.LogWarning("Edge updater: not asking the server for updates. {Reason}", check.Error);

@@ -33,7 +33,7 @@ internal static class IdentityComponentsEndpointRouteBuilderExtensions
         var accountGroup = endpoints.MapGroup("/Account");
 
         accountGroup.MapPost("/Logout", async (
-            [FromForm] string returnUrl,
+            [FromForm] string? returnUrl,
             SignInManager<ApplicationUser> signInManager) =>
         {
             await signInManager.SignOutAsync();

@@ -415,11 +415,9 @@ public class AllEvents : ComponentBase, IDisposable
             countSection = CountSection(q);
         }
 
-        var windowSection = events.ResetAsync(
-            pageIndex: 1,
-            load: (skip, take) => DataService.GetNormalizedEventsSliceAsync(
-                q.TenantId, skip, take, q.Sort, q.Ascending, q.Search, q.From, q.To, q.Domains),
-            scrollToTop: true);
+        var windowSection = events.ResetAsync(1,
+            (skip, take) => DataService.GetNormalizedEventsSliceAsync(
+                q.TenantId, skip, take, q.Sort, q.Ascending, q.Search, q.From, q.To, q.Domains));
 
         // The window and the count load in parallel; the page waits for both before logging the
         // load summary.
@@ -439,9 +437,7 @@ public class AllEvents : ComponentBase, IDisposable
         var reconnected = forceRecount; // reconnect: whatever the window shows, the total may be off
         sections.Begin();
 
-        // The probe for added rows is skipped after a reconnect because the total is recounted
-        // anyway.
-        var change = await events.RefreshAsync(probeForAdded: !reconnected);
+        var change = await events.RefreshAsync();
         // Without a reconnect, no change in the window means the total can't have moved, so the
         // tick ends without touching the count.
         if (change is null && !reconnected) return; // nothing upstream moved

@@ -36,7 +36,7 @@ public class AllSensors : ComponentBase, IDisposable
     private bool showModal;
     private bool showValidation;
     private string sName = "";
-    private SensorType sType = SensorType.DoorWindow;
+    private SensorType sType = SensorType.DoorContact;
     private int selectedSiteId;
     private SensorCategory? sCategory;
     private int sModalStep = 1;
@@ -806,7 +806,7 @@ public class AllSensors : ComponentBase, IDisposable
     private void ShowAddModal()
     {
         if (!canEdit) return;
-        sName = ""; sType = SensorType.DoorWindow;
+        sName = ""; sType = SensorType.DoorContact;
         sCategory = null;
         sModalStep = 1;
         // With exactly one place already known, it is preselected so the user doesn't have to pick

@@ -1552,7 +1552,7 @@ public class Devices : ComponentBase, IDisposable
     /// <summary>One line of the adoption form.</summary>
     private sealed class AdoptRow
     {
-        public ZigbeeFeature Feature { get; init; } = null!;
+        public ZigbeeFeature Feature { get; init; }
         public SensorType Type { get; set; }
         public IReadOnlyList<SensorType> Alternatives { get; init; } = [];
         public bool Include { get; set; } = true;

@@ -819,7 +819,7 @@ public class EventDetail : ComponentBase, IDisposable
                     __builder.OpenElement(393, "div");
                     __builder.AddAttribute(394, "class", "info-label");
                     __builder.AddContent(395, 
-                              normalizedEvent.Nature == EventNature.Returned ? "Back inside" : "Crossed"
+                              normalizedEvent.Nature == EventNature.Restore ? "Back inside" : "Crossed"
                     );
                     __builder.AddContent(396, " limit");
                     __builder.CloseElement();
@@ -1383,8 +1383,8 @@ public class EventDetail : ComponentBase, IDisposable
         // through InvokeAsync and re-renders immediately, so each section appears as soon as it
         // finishes. Errors go to the shared UI error reporter.
         sections = new SectionLoader("EventDetail", Log,
-            apply: a => InvokeAsync(() => { a(); StateHasChanged(); }),
-            surface: (ex, what) => UiErrors.Report(ex, what));
+            a => InvokeAsync(() => { a(); StateHasChanged(); }),
+            (ex, what) => UiErrors.Report(ex, what));
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
@@ -1582,8 +1582,8 @@ public class EventDetail : ComponentBase, IDisposable
     /// </summary>
     private string FormatReading(SensorReading r) => r.Sensor?.Type switch
     {
-        Models.SensorType t when t == Models.SensorType.PirDigital => r.Value == 1 ? "Motion Detected" : "No Motion",
-        Models.SensorType t when t == Models.SensorType.MagneticSwitch => r.Value == 1 ? "Open" : "Closed",
+        Models.SensorType t when t == Models.SensorType.PirMotion => r.Value == 1 ? "Motion Detected" : "No Motion",
+        Models.SensorType t when t == Models.SensorType.DoorContact => r.Value == 1 ? "Open" : "Closed",
         _ => $"{r.Value}{r.Sensor?.Unit}"
     };
 

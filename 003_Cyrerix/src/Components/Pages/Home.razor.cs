@@ -144,8 +144,8 @@ public class Home : ComponentBase, IDisposable
         // Section results are applied on the renderer's dispatcher and each one triggers its own
         // re-render.
         sections = new SectionLoader("Home", Log,
-            invokeAsync: a => InvokeAsync(() => { a(); StateHasChanged(); }),
-            report: (ex, ctx) => UiErrors.Report(ex, ctx));
+            a => InvokeAsync(() => { a(); StateHasChanged(); }),
+            (ex, ctx) => UiErrors.Report(ex, ctx));
         // If the check has already finished, the banner can render on the first pass without
         // waiting.
         _heartbeatChecked = HeartbeatService.StartupCheckCompleted.IsCompleted;
@@ -252,7 +252,7 @@ public class Home : ComponentBase, IDisposable
         return sections.Section("places",
             () => DataService.GetUserSitesSlimAsync(tid),
             s => { sites = s; sitesOk = true; RecomputeStats(); },
-            finally_: () => sitesLoaded = true);
+            onDone: () => sitesLoaded = true);
     }
 
     private Task LoadPersons()
@@ -261,7 +261,7 @@ public class Home : ComponentBase, IDisposable
         return sections.Section("people",
             () => DataService.GetUserPersonsAsync(tid),
             p => { persons = p; personsOk = true; RecomputeStats(); },
-            finally_: () => personsLoaded = true);
+            onDone: () => personsLoaded = true);
     }
 
     private Task LoadIncidents()
@@ -279,7 +279,7 @@ public class Home : ComponentBase, IDisposable
                 recentIncidents = r.Recent;
                 RecomputeStats();
             },
-            finally_: () => incidentsLoaded = true);
+            onDone: () => incidentsLoaded = true);
     }
 
     private Task LoadArming()

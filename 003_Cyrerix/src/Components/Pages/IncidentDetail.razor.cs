@@ -296,9 +296,9 @@ public class IncidentDetail : ComponentBase, IDisposable
         b.CloseElement();
         b.CloseElement();
 
-        // Resolve is offered only while the incident is Active. After a resolve, the reload
+        // Resolve is offered only while the incident is Ongoing. After a resolve, the reload
         // changes Status and the button goes away.
-        if (d.Status == IncidentStatus.Active)
+        if (d.Status == IncidentStatus.Ongoing)
         {
             b.OpenElement(148, "button");
             b.AddAttribute(149, "type", "button");
@@ -1102,7 +1102,7 @@ public class IncidentDetail : ComponentBase, IDisposable
             // The timer fires on a pool thread and only requests a refresh, so the reload itself
             // runs through LiveRefresh. Resolved incidents stop polling but still refresh on
             // change events.
-            if (detail?.Status == IncidentStatus.Active) _live?.Request();
+            if (detail?.Status == IncidentStatus.Ongoing) _live?.Request();
         }, null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
         // First load; it also logs the section summary.
         await Reload(first: true);

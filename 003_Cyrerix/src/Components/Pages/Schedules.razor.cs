@@ -88,7 +88,7 @@ public partial class Schedules : IDisposable
         // A zone id that is unset or not found falls back to the organisation's zone, the same
         // zone the time zone column names.
         var zone = row.TimeZoneId is not null && TenantTimeZones.TryFind(row.TimeZoneId, out var z) ? z : Clock!.Zone;
-        var verb = next.Edge == ScheduleTransition.EdgeKind.Start ? "Starts" : "Ends";
+        var verb = next.Edge == ScheduleEdge.Start ? "Starts" : "Ends";
         return $"{verb} {DisplayHelpers.TimestampShort(next.AtUtc, zone)}";
     }
 

@@ -190,7 +190,7 @@ public partial class SensorSettings : ComponentBase, IDisposable
         var work = new List<Task>();
         // The same type checks as the markup: cameras and image sensors have no device panel, and
         // only standalone outputs offer HTTP relays.
-        if (sensor.Type is not (SensorType.Image or SensorType.Camera))
+        if (sensor.Type is not (SensorType.LiveCamera or SensorType.Camera))
         {
             work.Add(LoadDevicesAsync());
         }
@@ -239,7 +239,7 @@ public partial class SensorSettings : ComponentBase, IDisposable
         editMax = spec?.Max;
         editStep = spec?.Step;
         editOptions = spec?.Options is { Count: > 0 } ? string.Join(", ", spec.Options) : "";
-        editMqttFormat = spec?.Mqtt?.Format ?? MqttPayloadFormat.CyrerixJson;
+        editMqttFormat = spec?.Mqtt?.Format ?? MqttPayloadFormat.Cyrerix;
         editCommandTopic = spec?.Mqtt?.CommandTopic ?? "";
         editStateTopic = spec?.Mqtt?.StateTopic ?? "";
         editUseHttp = spec?.Http != null;
@@ -666,7 +666,7 @@ public partial class SensorSettings : ComponentBase, IDisposable
             .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
-        if (sensor!.Type == SensorType.OutputSelect && options.Count == 0)
+        if (sensor!.Type == SensorType.SelectOutput && options.Count == 0)
         {
             outputError = "A select output needs at least one option.";
             return;

@@ -161,7 +161,7 @@ public partial class SiteDetail : ComponentBase, IDisposable
                 builder.AddAttribute(945, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenCameraPlayback(sensor.Id)));
                 // Opening playback must not also trigger the card's navigation to the sensor page.
                 builder.AddEventStopPropagationAttribute(946, "onclick", true);
-                if (sensor.Type == Models.SensorType.LiveVideoCamera)
+                if (sensor.Type == Models.SensorType.LiveCamera)
                 {
                     // Live cameras refresh to the newest keyframe.
                     builder.OpenComponent<Components.Shared.LiveSnapshotImage>(947);

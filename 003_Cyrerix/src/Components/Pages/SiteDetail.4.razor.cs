@@ -215,7 +215,7 @@ public partial class SiteDetail : ComponentBase, IDisposable
         // Events rows and their total are refreshed together only while the list is in its live
         // view.
         if (SiteEventsLive)
-            tasks.AddRange([siteEvents.RefreshAsync(showSpinner: true), CountSiteEvents()]);
+            tasks.AddRange([siteEvents.RefreshAsync(), CountSiteEvents()]);
 
         // Refresh the playback strip only when the camera in view was updated —
         // the flag is set by HandleSensorUpdated, so off-site events don't
@@ -521,7 +521,7 @@ public partial class SiteDetail : ComponentBase, IDisposable
         editSensor = s;
         sName = s?.Name ?? "";
         sDescription = s?.Description ?? "";
-        sType = s?.Type ?? (output ? SensorType.PushButton : SensorType.PIR);
+        sType = s?.Type ?? (output ? SensorType.MomentaryRelay : SensorType.PirMotion);
         sMonitorUptime = s?.MonitorUptime ?? false;
         sUptimeThresholdMinutes = s?.UptimeThresholdMinutes ?? 5;
         sZoneId = s?.ZoneId ?? 0;

@@ -28,7 +28,7 @@ public partial class SiteDetail : IDisposable
     [Inject] private SensorDataService DataService { get; set; } = default!;
 
     private string sName = "", sDescription = "";
-    private SensorType sType = SensorType.SecurityLight;
+    private SensorType sType = SensorType.Light;
     private int sModalStep = 1;
     private int sUptimeThresholdMinutes = 5;
 

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.EntityFrameworkCore;
 using Cyrerix.Data;
 using Cyrerix.Models;
-using Cyrerix.Repositories;
 using Cyrerix.Services;
 using Cyrerix.Services.Detection;
 using System.Text.Json;

@@ -59,7 +59,7 @@ public partial class ZoneDetail : IDisposable
     private string? detailsError;
     private string? boundaryError;
 
-    private ZoneMap.MapState state = new(0, false, false, 0);
+    private ZoneMap.MapState state = new(0, false, false, 0, false);
 
     private int loadedZoneId;
 
@@ -117,7 +117,7 @@ public partial class ZoneDetail : IDisposable
         // the same zone keeps the current view, so the page does not flash.
         if (loadedZoneId != ZoneId)
         {
-            state = new ZoneMap.MapState(0, false, false, 0);
+            state = new ZoneMap.MapState(0, false, false, 0, false);
             loaded = sensorsLoaded = false;
         }
 

@@ -118,7 +118,7 @@ public class CameraClipPlayer : ComponentBase, IDisposable
             b.CloseElement();
             return;
         }
-        if (view == ClipView.Pending)
+        if (view == ClipView.Recording)
         {
             b.OpenElement(32, "div");
             b.AddAttribute(33, "class", "clip-frame");
@@ -209,9 +209,9 @@ public class CameraClipPlayer : ComponentBase, IDisposable
         // state of a clip that is already shown further along. Keep whatever is
         // already shown in that case.
         if (clip is not null
-            && clip.Status == CameraClipStatus.Pending
+            && clip.Status == ClipStatus.Recording
             && _clip is not null
-            && _clip.Status != CameraClipStatus.Pending
+            && _clip.Status != ClipStatus.Recording
             && _clip.Id == clip.Id)
         {
             return;
@@ -222,7 +222,7 @@ public class CameraClipPlayer : ComponentBase, IDisposable
         _loaded = true;
 
         // Only a pending clip can still change, so only then keep listening.
-        if (clip is not null && clip.Status == CameraClipStatus.Pending)
+        if (clip is not null && clip.Status == ClipStatus.Recording)
             Subscribe();
         else
             Unsubscribe();

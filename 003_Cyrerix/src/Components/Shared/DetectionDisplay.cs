@@ -20,9 +20,9 @@ public static class DetectionDisplay
     // shades the same colour as "person".
     public static string ColorVar(string label) => GroupOf(label) switch
     {
-        DetectionGroup.Person => "var(--det-person)",
-        DetectionGroup.Vehicle => "var(--det-vehicle)",
-        DetectionGroup.Animal => "var(--det-animal)",
+        DetectionGroup.People => "var(--det-person)",
+        DetectionGroup.Vehicles => "var(--det-vehicle)",
+        DetectionGroup.Animals => "var(--det-animal)",
         _ => "var(--det-other)",
     };
 

@@ -121,7 +121,7 @@ public class DeviceControl : ComponentBase, IDisposable
                 () => Request("pulse", new CommandArgs())));
             __builder.AddMarkupContent(25, "<i class=\"bi bi-door-open me-1\" aria-hidden=\"true\"></i>");
             // A door strike names the pulse as Release; every other type keeps Pulse.
-            __builder.AddContent(26, Sensor.Type == SensorType.DoorStrike ? "Release" : "Pulse");
+            __builder.AddContent(26, Sensor.Type == SensorType.MomentaryRelay ? "Release" : "Pulse");
             __builder.CloseElement();
         }
         __builder.CloseElement();
@@ -691,7 +691,7 @@ public class DeviceControl : ComponentBase, IDisposable
     // ----- assumed state ----------------------------------------------------
 
     /// <summary>The dimming level, for the output types whose reading is one.</summary>
-    private double? Level => Sensor.Type is SensorType.Dimmer or SensorType.Blind
+    private double? Level => Sensor.Type is SensorType.Dimmer or SensorType.Cover
         ? Sensor.CurrentValue : null;
 
     /// <summary>

@@ -90,7 +90,7 @@ public class DeviceQuickToggle : ComponentBase, IDisposable
             // or 2, sends "lock".
             var wanted = Sensor.Type switch
             {
-                SensorType.Switch or SensorType.Light or SensorType.Plug =>
+                SensorType.Switch or SensorType.Light or SensorType.Switch =>
                     Sensor.CurrentValue > 0 ? "off" : "on",
                 SensorType.Lock => Sensor.CurrentValue == 1 ? "unlock" : "lock",
                 _ => null,

@@ -370,6 +370,9 @@ public partial class EventsTable : ComponentBase, IDisposable
 		builder.CloseRegion();
 	}
 
+	// An event with a camera image or clip shows that evidence in its value cell.
+	private static bool ShowsEvidence(NormalizedEvent e) => e.CameraImageId.HasValue || e.CameraClipId.HasValue;
+
 	private void RenderValueCell(RenderTreeBuilder builder, int sequence, NormalizedEvent e)
 	{
 		builder.OpenRegion(sequence);

@@ -76,7 +76,7 @@ public partial class NodePropertyPanel : ComponentBase
                 _scope = GraphConverter.ScopeFromData(data, out _error) ?? new TriggerScope();
                 break;
             case RuleNodeKind.Condition:
-            case RuleNodeKind.Time:
+            case RuleNodeKind.Group:
                 _condition = GraphConverter.ConditionFromData(key, data, out _error) ?? RuleCatalog.CreateCondition(key);
                 break;
             case RuleNodeKind.Action:
@@ -131,7 +131,7 @@ public partial class NodePropertyPanel : ComponentBase
         JsonObject? data = _def.Kind switch
         {
             RuleNodeKind.Trigger => GraphConverter.TriggerData(_scope, names),
-            RuleNodeKind.Condition or RuleNodeKind.Time => _condition is null ? null : GraphConverter.LeafData(_condition, names),
+            RuleNodeKind.Condition or RuleNodeKind.Group => _condition is null ? null : GraphConverter.LeafData(_condition, names),
             RuleNodeKind.Action => _action is null ? null : GraphConverter.ActionData(_action, names),
             _ => null
         };

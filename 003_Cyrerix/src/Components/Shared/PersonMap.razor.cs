@@ -77,11 +77,11 @@ public class PersonMap : ComponentBase, System.IAsyncDisposable
     /// A sensor reading's value as the PersonEventType it stands for.
     /// </summary>
     /// <remarks>
-    /// An out-of-range value is the enum's generic "Other" rather than thrown, since a
+    /// An out-of-range value reads as Movement rather than throwing, since a
     /// reading comes from outside the app.
     /// </remarks>
     public static PersonEventType EventTypeFromValue(double v) =>
-        System.Enum.IsDefined(typeof(PersonEventType), (int)v) ? (PersonEventType)(int)v : PersonEventType.Other;
+        System.Enum.IsDefined(typeof(PersonEventType), (int)v) ? (PersonEventType)(int)v : PersonEventType.Movement;
 
     /// <summary>
     /// The readings that have somewhere to mark, as the points the map takes.

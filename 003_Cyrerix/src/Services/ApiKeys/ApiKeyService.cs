@@ -36,7 +36,7 @@ public sealed class ApiKeyService {
 
     /// <summary>
     /// Generate and store a key. The returned <see cref="CreatedApiKey"/> is the only
-    /// place <c>PlaintextSecret</c> exists; the caller displays it once and discards it.
+    /// place <c>PlaintextKey</c> exists; the caller displays it once and discards it.
     /// </summary>
     /// <exception cref="ArgumentException">Name or scopes invalid.</exception>
     /// <exception cref="InvalidOperationException">The tenant is at its active-key limit.</exception>

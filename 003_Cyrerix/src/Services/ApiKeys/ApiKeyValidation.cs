@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Cyrerix.Data.Entities;
+using Cyrerix.Models;
 
 namespace Cyrerix.Services.ApiKeys
 {

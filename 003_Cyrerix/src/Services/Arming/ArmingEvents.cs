@@ -12,21 +12,21 @@ public static class ArmingEvents
     /// warning severity, an arm or disarm is a transition with informational severity.
     /// </summary>
     public static EvaluationContext ContextFor(ArmingChange change) => new(
-        SensorType.Other,
-        Severity: null,
-        Area: change.ProfileName,
-        Device: "",
+        SensorType.Unknown,
+        Value: null,
+        SensorName: change.ProfileName,
+        Unit: "",
         UtcNow: change.At,
         TenantId: change.TenantId,
         SiteId: change.SiteId,
         Kind: EvaluationKind.Arming,
         NormalizedEventId: change.NormalizedEventId > 0 ? change.NormalizedEventId : null,
         CausedByRuleId: change.CausedByRuleId,
-        OriginProfileId: change.ProfileId,
-        Source: "Automation",
-        Nature: change.EventType == "ArmRefused" ? EventNature.Event : EventNature.Transition,
+        ProfileId: change.ProfileId,
+        EventDomain: "Automation",
+        Nature: change.EventType == "ArmRefused" ? EventNature.Alarm : EventNature.OpenClose,
         EventType: change.EventType,
         Category: "Arming",
-        NotificationSeverity: change.EventType == "ArmRefused"
-            ? EventSeverity.Warning : EventSeverity.Info);
+        EventSeverity: change.EventType == "ArmRefused"
+            ? EventSeverity.Medium : EventSeverity.Info);
 }

@@ -11,6 +11,8 @@ public sealed record ArmingProfileView(
     DateTime? ArmedAt, string? ArmedBy,
     IReadOnlyList<ArmingMember> Members)
 {
+    public bool IsArmed => ArmedAt != null;
+
     /// <summary>
     /// Both counts rescan Members on every read. A sensor that is open and bypassed counts in both,
     /// so the two figures can overlap and need not add up to Members.Count.

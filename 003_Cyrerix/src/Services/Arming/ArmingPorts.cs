@@ -1,5 +1,3 @@
-using Cyrerix.Core.Domain;
-
 namespace Cyrerix.Services.Arming;
 
 /// <summary>
@@ -59,8 +57,8 @@ public sealed record ArmingResult(
     /// Disarmed counts as success, so callers check this rather than comparing with Succeeded
     /// alone.
     /// </summary>
-    public bool Succeeded => Outcome is ArmOutcome.Succeeded
-        or ArmOutcome.SucceededSilent or ArmOutcome.Disarmed or ArmOutcome.SucceededPartial;
+    public bool Succeeded => Outcome is ArmOutcome.Armed
+        or ArmOutcome.AlreadyArmed or ArmOutcome.Disarmed or ArmOutcome.AlreadyDisarmed;
 
     /// <summary>
     /// All three sensor lists are empty here, never null, so callers can enumerate them without a

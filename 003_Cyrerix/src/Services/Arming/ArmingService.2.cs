@@ -8,28 +8,6 @@ using System.Text.Json;
 namespace Cyrerix.Services.Arming;
 
 /// <summary>
-/// What a profile action is allowed to do, and which organisation it belongs to.
-///
-/// A button tapped on a dashboard is a person. A rule, or a schedule, is a
-/// system entry — it may arm or disarm a profile within its own organisation,
-/// and that is the only authority it has.
-/// </summary>
-public sealed record ArmActor(ArmActorKind Kind, int TenantId, string UserId,
-    int? RuleId, string Name)
-{
-    public static ArmActor Rule(int tenantId, int ruleId, string name)
-        => new(ArmActorKind.Rule, tenantId, $"rule:{ruleId}", ruleId, name);
-
-    public static ArmActor Schedule(int tenantId, string name)
-        => new(ArmActorKind.Schedule, tenantId, "schedule", null, name);
-
-    public static ArmActor System(int tenantId, string name = "system")
-        => new(ArmActorKind.System, tenantId, "system", null, name);
-
-    public string Describe() => string.IsNullOrEmpty(Name) ? UserId : Name;
-}
-
-/// <summary>
 /// Arming profiles: named groups of alarm sensors that are armed and disarmed
 /// as one.
 ///
@@ -119,7 +97,7 @@ public sealed partial class ArmingService
                 .Select(m => read.GetValueOrDefault(m.SensorId))
                 .Where(s => s != null)
                 .Select(s => new ArmingMember(s!.Id, s.Name, s.Type, s.State,
-                    IsBypassed: p.ArmedAt != null && bypassed.Contains(s.Id)))
+                    Bypassed: p.ArmedAt != null && bypassed.Contains(s.Id)))
                 .OrderBy(m => m.Name, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
 
@@ -299,7 +277,7 @@ public sealed partial class ArmingService
             if (profile.ArmedAt != null)
             {
                 disarmed = await NewEventAsync(db, profile, "ProfileDisarmed",
-                    EventNature.Pm, EventSeverity.High,
+                    EventNature.OpenClose, EventSeverity.High,
                     "Disarmed because the profile was deleted by "
                         + (actor ?? ArmActor.System(tenantId)).Describe(), now);
                 db.NormalizedEvents.Add(disarmed);
@@ -385,7 +363,7 @@ public sealed partial class ArmingService
         // Where bypass is allowed, arming with anything open is a choice a
         // person has to confirm. A rule or schedule decided beforehand.
         if (open.Count > 0 && actor.Kind == ArmActorKind.User && !confirmBypass)
-            return new ArmingResult(ArmOutcome.ConfirmBypass,
+            return new ArmingResult(ArmOutcome.NeedsConfirmation,
                 $"{Names(open)} {(open.Count == 1 ? "is" : "are")} open. Arm {profile.Name} anyway?",
                 open, silent, Array.Empty<ArmingSensorRef>());
 
@@ -418,7 +396,7 @@ public sealed partial class ArmingService
             if (silent.Count > 0) detail += $"; not reporting: {Names(silent)}";
 
             ev = await NewEventAsync(db, profile, "ProfileArmed",
-                EventNature.Pm, EventSeverity.High, detail, now);
+                EventNature.OpenClose, EventSeverity.High, detail, now);
             db.NormalizedEvents.Add(ev);
             await db.SaveChangesAsync();
 
@@ -483,7 +461,7 @@ public sealed partial class ArmingService
                 return ArmingResult.Of(ArmOutcome.AlreadyDisarmed, $"{profile.Name} is already disarmed.");
 
             ev = await NewEventAsync(db, profile, "ProfileDisarmed",
-                EventNature.Pm, EventSeverity.High,
+                EventNature.OpenClose, EventSeverity.High,
                 $"Disarmed by {actor.Describe()}", now);
             db.NormalizedEvents.Add(ev);
             await db.SaveChangesAsync();
@@ -529,6 +507,32 @@ public sealed partial class ArmingService
     private sealed record Read(int Id, string Name, SensorType Type, ArmingSensorState State);
 
     /// <summary>
+    /// The given sensors that are in the place and the organisation, with the state arming looks
+    /// at: offline, never reported or past its uptime threshold is not reporting; an active alarm
+    /// reading is open; anything else is closed.
+    /// </summary>
+    private static async Task<Dictionary<int, Read>> ReadSensorsAsync(ApplicationDbContext db,
+        int tenantId, int siteId, List<int> sensorIds, DateTime now)
+    {
+        var sensors = await db.Sensors.AsNoTracking()
+            .Where(s => sensorIds.Contains(s.Id) && s.SiteId == siteId && s.Site!.TenantId == tenantId)
+            .Select(s => new { s.Id, s.Name, s.Type, s.CurrentValue, s.Status, s.LastSeen,
+                               s.MonitorUptime, s.UptimeThresholdMinutes,
+                               HasLimits = s.HighLimit != null || s.LowLimit != null })
+            .ToListAsync();
+
+        return sensors.ToDictionary(s => s.Id, s =>
+        {
+            var silent = s.Status == SensorStatus.Offline || s.CurrentValue == null
+                || (s.MonitorUptime && s.UptimeThresholdMinutes is { } limit && s.LastSeen < now.AddMinutes(-limit));
+            var state = silent ? ArmingSensorState.NotReporting
+                : SensorMeta.IsActive(s.Type, s.CurrentValue, s.HasLimits) == true ? ArmingSensorState.Open
+                : ArmingSensorState.Closed;
+            return new Read(s.Id, s.Name, s.Type, state);
+        });
+    }
+
+    /// <summary>
     /// Only User actors are checked against tenant membership per call; other kinds return true
     /// without a database read.
     /// </summary>
@@ -554,7 +558,7 @@ public sealed partial class ArmingService
         IReadOnlyList<ArmingSensorRef> open, IReadOnlyList<ArmingSensorRef> silent, DateTime now)
     {
         var ev = await NewEventAsync(db, profile, "ArmRefused",
-            EventNature.Info, EventSeverity.Low,
+            EventNature.Status, EventSeverity.Low,
             $"{message} (requested by {actor.Describe()})", now);
         db.NormalizedEvents.Add(ev);
         await db.SaveChangesAsync();

@@ -123,10 +123,10 @@ public static class RestoreCommand
         var schema = BackupSet.ReadSchema(Path.Combine(folder, "cyrerix.db"));
         // Level 11 is the highest schema level this version understands; the check runs before the
         // lock and before anything is moved.
-        if (schema is { } found && found.Level > 11)
+        if (schema is { } found && found.MinBinary > 11)
         {
             // a schema this version does not understand must not reach the live folder
-            error.WriteLine("Restore refused: " + new SchemaTooNewException(found.Version, found.Level, 11).Message);
+            error.WriteLine("Restore refused: " + new SchemaTooNewException(found.Schema, found.MinBinary, 11).Message);
             error.WriteLine("The backup was made by Cyrerix " + manifest.Version
                 + ". Install that version (or a newer one) and restore with it.");
             return ExitSchemaTooNew;
@@ -160,10 +160,10 @@ public static class RestoreCommand
 
         output.WriteLine("Backup:   " + folder);
         output.WriteLine($"          Cyrerix {manifest.Version}, schema level {manifest.SchemaLevel}, made {manifest.CreatedUtc:yyyy-MM-dd HH:mm} UTC");
-        // Version above 11 at level 11 or lower still opens, so this is only a notice in the plan,
+        // A schema level above 11 with a binary minimum of 11 or lower still opens, so this is only a notice in the plan,
         // not a refusal.
-        if (schema is { } opens && opens.Version > 11)
-            output.WriteLine($"          Its schema (level {opens.Version}) is newer than this version's ({11}); this version can still run on it.");
+        if (schema is { } opens && opens.Schema > 11)
+            output.WriteLine($"          Its schema (level {opens.Schema}) is newer than this version's ({11}); this version can still run on it.");
         output.WriteLine("Restores: (current files go to " + setAside + ")");
         foreach (var unit in units)
             output.WriteLine($"  {unit.Label,-22} -> {unit.Live}{(unit.IsFolder ? $"  ({unit.Files.Count} files)" : "")}");

@@ -104,7 +104,7 @@ public static class ClipPolicy
         if (Window(spec, options) is not { } retention) return null;
 
         return new EdgeClipConfig(
-            RetentionSeconds: (int)Math.Ceiling(retention.TotalSeconds),
+            RingSeconds: (int)Math.Ceiling(retention.TotalSeconds),
             MaxClipSeconds: (int)options.MaxClip.TotalSeconds);
     }
 

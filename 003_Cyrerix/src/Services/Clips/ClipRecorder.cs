@@ -204,7 +204,7 @@ public sealed class ClipRecorder : BackgroundService, IClipRecorder
     {
         var isLocal = _localCameras?.Find(token) is not null;
         var probe = isLocal ? null : _edges?.Probe(token);
-        var source = isLocal || probe is null || probe.Readiness == EdgeClipReadiness.Unknown ? ClipSource.Local : ClipSource.Edge;
+        var source = isLocal || probe is null || probe.Readiness == EdgeClipReadiness.NotConnected ? ClipSource.Local : ClipSource.Edge;
         if (_files.AvailableFreeBytes is { } free && free < options.MinFreeBytes)
         {
             return (ClipStatus.Failed, source, "not enough free disk space");

@@ -31,7 +31,7 @@ public sealed class ClipStore(
         /// </summary>
         public string Key => StorageKey is { Length: > 0 } key
             ? key
-            : KeyFor(new CameraClip { Id = Id, TenantId = TenantId, CreatedAt = CreatedAt });
+            : KeyFor(TenantId, CreatedAt, Id);
     }
 
     /// <summary>
@@ -39,8 +39,10 @@ public sealed class ClipStore(
     /// from the clip's creation time, so a key computed now names the same
     /// object later.
     /// </summary>
-    public static string KeyFor(CameraClip c) =>
-        string.Create(CultureInfo.InvariantCulture, $"{c.TenantId}/{c.CreatedAt:yyyy-MM}/{c.Id}.mp4");
+    public static string KeyFor(CameraClip c) => KeyFor(c.TenantId, c.CreatedAt, c.Id);
+
+    private static string KeyFor(int tenantId, DateTime createdAt, int id) =>
+        string.Create(CultureInfo.InvariantCulture, $"{tenantId}/{createdAt:yyyy-MM}/{id}.mp4");
 
     public async Task<CameraClip> CreateAsync(CameraClip clip, CancellationToken ct = default)
     {

@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
 using Microsoft.ML.OnnxRuntime;
+using SessionOptions = Microsoft.ML.OnnxRuntime.SessionOptions;
 
 namespace Cyrerix.Services.Detection;
 
@@ -163,6 +164,40 @@ public static class DetectionRuntime
             // provider cannot be appended.
             options.Dispose();
             throw;
+        }
+    }
+
+    /// <summary>
+    /// Opens the model on the first provider of <see cref="Plan"/> that loads it. An accelerator
+    /// that fails to load the model gives way to the next provider, and when one was asked for,
+    /// the reason is kept as the fallback reason. The CPU, last in every plan, is not caught.
+    /// </summary>
+    public static DetectionSession CreateSession(string modelPath, DetectionOptions options, ModelSidecar sidecar, ILogger? logger)
+    {
+        if (!TryParseProvider(options.ExecutionProvider, out var requested))
+        {
+            logger?.LogWarning("Detection:ExecutionProvider \"{Value}\" is not Auto, CPU, CUDA or DirectML; Auto is used.", options.ExecutionProvider);
+            requested = DetectionProvider.Auto;
+        }
+        var env = OrtEnv.Instance();
+        var plan = Plan(requested, env.GetAvailableProviders(), OperatingSystem.IsWindows(), out var reason);
+        var threads = IntraOpThreads(options.IntraOpThreads, Environment.ProcessorCount);
+        for (var i = 0; ; i++)
+        {
+            var provider = plan[i];
+            try
+            {
+                using var sessionOptions = BuildOptions(provider, threads);
+                var session = new InferenceSession(modelPath, sessionOptions);
+                return new DetectionSession(session, DisplayName(provider), reason, env.GetVersionString(), threads);
+            }
+            catch (Exception ex) when (i < plan.Count - 1)
+            {
+                logger?.LogWarning(ex, "{Provider} could not load the detection model {Model}; trying {Next}.",
+                    DisplayName(provider), sidecar.ModelId, DisplayName(plan[i + 1]));
+                if (requested != DetectionProvider.Auto)
+                    reason = $"{DisplayName(provider)} could not load the model: {ex.Message}";
+            }
         }
     }
 

@@ -637,7 +637,7 @@ public sealed class DetectionService : BackgroundService, IDetectionPipeline, ID
 
             await RaiseAsync(
                 sensor,
-                new DetectionEventPayload("cleared", model, change.Cleared, Array.Empty<DetectionPayloadItem>(), Ref: null, At: Now, RanOn: ranOn ?? "server"),
+                new DetectionEventPayload("cleared", model, change.Cleared, Array.Empty<DetectionPayloadItem>(), ImageId: null, FrameUtc: Now, RanOn: ranOn ?? "server"),
                 remoteIp);
         }
 

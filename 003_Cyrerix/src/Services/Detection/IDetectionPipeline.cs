@@ -1,4 +1,4 @@
-using Cyrerix.Services.Analytics;
+using Cyrerix.Services.Detection;
 
 namespace Cyrerix.Services.Detection;
 

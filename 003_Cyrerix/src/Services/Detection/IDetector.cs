@@ -20,22 +20,6 @@ public sealed record DetectorStatus(bool Loaded, string? ModelId, string? Provid
     public static readonly DetectorStatus NotLoaded = new(false, null, null, null, null, 0, 0);
 }
 
-// Abstraction for running object detection over a JPEG image.
-public interface IObjectDetector
-{
-    /// <summary>
-    /// Callers check this before DetectAsync; when it is false no model is there to run.
-    /// </summary>
-    bool IsAvailable { get; }
-    DetectorStatus Status { get; }
-    string ModelId { get; }
-    IReadOnlyList<string> Classes { get; }
-    /// <summary>
-    /// Resolves to one frame per image; its Items list may be empty when nothing is found.
-    /// </summary>
-    Task<DetectionFrame> DetectAsync(ReadOnlyMemory<byte> jpeg, CancellationToken ct = default);
-}
-
 // Stub used when no model is loaded. IsAvailable is false so callers skip inference; DetectAsync throws.
 public sealed class NullObjectDetector : IObjectDetector
 {

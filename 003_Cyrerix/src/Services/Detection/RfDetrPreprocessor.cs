@@ -78,12 +78,11 @@ public sealed class RfDetrPreprocessor
 
         // The JPEG-only configuration with parallelism 1 keeps decoding on the inference thread
         // and rejects other formats.
-        var decoder = JpegDecoder.Instance;
-        var decoderOptions = new DecoderOptions { Configuration = JpegOnly };
+        var decoder = new JpegDecoder();
         // An array-backed buffer is read in place; any other memory is copied once into a new
         // array.
         using var stream = AsStream(jpeg);
-        var info = decoder.Identify(decoderOptions, stream);
+        var info = decoder.Identify(JpegOnly, stream, CancellationToken.None);
         var w = info.Width;
         var h = info.Height;
         if (w < 1 || h < 1) throw new InvalidDataException("The JPEG has no decodable dimensions.");
@@ -93,7 +92,7 @@ public sealed class RfDetrPreprocessor
 
         // Identify consumed the header, so the stream is rewound before the full decode.
         stream.Position = 0;
-        using var image = decoder.Decode<Rgb24>(decoderOptions, stream);
+        using var image = decoder.Decode<Rgb24>(JpegOnly, stream, CancellationToken.None);
         // A decode that disagrees with the header would make the returned size wrong for scaling
         // the boxes, so it is rejected.
         if (image.Width != w || image.Height != h)

@@ -283,7 +283,7 @@ public sealed class CommandTracker(
                 Category = "Output",
                 EventType = "CommandFailed",
                 Nature = EventNature.Alarm,
-                Severity = EventSeverity.Warning,
+                Severity = EventSeverity.Medium,
                 Protocol = "Cyrerix",
                 DeviceId = meta.Token.ToString(),
                 SourceName = meta.Name,

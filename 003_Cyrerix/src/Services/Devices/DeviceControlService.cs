@@ -212,7 +212,7 @@ public sealed class DeviceControlService(
             Domain = "Automation",
             Category = "Output",
             EventType = "CommandIssued",
-            Nature = EventNature.Action,
+            Nature = EventNature.Command,
             Severity = EventSeverity.Info,
             Protocol = "Cyrerix",
             DeviceId = entry.Token.ToString(),

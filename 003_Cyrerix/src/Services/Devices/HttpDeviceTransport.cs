@@ -266,7 +266,7 @@ public static class AssumedState
                 if (target > 0)
                     attributes["level"] = target;
             }
-            else if (type == SensorType.Gate)
+            else if (type == SensorType.GarageDoor)
             {
                 attributes["position"] = target;
             }

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Cyrerix.Core;
+using Cyrerix.Models;
 using Microsoft.Extensions.Logging;
 
 namespace Cyrerix.Services.Devices;

@@ -11,10 +11,3 @@ public interface IDeviceTransport
 	/// </summary>
 	Task<TransportResult> SendAsync(OutboundCommand command, CancellationToken ct);
 }
-
-public enum TransportOutcome
-{
-	Sent,
-	Acknowledged,
-	Failed,
-}

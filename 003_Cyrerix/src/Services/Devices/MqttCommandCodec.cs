@@ -89,7 +89,7 @@ public static class MqttCommandCodec {
         if (cmd.Output.Mqtt.Format == MqttPayloadFormat.Plain) {
             // The plain pulse becomes ON then OFF, the OFF carrying DurationMs, or 1000 when none
             // is given, in the delay slot.
-            if (cmd.Command == CommandNames.Pulse) {
+            if (cmd.Command == OutputCommands.Pulse) {
                 return new[]
                 {
                     (Utf8("ON"), (string?)null, 0),
@@ -112,24 +112,24 @@ public static class MqttCommandCodec {
     /// out upper-cased.
     /// </summary>
     public static string Plain(string command, CommandArgs a) => command switch {
-        CommandNames.On or CommandNames.Warn => "ON",
-        CommandNames.Off => "OFF",
-        CommandNames.Open => "OPEN",
-        CommandNames.Close => "CLOSE",
-        CommandNames.Stop => "STOP",
-        CommandNames.Lock => "LOCK",
-        CommandNames.Unlock => "UNLOCK",
-        CommandNames.Toggle => "TOGGLE",
-        CommandNames.Squawk => "SQUAWK",
-        CommandNames.Select => a.Option ?? "",
-        CommandNames.SetLevel => Num(a.Level),
-        CommandNames.SetValue => Num(a.Value),
-        CommandNames.SetColor => a.Color ?? "",
-        CommandNames.SetColorTemp => a.Kelvin?.ToString(CultureInfo.InvariantCulture) ?? "",
-        CommandNames.SetSpeed => a.Speed ?? "",
-        CommandNames.SetMode => a.Mode ?? "",
-        CommandNames.SetPosition => Num(a.Position),
-        CommandNames.SetSetpoint => Num(a.Setpoint),
+        OutputCommands.On or OutputCommands.Warn => "ON",
+        OutputCommands.Off => "OFF",
+        OutputCommands.Open => "OPEN",
+        OutputCommands.Close => "CLOSE",
+        OutputCommands.Stop => "STOP",
+        OutputCommands.Lock => "LOCK",
+        OutputCommands.Unlock => "UNLOCK",
+        OutputCommands.Toggle => "TOGGLE",
+        OutputCommands.Squawk => "SQUAWK",
+        OutputCommands.Select => a.Option ?? "",
+        OutputCommands.SetLevel => Num(a.Level),
+        OutputCommands.SetValue => Num(a.Value),
+        OutputCommands.SetColor => a.Color ?? "",
+        OutputCommands.SetColorTemp => a.Kelvin?.ToString(CultureInfo.InvariantCulture) ?? "",
+        OutputCommands.SetSpeed => a.Speed ?? "",
+        OutputCommands.SetMode => a.Mode ?? "",
+        OutputCommands.SetPosition => Num(a.Position),
+        OutputCommands.SetSetpoint => Num(a.Setpoint),
         _ => command.ToUpperInvariant()
     };
 

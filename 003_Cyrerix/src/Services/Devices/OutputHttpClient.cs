@@ -11,7 +11,7 @@ namespace Cyrerix.Services.Devices;
 /// this way, so an address must be allowed by an operator.</summary>
 public sealed class OutputHttpClient(
     IHttpClientFactory http,
-    [FromKeyedServices(PolicyKey)] OutboundUrlPolicy policy,
+    [FromKeyedServices(OutputHttpClient.PolicyKey)] OutboundUrlPolicy policy,
     IHttpRelay relay,
     ILogger<OutputHttpClient> log)
 {

@@ -162,8 +162,8 @@ public static class OutputStateParser
                 when attrs["level"] is JsonValue lv => lv.GetValue<double>(),
             SensorType.Cover when attrs["position"] is JsonValue pv => pv.GetValue<double>(),
             SensorType.Thermostat when attrs["temperature"] is JsonValue tv => tv.GetValue<double>(),
-            SensorType.FanSpeed when attrs["speed"] is JsonValue sv => output.IndexOf(sv.GetValue<string>()),
-            SensorType.Select when attrs["option"] is JsonValue ov => output.IndexOf(ov.GetValue<string>()),
+            SensorType.Fan when attrs["speed"] is JsonValue sv => output.IndexOf(sv.GetValue<string>()),
+            SensorType.SelectOutput when attrs["option"] is JsonValue ov => output.IndexOf(ov.GetValue<string>()),
             _ => null,
         };
 
@@ -205,8 +205,8 @@ public static class OutputStateParser
 
         switch (type)
         {
-            case SensorType.Switch or SensorType.Button or
-                 SensorType.Binary or SensorType.Alarm or SensorType.Valve:
+            case SensorType.Switch or SensorType.MomentaryRelay or
+                 SensorType.Switch or SensorType.Siren or SensorType.Valve:
                 if (word is "ON" or "TRUE" or "OPEN" or "ACTIVE" or "WARNING" or "SOUNDING" or "1")
                     return 1;
                 // Motion words such as OPENING fall through both lists, because only the exact
@@ -260,12 +260,12 @@ public static class OutputStateParser
                     attrs["mode"] = token.Trim().ToLowerInvariant();
                 return null;
 
-            case SensorType.FanSpeed or SensorType.Select:
+            case SensorType.Fan or SensorType.SelectOutput:
                 // A token matching an option yields that option's index as the level, with the
                 // option's own spelling stored. A bare number passes through unchanged.
                 if (output.IndexOf(token.Trim()) is { } idx)
                 {
-                    attrs[type == SensorType.FanSpeed ? "speed" : "option"] = output.Options[idx];
+                    attrs[type == SensorType.Fan ? "speed" : "option"] = output.Options[idx];
                     return idx;
                 }
                 return number;

@@ -1,6 +1,5 @@
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
-using Cyrerix.Core;
 using Cyrerix.Models;
 
 namespace Cyrerix.Services.Schedules;

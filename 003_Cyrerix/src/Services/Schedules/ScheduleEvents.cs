@@ -23,7 +23,7 @@ public static class ScheduleEvents
     /// </summary>
     public static EvaluationContext ContextFor(CompiledRule rule, CompiledSchedule schedule, ScheduleTransition edge) =>
         new(
-            SensorType.Detection,
+            SensorType.Unknown,
             null,
             schedule.Name,
             "",
@@ -38,7 +38,7 @@ public static class ScheduleEvents
             null,
             null,
             "Automation",
-            EventNature.ScheduleEdge,
+            EventNature.OpenClose,
             EventType(edge.Edge),
             null,
             EventSeverity.Low,

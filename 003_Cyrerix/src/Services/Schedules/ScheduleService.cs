@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Cyrerix.Services.Tenancy;
 
 namespace Cyrerix.Services.Schedules;
 
@@ -204,7 +203,7 @@ public class ScheduleService
         if (!string.IsNullOrWhiteSpace(timeZoneId))
         {
             zone = timeZoneId.Trim();
-            if (!Tenancy.TenantTimeZones.TryFind(zone, out _))
+            if (!TenantTimeZones.TryFind(zone, out _))
                 throw new ArgumentException($"Unknown time zone '{zone}'.");
         }
 

@@ -158,7 +158,7 @@ public sealed class ScheduleTransitionService : BackgroundService
                     db ??= await _dbFactory.CreateDbContextAsync(ct);
                     // Loaded once per tenant and shared by every rule handed a crossing below.
                     variables ??= await RuleEvaluationEngine.LoadVariablesAsync(
-                        db, new EvaluationContext(SensorType.temperature, null, "", "", now, tenantId));
+                        db, new EvaluationContext(SensorType.Unknown, null, "", "", now, tenantId));
                     // Every crossing goes to every due rule, in the order the evaluator returned
                     // them.
                     foreach (var edge in edges)
@@ -194,7 +194,7 @@ public sealed class ScheduleTransitionService : BackgroundService
             // At a schedule's end, a rule that resolves on restore and raises events
             // resolves what it raised instead of being evaluated.
             if (edge.Edge == ScheduleEdge.End
-                && rule.Rule.ResolveOnRestore && RuleAnalysis.Has(rule.Then, ActionType.event_))
+                && rule.Rule.ResolveOnRestore && RuleAnalysis.Has(rule.Then, ActionType.CreateIncident))
             {
                 await _engine.ResolveOngoingAsync(rule, ctx, db, "system:schedule", variables);
                 return;

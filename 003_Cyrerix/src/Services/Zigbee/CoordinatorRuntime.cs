@@ -27,7 +27,7 @@ public sealed class CoordinatorRuntime
     /// Changed only inside this assembly, so the supervisor is the sole writer of run state, error
     /// and join-window deadline.
     /// </summary>
-    public CoordinatorRunState State { get; internal set; } = CoordinatorRunState.Configured;
+    public CoordinatorRunState State { get; internal set; } = CoordinatorRunState.Stopped;
     public string? Error { get; internal set; }
     /// <summary>
     /// Null when no pairing window is known to be open.

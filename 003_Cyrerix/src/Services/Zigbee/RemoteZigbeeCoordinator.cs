@@ -107,7 +107,7 @@ public sealed class RemoteZigbeeCoordinator : IZigbeeCoordinator, IAsyncDisposab
     /// <c>ZigbeeLink.CommandTimeout</c> bounds the wait, and an answer that never arrives is reported as
     /// <see cref="ZclStatus.Timeout"/>. A socket that closes mid-command (<see cref="ObjectDisposedException"/>
     /// or <see cref="WebSocketException"/>) is the edge having gone away — answered with
-    /// <see cref="ZclStatus.LinkDown"/> rather than surfaced.
+    /// <see cref="ZclStatus.NoRoute"/> rather than surfaced.
     /// </remarks>
     private async Task<ZclStatus> SendAsync(string op, string? eui, byte ep, ZigbeeLink.OpArgs args, CancellationToken ct)
     {
@@ -164,7 +164,7 @@ public sealed class RemoteZigbeeCoordinator : IZigbeeCoordinator, IAsyncDisposab
         }
         catch (Exception e) when (e is WebSocketException or ObjectDisposedException)
         {
-            return ZclStatus.LinkDown;
+            return ZclStatus.NoRoute;
         }
         finally
         {
@@ -176,7 +176,7 @@ public sealed class RemoteZigbeeCoordinator : IZigbeeCoordinator, IAsyncDisposab
 
     /// <summary>
     /// Answer for a link that can no longer speak: every command still waiting resolves as
-    /// <see cref="ZclStatus.LinkDown"/>, so a caller awaiting one is never left to discover the socket
+    /// <see cref="ZclStatus.NoRoute"/>, so a caller awaiting one is never left to discover the socket
     /// closed by waiting out <c>ZigbeeLink.CommandTimeout</c>.
     /// </summary>
     public void Fail()
@@ -184,7 +184,7 @@ public sealed class RemoteZigbeeCoordinator : IZigbeeCoordinator, IAsyncDisposab
         // TrySetResult leaves any waiter already completed by its own answer untouched; the
         // entries themselves are removed by each SendAsync's finally.
         foreach (var (id, tcs) in _pending)
-            tcs.TrySetResult(new ZigbeeLink.Result(id, ZclStatus.LinkDown, "The edge disconnected.", "zb.result"));
+            tcs.TrySetResult(new ZigbeeLink.Result(id, ZclStatus.NoRoute, "The edge disconnected.", "zb.result"));
     }
 
     // ─── IZigbeeCoordinator — each operation one command ───

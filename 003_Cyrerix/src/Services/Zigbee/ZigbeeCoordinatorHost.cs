@@ -133,7 +133,7 @@ public sealed class ZigbeeCoordinatorHost : BackgroundService, IDeviceTransport
         }
 
         // Local adapters run here.
-        foreach (var row in rows.Where(r => r.Enabled && r.Host == CoordinatorHost.Local
+        foreach (var row in rows.Where(r => r.Enabled && r.Host == CoordinatorHost.Server
                                              && !string.IsNullOrWhiteSpace(r.SerialPort)))
         {
             // Skips coordinators that are already running, so a reload never starts a second loop
@@ -161,7 +161,7 @@ public sealed class ZigbeeCoordinatorHost : BackgroundService, IDeviceTransport
             _coordinators[row.Id] = new CoordinatorRuntime
             {
                 Id = row.Id, TenantId = row.TenantId, Name = row.Name,
-                Host = row.Host, State = CoordinatorRunState.Stopped,
+                Host = row.Host, SerialPort = "", State = CoordinatorRunState.Stopped,
                 Error = "Waiting for the edge to connect.",
             };
         }
@@ -530,7 +530,7 @@ public sealed class ZigbeeCoordinatorHost : BackgroundService, IDeviceTransport
 
         known.Lqi = r.Lqi;
 
-        if (r.Kind == DeviceReportKind.AttributeUpdated && r.Raw is not null)
+        if (r.Kind == DeviceReportKind.Attribute && r.Raw is not null)
         {
             // Numeric attributes accumulate, so a device offers what it measures
             // rather than only what its interview file anticipated.

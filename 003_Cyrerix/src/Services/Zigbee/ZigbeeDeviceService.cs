@@ -392,7 +392,7 @@ namespace Cyrerix.Services.Zigbee
                     DeviceId = deviceId,
                     Feature = f.Feature.Key,
                     Token = Guid.NewGuid(),
-                    Status = SensorStatus.Verified,
+                    Status = SensorStatus.Online,
                     OutputJson = suggestion?.Type == f.Type ? suggestion.Output?.ToJson() : null
                 });
             }

@@ -51,9 +51,9 @@ public static class ZigbeeFeatures
     // The inputs an alarm system may bind as intrusion zones.
     private static readonly SensorType[] IntrusionInputs =
     [
-        SensorType.DoorContact, SensorType.WindowContact, SensorType.ShockSensor, SensorType.BeamSensor,
-        SensorType.TamperSensor, SensorType.AlarmSensor, SensorType.Motion, SensorType.VibrationSensor,
-        SensorType.GlassBreakSensor, SensorType.WaterLeakSensor, SensorType.SmokeSensor, SensorType.CoSensor,
+        SensorType.DoorContact, SensorType.WindowContact, SensorType.ShockVibration, SensorType.PhotoelectricBeam,
+        SensorType.TamperSensor, SensorType.AlarmSensor, SensorType.Motion, SensorType.ShockVibration,
+        SensorType.GlassBreak, SensorType.WaterLeak, SensorType.PhotoelectricSmoke, SensorType.CarbonMonoxide,
         SensorType.PanicButton,
     ];
 
@@ -78,7 +78,7 @@ public static class ZigbeeFeatures
 
             if (Has(IasWd))
             {
-                Add(ZigbeeFeatureKind.Siren, SensorType.WarningDevice, "siren");
+                Add(ZigbeeFeatureKind.Siren, SensorType.Siren, "siren");
             }
 
             if (Has(DoorLock))
@@ -87,7 +87,7 @@ public static class ZigbeeFeatures
             }
             if (Has(Covering))
             {
-                Add(ZigbeeFeatureKind.Cover, SensorType.Blind, "cover", [SensorType.Blind, SensorType.GarageDoor]);
+                Add(ZigbeeFeatureKind.Cover, SensorType.Cover, "cover", [SensorType.Cover, SensorType.GarageDoor]);
             }
             if (Has(ThermostatCluster))
             {
@@ -105,21 +105,21 @@ public static class ZigbeeFeatures
                 if (Has(Color))
                 {
                     Add(ZigbeeFeatureKind.Light, SensorType.Light, "light",
-                        [SensorType.Light, SensorType.Dimmer, SensorType.SwitchedPowerOutlet]);
+                        [SensorType.Light, SensorType.Dimmer, SensorType.Switch]);
                 }
                 else if (Has(Level))
                 {
                     Add(ZigbeeFeatureKind.Light, SensorType.Dimmer, "dimmer",
-                        [SensorType.Dimmer, SensorType.SwitchedPowerOutlet],
+                        [SensorType.Dimmer, SensorType.Switch],
                         new OutputSpec { Commands = ["on", "off", "toggle", "set_level"] });
                 }
                 else
                 {
                     Add(
                         ZigbeeFeatureKind.OnOff,
-                        SensorType.SwitchedPowerOutlet,
+                        SensorType.Switch,
                         endpoints > 1 ? "relay" : "switch",
-                        [SensorType.SwitchedPowerOutlet, SensorType.Switch, SensorType.Doorbell, SensorType.GarageDoor]);
+                        [SensorType.Switch, SensorType.Switch, SensorType.MomentaryRelay, SensorType.GarageDoor]);
                 }
             }
 
@@ -132,11 +132,11 @@ public static class ZigbeeFeatures
                 {
                     ZoneMotion => (SensorType.Motion, "motion"),
                     ZoneContact => (SensorType.DoorContact, "contact"),
-                    ZoneFire => (SensorType.SmokeSensor, "smoke"),
-                    ZoneWater => (SensorType.WaterLeakSensor, "water leak"),
-                    ZoneCo => (SensorType.CoSensor, "CO"),
-                    ZoneVibration => (SensorType.VibrationSensor, "vibration"),
-                    ZoneGlassBreak => (SensorType.GlassBreakSensor, "glass break"),
+                    ZoneFire => (SensorType.PhotoelectricSmoke, "smoke"),
+                    ZoneWater => (SensorType.WaterLeak, "water leak"),
+                    ZoneCo => (SensorType.CarbonMonoxide, "CO"),
+                    ZoneVibration => (SensorType.ShockVibration, "vibration"),
+                    ZoneGlassBreak => (SensorType.GlassBreak, "glass break"),
                     ZonePersonalEmergency or ZoneRemote or ZoneKeyFob => (SensorType.PanicButton, "panic button"),
                     _ => (SensorType.DoorContact, "sensor"),
                 };
@@ -151,28 +151,28 @@ public static class ZigbeeFeatures
             // there would duplicate it.
             if (Has(TemperatureCluster) && !Has(ThermostatCluster))
             {
-                Add(ZigbeeFeatureKind.Temperature, SensorType.Temperature, "temperature", [SensorType.Temperature, SensorType.Heater]);
+                Add(ZigbeeFeatureKind.Temperature, SensorType.Temperature, "temperature", [SensorType.Temperature, SensorType.FixedTempHeat]);
             }
 
             if (Has(HumidityCluster))
             {
-                Add(ZigbeeFeatureKind.Humidity, SensorType.Humidity, "humidity", [SensorType.Humidity, SensorType.Dehumidifier]);
+                Add(ZigbeeFeatureKind.Humidity, SensorType.Humidity, "humidity", [SensorType.Humidity, SensorType.ServerRoomHumidity]);
             }
             if (Has(PressureCluster))
             {
-                Add(ZigbeeFeatureKind.Pressure, SensorType.Barometric, "pressure");
+                Add(ZigbeeFeatureKind.Pressure, SensorType.AirPressure, "pressure");
             }
             if (Has(IlluminanceCluster))
             {
-                Add(ZigbeeFeatureKind.Illuminance, SensorType.Luminance, "illuminance");
+                Add(ZigbeeFeatureKind.Illuminance, SensorType.Illuminance, "illuminance");
             }
             if (Has(OccupancyCluster) && !Has(IasZone)) // IAS occupancy is part of the zone
             {
-                Add(ZigbeeFeatureKind.Occupancy, SensorType.Motion, "occupancy", [SensorType.Motion, SensorType.Presence]);
+                Add(ZigbeeFeatureKind.Occupancy, SensorType.Motion, "occupancy", [SensorType.Motion, SensorType.MicrowaveMotion]);
             }
             if (Has(Metering) || Has(Electrical))
             {
-                Add(ZigbeeFeatureKind.Power, SensorType.PowerMonitor, "power");
+                Add(ZigbeeFeatureKind.Power, SensorType.PowerMeter, "power");
             }
 
             // an endpoint that only sends switching commands is a button
@@ -180,9 +180,9 @@ public static class ZigbeeFeatures
             {
                 Add(
                     ZigbeeFeatureKind.Button,
-                    SensorType.WallSwitch,
+                    SensorType.SceneButton,
                     "button",
-                    [SensorType.WallSwitch, SensorType.PanicButton]);
+                    [SensorType.SceneButton, SensorType.PanicButton]);
             }
 
             // Every suggestion is keyed by endpoint and kind, and its own type is the only
@@ -204,21 +204,21 @@ public static class ZigbeeFeatures
     /// <summary>Whether a feature of this kind may be bound as the given type.</summary>
     public static bool Accepts(ZigbeeFeatureKind kind, SensorType type) => kind switch
     {
-        ZigbeeFeatureKind.OnOff => type is SensorType.SwitchedPowerOutlet or SensorType.Switch or SensorType.GarageDoor or SensorType.Doorbell,
-        ZigbeeFeatureKind.Light => type is SensorType.SwitchedPowerOutlet or SensorType.Dimmer or SensorType.Light,
+        ZigbeeFeatureKind.OnOff => type is SensorType.Switch or SensorType.Switch or SensorType.GarageDoor or SensorType.MomentaryRelay,
+        ZigbeeFeatureKind.Light => type is SensorType.Switch or SensorType.Dimmer or SensorType.Light,
         ZigbeeFeatureKind.Lock => type == SensorType.Lock,
-        ZigbeeFeatureKind.Cover => type is SensorType.Blind or SensorType.GarageDoor,
+        ZigbeeFeatureKind.Cover => type is SensorType.Cover or SensorType.GarageDoor,
         ZigbeeFeatureKind.Thermostat => type == SensorType.Thermostat,
         ZigbeeFeatureKind.Fan => type == SensorType.Fan,
-        ZigbeeFeatureKind.Siren => type == SensorType.WarningDevice,
+        ZigbeeFeatureKind.Siren => type == SensorType.Siren,
         ZigbeeFeatureKind.IasZone => IntrusionInputs.Contains(type) || (!OutputCatalog.IsOutput(type) && SensorMeta.IsBinary(type)),
-        ZigbeeFeatureKind.Temperature => type is SensorType.Temperature or SensorType.Heater,
-        ZigbeeFeatureKind.Humidity => type is SensorType.Humidity or SensorType.Dehumidifier,
-        ZigbeeFeatureKind.Pressure => type == SensorType.Barometric,
-        ZigbeeFeatureKind.Illuminance => type == SensorType.Luminance,
-        ZigbeeFeatureKind.Occupancy => type is SensorType.Motion or SensorType.Presence,
-        ZigbeeFeatureKind.Power => type == SensorType.PowerMonitor,
-        ZigbeeFeatureKind.Button => type is SensorType.WallSwitch or SensorType.PanicButton,
+        ZigbeeFeatureKind.Temperature => type is SensorType.Temperature or SensorType.FixedTempHeat,
+        ZigbeeFeatureKind.Humidity => type is SensorType.Humidity or SensorType.ServerRoomHumidity,
+        ZigbeeFeatureKind.Pressure => type == SensorType.AirPressure,
+        ZigbeeFeatureKind.Illuminance => type == SensorType.Illuminance,
+        ZigbeeFeatureKind.Occupancy => type is SensorType.Motion or SensorType.MicrowaveMotion,
+        ZigbeeFeatureKind.Power => type == SensorType.PowerMeter,
+        ZigbeeFeatureKind.Button => type is SensorType.SceneButton or SensorType.PanicButton,
         _ => false,
     };
 
@@ -328,7 +328,7 @@ public static class ZigbeeFeatures
             case ZigbeeFeatureKind.Light:
                 if (attribute && r.ClusterId == OnOffCluster && r.AttributeId == 0 && r.Raw is bool lightOn)
                 {
-                    if (type != SensorType.SwitchedPowerOutlet)
+                    if (type != SensorType.Switch)
                     {
                         // An on report only sets the "on" attribute with no value, so the last
                         // known level is kept; an off report sets the value to 0 as well.
@@ -337,7 +337,7 @@ public static class ZigbeeFeatures
                     return State(lightOn ? 1 : 0);
                 }
                 if (attribute && r.ClusterId == Level && r.AttributeId == 0 && Num(r.Raw) is double level
-                    && type != SensorType.SwitchedPowerOutlet)
+                    && type != SensorType.Switch)
                 {
                     // The level attribute runs 0-254; it is clamped and turned into a percentage,
                     // so 127 reads as 50 and 254 as 100.

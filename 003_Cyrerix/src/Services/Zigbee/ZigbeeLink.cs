@@ -163,7 +163,7 @@ public static class ZigbeeLink
             "level" => await c.SetLevelAsync(eui, m.Ep, a.Level ?? 0, a.Transition ?? 0, ct),
             "colorTemp" => await c.SetColorTemperatureAsync(eui, m.Ep, a.Mireds ?? 370, a.Transition ?? 0, ct),
             "color" => await c.SetColorAsync(eui, m.Ep, a.Hue ?? 0, a.Saturation ?? 0, a.Transition ?? 0, ct),
-            "cover" => await c.MoveWindowCoveringAsync(eui, m.Ep, a.Cover ?? CoverCommand.StopMotion, a.Lift ?? 0, ct),
+            "cover" => await c.MoveWindowCoveringAsync(eui, m.Ep, a.Cover ?? CoverCommand.Stop, a.Lift ?? 0, ct),
             "lock" => await c.SetLockAsync(eui, m.Ep, a.Locked ?? true, ct),
             "setpoint" => await c.SetThermostatSetpointAsync(eui, m.Ep, a.Setpoint ?? 2000, ct),
             "mode" => await c.SetThermostatModeAsync(eui, m.Ep, a.Mode ?? ThermostatSystemMode.Auto, ct),
@@ -172,7 +172,7 @@ public static class ZigbeeLink
                 a.Duration ?? 30, a.Strobe ?? true, ct),
             "stopWarn" => await c.StopWarningAsync(eui, m.Ep, ct),
             "squawk" => await c.SquawkAsync(eui, m.Ep, ct),
-            _ => ZclStatus.UnsupportedClusterCommand,
+            _ => ZclStatus.UnsupportedCommand,
         };
     }
 

@@ -240,7 +240,7 @@ public class Login : ComponentBase
         // A request the bot trap rejects gets a vague message; an expired form
         // is only logged as such, anything else is logged as blocked.
         var trap = BotTrap.Check(Input.TrapToken, Input.TrapProof, Input.Website);
-        if (trap != BotTrapResult.Ok)
+        if (trap != BotTrapResult.Passed)
         {
             if (trap == BotTrapResult.Expired)
             {

@@ -172,7 +172,7 @@ public class Register : ComponentBase
         // Any result other than Ok stops registration before a user row is written; only Expired
         // is logged at information level, since a form left open too long is an ordinary case
         // rather than a blocked bot.
-        if (trap != BotTrapResult.Ok)
+        if (trap != BotTrapResult.Passed)
         {
             if (trap == BotTrapResult.Expired)
                 Logger.LogInformation("Registration form had expired; asked to try again");

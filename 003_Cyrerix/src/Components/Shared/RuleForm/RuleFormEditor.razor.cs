@@ -574,7 +574,7 @@ public class RuleFormEditor : ComponentBase
         // The group is added to the model before the picker opens so the picker has a row to
         // target; if the picker is closed without a pick, the empty group stays in the conditions
         // and is still saved.
-        var group = RuleFormRow.Any();
+        var group = RuleFormRow.Any([]);
         Model.Conditions.Add(group);
         OpenPicker(RuleNodeKind.Condition, group);
         return Changed();

@@ -52,7 +52,7 @@ public partial class DeviceCommandEditor : RuleNodeEditorBase<DeviceCommandConfi
                     var output = _outputs.FirstOrDefault(s => s.Id == Node.SensorId);
                     return output == null ? null : OutputCatalog.Resolve(output.Type, output.OutputJson);
                 }
-                case DeviceCommandTarget.InZone:
+                case DeviceCommandTarget.ZoneOutputs:
                     // With no kind chosen, a zone falls back to AnyOutput, so only commands
                     // without settings are offered.
                     return Node.OutputType == null ? AnyOutput : OutputCatalog.Resolve(Node.OutputType.Value, (OutputSpec?)null);
@@ -69,7 +69,7 @@ public partial class DeviceCommandEditor : RuleNodeEditorBase<DeviceCommandConfi
     /// Commands an individual output lacks are skipped by whoever runs the rule.
     /// </summary>
     private static readonly ResolvedOutput AnyOutput = new(
-        SensorType.Relay, OutputCommands.All.Where(OutputCommands.IsPlain).ToList(), false,
+        SensorType.Switch, OutputCommands.All.Where(OutputCommands.IsPlain).ToList(), false,
         0, 100, 1, Array.Empty<string>(), 2000, 6500,
         new MqttOutputProfile(), null);
 

@@ -15,7 +15,7 @@ public class SensorKindPicker : ComponentBase
     [Parameter] public bool ReadOnly { get; set; }
 
     private static readonly EventNature[] ShownNatures =
-        [EventNature.Alarm, EventNature.Fault, EventNature.Tamper, EventNature.Status, EventNature.Info];
+        [EventNature.Alarm, EventNature.Trouble, EventNature.OpenClose, EventNature.Status, EventNature.Restore];
 
     /// <summary>
     /// Short random prefix so element ids and aria references stay unique when several pickers are
@@ -37,7 +37,7 @@ public class SensorKindPicker : ComponentBase
                 ? Enum.GetValues<SensorType>()
                 : Categories.SelectMany(SensorMeta.GetTypesInCategory);
             // GenericType is never listed, so it can only stay in Types if it was there already.
-            types = types.Where(t => t != SensorType.GenericType);
+            types = types.Where(t => t != SensorType.Unknown);
             if (!string.IsNullOrWhiteSpace(_filter))
                 types = types.Where(t => SensorMeta.GetName(t).Contains(_filter, StringComparison.OrdinalIgnoreCase));
             return types.OrderBy(SensorMeta.GetName);
