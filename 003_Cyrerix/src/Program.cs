@@ -25,9 +25,9 @@ using Microsoft.AspNetCore.Diagnostics.HealthChecks;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 
-// The ways the binary runs: --version-json answers the updater, --backup and --restore work on
-// the data directory and exit, --preflight migrates a scratch copy and exits; no flag starts the
-// server.
+// The ways the binary runs: --version-json answers the updater, --updater runs the updater
+// service, --backup and --restore work on the data directory and exit, --preflight migrates a
+// scratch copy and exits; no flag starts the server.
 if (args.Contains("--version-json"))
 {
 	Console.WriteLine(JsonSerializer.Serialize(
@@ -35,6 +35,8 @@ if (args.Contains("--version-json"))
 		JsonSerializerOptions.Web));
 	return 0;
 }
+if (args.Contains("--updater"))
+	return await Cyrerix.Updater.UpdaterHost.RunAsync(args);
 if (args.Contains("--backup"))
 	return BackupCommand.Run(args);
 if (args.Contains("--restore"))
@@ -51,6 +53,8 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 builder.Configuration.Sources.Clear();
 builder.Configuration.AddConfiguration(HostConfig.Build(contentRoot, args));
 builder.Host.UseSystemd();
+// The browser files of a build (not published) run, in any environment: the framework's and wwwroot/lib.
+builder.WebHost.UseStaticWebAssets();
 builder.Host.UseWindowsService();
 
 // The database: one SQLite file in the data directory; every connection gets the PRAGMAs.
@@ -311,6 +315,11 @@ if (app.Environment.IsDevelopment())
 app.MapGet("/health/live", () => Results.Text("Healthy"));
 app.MapHealthChecks("/health/ready", new HealthCheckOptions { Predicate = c => c.Tags.Contains("ready") });
 app.MapHealthChecks("/health");
+app.MapGet("/status", (BridgeConnectionManager bridges) => Results.Json(new Dictionary<string, object>
+{
+	["version"] = AppInfo.Version,
+	["live_viewers"] = bridges.AnyLiveViewers,
+}));
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
 app.MapAdditionalIdentityEndpoints();
 app.MapIngestEndpoints();

@@ -39,6 +39,9 @@ public sealed class BridgeConnectionManager(
 
     public BridgeSession? TryGetSession(Guid token) => _sessions.TryGetValue(token, out var session) ? session : null;
 
+    /// <summary>True while anyone watches a live stream (the updater's /status waits for none).</summary>
+    public bool AnyLiveViewers => _sessions.Values.Any(s => s.ViewerCount > 0);
+
     /// <summary>
     /// Installs a freshly connected Edge's socket. Null when another Edge already holds the camera.
     /// </summary>

@@ -40,7 +40,14 @@ public sealed class ServerProcess : IAsyncDisposable
     public static async Task<ServerProcess> StartAsync(string dataDir, IDictionary<string, string>? settings = null)
     {
         var url = $"http://127.0.0.1:{FreePort()}";
-        var all = new Dictionary<string, string>(settings ?? new Dictionary<string, string>()) { ["Urls"] = url };
+        // Each server gets its own listener ports, so tests can run side by side.
+        var all = new Dictionary<string, string>
+        {
+            ["Urls"] = url,
+            ["CyrerixSmtp:Port"] = FreePort().ToString(),
+            ["CyrerixMqtt:Port"] = FreePort().ToString(),
+        };
+        foreach (var (k, v) in settings ?? new Dictionary<string, string>()) all[k] = v;
         var server = new ServerProcess(Run(dataDir, all), url);
         server._process.OutputDataReceived += (_, e) => { lock (server._log) server._log.WriteLine(e.Data); };
         server._process.ErrorDataReceived += (_, e) => { lock (server._log) server._log.WriteLine(e.Data); };
