@@ -26,8 +26,8 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 
 // The ways the binary runs: --version-json answers the updater, --updater runs the updater
-// service, --backup and --restore work on the data directory and exit, --preflight migrates a
-// scratch copy and exits; no flag starts the server.
+// service, --edge the edge box, --backup and --restore work on the data directory and exit,
+// --preflight migrates a scratch copy and exits; no flag starts the server.
 if (args.Contains("--version-json"))
 {
 	Console.WriteLine(JsonSerializer.Serialize(
@@ -37,6 +37,8 @@ if (args.Contains("--version-json"))
 }
 if (args.Contains("--updater"))
 	return await Cyrerix.Updater.UpdaterHost.RunAsync(args);
+if (args.Contains("--edge"))
+	return await Cyrerix.Edge.EdgeHost.RunAsync(args);
 if (args.Contains("--backup"))
 	return BackupCommand.Run(args);
 if (args.Contains("--restore"))
@@ -68,6 +70,9 @@ builder.Services.AddDbContext<ApplicationDbContext>(UseDatabase, ServiceLifetime
 builder.Services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(DataPaths.DataDir, "keys")));
 
 // The app's shell and sign-in: Blazor with interactive server rendering, Identity over the database.
+// A build run in any environment (`dotnet run`) serves _framework/blazor.web.js and the compressed
+// assets through the static web assets manifest; a published app has none and is unchanged.
+builder.WebHost.UseStaticWebAssets();
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddCascadingAuthenticationState();
 builder.Services.AddScoped<IdentityUserAccessor>();
@@ -297,6 +302,7 @@ await app.Services.GetRequiredService<SensorCache>().LoadAsync(dbFactory);
 await app.Services.GetRequiredService<TenantTokenCache>().LoadAsync(dbFactory);
 
 app.UseForwardedHeaders();
+app.UseWebSockets();
 app.MapStaticAssets();
 app.UseAuthentication();
 app.UseAuthorization();
