@@ -70,9 +70,6 @@ builder.Services.AddDbContext<ApplicationDbContext>(UseDatabase, ServiceLifetime
 builder.Services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(DataPaths.DataDir, "keys")));
 
 // The app's shell and sign-in: Blazor with interactive server rendering, Identity over the database.
-// A build run in any environment (`dotnet run`) serves _framework/blazor.web.js and the compressed
-// assets through the static web assets manifest; a published app has none and is unchanged.
-builder.WebHost.UseStaticWebAssets();
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddCascadingAuthenticationState();
 builder.Services.AddScoped<IdentityUserAccessor>();

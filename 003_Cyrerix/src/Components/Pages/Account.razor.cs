@@ -733,9 +733,10 @@ public class MyAccount : ComponentBase, IDisposable
             return;
         }
 
-        await SignInManager.SignOutAsync();
         await UserManager.DeleteAsync(user);
-        Nav.NavigateTo("/Account/Login", forceLoad: true);
+        // Only an HTTP response can clear the sign-in cookie, which this circuit has none of: the
+        // shell's sign-out form is posted, and it lands on the sign-in page.
+        await JS.InvokeVoidAsync("cyrerixUi.signOut");
     }
 
     public void Dispose()

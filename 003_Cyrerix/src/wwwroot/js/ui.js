@@ -20,6 +20,10 @@
             var entry = dialogs.splice(i, 1)[0];
             if (dialogs.length === 0) document.body.style.overflow = '';
             if (entry.returnTo && entry.returnTo.isConnected && entry.returnTo.focus) entry.returnTo.focus();
+        },
+        // Account.razor.cs, after the account is deleted: posts the sidebar's sign-out form.
+        signOut: function () {
+            document.querySelector('form[action="/Account/Logout"]').submit();
         }
     };
 

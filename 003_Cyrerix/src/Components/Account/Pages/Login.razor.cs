@@ -126,7 +126,7 @@ public class Login : ComponentBase
                         });
                         if (!r2.ok) throw new Error('Passkey verification failed');
                         var d2 = await r2.json();
-                        window.location.href = d2.redirectTo || '/';
+                        window.location.href = d2.redirect || '/';
                     } catch (e) {
                         if (e && e.name === 'NotAllowedError') {
                             errEl.textContent = 'Passkey sign-in was cancelled.';
