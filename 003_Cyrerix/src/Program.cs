@@ -174,6 +174,7 @@ builder.Services.AddScoped<EventFilterState>();
 builder.Services.AddSingleton<IngestRateLimiter>();
 builder.Services.AddSingleton<IdempotencyCache>();
 builder.Services.AddSingleton<EventNormalizationService>();
+builder.Services.AddSingleton<SensorLimitTracker>();
 builder.Services.AddScoped<EventIngestionService>();
 builder.Services.AddSingleton<SnapshotIngestService>();
 builder.Services.AddScoped<ProvisioningService>();
@@ -297,6 +298,8 @@ if (args.Contains("--preflight"))
 var dbFactory = app.Services.GetRequiredService<IDbContextFactory<ApplicationDbContext>>();
 await app.Services.GetRequiredService<SensorCache>().LoadAsync(dbFactory);
 await app.Services.GetRequiredService<TenantTokenCache>().LoadAsync(dbFactory);
+await app.Services.GetRequiredService<RuleCache>().LoadAllAsync();
+await app.Services.GetRequiredService<ScheduleCache>().LoadAllAsync();
 
 app.UseForwardedHeaders();
 app.UseWebSockets();

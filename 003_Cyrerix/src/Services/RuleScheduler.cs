@@ -244,7 +244,7 @@ public sealed class RuleScheduler : BackgroundService
                         SensorType: e.Type, Value: null,
                         SensorName: e.Name, Unit: e.Unit,
                         UtcNow: now, TenantId: rule.TenantId,
-                        SiteId: e.SiteId, SensorId: e.Id));
+                        SiteId: e.SiteId, SensorId: e.Id, Kind: EvaluationKind.Tick));
                 break;
 
             case RuleAnalysis.Target.Person:
@@ -257,7 +257,7 @@ public sealed class RuleScheduler : BackgroundService
                         contexts.Add(new EvaluationContext(
                             SensorType.PulseTracker, null, p.Name, "",
                             now, rule.TenantId, PersonId: p.Id, PersonName: p.Name,
-                            Latitude: p.LastLatitude, Longitude: p.LastLongitude));
+                            Latitude: p.LastLatitude, Longitude: p.LastLongitude, Kind: EvaluationKind.Tick));
                 break;
 
             default:
@@ -283,7 +283,7 @@ public sealed class RuleScheduler : BackgroundService
     }
 
     private static EvaluationContext SiteSilence(CompiledRule rule, int? siteId, DateTime now) => new(
-        default, null, "", "", now, rule.TenantId, SiteId: siteId);
+        default, null, "", "", now, rule.TenantId, SiteId: siteId, Kind: EvaluationKind.Tick);
 
     /// <summary>
     /// Seeds the states from the open firings so that a restart does not re-fire
