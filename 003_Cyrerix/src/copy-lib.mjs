@@ -30,4 +30,7 @@ for (const [from, to] of files) {
     mkdirSync(dirname(dest), { recursive: true });
     cpSync(join(root, "node_modules", from), dest, { recursive: true });
 }
+// The project's own rule canvas script, kept in wwwroot/js (wwwroot/lib is not in the repo): after
+// editing it, run `node copy-lib.mjs` again.
+cpSync(join(root, "wwwroot", "js", "cyrerix-flow.js"), join(lib, "cyrerix-flow.js"));
 console.log(`copy-lib: ${files.length} entries copied to ${lib}`);
