@@ -41,10 +41,9 @@ public class Incident
     public double? Latitude { get; set; }
     public double? Longitude { get; set; }
     /// <summary>
-    /// Declared without an initializer, so it starts out null until it is set, unlike the other
-    /// strings here, which default to empty.
+    /// The rendered title template, or null when the rule sets none (the rule name shows instead).
     /// </summary>
-    public string Title { get; set; }
+    public string? Title { get; set; }
     public string EventDomain { get; set; } = string.Empty;
     /// <summary>JSON array of the raw event ids that contributed to this incident.</summary>
     public string SourceIdsJson { get; set; }
