@@ -13,6 +13,7 @@ namespace Cyrerix.Components.Pages;
 
 [Microsoft.AspNetCore.Authorization.Authorize]
 [Microsoft.AspNetCore.Components.Route("/places/{Id:int}")]
+[SiteDetail.InteractiveServerRenderMode]
 public partial class SiteDetail : ComponentBase, IDisposable
     {
     /// <summary>
@@ -84,4 +85,13 @@ public partial class SiteDetail : ComponentBase, IDisposable
     private bool _playbackPrefLoaded;
     private bool sOutputMode;
     private bool sHttp;
+
+    /// <summary>
+    /// The page loads after its first interactive render and keeps a live circuit for its
+    /// updates, so it renders interactively on the server.
+    /// </summary>
+    private sealed class InteractiveServerRenderModeAttribute : RenderModeAttribute
+    {
+        public override IComponentRenderMode Mode => Microsoft.AspNetCore.Components.Web.RenderMode.InteractiveServer;
+    }
     }
