@@ -102,16 +102,16 @@ builder.Services.AddSingleton<IAuthorizationHandler, TenantEditorHandler>();
 builder.Services.AddRateLimiter(options =>
 {
 	options.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
-	options.AddPolicy("auth", ctx => RateLimitPartition.GetFixedWindowLimiter(ctx.Connection.RemoteIpAddress?.ToString() ?? "unknown",
-		_ => new FixedWindowRateLimiterOptions { PermitLimit = 20, Window = TimeSpan.FromMinutes(1) }));
-	options.AddPolicy("registration", ctx => RateLimitPartition.GetFixedWindowLimiter(ctx.Connection.RemoteIpAddress?.ToString() ?? "unknown",
-		_ => new FixedWindowRateLimiterOptions { PermitLimit = 10, Window = TimeSpan.FromMinutes(10) }));
+	// A fixed window per key: the client address, or the edge's token for the edge link.
+	static RateLimitPartition<string> FixedWindow(string? key, int permits, TimeSpan window) =>
+		RateLimitPartition.GetFixedWindowLimiter(key ?? "unknown", _ => new FixedWindowRateLimiterOptions { PermitLimit = permits, Window = window });
+	options.AddPolicy("auth", ctx => FixedWindow(ctx.Connection.RemoteIpAddress?.ToString(), 20, TimeSpan.FromMinutes(1)));
+	options.AddPolicy("registration", ctx => FixedWindow(ctx.Connection.RemoteIpAddress?.ToString(), 10, TimeSpan.FromMinutes(10)));
 	options.AddPolicy<string, ApiRateLimiterPolicy>("api");
 	options.AddPolicy<string, TenantRateLimiterPolicy>("ingest-api");
-	options.AddPolicy(EdgeUpdateEndpoints.RateLimitPolicy, ctx => RateLimitPartition.GetFixedWindowLimiter(ctx.Connection.RemoteIpAddress?.ToString() ?? "unknown",
-		_ => new FixedWindowRateLimiterOptions { PermitLimit = 60, Window = TimeSpan.FromMinutes(1) }));
-	options.AddPolicy(BridgeFrontend.EdgeConnectRateLimitPolicy, ctx => RateLimitPartition.GetFixedWindowLimiter(ctx.Request.RouteValues["token"]?.ToString() ?? "unknown",
-		_ => new FixedWindowRateLimiterOptions { PermitLimit = BridgeFrontend.EdgeConnectPermits, Window = BridgeFrontend.EdgeConnectWindow }));
+	options.AddPolicy(EdgeUpdateEndpoints.RateLimitPolicy, ctx => FixedWindow(ctx.Connection.RemoteIpAddress?.ToString(), 60, TimeSpan.FromMinutes(1)));
+	options.AddPolicy(BridgeFrontend.EdgeConnectRateLimitPolicy, ctx => FixedWindow(ctx.Request.RouteValues["token"]?.ToString(),
+		BridgeFrontend.EdgeConnectPermits, BridgeFrontend.EdgeConnectWindow));
 });
 // The WebAuthn relying party is the public origin of AppBaseUrl.
 var publicOrigin = new Uri(PublicUrl.Base(builder.Configuration) ?? "https://localhost");
