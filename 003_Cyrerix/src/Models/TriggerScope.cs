@@ -198,8 +198,9 @@ public sealed class TriggerScope
         // Likewise, an arming rule never matches anything but an arming transition.
         if (IsArmingTrigger)   return false;
 
-        // Empty filters match every signal; the gate alone does not narrow a signal.
-        if (!HasFilters) return true;
+        // Empty filters match every signal; a condition gate with no filter matches none, the tick
+        // checks it.
+        if (!HasFilters) return !WhenConditionHolds;
 
         // The source comes from the context: a panel id wins over a person id, and anything else
         // counts as a sensor.

@@ -712,8 +712,9 @@ public sealed partial class RuleEvaluationEngine
         var threshold = ctx.UtcNow.AddMinutes(-so.MinMinutes);
         var q = TenantSensors(db, ctx);
         if (so.SensorId is { } id) q = q.Where(s => s.Id == id);
-        else if (ctx.IsTick && ctx.SensorId is { } target) q = q.Where(s => s.Id == target);
         else if (ctx.SiteId is { } site) q = q.Where(s => s.SiteId == site);
+        // A tick is for one sensor: a condition naming another one does not hold for it.
+        if (ctx.IsTick && ctx.SensorId is { } target) q = q.Where(s => s.Id == target);
         // The sensor that just reported is online by definition, so on events the question becomes
         // whether any other sensor is offline.
         if (ctx.SensorId is { } cur && !ctx.IsTick) q = q.Where(s => s.Id != cur); // "no other sensor has been down"
@@ -845,8 +846,11 @@ public sealed partial class RuleEvaluationEngine
         EvaluationContext ctx, DateTime cutoff, List<SensorCategory> categories, List<SensorType> types,
         List<EventNature> natures)
     {
+        // The triggering event is inside the window even when stored a moment after the evaluation
+        // instant, as a sensor reading's event is.
         var q = db.NormalizedEvents.AsNoTracking()
-            .Where(e => e.TenantId == ctx.TenantId && e.Timestamp >= cutoff && e.Timestamp <= ctx.UtcNow);
+            .Where(e => e.TenantId == ctx.TenantId && e.Timestamp >= cutoff
+                && (e.Timestamp <= ctx.UtcNow || e.Id == ctx.NormalizedEventId));
         var typeNames = EventNormalizationService.EventTypesFor(categories, types).ToList();
         if (typeNames.Count > 0)
         {
@@ -872,9 +876,9 @@ public sealed partial class RuleEvaluationEngine
         var cutoff = ctx.UtcNow.AddMinutes(-h.WithinMinutes);
 
         var q = HistoryQuery(db, ctx, cutoff, h.Categories, h.Types, h.Natures);
-        // The triggering event sits at the window's ceiling and must not answer its own question —
-        // so the very row under evaluation is left out.
-        if (ctx.NormalizedEventId is { } current) q = q.Where(e => e.Id != current);
+        // The triggering event sits at the window's ceiling and must not answer its own question of
+        // presence — so the very row under evaluation is left out. For absence it counts: it has just happened.
+        if (ctx.NormalizedEventId is { } current && !h.MustBeAbsent) q = q.Where(e => e.Id != current);
 
         var exists = await q.AnyAsync();
         return h.MustBeAbsent ? !exists : exists;
@@ -1136,7 +1140,8 @@ public sealed partial class RuleEvaluationEngine
         var cutoff = ctx.UtcNow.AddMinutes(-pl.OlderThanMinutes);
         var q = db.Persons.AsNoTracking().Where(p => p.TenantId == ctx.TenantId && p.LastSeen < cutoff);
         if (pl.PersonId is { } id) q = q.Where(p => p.Id == id);
-        else if (ctx.IsTick && ctx.PersonId is { } target) q = q.Where(p => p.Id == target);
+        // A tick is for one person: a condition naming another one does not hold for them.
+        if (ctx.IsTick && ctx.PersonId is { } target) q = q.Where(p => p.Id == target);
         // On events the reporting person has just been seen, so only other persons are checked.
         // This mirrors the offline-sensor check.
         if (ctx.PersonId is { } cur && !ctx.IsTick) q = q.Where(p => p.Id != cur);

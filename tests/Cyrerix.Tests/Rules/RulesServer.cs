@@ -29,6 +29,10 @@ public sealed class RulesServer : IAsyncLifetime
     public Place Timer { get; private set; } = null!;
     public Place Arming { get; private set; } = null!;
     public int ProfileId { get; private set; }
+    public Place Hall { get; private set; } = null!;
+    public Place Quiet { get; private set; } = null!;
+    public Place People { get; private set; } = null!;
+    public Person Alice { get; private set; } = null!;
 
     public ApplicationDbContext Db() => new(new DbContextOptionsBuilder<ApplicationDbContext>()
         .UseSqlite($"Data Source={Path.Combine(_dataDir, "cyrerix.db")};Pooling=False").Options);
@@ -69,6 +73,22 @@ public sealed class RulesServer : IAsyncLifetime
                 [Act(ActionType.ArmPlace, place)], [Act(ActionType.DisarmPlace, place)], sensor: 0));
             db.Add(NewRule(Arming, "Intruder", new LogicalGroup { Nodes = [new ProfileArmedCondition(), new ThresholdCondition { Operator = ComparisonOperator.Eq, Value = 1 }] },
                 [Act(ActionType.CreateIncident)], sensor: 1));
+
+            Hall = Seed(db, "Hall", new Sensor { Name = "Hall PIR", Type = SensorType.PirMotion,
+                MonitorUptime = true, UptimeThresholdMinutes = 1, Status = SensorStatus.Online, LastSeen = DateTime.UtcNow.AddMinutes(-10) },
+                new Sensor { Name = "Freezer", Type = SensorType.Temperature });
+            db.Add(Holds(NewRule(Hall, "Hall PIR offline", new SensorOfflineDurationCondition { SensorId = Hall.Sensors[0].Id, MinMinutes = 1 },
+                [Act(ActionType.CreateIncident), Act(ActionType.EmailNotification, new EmailActionConfig { To = ["hall@example.test"] })])));
+            Quiet = Seed(db, "Quiet", new Sensor { Name = "Door", Type = SensorType.DoorContact }, new Sensor { Name = "Freezer", Type = SensorType.Temperature });
+            var noDoor = new HistoryCondition { Types = [SensorType.DoorContact], MustBeAbsent = true, WithinMinutes = 2 };
+            db.Add(Holds(NewRule(Quiet, "No door event", noDoor, [Act(ActionType.CreateIncident)])));
+            db.Add(Holds(NewRule(Quiet, "No event of the door", noDoor, [Act(ActionType.CreateIncident)]), Quiet.Sensors[0].Id));
+            People = Seed(db, "People", new Sensor { Name = "Freezer", Type = SensorType.Temperature });
+            Alice = new Person { Name = "Alice", TenantId = People.TenantId, PulseEnabled = true, LastSeen = DateTime.UtcNow.AddMinutes(-10) };
+            db.AddRange(Alice, new Person { Name = "Bob", TenantId = People.TenantId, PulseEnabled = true });
+            db.SaveChanges();
+            db.Add(Holds(NewRule(People, "Alice not reporting", new PersonLastSeenCondition { PersonId = Alice.Id, OlderThanMinutes = 5 },
+                [Act(ActionType.CreateIncident)])));
             db.SaveChanges();
         }
         Server = await ServerProcess.StartAsync(_dataDir, new Dictionary<string, string>
@@ -100,6 +120,13 @@ public sealed class RulesServer : IAsyncLifetime
         rule.SetTriggerScope(scoped ? new TriggerScope { SensorIds = [place.Sensors[sensor].Id] } : null);
         rule.SetThenActions(then);
         rule.SetElseActions(@else);
+        return rule;
+    }
+
+    /// <summary>The rule started when its condition holds, as the editor stores that kind: the gate on, and the sensors picked, if any.</summary>
+    private static Rule Holds(Rule rule, params int[] sensorIds)
+    {
+        rule.SetTriggerScope(new TriggerScope { WhenConditionHolds = true, SensorIds = [.. sensorIds] });
         return rule;
     }
 
