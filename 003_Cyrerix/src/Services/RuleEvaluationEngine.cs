@@ -638,6 +638,8 @@ public sealed partial class RuleEvaluationEngine
     private async Task<bool> EvalSensorState(SensorStateCondition ss, EvaluationContext ctx, Data.ApplicationDbContext db)
     {
         var sensors = await ScopedSensorsAsync(db, ctx, ss.SensorId);
+        // A tick is for one sensor: a condition naming another one does not hold for it.
+        if (ctx.IsTick && ctx.SensorId is { } target) sensors = sensors.Where(s => s.Id == target).ToList();
         // The states Armed, Disarmed, InAlarm and Restored still go to MatchesStateAsync with no
         // sensors. Any other state is false when no sensor is in scope.
         if (sensors.Count == 0 && ss.State is not ("Armed" or "Disarmed" or "InAlarm" or "Restored"))
@@ -1075,7 +1077,8 @@ public sealed partial class RuleEvaluationEngine
     {
         var q = db.Persons.AsNoTracking().Where(p => p.TenantId == ctx.TenantId);
         if (ps.PersonId is { } id) q = q.Where(p => p.Id == id);
-        else if (ctx.IsTick && ctx.PersonId is { } target) q = q.Where(p => p.Id == target);
+        // A tick is for one person: a condition naming another one does not hold for them.
+        if (ctx.IsTick && ctx.PersonId is { } target) q = q.Where(p => p.Id == target);
         return ps.State switch
         {
             "Online" => await q.AnyAsync(p => p.Status == PersonStatus.Online),
