@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Cyrerix.Data;
 using Cyrerix.Models;
@@ -66,6 +67,30 @@ namespace Cyrerix.Services {
 			}
 
 			_log.LogInformation("Site {SiteId} deleted with {Count} sensor(s) by tenant {TenantId}", id, sensors.Count, tenantId);
+		}
+
+		/// <summary>
+		/// Deletes the account. An organisation whose last member it was goes with it: its places
+		/// as DeleteSiteAsync removes them (the model does not cascade from a place to its sensors),
+		/// its alarm panels, then the tenant row, which the model cascades to the rest.
+		/// </summary>
+		public async Task<IdentityResult> DeleteAccountAsync(ApplicationUser user, UserManager<ApplicationUser> userManager) {
+			using var db = await _dbFactory.CreateDbContextAsync();
+			var lastOf = await db.TenantUsers
+				.Where(tu => tu.UserId == user.Id && !db.TenantUsers.Any(o => o.TenantId == tu.TenantId && o.UserId != user.Id))
+				.Select(tu => tu.TenantId)
+				.ToListAsync();
+			var result = await userManager.DeleteAsync(user);
+			if (!result.Succeeded) return result;
+
+			foreach (var tenantId in lastOf) {
+				foreach (var siteId in await db.Sites.Where(s => s.TenantId == tenantId).Select(s => s.Id).ToListAsync())
+					await DeleteSiteAsync(siteId, tenantId);
+				await db.AlarmPanels.Where(p => p.TenantId == tenantId).ExecuteDeleteAsync();
+				await db.Tenants.Where(t => t.Id == tenantId).ExecuteDeleteAsync();
+				_log.LogInformation("Tenant {TenantId} deleted with the account of its last member {UserId}", tenantId, user.Id);
+			}
+			return result;
 		}
 	}
 }

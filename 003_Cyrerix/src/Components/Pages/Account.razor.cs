@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -33,6 +34,7 @@ public class MyAccount : ComponentBase, IDisposable
     [Inject] private UserManager<ApplicationUser>       UserManager        { get; set; } = null!;
     [Inject] private TenantClock                        Clock              { get; set; } = null!;
     [Inject] private AuthenticationStateProvider        AuthStateProvider  { get; set; } = null!;
+    [Inject] private IWebHostEnvironment                Env                { get; set; } = null!;
 
     private ApplicationUser? user;
     private List<SignInRecord> signInHistory = [];
@@ -714,10 +716,13 @@ public class MyAccount : ComponentBase, IDisposable
     {
         if (user == null) return;
         sending = true;
-        await Task.Delay(600);
-        devCode = DeletionCodeStore.GenerateCode(user.Id);
+        var code = DeletionCodeStore.GenerateCode(user.Id);
+        var mailed = await DeletionCodeStore.MailCodeAsync(user.Email, code);
+        // The code is shown on the page only in Development.
+        devCode = Env.IsDevelopment() ? code : "";
         sending = false;
-        deleteStep = 2;
+        if (mailed || devCode != "") deleteStep = 2;
+        else UiErrors.Error("The confirmation code could not be mailed. Please try again later.");
     }
 
     private async Task ConfirmDelete()
@@ -733,7 +738,7 @@ public class MyAccount : ComponentBase, IDisposable
             return;
         }
 
-        await UserManager.DeleteAsync(user);
+        await SensorDataService.DeleteAccountAsync(user, UserManager);
         // Only an HTTP response can clear the sign-in cookie, which this circuit has none of: the
         // shell's sign-out form is posted, and it lands on the sign-in page.
         await JS.InvokeVoidAsync("cyrerixUi.signOut");
