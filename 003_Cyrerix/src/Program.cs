@@ -66,8 +66,9 @@ var sqliteSettings = new SqliteConnectionSettings();
 void UseDatabase(DbContextOptionsBuilder options) => options.UseSqlite(connectionString).AddInterceptors(sqliteSettings);
 builder.Services.AddDbContextFactory<ApplicationDbContext>(UseDatabase);
 builder.Services.AddDbContext<ApplicationDbContext>(UseDatabase, ServiceLifetime.Scoped, ServiceLifetime.Singleton);
-// Data-protection keys live in the data directory, so backup and restore carry them.
-builder.Services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(DataPaths.DataDir, "keys")));
+// Data-protection keys live in the data directory, so backup and restore carry them. The fixed
+// application name keeps them readable when an update moves the content root (releases/<version>).
+builder.Services.AddDataProtection().SetApplicationName("Cyrerix").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(DataPaths.DataDir, "keys")));
 
 // The app's shell and sign-in: Blazor with interactive server rendering, Identity over the database.
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
@@ -320,7 +321,7 @@ if (app.Environment.IsDevelopment())
 
 app.MapGet("/health/live", () => Results.Text("Healthy"));
 app.MapHealthChecks("/health/ready", new HealthCheckOptions { Predicate = c => c.Tags.Contains("ready") });
-app.MapHealthChecks("/health");
+app.MapHealthChecks("/health", new HealthCheckOptions { ResponseWriter = HealthWatcher.WriteHealthAsync });
 app.MapGet("/status", (BridgeConnectionManager bridges) => Results.Json(new Dictionary<string, object>
 {
 	["version"] = AppInfo.Version,

@@ -1,4 +1,5 @@
 using System.Threading;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Hosting;
@@ -145,6 +146,20 @@ public sealed class HealthWatcher : BackgroundService
         }
 
         return (subject, body.ToString());
+    }
+
+    /// <summary>
+    /// The /health answer: the status word, and for a signed-in user each check with its status
+    /// and description below it.
+    /// </summary>
+    public static Task WriteHealthAsync(HttpContext context, HealthReport report)
+    {
+        var text = new System.Text.StringBuilder(report.Status.ToString());
+        if (context.User.Identity?.IsAuthenticated == true)
+            foreach (var (name, entry) in report.Entries)
+                text.Append($"\n{name}: {entry.Status} - {entry.Description ?? entry.Exception?.GetType().Name ?? "no description"}");
+        context.Response.ContentType = "text/plain";
+        return context.Response.WriteAsync(text.ToString());
     }
 
     /// <summary>
