@@ -72,7 +72,8 @@ namespace Cyrerix.Services {
 		/// <summary>
 		/// Deletes the account. An organisation whose last member it was goes with it: its places
 		/// as DeleteSiteAsync removes them (the model does not cascade from a place to its sensors),
-		/// its alarm panels, then the tenant row, which the model cascades to the rest.
+		/// its people's trackers (the model only unlinks them from a person), its alarm panels, then
+		/// the tenant row, which the model cascades to the rest.
 		/// </summary>
 		public async Task<IdentityResult> DeleteAccountAsync(ApplicationUser user, UserManager<ApplicationUser> userManager) {
 			using var db = await _dbFactory.CreateDbContextAsync();
@@ -86,6 +87,15 @@ namespace Cyrerix.Services {
 			foreach (var tenantId in lastOf) {
 				foreach (var siteId in await db.Sites.Where(s => s.TenantId == tenantId).Select(s => s.Id).ToListAsync())
 					await DeleteSiteAsync(siteId, tenantId);
+				var trackers = await db.Sensors.Where(s => s.Person!.TenantId == tenantId).Select(s => new { s.Id, s.Token }).ToListAsync();
+				var trackerIds = trackers.Select(t => t.Id).ToList();
+				await db.Incidents.Where(i => i.SensorId != null && trackerIds.Contains(i.SensorId!.Value))
+					.ExecuteUpdateAsync(s => s.SetProperty(i => i.SensorId, (int?)null));
+				await db.Sensors.Where(s => trackerIds.Contains(s.Id)).ExecuteDeleteAsync();
+				foreach (var t in trackers) {
+					_sensorCache.Invalidate(t.Id);
+					_tokenCache.Remove(t.Token);
+				}
 				await db.AlarmPanels.Where(p => p.TenantId == tenantId).ExecuteDeleteAsync();
 				await db.Tenants.Where(t => t.Id == tenantId).ExecuteDeleteAsync();
 				_log.LogInformation("Tenant {TenantId} deleted with the account of its last member {UserId}", tenantId, user.Id);

@@ -46,14 +46,15 @@ public sealed class AccountDeletionTests
         foreach (var (tenant, user) in new[] { (alone, leaver), (shared, leaver), (shared, stayer) })
             await host.AddAsync(new TenantUser { TenantId = tenant, UserId = user.Id, Role = TenantRole.Owner });
 
-        // The lone organisation has what points across its tables: a sensor of a place, a person, and an
-        // incident of a rule naming both.
+        // The lone organisation has what points across its tables: a sensor of a place, a person with her
+        // tracker (a sensor of no place), and an incident of a rule naming her and her tracker.
         var hall = await host.SensorAsync(alone, await host.Data.CreateSiteAsync(new Site { Name = "Home", TenantId = alone }), "Hall");
         var ann = await host.Data.CreatePersonAsync(new Person { Name = "Ann", TenantId = alone });
+        var tracker = await host.AddAsync(new Sensor { Name = "Ann", Type = SensorType.Temperature, PersonId = ann.Id });
         var rule = await host.Data.CreateRuleAsync(new Rule { TenantId = alone, Name = "R" });
         var incident = await host.IncidentAsync(alone, rule.Id, DateTime.UtcNow, IncidentSeverity.High, personId: ann.Id);
         await using (var db = host.Db())
-            await db.Incidents.Where(i => i.Id == incident.Id).ExecuteUpdateAsync(s => s.SetProperty(i => i.SensorId, hall.Id));
+            await db.Incidents.Where(i => i.Id == incident.Id).ExecuteUpdateAsync(s => s.SetProperty(i => i.SensorId, tracker.Id));
         var office = await host.SensorAsync(shared, await host.Data.CreateSiteAsync(new Site { Name = "Office", TenantId = shared }), "Door");
 
         await using (var db = host.Db())
@@ -61,8 +62,9 @@ public sealed class AccountDeletionTests
                    NullLogger<UserManager<ApplicationUser>>.Instance))
             Assert.True((await host.Data.DeleteAccountAsync(leaver, users)).Succeeded);
 
-        // The ingest lookup no longer finds the lone organisation's sensor token.
+        // The ingest lookup no longer finds the lone organisation's sensor tokens.
         Assert.Null(await host.Data.GetSensorByTokenAsync(hall.Token));
+        Assert.Null(await host.Data.GetSensorByTokenAsync(tracker.Token));
         Assert.NotNull(await host.Data.GetSensorByTokenAsync(office.Token));
         await using (var db = host.Db())
         {
