@@ -98,6 +98,7 @@ namespace Cyrerix.Services {
 				}
 				await db.AlarmPanels.Where(p => p.TenantId == tenantId).ExecuteDeleteAsync();
 				await db.Tenants.Where(t => t.Id == tenantId).ExecuteDeleteAsync();
+				await _ruleCache.ReloadTenantAsync(tenantId);
 				_log.LogInformation("Tenant {TenantId} deleted with the account of its last member {UserId}", tenantId, user.Id);
 			}
 			return result;
