@@ -13,10 +13,12 @@ public partial class AshLayer : IDisposable
     private readonly ILogger? _log;
 
     /// <summary>
-    /// Construct over the production SerialPort implementation.
+    /// Construct over the production SerialPort implementation, or over a TCP stream when the
+    /// name is <c>tcp:host:port</c>.
     /// </summary>
     public AshLayer(string portName, int baudRate = 115200, ILogger? logger = null)
-        : this(new SerialPortAdapter(portName, baudRate), logger) { }
+        : this(portName.StartsWith("tcp:", StringComparison.OrdinalIgnoreCase)
+            ? new TcpPortAdapter(portName) : new SerialPortAdapter(portName, baudRate), logger) { }
 
     private byte _frmNum;
     private volatile byte _ackNum;

@@ -512,7 +512,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
             Bitmask = EmberInitialSecurityBitmask.TrustCenterGlobalLinkKey
                     | EmberInitialSecurityBitmask.HavePreconfiguredKey
                     | EmberInitialSecurityBitmask.HaveNetworkKey,
-            PreconfiguredKey = new byte[16], // placeholder: preconfigured trust-center link key
+            PreconfiguredKey = "ZigBeeAlliance09"u8.ToArray(), // the Zigbee 3.0 global trust-centre link key
             NetworkKey = (byte[])_persistedNetworkKey.Clone(),
             NetworkKeySequenceNumber = 0,
         };
