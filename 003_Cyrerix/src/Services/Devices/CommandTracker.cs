@@ -243,7 +243,9 @@ public sealed class CommandTracker(
             await db.DeviceCommands
                     .Where(c => c.Id == t.CommandId)
                     .ExecuteUpdateAsync(s => s
-                        .SetProperty(c => c.Status, status)
+                        // An interim status never overwrites a verdict: an ack whose write lands
+                        // after the confirmation that finished the command leaves it confirmed.
+                        .SetProperty(c => c.Status, c => completed || c.CompletedAt == null ? status : c.Status)
                         .SetProperty(c => c.Error, c => error ?? c.Error)
                         .SetProperty(c => c.SentAt, c => sent && c.SentAt == null ? now : c.SentAt)
                         .SetProperty(c => c.CompletedAt, c => completed ? now : c.CompletedAt));
