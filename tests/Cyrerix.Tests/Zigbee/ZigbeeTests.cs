@@ -124,7 +124,7 @@ public sealed class ZigbeeTests(ZigbeeServer f) : IClassFixture<ZigbeeServer>
     }
 
     [Fact]
-    public async Task ADeviceJoinsAndItsReportsBecomeReadingsOfItsSensor()
+    public async Task ADeviceJoinsItsReportsBecomeReadingsAndItAcknowledgesItsOutputWithTheNewState()
     {
         int tenantId, siteId, coordinatorId;
         using (var db = f.Db())
@@ -149,9 +149,20 @@ public sealed class ZigbeeTests(ZigbeeServer f) : IClassFixture<ZigbeeServer>
         Assert.Equal((DeviceStatus.Discovered, "Stand-in plug"), (device.Status, device.Model));
 
         var sensors = await f.Get<ZigbeeDeviceService>().AdoptAsync(tenantId, device.Id, siteId, "Plug",
-            [new AdoptFeature(new ZigbeeFeature(1, ZigbeeFeatureKind.Temperature), SensorType.Temperature, "Plug temperature")]);
+        [
+            new AdoptFeature(new ZigbeeFeature(1, ZigbeeFeatureKind.Temperature), SensorType.Temperature, "Plug temperature"),
+            new AdoptFeature(new ZigbeeFeature(1, ZigbeeFeatureKind.OnOff), SensorType.Switch, "Plug switch"),
+        ]);
         var reading = await Eventually(() => Query(db => db.SensorReadings.FirstOrDefault(r => r.SensorId == sensors[0].Id)));
         Assert.InRange(reading.Value, 15, 30);
+
+        // Switching the output: the plug acknowledges it, and its report of the new state becomes the switch's value.
+        var entry = f.Get<SensorCache>().GetById(sensors[1].Id)!;
+        var result = await host.SendAsync(new OutboundCommand(Guid.NewGuid(), 0, entry, OutputCatalog.Resolve(SensorType.Switch, (string?)null)!,
+            OutputCommands.On, new CommandArgs(), DateTime.UtcNow.AddSeconds(30), device.Address, sensors[1].Feature, coordinatorId,
+            DeviceProtocol.Zigbee), CancellationToken.None);
+        Assert.Equal(TransportOutcome.Acknowledged, result.Outcome);
+        await Eventually(() => Query(db => db.Sensors.SingleOrDefault(s => s.Id == sensors[1].Id && s.CurrentValue == 1)));
     }
 
     private T? Query<T>(Func<ApplicationDbContext, T?> query)
