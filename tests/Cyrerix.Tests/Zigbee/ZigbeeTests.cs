@@ -96,9 +96,9 @@ public sealed class ZigbeeServer : IAsyncLifetime
 public sealed class ZigbeeTests(ZigbeeServer f) : IClassFixture<ZigbeeServer>
 {
     [Fact]
-    public async Task TheCoordinatorFormsItsNetworkOverTcpAndRestoresItOnTheNextStart()
+    public async Task TheCoordinatorFormsItsNetworkOverTcpAndKeepsItAcrossARestartAndALostLink()
     {
-        using var radio = new ZigbeeRadio(0, TimeSpan.FromSeconds(1));
+        var radio = new ZigbeeRadio(0, TimeSpan.FromSeconds(1));
         radio.Start();
         var port = $"tcp:127.0.0.1:{radio.Port}";
         var state = Path.Combine(Directory.CreateTempSubdirectory("cyrerix-zigbee-").FullName, "gateway.json");
@@ -119,7 +119,19 @@ public sealed class ZigbeeTests(ZigbeeServer f) : IClassFixture<ZigbeeServer>
             await c.StartAsync();
             var restored = await c.GetNetworkParametersAsync();
             Assert.Equal((formed.PanId, formed.RadioChannel), (restored.PanId, restored.RadioChannel));
+
+            // The radio goes away (its end of the stream closes) and another takes its place on the port:
+            // the coordinator reconnects and forms its network again with the same channel and PAN.
+            var up = new TaskCompletionSource();
+            c.StackStatusChanged += (_, e) => { if (e.Status == EmberStatus.NetworkIsUp) up.TrySetResult(); };
+            radio.Dispose();
+            radio = new ZigbeeRadio(int.Parse(port[(port.LastIndexOf(':') + 1)..]), TimeSpan.FromSeconds(1));
+            radio.Start();
+            await up.Task.WaitAsync(TimeSpan.FromSeconds(20));
+            var reformed = await c.GetNetworkParametersAsync();
+            Assert.Equal((formed.PanId, formed.RadioChannel), (reformed.PanId, reformed.RadioChannel));
         }
+        radio.Dispose();
         Directory.Delete(Path.GetDirectoryName(state)!, recursive: true);
     }
 
