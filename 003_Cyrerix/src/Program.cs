@@ -276,6 +276,8 @@ builder.Services.AddHostedService<DeviceRevertService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Cyrerix {Version} starting; data directory {DataDir}", AppInfo.Display, DataPaths.DataDir);
+// Before anything loads ONNX Runtime: a GPU build from Detection:NativeLibraryPath, if set.
+DetectionRuntime.ConfigureNativeLibrary(app.Configuration[$"{DetectionOptions.Section}:NativeLibraryPath"], app.Logger);
 
 using (var scope = app.Services.CreateScope())
 {

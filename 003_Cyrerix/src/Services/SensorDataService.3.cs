@@ -48,7 +48,7 @@ namespace Cyrerix.Services
             // The sensor is re-registered so its new token resolves from the caches.
             RegisterInCache(sensor, tenantId);
 
-            if (_bridges is null || sensor.Type != SensorType.Camera) return;
+            if (_bridges is null || sensor.Type != SensorType.LiveCamera) return;
             await _bridges.DisconnectEdgeAsync(oldToken, "The camera's token was replaced.");
             // The old token is pushed an empty URL and no interval, and the new token gets the
             // current config in the next call.

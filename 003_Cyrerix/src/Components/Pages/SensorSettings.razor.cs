@@ -269,7 +269,7 @@ public partial class SensorSettings : ComponentBase, IDisposable
         // Without a stored interval the default is 5 seconds, or the floor when that is higher,
         // such as a camera snapshotting every 10 seconds.
         detInterval = spec?.IntervalSeconds
-            ?? Math.Max(5, IntervalFloor(sensor.Type == SensorType.Camera));
+            ?? Math.Max(5, IntervalFloor(sensor.Type == SensorType.LiveCamera));
         // The spec keeps a fraction; the page shows whole percent. Example: 0.45 becomes 45.
         detMinScorePct = (int)Math.Round((spec?.MinScore ?? 0.5) * 100);
         detClearAfter = spec?.ClearAfterSeconds ?? 60;
@@ -304,7 +304,7 @@ public partial class SensorSettings : ComponentBase, IDisposable
         // A live frame is reachable although no still was archived, and a
         // camera without any picture says so instead of offering an empty
         // drawing surface.
-        bool isLive = sensor.Type == SensorType.Camera;
+        bool isLive = sensor.Type == SensorType.LiveCamera;
         bool hasLiveFrame = isLive && LatestSnapshots.Get(sensorId) != null;
         // A camera uses the cache-busting latest URL when a live frame or an archived still
         // exists; other sensors use the newest stored image by id. Null shows the no-picture
@@ -599,7 +599,7 @@ public partial class SensorSettings : ComponentBase, IDisposable
                 Regions = regions.Select(r =>
                     new DetectionRegion { Name = r.Name.Trim(), Points = r.Points.ToList() }).ToList(),
                 // Only a camera records clips.
-                Clip = sensor.Type != SensorType.Camera ? null : new ClipSpec
+                Clip = sensor.Type != SensorType.LiveCamera ? null : new ClipSpec
                 {
                     Enabled = detClipEnabled,
                     PreRollSeconds = detClipPre,
@@ -619,7 +619,7 @@ public partial class SensorSettings : ComponentBase, IDisposable
             sensor.DetectionJson = spec.ToJson();
             editRegions = regions;
             // A connected edge gets the camera's configuration again at once.
-            if (sensor.Type == SensorType.Camera)
+            if (sensor.Type == SensorType.LiveCamera)
             {
                 await BridgeManager.PushCameraConfigAsync(sensor.Token, sensor.RtspUrl ?? "", sensor.SnapshotIntervalSeconds);
             }
@@ -762,7 +762,7 @@ public partial class SensorSettings : ComponentBase, IDisposable
 
         // The RTSP URL and snapshot intervals are only meaningful for a camera
         // sensor — ignore the fields for every other type.
-        bool isCamera = sensor!.Type == SensorType.Camera;
+        bool isCamera = sensor!.Type == SensorType.LiveCamera;
         string? rtspUrl = null;
         int? intervalSecs = null;
         int? archiveSecs = null;

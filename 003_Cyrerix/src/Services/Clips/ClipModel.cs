@@ -48,7 +48,7 @@ public static class ClipPolicy
     {
         if (!options.Enabled) return null;
         if (payload.Kind != "detected") return null;
-        if (camera.Type != SensorType.Camera) return null;
+        if (camera.Type != SensorType.LiveCamera) return null;
 
         var spec = camera.Detection;
         if (spec == null || !spec.Enabled) return null;

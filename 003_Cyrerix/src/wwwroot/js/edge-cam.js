@@ -69,6 +69,8 @@
         url.protocol = url.protocol === 'https:' ? 'wss:' : 'ws:';
         p.url = url.href;
         players[videoId] = p;
+        // The muted attribute Blazor sets does not set the property, and Chromium refuses play() with sound.
+        video.muted = true;
         video.addEventListener('playing', function () {
             clearTimeout(p.noSignal);
             p.noSignal = null;
