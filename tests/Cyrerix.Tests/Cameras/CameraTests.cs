@@ -1,0 +1,228 @@
+using System.Net;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using Cyrerix.Data;
+using Cyrerix.Edge;
+using Cyrerix.Frontends;
+using Cyrerix.Models;
+using Cyrerix.Services;
+using Cyrerix.Tests.Account;
+using Cyrerix.Tests.Data;
+using Cyrerix.Tests.Server;
+using Microsoft.EntityFrameworkCore;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
+
+namespace Cyrerix.Tests.Cameras;
+
+/// <summary>
+/// One server on a data directory with the stand-in detection model in <c>models</c>, a signed-up owner,
+/// and on a place a Live Camera and a legacy camera set up with the settings page's own service calls.
+/// </summary>
+public sealed class CameraServer : IAsyncLifetime
+{
+    public const string RtspUrl = "rtsp://127.0.0.1:8554/gate";
+    private readonly DataServiceHost _host = new();
+    public ServerProcess Server { get; private set; } = null!;
+    public Browser Owner { get; private set; } = null!;
+    public Sensor Camera { get; private set; } = null!;
+    public Sensor Legacy { get; private set; } = null!;
+    public string Secret { get; private set; } = "";
+    public string LegacySecret { get; private set; } = "";
+
+    public string DataDir
+    {
+        get
+        {
+            using var db = _host.Db();
+            return Path.GetDirectoryName(db.Database.GetDbConnection().DataSource)!;
+        }
+    }
+
+    public async Task InitializeAsync()
+    {
+        var settings = new Dictionary<string, string> { ["Registration:InvitationKey"] = AccountServer.InvitationKey };
+        var models = Directory.CreateDirectory(Path.Combine(DataDir, "models")).FullName;
+        foreach (var file in new[] { "stub-detector.onnx", "stub-detector.json" })
+            File.Copy(Path.Combine(StubsDir(), "detection", file), Path.Combine(models, file));
+
+        // The owner signs up first: that makes the organisation the camera goes in.
+        Server = await ServerProcess.StartAsync(DataDir, settings);
+        using (var signUp = new Browser(Server.Url))
+            await signUp.SubmitAsync("/Account/Register", ("Email", "cam@example.com"), ("Password", "Passw0rd!-cam"),
+                ("ConfirmPassword", "Passw0rd!-cam"), ("InvitationKey", AccountServer.InvitationKey));
+        await Server.DisposeAsync();
+
+        int tenantId;
+        await using (var db = _host.Db()) tenantId = db.TenantUsers.Single().TenantId;
+        var site = await _host.AddAsync(new Site { TenantId = tenantId, Name = "Yard" });
+        // As the add dialog creates them, then as the settings page saves them (SaveGeneral, SaveDetection,
+        // GenerateEdgeSecret).
+        Camera = await _host.SensorAsync(tenantId, site, "Gate", SensorType.LiveCamera, "");
+        Legacy = await _host.SensorAsync(tenantId, site, "Old gate", SensorType.Camera, "");
+        Camera.RtspUrl = SensorDataService.NormalizeRtspUrl(RtspUrl);
+        Camera.SnapshotIntervalSeconds = 2;
+        await _host.Data.UpdateSensorAsync(Camera);
+        await _host.Data.UpdateDetectionSpecAsync(Camera.Id, tenantId, new DetectionSpec
+        {
+            Enabled = true, RunOn = DetectionRunOn.Server, IntervalSeconds = 1,
+            Groups = [DetectionGroup.People, DetectionGroup.Vehicles, DetectionGroup.Animals],
+            Clip = new ClipSpec { Enabled = true },
+        });
+        Secret = await _host.Data.RotateEdgeSecretAsync(Camera.Id, tenantId);
+        LegacySecret = await _host.Data.RotateEdgeSecretAsync(Legacy.Id, tenantId);
+
+        Server = await ServerProcess.StartAsync(DataDir, settings);
+        Owner = new Browser(Server.Url);
+        Assert.Equal("/", (await Owner.SubmitAsync("/Account/Login", ("Email", "cam@example.com"), ("Password", "Passw0rd!-cam"))).Location);
+    }
+
+    public static string StubsDir()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+            if (Directory.Exists(Path.Combine(dir.FullName, "stubs"))) return Path.Combine(dir.FullName, "stubs");
+        throw new DirectoryNotFoundException("No stubs folder above " + AppContext.BaseDirectory);
+    }
+
+    public ApplicationDbContext Db() => _host.Db();
+
+    /// <summary>Connects as a Cyrerix Edge does for a camera: its token in the path, its secret in X-Edge-Secret.</summary>
+    public async Task<ClientWebSocket> ConnectEdgeAsync(Guid token, string? secret)
+    {
+        var ws = new ClientWebSocket();
+        ws.Options.CollectHttpResponseDetails = true;
+        if (secret != null) ws.Options.SetRequestHeader(EdgeAuth.SecretHeader, secret);
+        await ws.ConnectAsync(new Uri(Server.Url.Replace("http:", "ws:") + "/edge/" + token), CancellationToken.None);
+        return ws;
+    }
+
+    public static async Task<JsonElement> ReceiveJsonAsync(WebSocket ws, string type)
+    {
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var buffer = new byte[64 * 1024];
+        while (true)
+        {
+            var text = new MemoryStream();
+            WebSocketReceiveResult r;
+            do
+            {
+                r = await ws.ReceiveAsync(buffer, cts.Token);
+                text.Write(buffer, 0, r.Count);
+            } while (!r.EndOfMessage);
+            if (r.MessageType != WebSocketMessageType.Text) continue;
+            var json = JsonDocument.Parse(text.ToArray()).RootElement;
+            if (json.GetProperty("type").GetString() == type) return json;
+        }
+    }
+
+    public async Task DisposeAsync()
+    {
+        Owner?.Dispose();
+        if (Server is not null) await Server.DisposeAsync();
+        _host.Dispose();
+    }
+}
+
+public sealed class CameraTests(CameraServer f) : IClassFixture<CameraServer>
+{
+    /// <summary>
+    /// The RTSP URL and snapshot interval saved for a Live Camera on its settings page reach the edge that
+    /// captures it, in the config the server sends when the edge connects with the camera's secret.
+    /// </summary>
+    [Fact]
+    public async Task ALiveCamerasSettingsReachTheEdgeThatCapturesIt()
+    {
+        using var edge = await f.ConnectEdgeAsync(f.Camera.Token, f.Secret);
+        var config = await CameraServer.ReceiveJsonAsync(edge, "config");
+        Assert.Equal(CameraServer.RtspUrl, config.GetProperty("rtspUrl").GetString());
+        Assert.Equal(2, config.GetProperty("snapshotIntervalSeconds").GetInt32());
+        // Detection runs on the server, as saved; clips are on, so the edge keeps a ring for them.
+        Assert.False(config.GetProperty("detection").GetProperty("enabled").GetBoolean());
+        Assert.Equal(JsonValueKind.Object, config.GetProperty("clips").ValueKind);
+        await edge.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
+    }
+
+    /// <summary>The edge's sign-in: its secret lets a Live Camera in; a wrong or missing one, or a legacy camera, is refused.</summary>
+    [Fact]
+    public async Task AnEdgeSignsInForALiveCameraWithItsSecretOnly()
+    {
+        async Task<HttpStatusCode> Refused(Guid token, string? secret)
+        {
+            using var ws = new ClientWebSocket();
+            ws.Options.CollectHttpResponseDetails = true;
+            if (secret != null) ws.Options.SetRequestHeader(EdgeAuth.SecretHeader, secret);
+            await Assert.ThrowsAsync<WebSocketException>(() =>
+                ws.ConnectAsync(new Uri(f.Server.Url.Replace("http:", "ws:") + "/edge/" + token), CancellationToken.None));
+            return ws.HttpStatusCode;
+        }
+
+        Assert.Equal(HttpStatusCode.Unauthorized, await Refused(f.Camera.Token, f.LegacySecret));
+        Assert.Equal(HttpStatusCode.Unauthorized, await Refused(f.Camera.Token, null));
+        Assert.Equal(HttpStatusCode.Forbidden, await Refused(f.Legacy.Token, f.LegacySecret));
+        Assert.Equal(HttpStatusCode.NotFound, await Refused(Guid.NewGuid(), f.Secret));
+    }
+
+    /// <summary>
+    /// A snapshot the edge sends is analysed on the server through the stand-in model: its coloured
+    /// quarters come back as boxes in analysed.json, and as an ObjectDetected event that carries them and
+    /// reserves a clip of the Live Camera.
+    /// </summary>
+    [Fact]
+    public async Task ASnapshotIsAnalysedThroughTheModelIntoBoxesAndAnEvent()
+    {
+        using var edge = await f.ConnectEdgeAsync(f.Camera.Token, f.Secret);
+        await CameraServer.ReceiveJsonAsync(edge, "config");
+        await edge.SendAsync(EdgeFraming.Frame(EdgeFrameFlags.Snapshot, Picture()), WebSocketMessageType.Binary, true, CancellationToken.None);
+
+        var detected = await EventuallyAsync(async () =>
+        {
+            await using var db = f.Db();
+            return await db.NormalizedEvents.FirstOrDefaultAsync(e => e.SensorId == f.Camera.Id && e.EventType == "ObjectDetected");
+        });
+        var payload = DetectionEventPayload.Parse(detected.RawPayload!)!;
+        Assert.Equal("stub-detector", payload.Model);
+        // The red cell of the model's 4×4 grid is a person, the four blue ones dogs; the grey rest finds nothing.
+        Assert.Equal([DetectionGroup.People, DetectionGroup.Animals], payload.Groups);
+        var person = Assert.Single(payload.Objects, o => o.Label == "person");
+        Assert.All(person.Box, v => Assert.InRange(v, 0, 0.25));
+        Assert.Equal(4, payload.Objects.Count(o => o.Label == "dog"));
+        Assert.Equal(5, payload.Objects.Count);
+        Assert.NotNull(detected.CameraClipId);
+
+        var analysed = await f.Owner.GetAsync($"/camera/{f.Camera.Id}/analysed.json");
+        Assert.Equal(HttpStatusCode.OK, analysed.Status);
+        Assert.Contains("\"person\"", analysed.Html);
+        await edge.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
+    }
+
+    /// <summary>A 256×256 JPEG: grey, with a red top-left sixteenth and a blue bottom-right quarter.</summary>
+    private static byte[] Picture()
+    {
+        using var image = new Image<Rgb24>(256, 256);
+        image.ProcessPixelRows(rows =>
+        {
+            for (var y = 0; y < 256; y++)
+            {
+                var row = rows.GetRowSpan(y);
+                for (var x = 0; x < 256; x++)
+                    row[x] = x < 64 && y < 64 ? new Rgb24(230, 20, 20)
+                        : x >= 128 && y >= 128 ? new Rgb24(20, 20, 230)
+                        : new Rgb24(128, 128, 128);
+            }
+        });
+        var jpeg = new MemoryStream();
+        image.SaveAsJpeg(jpeg);
+        return jpeg.ToArray();
+    }
+
+    private static async Task<T> EventuallyAsync<T>(Func<Task<T?>> probe) where T : class
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            if (await probe() is { } found) return found;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException("Nothing arrived in 20 s.");
+    }
+}
