@@ -65,7 +65,7 @@ public static class ClipUploadEndpoints
         }
         // Only a fresh claim with an upload attached proceeds; any other status means this clip
         // was not expected from this camera.
-        if (claim.Status != ClipUploadClaimStatus.Unknown || claim.Upload == null)
+        if (claim.Status != ClipUploadClaimStatus.Accepted || claim.Upload == null)
         {
             log.LogDebug(
                 "[Edge] {Token}: upload of clip {ClipId} refused: not expected",

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
@@ -28,6 +29,9 @@ public sealed class CameraServer : IAsyncLifetime
     public Browser Owner { get; private set; } = null!;
     public Sensor Camera { get; private set; } = null!;
     public Sensor Legacy { get; private set; } = null!;
+    /// <summary>A second Live Camera, whose edge records clips.</summary>
+    public Sensor Dock { get; private set; } = null!;
+    public string DockSecret { get; private set; } = "";
     public string Secret { get; private set; } = "";
     public string LegacySecret { get; private set; } = "";
 
@@ -59,18 +63,23 @@ public sealed class CameraServer : IAsyncLifetime
         var site = await _host.AddAsync(new Site { TenantId = tenantId, Name = "Yard" });
         // As the add dialog creates them, then as the settings page saves them (SaveGeneral, SaveDetection,
         // GenerateEdgeSecret).
-        Camera = await _host.SensorAsync(tenantId, site, "Gate", SensorType.LiveCamera, "");
-        Legacy = await _host.SensorAsync(tenantId, site, "Old gate", SensorType.Camera, "");
-        Camera.RtspUrl = SensorDataService.NormalizeRtspUrl(RtspUrl);
-        Camera.SnapshotIntervalSeconds = 2;
-        await _host.Data.UpdateSensorAsync(Camera);
-        await _host.Data.UpdateDetectionSpecAsync(Camera.Id, tenantId, new DetectionSpec
+        async Task<(Sensor, string)> LiveCameraAsync(string name)
         {
-            Enabled = true, RunOn = DetectionRunOn.Server, IntervalSeconds = 1,
-            Groups = [DetectionGroup.People, DetectionGroup.Vehicles, DetectionGroup.Animals],
-            Clip = new ClipSpec { Enabled = true },
-        });
-        Secret = await _host.Data.RotateEdgeSecretAsync(Camera.Id, tenantId);
+            var camera = await _host.SensorAsync(tenantId, site, name, SensorType.LiveCamera, "");
+            camera.RtspUrl = SensorDataService.NormalizeRtspUrl(RtspUrl);
+            camera.SnapshotIntervalSeconds = 2;
+            await _host.Data.UpdateSensorAsync(camera);
+            await _host.Data.UpdateDetectionSpecAsync(camera.Id, tenantId, new DetectionSpec
+            {
+                Enabled = true, RunOn = DetectionRunOn.Server, IntervalSeconds = 1,
+                Groups = [DetectionGroup.People, DetectionGroup.Vehicles, DetectionGroup.Animals],
+                Clip = new ClipSpec { Enabled = true },
+            });
+            return (camera, await _host.Data.RotateEdgeSecretAsync(camera.Id, tenantId));
+        }
+        (Camera, Secret) = await LiveCameraAsync("Gate");
+        (Dock, DockSecret) = await LiveCameraAsync("Dock");
+        Legacy = await _host.SensorAsync(tenantId, site, "Old gate", SensorType.Camera, "");
         LegacySecret = await _host.Data.RotateEdgeSecretAsync(Legacy.Id, tenantId);
 
         Server = await ServerProcess.StartAsync(DataDir, settings);
@@ -194,6 +203,56 @@ public sealed class CameraTests(CameraServer f) : IClassFixture<CameraServer>
         Assert.Equal(HttpStatusCode.OK, analysed.Status);
         Assert.Contains("\"person\"", analysed.Html);
         await edge.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
+    }
+
+    /// <summary>
+    /// A detection on a camera whose edge records clips asks the edge for one; the edge uploads it to
+    /// /edge/clip/{token}/{clipId}, and the server stores it as MP4 and serves it. The server converts the
+    /// clip with ffmpeg, and the clip is made with ffmpeg here: this test needs ffmpeg on PATH.
+    /// </summary>
+    [Fact]
+    public async Task AClipRecordedOnDetectionIsStoredAndServed()
+    {
+        using var edge = await f.ConnectEdgeAsync(f.Dock.Token, f.DockSecret);
+        await CameraServer.ReceiveJsonAsync(edge, "config");
+        var hello = JsonSerializer.SerializeToUtf8Bytes(new EdgeHello(AppInfo.Version, [EdgeCapabilityNames.Clips], AppInfo.EdgeProtocol));
+        await edge.SendAsync(hello, WebSocketMessageType.Text, true, CancellationToken.None);
+        await edge.SendAsync(EdgeFraming.Frame(EdgeFrameFlags.Snapshot, Picture()), WebSocketMessageType.Binary, true, CancellationToken.None);
+
+        var clipId = (await CameraServer.ReceiveJsonAsync(edge, "clip")).GetProperty("clipId").GetInt32();
+        using (var http = new HttpClient())
+        {
+            var upload = new HttpRequestMessage(HttpMethod.Post, $"{f.Server.Url}/edge/clip/{f.Dock.Token}/{clipId}")
+            {
+                Content = new ByteArrayContent(await TransportStreamAsync()),
+            };
+            upload.Content.Headers.ContentType = new("video/mp2t");
+            upload.Headers.Add(EdgeAuth.SecretHeader, f.DockSecret);
+            Assert.Equal(HttpStatusCode.NoContent, (await http.SendAsync(upload)).StatusCode);
+        }
+
+        var served = await EventuallyAsync(async () =>
+            await f.Owner.GetAsync($"/camera/clip/{clipId}") is { Status: HttpStatusCode.OK } page ? page : null);
+        Assert.Equal("ftyp", served.Html.Substring(4, 4));
+        await using var db = f.Db();
+        Assert.True(await db.NormalizedEvents.AnyAsync(e => e.SensorId == f.Dock.Id && e.EventType == "ObjectDetected" && e.CameraClipId == clipId));
+        await edge.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
+    }
+
+    /// <summary>Two seconds of H.264 test pattern in MPEG-TS, as an edge cuts from its ring.</summary>
+    private static async Task<byte[]> TransportStreamAsync()
+    {
+        var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in new[] { "-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=10", "-t", "2",
+                     "-c:v", "libx264", "-pix_fmt", "yuv420p", "-f", "mpegts", "pipe:1" })
+            psi.ArgumentList.Add(a);
+        using var ffmpeg = Process.Start(psi)!;
+        var ts = new MemoryStream();
+        var errors = ffmpeg.StandardError.ReadToEndAsync();
+        await ffmpeg.StandardOutput.BaseStream.CopyToAsync(ts);
+        await ffmpeg.WaitForExitAsync();
+        Assert.True(ffmpeg.ExitCode == 0, await errors);
+        return ts.ToArray();
     }
 
     /// <summary>A 256×256 JPEG: grey, with a red top-left sixteenth and a blue bottom-right quarter.</summary>
