@@ -80,6 +80,7 @@ public static class EdgeHost
         await using var app = builder.Build();
         if (insecure is not null) app.Logger.LogWarning("{Warning}", insecure);
         app.Logger.LogInformation("Cyrerix edge {Version} for {Server}; data directory {DataDir}", AppInfo.Display, cyrerixUrl, DataPaths.DataDir);
+        DetectionRuntime.ConfigureNativeLibrary(config[$"{DetectionOptions.Section}:NativeLibraryPath"], app.Logger);
 
         app.MapHealthChecks("/edge-health");
         // The names the updater reads: version and live_viewers (HttpHealthProbe), updateHint
