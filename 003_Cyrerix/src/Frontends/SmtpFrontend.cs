@@ -251,7 +251,7 @@ internal sealed class Store(IServiceScopeFactory scopes, ILogger log, IngestRate
                     // The parser is relied on to always set Value for the SensorReading kind. The
                     // null-forgiving access would throw otherwise, and that would be answered as a
                     // temporary failure below.
-                    await HandleSensorAsync(token, parsed.Value!.Value, parsed.ImageBytes, source, ingestion, from);
+                    await HandleSensorAsync(token, parsed.Value!.Value, parsed.ImageBytes, parsed.EventCode, parsed.Unit, source, ingestion, from);
                     break;
                 case ParsedPayloadKind.PersonEvent:
                     await HandlePersonAsync(token, parsed.EventType, parsed.Latitude, parsed.Longitude, parsed.DeviceInfo, parsed.ImageBytes, source, ingestion, from);
@@ -500,10 +500,10 @@ internal sealed class Store(IServiceScopeFactory scopes, ILogger log, IngestRate
     }
 
     private async Task HandleSensorAsync(
-        Guid token, double value, byte[]? imageBytes, IngestSource source,
+        Guid token, double value, byte[]? imageBytes, string? eventCode, string? unit, IngestSource source,
         EventIngestionService ingestion, string from)
     {
-        var result = await ingestion.IngestSensorAsync(token, value, source, imageBytes);
+        var result = await ingestion.IngestSensorAsync(token, value, source, imageBytes, eventCode, unit);
 
         if (result is null)
             log.LogWarning("SMTP/sensor: unknown token from '{From}'", from);

@@ -175,12 +175,17 @@ public sealed class IngestTests(IngestServer f) : IClassFixture<IngestServer>
         using var smtp = new SmtpClient();
         await smtp.ConnectAsync("127.0.0.1", f.SmtpPort, SecureSocketOptions.None);
         await smtp.SendAsync(Mail(f.Mail.Token, new TextPart("plain") { Text = "18.75" }));
+        // JSON keeps its unit and event code, as over HTTP and MQTT.
+        await smtp.SendAsync(Mail(f.Mail.Token, new TextPart("plain") { Text = "{\"value\":-30,\"unit\":\"F\",\"eventCode\":\"LowTemp\"}" }));
         await smtp.SendAsync(Mail(f.Camera.Token, withImage.ToMessageBody()));
         var refused = await Assert.ThrowsAsync<SmtpCommandException>(() => smtp.SendAsync(Mail(Guid.NewGuid(), new TextPart("plain") { Text = "1" })));
         Assert.Equal(SmtpErrorCode.RecipientNotAccepted, refused.ErrorCode);
         await smtp.DisconnectAsync(true);
 
-        Assert.Equal(18.75, (await Eventually(db => db.SensorReadings.FirstOrDefault(r => r.SensorId == f.Mail.Id))).Value);
+        await Eventually(db => db.SensorReadings.FirstOrDefault(r => r.SensorId == f.Mail.Id && r.Value == 18.75));
+        var json = await Eventually(db => db.SensorReadings.FirstOrDefault(r => r.SensorId == f.Mail.Id && r.Value == -30));
+        Assert.Equal("F", json.Unit);
+        await Eventually(db => db.NormalizedEvents.FirstOrDefault(e => e.SensorReadingId == json.Id && e.EventType == "LowTemp"));
         await Eventually(db => db.NormalizedEvents.FirstOrDefault(e => e.SensorId == f.Camera.Id && e.CameraImageId != null && e.Protocol == "SMTP"));
     }
 
