@@ -12,7 +12,8 @@ namespace Cyrerix.Services;
 /// second and once more when the host stops. Each stream holds at most <see cref="Capacity"/>
 /// rows; beyond that new rows are dropped and counted. Sensor updates coalesce per sensor, the
 /// latest wins. A failed flush puts its rows back for the next one; a row the database refuses
-/// (a constraint) is dropped and counted so it cannot block the rows behind it.
+/// (a constraint) is dropped and counted so it cannot block the rows behind it. Each sensor
+/// written is announced, so live pages re-read its new value and status.
 /// </summary>
 public sealed class WriteBuffer : BackgroundService
 {
@@ -30,6 +31,8 @@ public sealed class WriteBuffer : BackgroundService
     private readonly IDbContextFactory<ApplicationDbContext> _dbFactory;
     private readonly ILogger<WriteBuffer> _log;
     private readonly ServiceLiveness? _liveness;
+    private readonly SensorCache? _cache;
+    private readonly SensorUpdateService? _updates;
 
     private readonly Lock _lock = new();
     private List<RawRequest> _raw = new();
@@ -43,11 +46,13 @@ public sealed class WriteBuffer : BackgroundService
     private long _lastDropTicks;
 
     public WriteBuffer(IDbContextFactory<ApplicationDbContext> dbFactory, ILogger<WriteBuffer> log,
-        ServiceLiveness? liveness = null)
+        ServiceLiveness? liveness = null, SensorCache? cache = null, SensorUpdateService? updates = null)
     {
         _dbFactory = dbFactory;
         _log = log;
         _liveness = liveness;
+        _cache = cache;
+        _updates = updates;
     }
 
     /// <summary>Rows waiting, per stream.</summary>
@@ -233,6 +238,8 @@ public sealed class WriteBuffer : BackgroundService
                     .SetProperty(x => x.CurrentValue, u.CurrentValue)
                     .SetProperty(x => x.LastSeen, u.LastSeen), ct);
             sensors.Remove(sensorId);
+            if (_updates is not null && _cache?.GetById(sensorId) is { } cached)
+                await _updates.NotifyAsync(cached.TenantId, sensorId);
         }
     }
 

@@ -21,6 +21,7 @@ public sealed class DataServiceHost : IDisposable
     private readonly ServiceProvider _services;
 
     public SensorDataService Data { get; }
+    public IServiceProvider Services => _services;
 
     public DataServiceHost()
     {
@@ -45,6 +46,9 @@ public sealed class DataServiceHost : IDisposable
         services.AddSingleton<IncidentUpdateService>();
         services.AddSingleton<WriteBuffer>();
         services.AddSingleton<RuleCache>();
+        services.AddSingleton<SensorUpdateService>();
+        services.AddSingleton<PersonUpdateService>();
+        services.AddSingleton<HeartbeatService>();
         _services = services.BuildServiceProvider();
 
         using (var scope = _services.CreateScope())

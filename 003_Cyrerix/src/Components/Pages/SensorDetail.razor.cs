@@ -561,8 +561,7 @@ public class SensorDetail : ComponentBase, IDisposable
         // Removed again in Dispose, or the services keep this page alive after navigation.
         UpdateService.SensorUpdated += OnUpdate;
         ReconnectNotifier.OnReconnected += Reload;
-        // The sensor's value and status are written a moment after its update is announced, and
-        // "last seen" ages without one, so a tick every 30 seconds asks for a refresh as well.
+        // "Last seen" ages without an update, so a tick every 30 seconds asks for a refresh as well.
         _tick = new Timer(_ => _live?.Request(), null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
 
         await LoadAll();
