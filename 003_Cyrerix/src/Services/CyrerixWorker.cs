@@ -102,9 +102,8 @@ public class CyrerixWorker : BackgroundService
 
             foreach (var s in markedOffline)
             {
-                // Sensors whose site is missing or has no UserId are still marked Down but raise
-                // no notification.
-                if (s.Site?.UserId != null)
+                // Sensors whose site is missing are still marked Down but raise no notification.
+                if (s.Site != null)
                     await updateService.NotifyAsync(s.Site.TenantId, s.Id);
             }
         }
@@ -212,7 +211,7 @@ public class CyrerixWorker : BackgroundService
 
             foreach (var s in stale)
             {
-                if (s.Site?.UserId != null)
+                if (s.Site != null)
                     await updateService.NotifyAsync(s.Site.TenantId, s.Id);
             }
         }

@@ -43,4 +43,22 @@ public sealed class LiveTests : IDisposable
         Assert.Equal((tenant, probe.Id, 21.5, SensorStatus.Online), await NextAsync());
         await buffer.StopAsync(CancellationToken.None);
     }
+
+    [Fact]
+    public async Task TheWorkerAnnouncesTheSensorsItTurnsOfflineOrUnknown()
+    {
+        var tenant = (await _host.AddAsync(new Tenant { Name = "A" })).Id;
+        var site = await _host.Data.CreateSiteAsync(new Site { Name = "Depot", TenantId = tenant });
+        var silent = DateTime.UtcNow.AddMinutes(-10);
+        var gateway = await _host.AddAsync(new Sensor { Name = "Gateway", SiteId = site.Id, MonitorUptime = true,
+            UptimeThresholdMinutes = 2, Status = SensorStatus.Online, LastSeen = silent });
+        var probe = await _host.AddAsync(new Sensor { Name = "Probe", SiteId = site.Id, Status = SensorStatus.Online, LastSeen = silent });
+
+        var worker = ActivatorUtilities.CreateInstance<CyrerixWorker>(_host.Services);
+        await worker.StartAsync(CancellationToken.None);
+        var seen = new[] { await NextAsync(), await NextAsync() };
+        await worker.StopAsync(CancellationToken.None);
+        Assert.Equal([(tenant, gateway.Id, null, SensorStatus.Offline), (tenant, probe.Id, null, SensorStatus.Unknown)],
+            seen.OrderBy(s => s.SensorId));
+    }
 }
