@@ -154,7 +154,8 @@ public partial class SensorDataService
         var counts      = OnWorkerAsync(async db => (
             Sites:   await db.Sites.CountAsync(s => s.TenantId == tenantId),
             Sensors: await db.Sensors.CountAsync(s => s.Site.TenantId == tenantId),
-            Persons: await db.Persons.CountAsync(p => p.TenantId == tenantId)));
+            Persons: await db.Persons.CountAsync(p => p.TenantId == tenantId),
+            Pulse:   await db.Persons.CountAsync(p => p.TenantId == tenantId && p.PulseEnabled)));
         // Timestamps are compared and bucketed as text, so the first ten characters must be a
         // yyyy-MM-dd date for the day grouping to work.
         var sensorDays   = OnWorkerAsync(db => db.Database.SqlQueryRaw<DayCountRow>(
@@ -173,7 +174,7 @@ GROUP BY SUBSTR(e.Timestamp, 1, 10)", tenantId, from).ToListAsync());
         // Each query runs through OnWorkerAsync with its own context argument, so the three can
         // run at once.
         await Task.WhenAll(counts, sensorDays, personDays);
-        var (siteCount, sensorCount, personCount) = counts.Result;
+        var (siteCount, sensorCount, personCount, pulseCount) = counts.Result;
         var sensorDayRows = sensorDays.Result;
         var personDayRows = personDays.Result;
 
@@ -193,7 +194,7 @@ GROUP BY SUBSTR(e.Timestamp, 1, 10)", tenantId, from).ToListAsync());
             .Select(d => (d, combined.GetValueOrDefault(d)))
             .ToList();
 
-        return new UsageStats(siteCount, sensorCount, personCount, personCount, eventsPerDay);
+        return new UsageStats(siteCount, sensorCount, personCount, pulseCount, eventsPerDay);
     }
 
     private static readonly Regex AccountCodePattern = new("^[0-9A-F]{1,16}$", RegexOptions.Compiled);

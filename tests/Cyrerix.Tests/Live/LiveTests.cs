@@ -61,4 +61,16 @@ public sealed class LiveTests : IDisposable
         Assert.Equal([(tenant, gateway.Id, null, SensorStatus.Offline), (tenant, probe.Id, null, SensorStatus.Unknown)],
             seen.OrderBy(s => s.SensorId));
     }
+
+    [Fact]
+    public async Task UsageCountsThePeopleWithPulseAsPulseUsers()
+    {
+        var (a, b) = await _host.TwoTenantsAsync();
+        await _host.Data.CreatePersonAsync(new Person { Name = "Ann", TenantId = a, PulseEnabled = true });
+        await _host.Data.CreatePersonAsync(new Person { Name = "Bob", TenantId = a });
+        await _host.Data.CreatePersonAsync(new Person { Name = "Cat", TenantId = b, PulseEnabled = true });
+
+        var usage = await _host.Data.GetUsageStatsAsync(a);
+        Assert.Equal((2, 1), (usage.PersonCount, usage.PulseActivations));
+    }
 }
