@@ -66,8 +66,9 @@ var sqliteSettings = new SqliteConnectionSettings();
 void UseDatabase(DbContextOptionsBuilder options) => options.UseSqlite(connectionString).AddInterceptors(sqliteSettings);
 builder.Services.AddDbContextFactory<ApplicationDbContext>(UseDatabase);
 builder.Services.AddDbContext<ApplicationDbContext>(UseDatabase, ServiceLifetime.Scoped, ServiceLifetime.Singleton);
-// Data-protection keys live in the data directory, so backup and restore carry them.
-builder.Services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(DataPaths.DataDir, "keys")));
+// Data-protection keys live in the data directory, so backup and restore carry them. The application name is
+// fixed: the default is the content root, a release's own folder, so each update would sign everyone out.
+builder.Services.AddDataProtection().SetApplicationName("Cyrerix").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(DataPaths.DataDir, "keys")));
 
 // The app's shell and sign-in: Blazor with interactive server rendering, Identity over the database.
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
