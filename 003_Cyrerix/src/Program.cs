@@ -124,7 +124,8 @@ builder.Services.AddSingleton(new Fido2(new Fido2Configuration
 }));
 builder.Services.AddSingleton<WebAuthnChallengeStore>();
 builder.Services.AddSingleton<SmtpMailer>();
-builder.Services.AddSingleton<IEmailSender<ApplicationUser>, SmtpEmailSender>();
+builder.Services.AddSingleton<SmtpEmailSender>();
+builder.Services.AddSingleton<IEmailSender<ApplicationUser>>(sp => sp.GetRequiredService<SmtpEmailSender>());
 builder.Services.AddSingleton<RegistrationPolicy>();
 builder.Services.AddSingleton<BotTrap>();
 builder.Services.AddSingleton<RecoveryCodeTempStore>();

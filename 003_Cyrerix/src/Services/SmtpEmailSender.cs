@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Cyrerix.Services;
 
-internal sealed class SmtpEmailSender : IEmailSender<ApplicationUser>
+public sealed class SmtpEmailSender : IEmailSender<ApplicationUser>
 {
     public SmtpEmailSender(SmtpMailer mailer, ILogger<SmtpEmailSender> log)
     {
@@ -29,7 +29,14 @@ internal sealed class SmtpEmailSender : IEmailSender<ApplicationUser>
             "<p style=\"margin:0 0 8px 0;\">Use the code below to reset your password:</p>"
             + $"<p style=\"margin:0;font-size:24px;font-weight:700;letter-spacing:4px;color:#FFFFFF;\">{WebUtility.HtmlEncode(resetCode)}</p>");
 
-    private async Task SendAsync(string to, string subject, string heading, string bodyHtml,
+    /// <summary>The code that confirms an account deletion; false when no mail is configured or the address is invalid.</summary>
+    public Task<bool> SendAccountDeletionCodeAsync(string email, string code)
+        => SendAsync(email, "[Cyrerix] Account deletion code", "Account deletion code",
+            "<p style=\"margin:0 0 8px 0;\">Use the code below to confirm deleting your Cyrerix account. It expires in 10 minutes.</p>"
+            + $"<p style=\"margin:0 0 16px 0;font-size:24px;font-weight:700;letter-spacing:4px;color:#FFFFFF;\">{WebUtility.HtmlEncode(code)}</p>"
+            + "<p style=\"margin:0;\">If you did not ask to delete your account, ignore this email and change your password.</p>");
+
+    private async Task<bool> SendAsync(string to, string subject, string heading, string bodyHtml,
         string? buttonText = null, string? buttonUrl = null)
     {
         // When mail is disabled the send is logged and skipped without throwing, so account flows
@@ -38,7 +45,7 @@ internal sealed class SmtpEmailSender : IEmailSender<ApplicationUser>
         {
             _log.LogWarning("SmtpEmailSender: SMTP is not configured — not sending {Subject} to {To}. "
                          + "Set Notifications:Smtp:Host.", subject, to);
-            return;
+            return false;
         }
 
         // Build returns null only when no address is valid. A single recipient that fails to parse
@@ -47,7 +54,7 @@ internal sealed class SmtpEmailSender : IEmailSender<ApplicationUser>
         if (message == null)
         {
             _log.LogWarning("SmtpEmailSender: invalid recipient address for {Subject}", subject);
-            return;
+            return false;
         }
 
         try
@@ -56,6 +63,7 @@ internal sealed class SmtpEmailSender : IEmailSender<ApplicationUser>
             // InvalidOperationException. They are logged and rethrown like send failures.
             await _mailer.SendAsync(message);
             _log.LogInformation("SmtpEmailSender: sent {Subject} to {To}", subject, to);
+            return true;
         }
         catch (Exception ex)
         {

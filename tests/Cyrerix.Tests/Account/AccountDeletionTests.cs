@@ -24,7 +24,7 @@ public sealed class AccountDeletionTests
     public async Task TheDeletionCodeIsMailedAndTheMailedCodeConfirms()
     {
         using var sink = new SmtpSink();
-        var store = new DeletionCodeStore(Mailer("127.0.0.1", sink.Port), NullLogger<DeletionCodeStore>.Instance);
+        var store = new DeletionCodeStore(new SmtpEmailSender(Mailer("127.0.0.1", sink.Port), NullLogger<SmtpEmailSender>.Instance));
         Assert.True(await store.MailCodeAsync("leaver@example.com", store.GenerateCode("leaver")));
 
         var mail = await sink.NextToAsync("leaver@example.com");
@@ -32,7 +32,7 @@ public sealed class AccountDeletionTests
         Assert.True(store.ValidateCode("leaver", mailed));
 
         // With no mail relay the code cannot reach the user, and the page is told so.
-        var unmailed = new DeletionCodeStore(Mailer(null), NullLogger<DeletionCodeStore>.Instance);
+        var unmailed = new DeletionCodeStore(new SmtpEmailSender(Mailer(null), NullLogger<SmtpEmailSender>.Instance));
         Assert.False(await unmailed.MailCodeAsync("leaver@example.com", unmailed.GenerateCode("leaver")));
     }
 
