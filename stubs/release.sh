@@ -10,10 +10,12 @@
 #       Packs the built folder (the one holding the Cyrerix binary) as <site>/releases/cyrerix-<rid>-<version>.tar.gz
 #       and writes <site>/channels/cyrerix-<channel>.json (channel default: stable) with its .sig: the ECDSA
 #       SHA-256 signature (DER, base64) of the manifest's exact bytes, as ManifestVerifier checks it.
-#       The levels come from the binary's --version-json; the version is the one given.
+#       The levels come from the binary's --version-json; the version is the one given. The archive's url is absolute,
+#       at the address the site is served from: $CYRERIX_RELEASE_URL, default http://127.0.0.1:8000.
 set -euo pipefail
 
 key=${CYRERIX_SIGNING_KEY:-$HOME/.cyrerix-release/signing.key}
+site_url=${CYRERIX_RELEASE_URL:-http://127.0.0.1:8000}
 repo=$(cd "$(dirname "$0")/.." && pwd)
 public="$repo/003_Cyrerix/src/deploy/keys/local.pem"
 
@@ -62,7 +64,7 @@ publish)
   "yanked": false,
   "notes": null,
   "artifacts": {
-    "$rid": { "url": "../releases/$archive", "sha256": "$sha", "size": $size }
+    "$rid": { "url": "${site_url%/}/releases/$archive", "sha256": "$sha", "size": $size }
   }
 }
 EOF

@@ -4,8 +4,12 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Cyrerix.Data;
+using Cyrerix.Models;
 using Cyrerix.Tests.Server;
 using Cyrerix.Updater;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Cyrerix.Tests.Updates;
@@ -126,8 +130,48 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal(UpdaterState.Blocked, _files.ReadStatus()!.State);
     }
 
-    /// <summary>What stubs/release.sh publishes: the archive, the manifest and its signature.</summary>
-    private void Publish(string version, string binary)
+    [Fact]
+    public async Task An_edge_with_its_token_and_secret_gets_the_installed_release_archive_verified()
+    {
+        // The server and the edge verify against the key built into them: stubs/release.sh key's, which signs here.
+        using var releaseKey = ECDsa.Create();
+        releaseKey.ImportFromPem(File.ReadAllText(Environment.GetEnvironmentVariable("CYRERIX_SIGNING_KEY")
+            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cyrerix-release", "signing.key")));
+        Publish("0.1.1", binary: "0.1.1", releaseKey, _url);
+        var dataDir = Path.Combine(_dir, "server");
+        new UpdateFiles(dataDir).WriteInstalledManifest(File.ReadAllBytes(Manifest), File.ReadAllBytes(Manifest + ".sig"));
+
+        // The camera is in the database before the start: the server caches the sensors as it starts.
+        using (var preflight = ServerProcess.Run(dataDir, null, "--preflight"))
+        {
+            await preflight.StandardOutput.ReadToEndAsync();
+            await preflight.WaitForExitAsync();
+        }
+        const string secret = "edge-update-secret";
+        var camera = new Sensor { Name = "Cam", Type = SensorType.LiveCamera,
+            EdgeSecretHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(secret))) };
+        using (var db = new ApplicationDbContext(new DbContextOptionsBuilder<ApplicationDbContext>()
+                   .UseSqlite($"Data Source={Path.Combine(dataDir, "cyrerix.db")};Pooling=False").Options))
+        {
+            db.Sites.Add(new Site { Name = "Site", Tenant = new Tenant { Name = "Cams" }, Sensors = [camera] });
+            db.SaveChanges();
+        }
+        await using var server = await ServerProcess.StartAsync(dataDir);
+
+        // As the edge's updater asks: the manifest, checked against its own keys, then the archive, checked against it.
+        var edge = new ServerReleaseSource(new HttpClient(ServerReleaseSource.CreateHandler()), server.Url, camera.Token, secret);
+        var (raw, signature) = (await edge.GetManifestAsync(default))!.Value;
+        var manifest = new ManifestVerifier(ManifestVerifier.EmbeddedKeys()).Verify(raw, signature, false).Manifest;
+        var archive = Path.Combine(_dir, "edge", "archive.tar.gz");
+        await edge.DownloadAsync(manifest, UpdateRunner.CurrentRid, archive, default);
+
+        ManifestVerifier.VerifyArtifact(archive, manifest.Artifacts[UpdateRunner.CurrentRid]);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Site, "releases", "cyrerix-0.1.1.tar.gz")), File.ReadAllBytes(archive));
+    }
+
+    /// <summary>What stubs/release.sh publishes: the archive, the manifest (the archive's url relative, or under
+    /// <paramref name="siteUrl"/>) and its signature (by <paramref name="key"/>, else this test's key).</summary>
+    private void Publish(string version, string binary, ECDsa? key = null, string? siteUrl = null)
     {
         var build = Path.Combine(_dir, "build-" + version);
         Directory.CreateDirectory(build);
@@ -139,12 +183,12 @@ public sealed class UpdateTests : IDisposable
 
         var now = DateTimeOffset.UtcNow;
         var manifest = new ReleaseManifest("stable", version, now, now.AddDays(1), "0.0.0", 11, 1, 3, 2, new ReleaseMigration(), false, null,
-            new() { [UpdateRunner.CurrentRid] = new ReleaseArtifact($"../releases/cyrerix-{version}.tar.gz",
+            new() { [UpdateRunner.CurrentRid] = new ReleaseArtifact($"{siteUrl ?? "../"}releases/cyrerix-{version}.tar.gz",
                 Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(archive))), new FileInfo(archive).Length) });
         var bytes = JsonSerializer.SerializeToUtf8Bytes(manifest, ReleaseManifest.Json);
         Directory.CreateDirectory(Path.GetDirectoryName(Manifest)!);
         File.WriteAllBytes(Manifest, bytes);
-        File.WriteAllText(Manifest + ".sig", Convert.ToBase64String(_key.SignData(bytes, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)));
+        File.WriteAllText(Manifest + ".sig", Convert.ToBase64String((key ?? _key).SignData(bytes, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)));
     }
 
     /// <summary>The site's files, and the running release's /health/ready and /status.</summary>
@@ -185,6 +229,7 @@ public sealed class UpdateTests : IDisposable
     {
         _http.Close();
         _key.Dispose();
+        SqliteConnection.ClearAllPools();
         Directory.Delete(_dir, recursive: true);
     }
 }

@@ -159,6 +159,8 @@ public sealed class ZigbeeTests(ZigbeeServer f) : IClassFixture<ZigbeeServer>
         Assert.Null(await host.PermitJoinAsync(coordinatorId, tenantId, 60));
         var device = await Eventually(() => Query(db => db.Devices.SingleOrDefault(d => d.CoordinatorId == coordinatorId && d.InterviewJson != null)));
         Assert.Equal((DeviceStatus.Discovered, "Stand-in plug"), (device.Status, device.Model));
+        // The adopt dialog offers each type a function can be bound as once.
+        Assert.All(ZigbeeDeviceService.Suggestions(device), s => Assert.Equal(s.Alternatives.Distinct(), s.Alternatives));
 
         var sensors = await f.Get<ZigbeeDeviceService>().AdoptAsync(tenantId, device.Id, siteId, "Plug",
         [

@@ -119,7 +119,7 @@ public static class ZigbeeFeatures
                         ZigbeeFeatureKind.OnOff,
                         SensorType.Switch,
                         endpoints > 1 ? "relay" : "switch",
-                        [SensorType.Switch, SensorType.Switch, SensorType.MomentaryRelay, SensorType.GarageDoor]);
+                        [SensorType.Switch, SensorType.MomentaryRelay, SensorType.GarageDoor]);
                 }
             }
 
