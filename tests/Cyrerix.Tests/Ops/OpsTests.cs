@@ -142,9 +142,14 @@ public sealed class OpsTests : IDisposable
             }
             Assert.True(connected is not null, $"The edge did not report the relay connected.\nEdge:\n{log}\nServer:\n{server.Log}");
             Assert.Equal(relay.Token.ToString()[..8], connected.Value.GetProperty("token").GetString());
-            // The server's side of the link: the hello was accepted and the relay seen.
-            using var db = OpenDatabase();
-            Assert.NotNull(db.Coordinators.Single(c => c.Id == relay.Id).LastSeen);
+            // The server's side of the link: the hello was accepted and the relay seen (recorded just after the edge hears back).
+            DateTime? lastSeen = null;
+            for (var i = 0; i < 50 && lastSeen is null; i++, await Task.Delay(100))
+            {
+                using var db = OpenDatabase();
+                lastSeen = db.Coordinators.Single(c => c.Id == relay.Id).LastSeen;
+            }
+            Assert.NotNull(lastSeen);
         }
         finally
         {
