@@ -30,7 +30,7 @@ public sealed class OpsTests : IDisposable
         .UseSqlite($"Data Source={Path.Combine(_dataDir, "cyrerix.db")};Pooling=False").Options);
 
     /// <summary>Runs one command-line mode to its end: its exit code and everything it printed.</summary>
-    private static async Task<(int Code, string Output)> RunAsync(string dataDir, params string[] args)
+    internal static async Task<(int Code, string Output)> RunAsync(string dataDir, params string[] args)
     {
         using var p = ServerProcess.Run(dataDir, null, args);
         var stdout = p.StandardOutput.ReadToEndAsync();
@@ -41,7 +41,7 @@ public sealed class OpsTests : IDisposable
     }
 
     /// <summary>The stored form of an edge secret: the uppercase hex SHA-256 the server compares against.</summary>
-    private static string Hash(string secret) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(secret)));
+    internal static string Hash(string secret) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(secret)));
 
     private List<string> KeyFiles() => Directory.EnumerateFiles(Path.Combine(_dataDir, BackupSet.KeysFolder))
         .Select(Path.GetFileName).OfType<string>().Order().ToList();

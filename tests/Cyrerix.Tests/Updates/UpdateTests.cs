@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using Cyrerix.Data;
 using Cyrerix.Models;
+using Cyrerix.Tests.Ops;
 using Cyrerix.Tests.Server;
 using Cyrerix.Updater;
 using Microsoft.Data.Sqlite;
@@ -142,14 +143,9 @@ public sealed class UpdateTests : IDisposable
         new UpdateFiles(dataDir).WriteInstalledManifest(File.ReadAllBytes(Manifest), File.ReadAllBytes(Manifest + ".sig"));
 
         // The camera is in the database before the start: the server caches the sensors as it starts.
-        using (var preflight = ServerProcess.Run(dataDir, null, "--preflight"))
-        {
-            await preflight.StandardOutput.ReadToEndAsync();
-            await preflight.WaitForExitAsync();
-        }
+        Assert.Equal(0, (await OpsTests.RunAsync(dataDir, "--preflight")).Code);
         const string secret = "edge-update-secret";
-        var camera = new Sensor { Name = "Cam", Type = SensorType.LiveCamera,
-            EdgeSecretHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(secret))) };
+        var camera = new Sensor { Name = "Cam", Type = SensorType.LiveCamera, EdgeSecretHash = OpsTests.Hash(secret) };
         using (var db = new ApplicationDbContext(new DbContextOptionsBuilder<ApplicationDbContext>()
                    .UseSqlite($"Data Source={Path.Combine(dataDir, "cyrerix.db")};Pooling=False").Options))
         {
