@@ -14,7 +14,7 @@ public static class ActionWhenDefaults
     /// defaults to <see cref="ActionWhen.OnEveryEvent"/>.</summary>
     public static ActionWhen For(ActionType type) => type switch
     {
-        ActionType.CreateIncident or ActionType.EmailNotification or ActionType.WebhookCall => ActionWhen.OnNewIncident,
+        ActionType.CreateIncident or ActionType.EmailNotification or ActionType.WebhookCall or ActionType.SmsNotification => ActionWhen.OnNewIncident,
         _ => ActionWhen.OnEveryEvent
     };
 
