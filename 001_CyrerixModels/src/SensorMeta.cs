@@ -314,6 +314,7 @@ namespace Cyrerix.Models
             // Controllable outputs: on-off binary, never an alarm.
             SensorType.Switch or SensorType.MomentaryRelay or SensorType.Lock
                 or SensorType.GarageDoor or SensorType.Valve or SensorType.Siren => true,
+            SensorType.PowerFailure or SensorType.GeneratorStatus => true,
             SensorType.Illuminance => false,
             SensorType.PowerMeter => false,
 
