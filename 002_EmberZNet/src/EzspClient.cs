@@ -433,7 +433,7 @@ public class EzspClient : IDisposable
 
         DeviceJoined?.Invoke(this, new DeviceJoinedEventArgs
         {
-            IsJoining         = true,
+            IsJoining         = status != 0x02, // EMBER_DEVICE_LEFT
             NodeId            = newNodeId,
             Eui64             = newEui64,
             DecisionOrStatus  = decision

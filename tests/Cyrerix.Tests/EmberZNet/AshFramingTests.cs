@@ -94,6 +94,27 @@ public class AshFramingTests
         await failed.Task.WaitAsync(TimeSpan.FromSeconds(5));
     }
 
+    [Fact]
+    public async Task TrustCenterCallback_TellsAJoinFromALeave()
+    {
+        var port = new FakeNcp();
+        using var ash = new AshLayer(port);
+        using var ezsp = new EzspClient(ash);
+        var seen = new BlockingCollection<DeviceJoinedEventArgs>();
+        ezsp.DeviceJoined += (_, e) => seen.Add(e);
+        await ash.ConnectAsync(3000);
+
+        // trustCenterJoinHandler (legacy header, id 0x24): node 0x1234, its EUI64, status, decision, parent.
+        static byte[] Callback(byte status) => AshLayer.Randomize([0x00, 0x90, 0x24, 0x34, 0x12, 1, 2, 3, 4, 5, 6, 7, 8, status, 0x00, 0x00, 0x00]);
+        port.Feed(FakeNcp.Frame(0x00, Callback(0x01))); // unsecured join
+        port.Feed(FakeNcp.Frame(0x10, Callback(0x02))); // device left
+
+        Assert.True(seen.TryTake(out var joined, 3000));
+        Assert.Equal((true, (ushort)0x1234), (joined.IsJoining, joined.NodeId));
+        Assert.True(seen.TryTake(out var left, 3000));
+        Assert.Equal((false, (ushort)0x1234), (left.IsJoining, left.NodeId));
+    }
+
     /// <summary>Serial port double playing the NCP: answers RST with RSTACK, records writes.</summary>
     private sealed class FakeNcp : ISerialPort
     {
