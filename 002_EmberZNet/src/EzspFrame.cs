@@ -9,9 +9,9 @@ public class EzspFrame
     public byte[] Parameters { get; set; } = Array.Empty<byte>();
 
     /// <summary>
-    /// Low two frame-control bits equal to 2 mark a callback.
+    /// Frame-control bits 3-4 equal to 2 mark a callback.
     /// </summary>
-    public bool IsCallback => (FrameCtrl & 0x03) == 0x02;
+    public bool IsCallback => (FrameCtrl & 0x18) == 0x10;
 
     public override string ToString() =>
         $"EzspFrame[seq={Sequence} id=0x{FrameId:X4} cb={IsCallback} len={Parameters.Length}]";
