@@ -241,6 +241,8 @@ public static class ZclParser
             // Comes after the OnOff case, so that case keeps its ON/OFF wording.
             case bool flag:
                 return flag ? "true" : "false";
+            case byte[] rawMap when dataType is >= 0x1A and <= 0x1F:
+                return FormattableString.Invariant($"0x{ReadUnsigned(rawMap, rawMap.Length):X}");
             case var enumVal when dataType is >= 0x18 and <= 0x1F:
                 return FormattableString.Invariant($"0x{Convert.ToUInt64(enumVal):X}");
             case var mapVal when dataType is 0x30 or 0x31:

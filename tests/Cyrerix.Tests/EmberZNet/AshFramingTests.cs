@@ -115,6 +115,14 @@ public class AshFramingTests
         Assert.Equal((false, (ushort)0x1234), (left.IsJoining, left.NodeId));
     }
 
+    [Fact]
+    public void ZclBitmapsOf24To64Bits_AreShownAsHex()
+    {
+        var (value, length) = ZclParser.ReadValue([0x01, 0x02, 0x03], 0x1A);
+        Assert.Equal(3, length);
+        Assert.Equal("0x30201", ZclParser.FormatValue(0x0101, 0x0040, 0x1A, value));
+    }
+
     /// <summary>Serial port double playing the NCP: answers RST with RSTACK, records writes.</summary>
     private sealed class FakeNcp : ISerialPort
     {
