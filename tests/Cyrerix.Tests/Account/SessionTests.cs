@@ -33,7 +33,7 @@ public sealed class SessionTests
             {
                 var home = await b.GetAsync(after.Url + "/");
                 Assert.Equal(HttpStatusCode.OK, home.Status);
-                Assert.Contains("action=\"/Account/Logout\"", home.Html);
+                Assert.Contains("action=\"Account/Logout\"", home.Html);
 
                 var details = (await b.GetAsync(after.Url + "/health")).Text.Split('\n');
                 Assert.Contains(details.Skip(1), l => l.StartsWith("cyrerix: Healthy"));

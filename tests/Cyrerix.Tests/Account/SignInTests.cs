@@ -26,7 +26,7 @@ public sealed class SignInTests(AccountServer app) : IClassFixture<AccountServer
     private static async Task SignOutAsync(Browser b)
     {
         var home = await b.GetAsync("/");
-        Assert.Equal("/Account/Login", (await b.PostAsync(home, "/Account/Logout")).Location);
+        Assert.Equal("/Account/Login", (await b.PostAsync(home, "Account/Logout")).Location);
         Assert.StartsWith("/Account/Login", (await b.GetAsync("/")).Location);
     }
 
@@ -34,7 +34,7 @@ public sealed class SignInTests(AccountServer app) : IClassFixture<AccountServer
     {
         var home = await b.GetAsync("/");
         Assert.Equal(HttpStatusCode.OK, home.Status);
-        Assert.Contains("action=\"/Account/Logout\"", home.Html);
+        Assert.Contains("action=\"Account/Logout\"", home.Html);
     }
 
     /// <summary>RFC 6238: HMAC-SHA1 over the 30 s step count, 6 digits, from the base32 key the page shows.</summary>

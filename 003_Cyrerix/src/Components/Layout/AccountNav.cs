@@ -103,7 +103,7 @@ public class AccountNav : ComponentBase
         // form adds no box of its own and the button lays out as a direct child of the footer div.
         builder.OpenElement(35, "form");
         builder.AddAttribute(36, "method", "post");
-        builder.AddAttribute(37, "action", "/Account/Logout");
+        builder.AddAttribute(37, "action", "Account/Logout");
         builder.AddAttribute(38, "style", "display:contents;");
         builder.OpenComponent<AntiforgeryToken>(39);
         builder.CloseComponent();

@@ -188,7 +188,7 @@ public class NavMenu : ComponentBase, IDisposable
         builder.AddMarkupContent(57, "\r\n        ");
         builder.OpenElement(58, "form");
         builder.AddAttribute(59, "method", "post");
-        builder.AddAttribute(60, "action", "/Account/Logout");
+        builder.AddAttribute(60, "action", "Account/Logout");
         // display:contents keeps the form from adding a box, so the button lays out like the other
         // sidebar links.
         builder.AddAttribute(61, "style", "display:contents;");

@@ -23,7 +23,7 @@
         },
         // Account.razor.cs, after the account is deleted: posts the sidebar's sign-out form.
         signOut: function () {
-            document.querySelector('form[action="/Account/Logout"]').submit();
+            document.querySelector('form[action="Account/Logout"]').submit();
         }
     };
 
