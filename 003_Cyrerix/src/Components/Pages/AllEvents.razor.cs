@@ -401,6 +401,13 @@ public class AllEvents : ComponentBase, IDisposable
         // filter with nothing added since.
         if (totalMemo.TryGet(q.CountKey, 0, out var cached))
         {
+            // A count still running for another filter must not publish over this cached total;
+            // one for this same filter (a forced recount) may still land its newer number.
+            if (countingKey != q.CountKey)
+            {
+                Interlocked.Increment(ref countVersion);
+                countingKey = null;
+            }
             ShowTotal(cached);
         }
         else
