@@ -117,7 +117,16 @@ public partial class AllIncidents : ComponentBase, IDisposable
         // A total recorded within the last three minutes for the same filter is shown right away,
         // with no count query.
         if (!forceRecount && totalMemo.TryGet(query.CountKey, 0, out var remembered))
+        {
+            // A count still running for another filter must not publish over this total; one for
+            // this same filter (a forced recount) may still land its newer number.
+            if (countingKey != query.CountKey)
+            {
+                Interlocked.Increment(ref countVersion);
+                countingKey = null;
+            }
             ShowTotal(remembered);
+        }
         else
         {
             forceRecount = false;
