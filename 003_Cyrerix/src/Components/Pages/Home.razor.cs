@@ -166,9 +166,16 @@ public class Home : ComponentBase, IDisposable
         // The incident is resolved as "user" under the page's tenant, and the incident section is
         // then reloaded so its counts and list change straight away. A failure in the resolve call
         // skips the notification and the reload.
-        await DataService.ResolveIncidentByIdAsync(inc.Id, tenantId, "user");
-        UiErrors.Notify("Incident resolved");
-        await LoadIncidents();
+        try
+        {
+            await DataService.ResolveIncidentByIdAsync(inc.Id, tenantId, "user");
+            UiErrors.Notify("Incident resolved");
+            await LoadIncidents();
+        }
+        catch (Exception ex)
+        {
+            UiErrors.Report(ex, "Resolve incident");
+        }
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)

@@ -1262,10 +1262,14 @@ public class IncidentDetail : ComponentBase, IDisposable
             // Forces the timeline leg, so the resolution entry and status show in this reload
             // without waiting for the header check.
             await Reload(timelineToo: true);
-            // The dialog closes only after a successful resolve. On failure it stays open and Busy
-            // is cleared in finally.
+            // The dialog closes only after a successful resolve. On failure it stays open, the error
+            // is reported and Busy is cleared in finally.
             _confirmResolve = false;
             UiErrors.Notify("Incident resolved");
+        }
+        catch (Exception ex)
+        {
+            UiErrors.Report(ex, "Resolve incident");
         }
         finally
         {

@@ -537,7 +537,7 @@ public class IncidentsTable : ComponentBase
             int moved = await DataService.ResolveIncidentsAsync(ids, TenantId, "user");
             // Only the ids just sent are removed, so anything selected meanwhile stays selected.
             // If the service call throws, these lines are skipped: the selection and dialog stay,
-            // and finally clears the busy flag so the user can retry.
+            // the error is reported, and finally clears the busy flag so the user can retry.
             selected.ExceptWith(ids);
             pendingBulkIds = null;
             // The count comes from the service's return value, not from ids. 1 gives "Incident
@@ -545,6 +545,10 @@ public class IncidentsTable : ComponentBase
             // current culture.
             UiErrors.Notify(moved == 1 ? "Incident resolved" : $"{moved:N0} incidents resolved");
             await OnChanged.InvokeAsync();
+        }
+        catch (Exception ex)
+        {
+            UiErrors.Report(ex, "Resolve incident");
         }
         finally { isResolving = false; }
     }
@@ -625,12 +629,16 @@ public class IncidentsTable : ComponentBase
         isResolving = true;
         try
         {
-            // If this throws, pendingResolve stays set so the dialog remains open. isResolving is
-            // still reset in finally.
+            // If this throws, pendingResolve stays set so the dialog remains open and the error is
+            // reported. isResolving is still reset in finally.
             await DataService.ResolveIncidentByIdAsync(inc.Id, TenantId, "user");
             pendingResolve = null;
             UiErrors.Notify("Incident resolved");
             await OnChanged.InvokeAsync();
+        }
+        catch (Exception ex)
+        {
+            UiErrors.Report(ex, "Resolve incident");
         }
         finally { isResolving = false; }
     }
