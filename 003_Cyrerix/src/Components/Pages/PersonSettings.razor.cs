@@ -135,12 +135,21 @@ public class PersonSettings : ComponentBase, IDisposable
         if (!await Access.RequireEditAsync("PersonSettings.SaveUptime"))
             return;
 
-        person!.MonitorUptime             = editMonitorUptime;
-        // Turning monitoring off clears the stored threshold. For example, unchecking the box with
-        // 15 minutes saved stores null, not 15.
-        person.UptimeThresholdMinutes     = editMonitorUptime ? editUptimeThreshold : null;
-        await DataService.UpdatePersonAsync(person);
-        UiErrors.Notify("Uptime settings saved");
+        saveError = null;
+        try
+        {
+            person!.MonitorUptime             = editMonitorUptime;
+            // Turning monitoring off clears the stored threshold. For example, unchecking the box with
+            // 15 minutes saved stores null, not 15.
+            person.UptimeThresholdMinutes     = editMonitorUptime ? editUptimeThreshold : null;
+            await DataService.UpdatePersonAsync(person);
+            UiErrors.Notify("Uptime settings saved");
+        }
+        catch (Exception ex)
+        {
+            Log.LogError(ex, "Saving uptime settings failed");
+            saveError = "Save failed: " + ex.Message;
+        }
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)

@@ -813,12 +813,20 @@ public partial class SensorSettings : ComponentBase, IDisposable
             return;
 
         uptimeSaved = false;
-        sensor!.MonitorUptime = editMonitorUptime;
-        // The threshold is cleared when monitoring is off so no stale value stays stored.
-        sensor.UptimeThresholdMinutes = !editMonitorUptime ? null : editUptimeThreshold;
-        await DataService.UpdateSensorAsync(sensor);
-        uptimeSaved = true;
-        UiErrors.Notify("Uptime monitoring saved");
+        try
+        {
+            sensor!.MonitorUptime = editMonitorUptime;
+            // The threshold is cleared when monitoring is off so no stale value stays stored.
+            sensor.UptimeThresholdMinutes = !editMonitorUptime ? null : editUptimeThreshold;
+            await DataService.UpdateSensorAsync(sensor);
+            uptimeSaved = true;
+            UiErrors.Notify("Uptime monitoring saved");
+        }
+        catch (Exception ex)
+        {
+            // Reported rather than shown in the form's error line, which only the General tab has.
+            UiErrors.Report(ex, "Save uptime monitoring");
+        }
     }
 
     // The new secret is shown once; only its hash is stored.
