@@ -338,7 +338,7 @@ public partial class RuleEditor
             // When the form cannot express the rule, the summary is taken from the stored rule
             // JSON. PullCanvasAsync writes the canvas into that JSON whenever it sets formProblem.
             // Otherwise the summary comes from the form model, so it shows unsaved form edits.
-            summary = tab == Tab.Advanced && formProblem is not null
+            summary = formProblem is not null
                 ? RuleSummarizer.Summarize(rule, names)
                 : RuleSummarizer.Summarize(model.Scope, model.ToCondition(), model.Then, model.Else, rule, names);
         }
@@ -384,10 +384,12 @@ public partial class RuleEditor
 
         if (target == Tab.Advanced)
         {
-            // Entering Advanced always rebuilds the graph from the form model. Node positions from
-            // an earlier visit are not kept.
-            graphJson = GraphConverter.TreeToGraph(
-                model.ToCondition(), model.Then, model.Else, model.Scope, names);
+            // Entering Advanced rebuilds the graph from the form model when the form can express
+            // the rule; otherwise the graph last read from the canvas is kept. Node positions from
+            // an earlier visit are not kept for a rebuilt graph.
+            if (formProblem is null)
+                graphJson = GraphConverter.TreeToGraph(
+                    model.ToCondition(), model.Then, model.Else, model.Scope, names);
             canvasIssues.Clear();
             panelVisible = false;
         }
