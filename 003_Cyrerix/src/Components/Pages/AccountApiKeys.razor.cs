@@ -116,8 +116,13 @@ public partial class AccountApiKeys : IDisposable
     {
         // The edit check runs again on the server at click time, so a role lost after the page
         // loaded blocks creation.
-        if (!await Access.RequireEditAsync($"{nameof(AccountApiKeys)}.{nameof(CreateApiKey)}")) return;
+        if (apiKeyBusy) return;
         apiKeyBusy = true;
+        if (!await Access.RequireEditAsync($"{nameof(AccountApiKeys)}.{nameof(CreateApiKey)}"))
+        {
+            apiKeyBusy = false;
+            return;
+        }
         apiKeyError = null;
         try
         {

@@ -1241,9 +1241,14 @@ public class Devices : ComponentBase, IDisposable
     /// it just creates a coordinator on a serial port.</summary>
     private async Task CreateCoordinator()
     {
-        if (!await Access.RequireEditAsync("Devices.CreateCoordinator")) return;
-        gwError = null;
+        if (busy) return;
         busy = true;
+        if (!await Access.RequireEditAsync("Devices.CreateCoordinator"))
+        {
+            busy = false;
+            return;
+        }
+        gwError = null;
         try
         {
             // Place 0 is the "—" option and is stored as no place.
@@ -1395,9 +1400,14 @@ public class Devices : ComponentBase, IDisposable
 
     private async Task CreateRelay()
     {
-        if (!await Access.RequireEditAsync("Devices.CreateRelay")) return;
-        relayError = null;
+        if (busy) return;
         busy = true;
+        if (!await Access.RequireEditAsync("Devices.CreateRelay"))
+        {
+            busy = false;
+            return;
+        }
+        relayError = null;
         try
         {
             var (gw, secret) = await Relays.CreateAsync(tenantId, relayName, relaySiteId > 0 ? relaySiteId : null);

@@ -463,17 +463,22 @@ public partial class RuleEditor
 
     private async Task SaveAsync()
     {
+        if (saving)
+            return;
+        saving = true;
         // Access is checked again on the server at save time. The UI's canEdit alone does not
         // protect a session whose permission changed after the page loaded.
-        if (!await Access.RequireEditAsync("RuleEditor.SaveAsync"))
+        if (!await Access.RequireEditAsync("RuleEditor.SaveAsync") || RefuseMasked())
+        {
+            saving = false;
             return;
-        if (RefuseMasked())
-            return;
+        }
 
         // On the canvas the graph is the only up-to-date copy of the rule, so read it back into
         // the form model before validating or saving.
         if (tab == Tab.Advanced && _canvas is not null && !await PullCanvasAsync())
         {
+            saving = false;
             showValidation = true;
             validation = new List<string> { "Fix the problems on the canvas first." };
             return;
@@ -485,9 +490,11 @@ public partial class RuleEditor
             ? RuleValidation.Validate(rule.Name, model)
             : [..!string.IsNullOrWhiteSpace(rule.Name) ? Array.Empty<string>() : ["Give the rule a name."]];
         if (validation.Count > 0)
+        {
+            saving = false;
             return;
+        }
 
-        saving = true;
         try
         {
             if (formProblem is null)

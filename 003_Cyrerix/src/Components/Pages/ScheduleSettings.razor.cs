@@ -632,7 +632,13 @@ public class ScheduleSettings : ComponentBase, IDisposable
     {
         // The edit check comes before validation, so a user without edit rights never sees the
         // name error.
-        if (!await Access.RequireEditAsync("ScheduleSettings.Save")) return;
+        if (saving) return;
+        saving = true;
+        if (!await Access.RequireEditAsync("ScheduleSettings.Save"))
+        {
+            saving = false;
+            return;
+        }
 
         // Validation messages appear only after the first save attempt, so an empty new form does
         // not open with an error.
@@ -640,7 +646,11 @@ public class ScheduleSettings : ComponentBase, IDisposable
         saveError = null;
         // Only the name is checked here. The entries are passed to the service as they are, even
         // if the preview reports a problem.
-        if (string.IsNullOrWhiteSpace(editName)) return;
+        if (string.IsNullOrWhiteSpace(editName))
+        {
+            saving = false;
+            return;
+        }
 
         saving = true;
         try
