@@ -31,6 +31,7 @@ public partial class ZoneDetail : IDisposable
     private List<Zone> children = [];
     private List<Sensor> zoneSensors = [];
     private LiveRefresh? _live;
+    private bool disposed;
     private string? parentName;
     private List<(Zone Zone, int Depth)> parentChoices = [];
     private ZoneMap? map;
@@ -90,6 +91,7 @@ public partial class ZoneDetail : IDisposable
         tenantId = int.TryParse(authState.User.FindFirst("tenant_id")?.Value, out var tid) ? tid : 0;
         canEdit = await Access.CanEditAsync();
         await Load();
+        if (disposed) return;
 
         // Sensor updates request a coalesced refresh, so live values keep updating without a reload.
         _live = new LiveRefresh(RefreshSensors, ex => UiErrors.Report(ex, "Live refresh"));
@@ -392,6 +394,7 @@ public partial class ZoneDetail : IDisposable
 
     public void Dispose()
     {
+        disposed = true;
         // The handler is detached first, so no refresh can be requested while the loaders are
         // being disposed.
         UpdateService.SensorUpdated -= HandleSensorUpdated;

@@ -49,6 +49,7 @@ namespace Cyrerix.Components.Shared
         // ---- loading ----
         private SectionLoader sections = default!;
         private LiveRefresh? live;
+        private bool disposed;
 
         // ---- editor ----
         private bool showEditor;
@@ -83,6 +84,7 @@ namespace Cyrerix.Components.Shared
             if (!firstRender) return;
 
             await LoadAsync();
+            if (disposed) return;
 
             // Live updates go through LiveRefresh rather than calling LoadAsync straight from the
             // event. Its errors are reported under their own label, apart from the section errors.
@@ -853,6 +855,7 @@ namespace Cyrerix.Components.Shared
 
         public void Dispose()
         {
+            disposed = true;
             ArmingUpdates.ArmingChanged -= HandleArmingChanged;
             SensorUpdates.SensorUpdated -= HandleSensorUpdated;
             // live is null if the component is disposed before its first render finished. sections
