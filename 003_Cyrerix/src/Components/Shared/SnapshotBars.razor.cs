@@ -53,6 +53,7 @@ public class SnapshotBars : ComponentBase
 	private DateTime? _zoomHour;          // the hour open in the zoom, or null for the 24-hour view
 	private List<SnapshotTick>? _zoomTicks;  // null while its snapshots load
 	private bool _zoomFailed;
+	private int _zoomLoad;                // counts hour openings; only the latest one's load is kept
 
 	// Re-render suppression: when the parameters are set again with equal values there
 	// is nothing to change. The zoom is private state and keeps the hour open across that.
@@ -131,6 +132,7 @@ public class SnapshotBars : ComponentBase
 		_zoomHour = hour;
 		_zoomTicks = null;
 		_zoomFailed = false;
+		var load = ++_zoomLoad;
 
 		if (LoadSnapshots is null)
 		{
@@ -140,11 +142,14 @@ public class SnapshotBars : ComponentBase
 
 		try
 		{
-			_zoomTicks = await LoadSnapshots(hour);
+			var ticks = await LoadSnapshots(hour);
+			if (load == _zoomLoad)
+				_zoomTicks = ticks;
 		}
 		catch (Exception ex) when (ex is InvalidOperationException or TimeoutException)
 		{
-			_zoomFailed = true;
+			if (load == _zoomLoad)
+				_zoomFailed = true;
 		}
 	}
 
