@@ -290,10 +290,6 @@ public static class SchemaMigrator
         IsRead INTEGER NOT NULL DEFAULT 0)", "Incidents");
 
 
-		// On a legacy database this add runs before Persons is created further down. If Persons
-		// does not exist yet, the error is neither duplicate column nor already exists, so startup
-		// fails here.
-		Exec("ALTER TABLE Persons ADD COLUMN LastDeviceInfo TEXT", "Persons.LastDeviceInfo");
 		// Incident lifecycle columns (see docs/plan-incident-lifecycle.md)
 		Exec("ALTER TABLE Incidents ADD COLUMN Severity INTEGER NOT NULL DEFAULT 0", "Incidents.Severity");
 		Exec("ALTER TABLE Incidents ADD COLUMN Status INTEGER NOT NULL DEFAULT 0", "Incidents.Status");
@@ -315,6 +311,9 @@ public static class SchemaMigrator
         Status INTEGER NOT NULL DEFAULT 0,
         LastLatitude REAL,
         LastLongitude REAL)", "Persons");
+		// Runs after Persons is created above, so a legacy database without Persons also gets
+		// the column.
+		Exec("ALTER TABLE Persons ADD COLUMN LastDeviceInfo TEXT", "Persons.LastDeviceInfo");
 		Exec(@"CREATE TABLE IF NOT EXISTS PersonEvents (
         Id INTEGER PRIMARY KEY AUTOINCREMENT,
         PersonId INTEGER NOT NULL REFERENCES Persons(Id) ON DELETE CASCADE,
@@ -516,8 +515,10 @@ public static class SchemaMigrator
                 Description TEXT NOT NULL DEFAULT '',
                 CreatedAt TEXT NOT NULL DEFAULT (datetime('now')),
                 TenantId INTEGER NOT NULL DEFAULT 0,
-                UserId TEXT)");
-				Exec(@"INSERT INTO Sites (Id, Name, Location, Description, CreatedAt, TenantId, UserId) SELECT Id, Name, Location, Description, CreatedAt, TenantId, UserId FROM Sites_old");
+                UserId TEXT,
+                Latitude REAL,
+                Longitude REAL)");
+				Exec(@"INSERT INTO Sites (Id, Name, Location, Description, CreatedAt, TenantId, UserId, Latitude, Longitude) SELECT Id, Name, Location, Description, CreatedAt, TenantId, UserId, Latitude, Longitude FROM Sites_old");
 				Exec("DROP TABLE Sites_old");
 				// The index is recreated because DROP TABLE Sites_old removed the indexes that
 				// moved with the renamed table.

@@ -99,6 +99,33 @@ public sealed class OpsTests : IDisposable
     }
 
     [Fact]
+    public async Task PreflightUpgradesALegacyDatabaseWithoutPersonsAndKeepsThePlacesCoordinates()
+    {
+        // A legacy database: no Persons table yet, and Sites.UserId still NOT NULL.
+        using (var db = OpenDatabase())
+        {
+            db.Database.EnsureCreated();
+            db.Database.OpenConnection();
+            foreach (var sql in new[]
+            {
+                "PRAGMA foreign_keys=OFF", "PRAGMA legacy_alter_table=ON", "DROP TABLE Persons", "ALTER TABLE Sites RENAME TO Sites0",
+                @"CREATE TABLE Sites (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT NOT NULL DEFAULT '', Location TEXT NOT NULL DEFAULT '',
+                    Description TEXT NOT NULL DEFAULT '', CreatedAt TEXT NOT NULL DEFAULT (datetime('now')), TenantId INTEGER NOT NULL DEFAULT 0,
+                    UserId TEXT NOT NULL DEFAULT '', Latitude REAL, Longitude REAL)",
+                "DROP TABLE Sites0", "INSERT INTO Sites (Name, UserId, Latitude, Longitude) VALUES ('Home', 'u', 52.5, 13.4)",
+            })
+                db.Database.ExecuteSqlRaw(sql);
+        }
+
+        var (code, output) = await RunAsync(_dataDir, "--preflight");
+        Assert.True(code == 0, output);
+        using var check = OpenDatabase();
+        var home = check.Sites.Single();
+        Assert.Equal((52.5, 13.4), (home.Latitude!.Value, home.Longitude!.Value));
+        Assert.Empty(check.Persons.ToList());
+    }
+
+    [Fact]
     public async Task TheEdgeConnectsItsHttpRelayToTheServer()
     {
         await using var server = await ServerProcess.StartAsync(_dataDir);
