@@ -21,6 +21,9 @@ internal sealed class TsKeyframeDetector
     /// <summary>Number of bytes at the end of the last buffer that belong to an incomplete packet.</summary>
     private int _partial;
 
+    /// <summary>The bytes of that incomplete packet, completed from the start of the next buffer.</summary>
+    private readonly byte[] _tail = new byte[PacketSize];
+
     /// <summary>PID of the program's video stream, once the latest PAT + PMT were both seen.</summary>
     internal int? VideoPid => _videoPid < 0 ? null : _videoPid;
 
@@ -36,6 +39,11 @@ internal sealed class TsKeyframeDetector
     {
         var keyframe = false;
         var offset = Align(data);
+        if (_partial > 0 && offset == PacketSize - _partial && _tail[0] == SyncByte)
+        {
+            data.Slice(0, offset).CopyTo(_tail.AsSpan(_partial));
+            keyframe = Inspect(_tail);
+        }
         while (offset >= 0 && offset + PacketSize <= data.Length)
         {
             if (data[offset] != SyncByte)
@@ -50,6 +58,7 @@ internal sealed class TsKeyframeDetector
         // The tail past the last whole packet is remembered for the next call. When no sync was
         // found (offset -1), nothing is carried over.
         _partial = offset >= 0 ? data.Length - offset : 0;
+        data.Slice(data.Length - _partial).CopyTo(_tail);
         return keyframe;
     }
 
