@@ -90,6 +90,10 @@ public sealed class EdgeZigbeeCoordinator(
             {
                 break;
             }
+            catch (WebSocketMessageTooLargeException ex)
+            {
+                log.LogWarning("[{Coordinator}] The server sent a message over {Limit} bytes; reconnecting", Short, ex.Limit);
+            }
             catch (Exception ex) when (ex is WebSocketException or HttpRequestException or InvalidOperationException or System.IO.IOException)
             {
                 // Link errors are expected while the server is down; they are logged at debug
@@ -227,8 +231,7 @@ public sealed class EdgeZigbeeCoordinator(
         while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
         {
             // Messages above 256 KiB of any type raise WebSocketMessageTooLargeException, which is
-            // not among the exceptions caught in ExecuteAsync, so it ends the worker rather than
-            // just the link.
+            // caught in ExecuteAsync, so it ends just the link rather than the worker.
             var message = await WebSocketMessageReader.ReadAsync(ws, scratch, _ => 256 * 1024, ct);
             if (message is null)
             {
