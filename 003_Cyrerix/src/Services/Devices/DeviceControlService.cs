@@ -321,24 +321,10 @@ public sealed class DeviceControlService(
         {
             await foreach (var cmd in _queue.Reader.ReadAllAsync(ct))
             {
-                // Waiting here before reading the next command keeps at most MaxConcurrentDispatch
-                // deliveries in flight; further commands stay in the channel meanwhile.
-                await _concurrency.WaitAsync(ct);
-
                 // Each delivery runs on its own task so one slow device does not block the reader;
-                // the permit taken above is released in finally even when DispatchAsync throws,
-                // otherwise the free slots would shrink for good.
-                _ = Task.Run(async () =>
-                {
-                    try
-                    {
-                        await DispatchAsync(cmd, ct);
-                    }
-                    finally
-                    {
-                        _concurrency.Release();
-                    }
-                }, CancellationToken.None);
+                // DispatchAsync takes one of MaxConcurrentDispatch slots only once it holds its
+                // output's lock, so commands waiting behind one output do not use up slots.
+                _ = Task.Run(() => DispatchAsync(cmd, ct), CancellationToken.None);
             }
         }
         catch (OperationCanceledException)
@@ -357,8 +343,11 @@ public sealed class DeviceControlService(
         // in parallel, commands to one output in order.
         var gate = _sensorLocks.GetOrAdd(cmd.Sensor.Id, _ => new SemaphoreSlim(1, 1));
         await gate.WaitAsync(ct);
+        var slot = false;
         try
         {
+            await _concurrency.WaitAsync(ct);
+            slot = true;
             // Checked after taking the output's lock, so time spent waiting behind earlier
             // commands on the same output counts toward the TTL.
             if (Now > cmd.ExpiresAt)
@@ -407,6 +396,8 @@ public sealed class DeviceControlService(
         }
         finally
         {
+            if (slot)
+                _concurrency.Release();
             gate.Release();
         }
     }
