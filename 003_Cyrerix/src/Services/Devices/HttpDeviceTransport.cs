@@ -222,7 +222,7 @@ public static class AssumedState
         if (command == "toggle")
         {
             // "On" is anything other than off.
-            bool on = previous.Value > 0;
+            bool on = previous.Value > 0 || previous.Attribute("on") is "True" or "true";
             // Only lights and dimmers carry an "on" attribute, so a toggle can say a light is on
             // without knowing the level it came on at.
             bool isLight = type is SensorType.Light or SensorType.Dimmer;
