@@ -805,18 +805,21 @@ public class EventIngestionService
         rawBody = CapBody(rawBody, MaxBodyBytes);
 
         var sensor = await _data.GetSensorByTokenAsync(token);
-        if (sensor is not null)
+        // A sensor without a site takes its tenant from its cache entry (a person's sensor). With no
+        // known tenant (0, or the entry already gone) the token is tried as a person's below.
+        if (sensor is not null
+            && (sensor.Site?.TenantId ?? _sensorCache.GetById(sensor.Id)?.TenantId) is int tenantId and not 0)
         {
             // Unlike the typed paths, this store is not wrapped. A failure throws to the caller
             // and skips the raw log and the notification.
-            var normalized = _normalizer.NormalizeUnknown(rawBody, source, sensor.Site.TenantId, sensorId: sensor.Id);
+            var normalized = _normalizer.NormalizeUnknown(rawBody, source, tenantId, sensorId: sensor.Id);
             normalized.SourceName = sensor.Name;
             normalized.SiteName   = sensor.Site?.Name;
             normalized.Zone       = sensor.Site?.Name;
             await _data.StoreNormalizedEventAsync(normalized);
             StoreRawRequestSafe(source, normalized.Timestamp,
                 normalizedEventId: normalized.Id);
-            await _sensorUpdates.NotifyAsync(sensor.Site.TenantId, sensor.Id);
+            await _sensorUpdates.NotifyAsync(tenantId, sensor.Id);
             return true;
         }
 

@@ -40,6 +40,9 @@ public sealed class IngestServer : IAsyncLifetime, IDbContextFactory<Application
     public Sensor Mqtt { get; } = new() { Name = "Mqtt probe", Type = SensorType.Temperature, Unit = "°C" };
     public Sensor Camera { get; } = new() { Name = "Gate camera", Type = SensorType.Camera };
     public AlarmPanel Panel { get; } = new() { Name = "Office panel", AccountCode = "1234" };
+    public Person Ann { get; } = new() { Name = "Ann" };
+    public Sensor Button { get; } = new() { Name = "Ann's button", Type = SensorType.PanicButton };
+    public Sensor Tracker { get; } = new() { Name = "Ann's phone", Type = SensorType.PulseTracker };
     public string ApiKey { get; private set; } = "";
 
     public ApplicationDbContext CreateDbContext() => new(new DbContextOptionsBuilder<ApplicationDbContext>()
@@ -55,6 +58,9 @@ public sealed class IngestServer : IAsyncLifetime, IDbContextFactory<Application
             var site = new Site { Tenant = tenant, Name = "Yard" };
             db.TenantUsers.Add(new TenantUser { Tenant = tenant, User = owner, Role = TenantRole.Owner });
             foreach (var sensor in new[] { Http, Mail, Mqtt, Camera }) { sensor.Site = site; db.Sensors.Add(sensor); }
+            // A person's sensors belong to no place.
+            Ann.Tenant = tenant;
+            foreach (var sensor in new[] { Button, Tracker }) { sensor.Person = Ann; db.Sensors.Add(sensor); }
             db.SaveChanges();
             (owner.CurrentTenantId, Panel.TenantId, Panel.SiteId) = (tenant.Id, tenant.Id, site.Id);
             db.AlarmPanels.Add(Panel);
@@ -108,6 +114,14 @@ public sealed class IngestTests(IngestServer f) : IClassFixture<IngestServer>
 
         var unknown = await f.Server.Http.PostAsJsonAsync($"/ingest/{Guid.NewGuid()}", new { value = 21.5 });
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+
+        // A raw body from a person's button is the button's event; from her tracker, which the
+        // server reads from the database rather than its start-up cache, it is her own. Both stay
+        // in her organisation.
+        foreach (var sensor in new[] { f.Button, f.Tracker })
+            Assert.Equal(HttpStatusCode.OK, (await f.Server.Http.PostAsync($"/ingest/{sensor.Token}/raw", new StringContent("help"))).StatusCode);
+        await Eventually(db => db.NormalizedEvents.FirstOrDefault(e => e.SensorId == f.Button.Id && e.TenantId == f.Ann.TenantId));
+        await Eventually(db => db.NormalizedEvents.FirstOrDefault(e => e.PersonId == f.Ann.Id && e.SensorId == null && e.TenantId == f.Ann.TenantId));
     }
 
     [Fact]
