@@ -36,6 +36,7 @@ public sealed class LocalEdgeService : BackgroundService, ILocalClipCameras
     private readonly List<CameraInstance> _instances = new();
     private readonly object _instanceLock = new();
     private readonly ConcurrentDictionary<Guid, DateTime> _lastHeartbeat = new();
+    private readonly ConcurrentDictionary<Guid, bool> _liveWanted = new();
 
     public LocalEdgeService(
         BridgeConnectionManager bridges,
@@ -363,6 +364,7 @@ public sealed class LocalEdgeService : BackgroundService, ILocalClipCameras
     /// </summary>
     private void OnDemandStarted(Guid token)
     {
+        _liveWanted[token] = true;
         _ = Task.Run(async () =>
         {
             try
@@ -376,6 +378,13 @@ public sealed class LocalEdgeService : BackgroundService, ILocalClipCameras
                 // reports local activity only after the camera has been asked for live video.
                 await instance.SetLiveDemandAsync(true);
                 _bridges.GetOrCreate(token).SetLocalActive(true);
+                // The last viewer may have left while this start was pending.
+                if (_liveWanted.TryGetValue(token, out var wanted) && !wanted)
+                {
+                    await instance.SetLiveDemandAsync(false);
+                    _bridges.GetOrCreate(token).SetLocalActive(false);
+                    return;
+                }
                 await SetStatusAsync(token, SensorStatus.Online);
             }
             catch (Exception ex)
@@ -391,9 +400,10 @@ public sealed class LocalEdgeService : BackgroundService, ILocalClipCameras
     /// </summary>
     private void OnDemandStopped(Guid token)
     {
+        _liveWanted[token] = false;
         // Checked on the event thread, so a camera that was never demanded costs no task.
         var instance = FindInstance(token);
-        // Nothing to stop for a camera without live demand.
+        // Nothing to stop for a camera without live demand; a start still pending stops itself.
         if (instance == null || !instance.LiveDemanded)
             return;
         _ = Task.Run(async () =>
