@@ -153,6 +153,8 @@ public partial class SensorDataService
 
     public async Task<Rule> CreateRuleAsync(Rule rule)
     {
+        if (rule.SiteId is int sid && !await SiteBelongsToTenantAsync(sid, rule.TenantId))
+            throw new UnauthorizedAccessException("The place belongs to another organisation.");
         using (var db = await _dbFactory.CreateDbContextAsync())
         {
             db.Rules.Add(rule);
@@ -171,6 +173,8 @@ public partial class SensorDataService
             var owned = await db.Rules.AnyAsync(r => r.Id == rule.Id && r.TenantId == rule.TenantId);
             if (!owned)
                 throw new UnauthorizedAccessException("The rule belongs to another organisation.");
+            if (rule.SiteId is int sid && !await SiteBelongsToTenantAsync(sid, rule.TenantId))
+                throw new UnauthorizedAccessException("The place belongs to another organisation.");
             db.Rules.Update(rule);
             await db.SaveChangesAsync();
         }

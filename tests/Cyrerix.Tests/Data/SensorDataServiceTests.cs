@@ -42,6 +42,10 @@ public sealed class SensorDataServiceTests : IDisposable
         // Deleting keeps the incident (detached) and takes the site's sensors; another tenant's
         // site id is ignored.
         var rule = await Data.CreateRuleAsync(new Rule { TenantId = a, Name = "R" });
+        // Nor can a rule, new or saved.
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Data.CreateRuleAsync(new Rule { TenantId = a, Name = "S", SiteId = rival.Id }));
+        rule.SiteId = rival.Id;
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Data.UpdateRuleAsync(rule));
         var incident = await _host.AddAsync(new Incident
         {
             TenantId = a, RuleId = rule.Id, SiteId = depot.Id, SensorId = temp.Id, Title = "t", SourceIdsJson = "[]",
