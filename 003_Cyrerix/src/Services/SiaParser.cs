@@ -12,10 +12,10 @@ public record SiaParsedEvent(string AccountCode, string EventCode, int Partition
 public static class SiaParser
 {
     /// <summary>
-    /// The first bracketed group of 1 to 8 alphanumerics is taken as the account, so a leading [00]
-    /// length field in the example would match first.
+    /// A bracketed group of 1 to 8 alphanumerics is taken as the account; a leading numeric length
+    /// field such as [00] in the example is passed over when another bracketed group follows it.
     /// </summary>
-    private static readonly Regex AccountPattern = new(@"\[([A-Za-z0-9]{1,8})\]", RegexOptions.Compiled);
+    private static readonly Regex AccountPattern = new(@"(?:\[[0-9]+\])?\[([A-Za-z0-9]{1,8})\]", RegexOptions.Compiled);
     /// <summary>
     /// Partition and zone are both greedy over 1 to 3 digits: "PA001" splits as partition 00 and
     /// zone 1, because the first group gives back only what the second needs.
