@@ -72,7 +72,7 @@ public sealed class TenantAccess
         // No membership row for this tenant gives null, so a stale tenant claim grants nothing.
         return await db.TenantUsers
             .Where(x => x.TenantId == tenantId && x.UserId == userId)
-            .Select(x => x.Role)
+            .Select(x => (TenantRole?)x.Role)
             .FirstOrDefaultAsync();
     }
 }

@@ -1,11 +1,15 @@
+using System.Security.Claims;
 using System.Text.RegularExpressions;
+using Cyrerix.Data;
 using Cyrerix.Models;
 using Cyrerix.Services;
 using Cyrerix.Tests.Data;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Cyrerix.Tests.Account;
@@ -74,5 +78,17 @@ public sealed class AccountDeletionTests
             Assert.Empty(await db.Incidents.ToListAsync());
             Assert.Equal([stayer.Id], await db.TenantUsers.Select(tu => tu.UserId).ToListAsync());
         }
+
+        // A session still signed in as the leaver edits the shared organisation no more; the stayer still does.
+        var editors = new TenantEditorHandler(host.Services.GetRequiredService<IDbContextFactory<ApplicationDbContext>>());
+        async Task<bool> EditsAsync(string userId)
+        {
+            var context = new AuthorizationHandlerContext([new TenantEditorRequirement()], new ClaimsPrincipal(new ClaimsIdentity(
+                [new Claim(ClaimTypes.NameIdentifier, userId), new Claim("tenant_id", shared.ToString())], "Identity.Application")), null);
+            await editors.HandleAsync(context);
+            return context.HasSucceeded;
+        }
+        Assert.False(await EditsAsync(leaver.Id));
+        Assert.True(await EditsAsync(stayer.Id));
     }
 }
