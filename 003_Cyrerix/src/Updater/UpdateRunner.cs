@@ -309,7 +309,7 @@ public sealed partial class UpdateRunner(
             "approve" => s with { ApprovedVersion = r.Version, SkippedVersion = s.SkippedVersion == r.Version ? null : s.SkippedVersion},
             "skip" => s with { SkippedVersion = r.Version, ApprovedVersion = s.ApprovedVersion == r.Version ? null : s.ApprovedVersion },
             "unskip" => s with { SkippedVersion = null },
-            "retry" => s with { BadVersions = (System.Collections.Generic.IReadOnlyList<string>)[.. s.BadVersions.Where(v => v != r.Version)] },
+            "retry" => s with { BadVersions = [.. s.BadVersions.Where(v => v != r.Version)] },
             _ => s
         });
     }
