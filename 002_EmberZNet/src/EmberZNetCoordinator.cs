@@ -1268,8 +1268,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
 
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
             linked.CancelAfter(timeoutMs);
-            var result = await tcs.Task.WaitAsync(linked.Token).ConfigureAwait(false);
-            return result;
+            return await tcs.Task.WaitAsync(linked.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) { return null; }
         finally { _pendingZdo.TryRemove(seq, out _); }
