@@ -641,7 +641,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
     {
         try
         {
-            var resp = await _ezsp.SendAsync(0x13 /* getXncpInfo */, timeoutMs: 3000, ct: ct)
+            var resp = await _ezsp.SendAsync(EzspCmd.GetXncpInfo, timeoutMs: 3000, ct: ct)
                 .ConfigureAwait(false);
             // Needs status 1, manufacturer ID 2 and version 2, which is 5 bytes.
             if (resp.Parameters.Length < 5) // status(1) + mfgId(2) + fwVer(2)
@@ -1007,7 +1007,7 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
         try
         {
             byte[] data = [0xDE, 0xAD, 0xBE, 0xEF]; // arbitrary recognizable bytes
-            var resp = await _ezsp.SendAsync(0x81 /* echo */, data,
+            var resp = await _ezsp.SendAsync(EzspCmd.Echo, data,
                 timeoutMs: 3000, ct: ct).ConfigureAwait(false);
             // Only the echoed payload is checked; any difference counts as a dead link.
             return resp.Parameters.AsSpan().SequenceEqual(data);

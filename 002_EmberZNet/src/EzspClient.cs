@@ -288,31 +288,31 @@ public class EzspClient : IDisposable
         {
             switch (frame.FrameId)
             {
-                case 0x0019: // stackStatusHandler
+                case EzspCmd.StackStatusHandler:
                     HandleStackStatus(frame.Parameters);
                     break;
-                case 0x0045: // incomingMessageHandler
+                case EzspCmd.IncomingMessageHandler:
                     HandleIncomingMessage(frame.Parameters);
                     break;
-                case 0x0024: // trustCenterJoinHandler
+                case EzspCmd.TrustCenterJoinHandler:
                     HandleTrustCenterJoin(frame.Parameters);
                     break;
-                case 0x0048: // energyScanResultHandler
+                case EzspCmd.EnergyScanResultHandler:
                     HandleEnergyScanResult(frame.Parameters);
                     break;
-                case 0x001C: // scanCompleteHandler
+                case EzspCmd.ScanCompleteHandler:
                     ScanComplete?.Invoke(this, EventArgs.Empty);
                     break;
-                case 0x0023: // childJoinHandler
+                case EzspCmd.ChildJoinHandler:
                     HandleChildJoin(frame.Parameters);
                     break;
-                case 0x009B:
+                case EzspCmd.ZigbeeKeyEstablishmentHandler:
                     // Key establishment.  Parameters: eui64 (8) + status (1).
                     if (frame.Parameters.Length >= 9)
                         _log?.LogDebug("Key established with 0x{E:X16} status=0x{S:X2}",
                             EzspEncoding.ReadU64(frame.Parameters, 0), frame.Parameters[8]);
                     break;
-                case 0x003F: // messageSentHandler — ignored
+                case EzspCmd.MessageSentHandler: // ignored
                     break;
                 default:
                     _log?.LogDebug("EZSP: unhandled callback 0x{Id:X4}", frame.FrameId);
@@ -509,15 +509,15 @@ public class EzspClient : IDisposable
     // ---- Frame IDs that are always treated as callbacks, never as command responses ----
     private static readonly HashSet<ushort> CallbackFrameIds =
     [
-        0x0019,   // stackStatusHandler
-        0x0045,   // incomingMessageHandler
-        0x003F,   // messageSentHandler
-        0x0024,   // trustCenterJoinHandler
-        0x0023,   // childJoinHandler
-        0x0048,   // energyScanResultHandler
-        0x001C,   // scanCompleteHandler
-        0x001B,
-        0x0059,
-        0x009B,   // key establishment
+        EzspCmd.StackStatusHandler,
+        EzspCmd.IncomingMessageHandler,
+        EzspCmd.MessageSentHandler,
+        EzspCmd.TrustCenterJoinHandler,
+        EzspCmd.ChildJoinHandler,
+        EzspCmd.EnergyScanResultHandler,
+        EzspCmd.ScanCompleteHandler,
+        EzspCmd.NetworkFoundHandler,
+        EzspCmd.IncomingRouteRecordHandler,
+        EzspCmd.ZigbeeKeyEstablishmentHandler,
     ];
 }
