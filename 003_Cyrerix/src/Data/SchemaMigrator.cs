@@ -219,7 +219,7 @@ public static class SchemaMigrator
 			}
 		}
 
-		long Qto(string sql)
+		long QueryLong(string sql)
 		{
 			using var cmd = migConn.CreateCommand();
 			cmd.CommandText = sql;
@@ -230,7 +230,7 @@ public static class SchemaMigrator
 
 		void AddColumnIfMissing(string table, string column, string definition)
 		{
-			if (Qto($"SELECT COUNT(*) FROM pragma_table_info('{table}') WHERE name='{column}'") > 0) return;
+			if (QueryLong($"SELECT COUNT(*) FROM pragma_table_info('{table}') WHERE name='{column}'") > 0) return;
 			using var cmd = migConn.CreateCommand();
 			cmd.CommandText = $"ALTER TABLE \"{table}\" ADD COLUMN \"{column}\" {definition}";
 			cmd.ExecuteNonQuery();
@@ -501,7 +501,7 @@ public static class SchemaMigrator
 		Exec("CREATE INDEX IF NOT EXISTS IX_SensorStates_TenantActive ON SensorStates(TenantId, IsActive)", "IX_SensorStates_TenantActive");
 
 		// ── Sites.UserId nullable (legacy NOT NULL cleanup) ────────────────
-		if (Qto("SELECT COUNT(*) FROM pragma_table_info('Sites') WHERE name='UserId' AND \"notnull\"=1") > 0)
+		if (QueryLong("SELECT COUNT(*) FROM pragma_table_info('Sites') WHERE name='UserId' AND \"notnull\"=1") > 0)
 		{
 			RebuildTable("Sites", Exec =>
 			{
@@ -566,7 +566,7 @@ public static class SchemaMigrator
 		// ── Sensors nullable SiteId + PersonId column ──────────────────────
 		// Only legacy databases lack PersonId; on a fresh install EnsureCreated has already
 		// built the current schema and the rebuild is skipped.
-		if (Qto("SELECT COUNT(*) FROM pragma_table_info('Sensors') WHERE name='PersonId'") == 0)
+		if (QueryLong("SELECT COUNT(*) FROM pragma_table_info('Sensors') WHERE name='PersonId'") == 0)
 		{
 			RebuildTable("Sensors (nullable SiteId, add PersonId)", Exec =>
 			{
@@ -653,7 +653,7 @@ public static class SchemaMigrator
 		// re-save them in the condition-list rule editor.
 		// Only legacy databases lack ConditionJson; on a fresh install EnsureCreated has
 		// already created the current Rules schema and the rebuild is skipped.
-		if (Qto("SELECT COUNT(*) FROM pragma_table_info('Rules') WHERE name='ConditionJson'") == 0)
+		if (QueryLong("SELECT COUNT(*) FROM pragma_table_info('Rules') WHERE name='ConditionJson'") == 0)
 		{
 			RebuildTable("Rules (new rule engine schema)", Exec =>
 			{
@@ -703,7 +703,7 @@ public static class SchemaMigrator
 		}
 
 		// ── Incidents rebuild with nullable sources and PersonId ──────────
-		if (Qto("SELECT COUNT(*) FROM pragma_table_info('Incidents') WHERE name='PersonId'") == 0)
+		if (QueryLong("SELECT COUNT(*) FROM pragma_table_info('Incidents') WHERE name='PersonId'") == 0)
 		{
 			RebuildTable("Incidents (nullable SiteId/SensorId, add PersonId)", Exec =>
 			{
@@ -783,7 +783,7 @@ public static class SchemaMigrator
 
 		// ── Ongoing-incident key: check for duplicates only ──────────────────
 		// The unique index is only created when no duplicate ongoing incidents exist.
-		var staleDupes = Qto(@"SELECT COUNT(*) FROM (
+		var staleDupes = QueryLong(@"SELECT COUNT(*) FROM (
     SELECT 1 FROM Incidents WHERE Status = 0
     GROUP BY RuleId, EventDomain, COALESCE(SiteId,0), COALESCE(SensorId,0), COALESCE(PersonId,0)
     HAVING COUNT(*) > 1)");
