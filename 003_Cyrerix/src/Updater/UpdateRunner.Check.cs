@@ -43,7 +43,7 @@ public sealed partial class UpdateRunner
 
         var offered = decision != UpdateDecision.UpToDate;
         // An install the caller holds back (the fleet spread) waits as Available.
-        var now = decision == UpdateDecision.Install && installAllowedNow;
+        var installNow = decision == UpdateDecision.Install && installAllowedNow;
         Report(s => s with
         {
             State = decision switch
@@ -67,14 +67,14 @@ public sealed partial class UpdateRunner
                 UpdateDecision.Install => s.ViewerWaitStartedUtc,
                 _ => null,
             },
-            Message = decision == UpdateDecision.Install && !now ? $"{m.Version} will be installed shortly." : reason,
+            Message = decision == UpdateDecision.Install && !installNow ? $"{m.Version} will be installed shortly." : reason,
             LastCheckUtc = Now
         });
 
         return decision switch
         {
             UpdateDecision.UpToDate or UpdateDecision.Blocked => null,
-            UpdateDecision.Install when now => await InstallAsync(verified, source, previous, ct),
+            UpdateDecision.Install when installNow => await InstallAsync(verified, source, previous, ct),
             _ => RunOutcome.Waiting,
         };
     }
