@@ -321,8 +321,8 @@ public sealed partial class RuleEvaluationEngine
         // Each distinct scope key counts once. For example, the sources ["s:1", "s:2"] give 2 and
         // reach Supported, and a third distinct key reaches Corroborated. A confidence already
         // above the level is kept.
-        if (distinct >= 3 && target < IncidentConfidence.C3_Probable) target = IncidentConfidence.C3_Probable;
-        else if (distinct >= 2 && target < IncidentConfidence.C2_Suspected) target = IncidentConfidence.C2_Suspected;
+        if (distinct >= CorroborationSourcesForC3 && target < IncidentConfidence.C3_Probable) target = IncidentConfidence.C3_Probable;
+        else if (distinct >= CorroborationSourcesForC2 && target < IncidentConfidence.C2_Suspected) target = IncidentConfidence.C2_Suspected;
         // A verified alarm always lands on Verified, whatever the source count.
         if (ctx.IsVerifiedAlarm) target = IncidentConfidence.C5_Verified;
 

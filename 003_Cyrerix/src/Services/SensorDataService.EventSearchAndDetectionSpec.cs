@@ -28,7 +28,7 @@ public partial class SensorDataService
         // 2. 如果包含极其常见的索引词导致匹配数过多（已经超过了阈值，或者预查询所需参数数量极高时）
         // 或者命中的不同索引词混合，直接退化为兼容旧数据（没索引时）的原生 Contains 查询
         var tenantTermCount = await db.EventSearchTerms.CountAsync(t => t.TenantId == tenantId);
-        bool isTooCommon = terms.Count > 500; // 极端情况控制
+        bool isTooCommon = terms.Count > SearchTermLimit; // 极端情况控制
         // Falls back when matched terms exceed 500 or half the tenant's terms, e.g. 60 matches out
         // of 100 terms, to avoid a huge IN list.
         if (isTooCommon || terms.Count * 2 > tenantTermCount)

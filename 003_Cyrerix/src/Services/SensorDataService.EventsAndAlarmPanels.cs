@@ -133,7 +133,7 @@ public partial class SensorDataService
         var detail = await GetIncidentAsync(id, tenantId);
         if (detail is null) return null;
         // The timeline is capped at 500 entries.
-        detail.Timeline = await GetIncidentTimelineAsync(id, tenantId, 500);
+        detail.Timeline = await GetIncidentTimelineAsync(id, tenantId, IncidentTimelineLimit);
         detail.Notes = await GetIncidentNotesAsync(id, tenantId);
         return detail;
     }

@@ -16,7 +16,7 @@ public partial class SensorDataService
     /// incident's person or, failing that, by the sensors in the incident's site.
     /// </summary>
     public async Task<List<NormalizedEvent>> GetIncidentTimelineAsync(
-        int incidentId, int tenantId, int limit = 500)
+        int incidentId, int tenantId, int limit = IncidentTimelineLimit)
     {
         using var db = await _dbFactory.CreateDbContextAsync();
 
