@@ -31,8 +31,8 @@ public partial class SensorDataService
                 x.Severity, x.Confidence, x.Status,
                 x.ExternalReference,
                 // Live names from the linked entities (null when they no longer exist)
-                SiteName      = x.Site       != null ? x.Site.Name       : (string?)null,
-                LivePersonName = x.Person   != null ? x.Person.Name      : (string?)null
+                SiteName      = x.Site       != null ? x.Site.Name       : null,
+                LivePersonName = x.Person   != null ? x.Person.Name      : null
             })
             .FirstOrDefaultAsync();
 

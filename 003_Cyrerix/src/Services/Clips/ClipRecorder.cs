@@ -668,7 +668,7 @@ public sealed class ClipRecorder : BackgroundService, IClipRecorder
                     return;
                 }
 
-                var durationMs = remuxed.DurationMs ?? (job.Tap is { } tap ? (int)tap.Duration.TotalMilliseconds : (int?)null);
+                var durationMs = remuxed.DurationMs ?? (job.Tap is { } tap ? (int)tap.Duration.TotalMilliseconds : null);
                 var committed = await _store.CommitAsync(job.Id, mp4, new ClipCommit(
                     FirstFrameUtc(job), durationMs, remuxed.VideoCodec, job.EndUtc, job.Note), ct);
                 if (committed is null)
