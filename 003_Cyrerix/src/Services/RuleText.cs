@@ -26,14 +26,13 @@ public static class RuleText
 
             case SensorTypeCondition c:
             {
-                var what = c.Categories.Count == 0 && c.Types.Count == 0
+                return c.Categories.Count == 0 && c.Types.Count == 0
                     ? "Any sensor type"
                     : c.Categories.Count == 0
                         ? Join(c.Types.Select(SensorMeta.GetName))
                     : c.Types.Count == 0
                         ? $"Category {Join(c.Categories.Select(SensorMeta.GetCategoryName))}"
                         : $"{Join(c.Categories.Select(SensorMeta.GetCategoryName))} / {Join(c.Types.Select(SensorMeta.GetName))}";
-                return what;
             }
 
             case ThresholdCondition c:
@@ -359,7 +358,7 @@ public static class RuleText
     public static string DescribeGroup(LogicalGroup g)
     {
         var op = LogicalOperators.Normalize(g.Operator);
-        var outcome = op switch
+        return op switch
         {
             "AT_LEAST" or "AT_MOST" or "EXACTLY"
                 => LogicalOperators.Label(op).Replace("N", (g.N ?? 1).ToString(CultureInfo.InvariantCulture)),
@@ -367,7 +366,6 @@ public static class RuleText
             "DEBOUNCE" => "Sustained for " + Seconds(g.WindowSeconds ?? 30),
             _ => LogicalOperators.Label(op),
         };
-        return outcome;
     }
 
     // ----------------------------------------------------------------- actions

@@ -233,10 +233,9 @@ namespace Cyrerix.Services
             }
 
             // The bytes go to the blob layer off the request thread.
-            var imageId = await Task.Run(() => _blobs.Add(
+            return await Task.Run(() => _blobs.Add(
                 sensorId, sensor?.SiteId ?? 0, sensor?.Site?.TenantId ?? 0,
                 sensor?.Name ?? "", sensor?.Type ?? SensorType.Unknown, data, contentType, width, height));
-            return imageId;
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ GROUP BY SUBSTR(r.Timestamp, 1, 13)", siteId, from).ToListAsync();
     private async Task<List<SlotRow>> QuerySiteSlotsAsync(int siteId, DateTime cutoff)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
-        var rows = await db.Database.SqlQueryRaw<SlotRow>(
+        return await db.Database.SqlQueryRaw<SlotRow>(
             @"SELECT SensorId, MAX(Timestamp) AS Last, AVG(Value) AS Average, MAX(Value) AS Max, COUNT(*) AS Count,
        MAX(CASE WHEN Timestamp = NewestInSlot THEN Value END) AS LastValue
 FROM (
@@ -52,7 +52,6 @@ FROM (
     WHERE s.SiteId = {0} AND r.Timestamp >= {1}
 )
 GROUP BY SensorId, Slot", siteId, cutoff).ToListAsync();
-        return rows;
     }
 
     public async Task<List<SnapshotTick>> GetCameraSnapshotsAsync(int sensorId, int tenantId, DateTime hourUtc)
@@ -82,20 +81,18 @@ GROUP BY SensorId, Slot", siteId, cutoff).ToListAsync();
     public async Task<List<Site>> GetUserSitesAsync(int tenantId)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
-        var sites = await db.Sites.AsNoTracking()
+        return await db.Sites.AsNoTracking()
             .Where(s => s.TenantId == tenantId)
             .Include(s => s.Sensors)
             .ToListAsync();
-        return sites;
     }
 
     public async Task<Site?> GetSiteAsync(int id, int tenantId)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
-        var site = await db.Sites.AsNoTracking()
+        return await db.Sites.AsNoTracking()
             .Include(s => s.Sensors)
             .FirstOrDefaultAsync(s => s.Id == id && s.TenantId == tenantId);
-        return site;
     }
 
     public async Task<Site> CreateSiteAsync(Site site)
