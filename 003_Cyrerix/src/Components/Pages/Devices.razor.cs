@@ -931,7 +931,7 @@ public class Devices : ComponentBase, IDisposable
             foreach (var type in row.Alternatives)
             {
                 builder.OpenElement(67, "option");
-                builder.AddAttribute(68, "value", (object)type);
+                builder.AddAttribute(68, "value", type);
                 builder.AddContent(69, SensorMeta.GetName(type));
                 builder.CloseElement();
             }

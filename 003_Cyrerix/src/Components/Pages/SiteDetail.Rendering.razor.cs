@@ -1070,7 +1070,7 @@ public partial class SiteDetail : ComponentBase, IDisposable
             foreach (var type in ModalTypes)
             {
                 content.OpenElement(470, "option");
-                content.AddAttribute(471, "value", (object)type);
+                content.AddAttribute(471, "value", type);
                 content.AddContent(472, SensorMeta.GetName(type));
                 content.CloseElement();
             }
@@ -1148,7 +1148,7 @@ public partial class SiteDetail : ComponentBase, IDisposable
                 foreach (var (z, depth) in ZoneService.Flatten(zones, false))
                 {
                     content.OpenElement(521, "option");
-                    content.AddAttribute(522, "value", (object)z.Id);
+                    content.AddAttribute(522, "value", z.Id);
                     // Non-breaking spaces indent the option text, because ordinary spaces collapse
                     // inside option elements. Depth 2 gives 6 of them.
                     content.AddContent(523, new string('\u00A0', depth * 3));
@@ -1388,7 +1388,7 @@ public partial class SiteDetail : ComponentBase, IDisposable
             foreach (var (z, depth) in ZoneService.Flatten(zones, false))
             {
                 content.OpenElement(655, "option");
-                content.AddAttribute(656, "value", (object)z.Id);
+                content.AddAttribute(656, "value", z.Id);
                 content.AddContent(657, new string('\u00A0', depth * 3));
                 content.AddContent(658, z.Name);
                 content.CloseElement();

@@ -155,7 +155,7 @@ public class DeviceControl : ComponentBase, IDisposable
             __builder.AddAttribute(45, "disabled", Disabled);
             // With no reading the slider sits at 0 but the label stays empty, so "0" and "unknown"
             // remain distinguishable.
-            __builder.AddAttribute(46, "value", (object)(Level ?? 0));
+            __builder.AddAttribute(46, "value", Level ?? 0);
             __builder.AddAttribute(47, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
                 e => RequestNumber("set_level", e, (a, v) => a.Level = v)));
             __builder.CloseElement();
@@ -185,7 +185,7 @@ public class DeviceControl : ComponentBase, IDisposable
             __builder.AddAttribute(64, "step", "1");
             __builder.AddAttribute(65, "class", "w-100");
             __builder.AddAttribute(66, "disabled", Disabled);
-            __builder.AddAttribute(67, "value", (object)(Sensor.CurrentValue ?? 0));
+            __builder.AddAttribute(67, "value", Sensor.CurrentValue ?? 0);
             __builder.AddAttribute(68, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
                 e => RequestNumber("set_position", e, (a, v) => a.Position = v)));
             __builder.CloseElement();
@@ -210,8 +210,8 @@ public class DeviceControl : ComponentBase, IDisposable
             __builder.OpenElement(79, "input");
             __builder.AddAttribute(80, "id", _uid + "-ct");
             __builder.AddAttribute(81, "type", "range");
-            __builder.AddAttribute(82, "min", (object)output.MinKelvin);
-            __builder.AddAttribute(83, "max", (object)output.MaxKelvin);
+            __builder.AddAttribute(82, "min", output.MinKelvin);
+            __builder.AddAttribute(83, "max", output.MaxKelvin);
             __builder.AddAttribute(84, "step", "100");
             __builder.AddAttribute(85, "class", "w-100");
             __builder.AddAttribute(86, "disabled", Disabled);
@@ -411,7 +411,7 @@ public class DeviceControl : ComponentBase, IDisposable
             __builder.AddAttribute(212, "class", "field-input");
             __builder.AddAttribute(213, "style", "max-width:6rem;");
             __builder.AddAttribute(214, "min", "1");
-            __builder.AddAttribute(215, "max", (object)600);
+            __builder.AddAttribute(215, "max", 600);
             __builder.AddAttribute(216, "disabled", Disabled);
             __builder.AddAttribute(217, "value", BindConverter.FormatValue(_warnSeconds, CultureInfo.InvariantCulture));
             // Parsed with invariant culture; the value only travels with the warn command.

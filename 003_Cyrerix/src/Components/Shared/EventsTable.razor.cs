@@ -260,7 +260,7 @@ public partial class EventsTable : ComponentBase, IDisposable
 		var href = $"/events/n/{e.Id}";
 		builder.OpenRegion(sequence);
 		builder.OpenElement(0, "tr");
-		builder.AddAttribute(1, "data-page", (object)row.Page);
+		builder.AddAttribute(1, "data-page", row.Page);
 		// Only a page's first row carries data-page-start; null makes Blazor leave the attribute
 		// off the others.
 		builder.AddAttribute(2, "data-page-start", row.StartsPage ? (object)row.Page : null);

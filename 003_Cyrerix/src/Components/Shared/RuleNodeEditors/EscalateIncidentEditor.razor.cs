@@ -40,8 +40,8 @@ public class EscalateIncidentEditor : RuleNodeEditorBase<EscalateIncidentConfig>
         foreach (var severity in Enum.GetValues<IncidentSeverity>().Where(s => s != default))
         {
             builder.OpenElement(16, "option");
-            builder.AddAttribute(17, "value", (object)severity);
-            builder.AddContent(18, (object)severity);
+            builder.AddAttribute(17, "value", severity);
+            builder.AddContent(18, severity);
             builder.CloseElement();
         }
         builder.CloseElement();
@@ -77,7 +77,7 @@ public class EscalateIncidentEditor : RuleNodeEditorBase<EscalateIncidentConfig>
         {
             var (label, _, description) = DisplayHelpers.Confidence(confidence);
             builder.OpenElement(36, "option");
-            builder.AddAttribute(37, "value", (object)confidence);
+            builder.AddAttribute(37, "value", confidence);
             builder.AddContent(38, label);
             builder.AddMarkupContent(39, " · ");
             builder.AddContent(40, description);

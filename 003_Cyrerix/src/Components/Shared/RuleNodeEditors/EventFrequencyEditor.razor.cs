@@ -80,7 +80,7 @@ public class EventFrequencyEditor : RuleNodeEditorBase<EventFrequencyCondition>
         foreach (var op in Enum.GetValues<ComparisonOperator>())
         {
             builder.OpenElement(39, "option");
-            builder.AddAttribute(40, "value", (object)op);
+            builder.AddAttribute(40, "value", op);
             // The option shows the operator's symbol but submits the enum name, which the binder
             // parses back.
             builder.AddContent(41, op.Symbol());
