@@ -201,7 +201,7 @@ public class ScheduleSettings : ComponentBase, IDisposable
         builder.AddAttribute(7, "id", "sched-name");
         builder.AddAttribute(8, "class", "field-input");
         builder.AddAttribute(9, "placeholder", "e.g. Business hours");
-        builder.AddAttribute(10, "maxlength", 100);
+        builder.AddAttribute(10, "maxlength", ScheduleService.MaxNameLength);
         builder.AddAttribute(11, "required");
         builder.AddAttribute(12, "aria-required", "true");
         builder.AddAttribute(13, "aria-invalid", NameMissing ? "true" : null);
@@ -225,7 +225,7 @@ public class ScheduleSettings : ComponentBase, IDisposable
         builder.OpenElement(21, "input");
         builder.AddAttribute(22, "id", "sched-desc");
         builder.AddAttribute(23, "class", "field-input");
-        builder.AddAttribute(24, "maxlength", 500);
+        builder.AddAttribute(24, "maxlength", ScheduleService.MaxDescriptionLength);
         builder.AddAttribute(25, "value", BindConverter.FormatValue(editDescription));
         builder.AddAttribute(26, "oninput",
             EventCallback.Factory.CreateBinder(this, value => editDescription = value!, editDescription));

@@ -32,8 +32,8 @@ public partial class SensorSettings : ComponentBase, IDisposable
     [Inject] TenantAccess Access { get; set; } = null!;
 
     private const int MinEdgeProtocol = 2;
-    private const int MaxRegions = 8;
-    private const int MaxRegionPoints = 32;
+    private const int MaxRegions = DetectionSpec.MaxRegions;
+    private const int MaxRegionPoints = DetectionSpec.MaxRegionPoints;
 
     private static readonly int[] IntervalBase = [1, 2, 5, 10, 15, 30, 60, 120, 300];
     private static readonly int[] ScoreBase = [30, 40, 50, 60, 70, 80, 90];
@@ -424,7 +424,7 @@ public partial class SensorSettings : ComponentBase, IDisposable
         // The floor itself and the stored value are appended so neither disappears from the list.
         // Example: floor 7 and stored 3 give 3, 7, 10, 15, 30, 60, 120, 300; anything outside 1 to
         // 3600 is dropped.
-        return IntervalBase.Where(s => s >= floor).Append(floor).Append(detInterval).Where(s => s >= 1 && s <= 3600).Distinct().Order();
+        return IntervalBase.Where(s => s >= floor).Append(floor).Append(detInterval).Where(s => s >= DetectionSpec.MinIntervalSeconds && s <= DetectionSpec.MaxIntervalSeconds).Distinct().Order();
     }
 
     // The stored value always survives, on the same grounds as above.
@@ -432,13 +432,13 @@ public partial class SensorSettings : ComponentBase, IDisposable
         => ScoreBase.Append(Math.Clamp(detMinScorePct, 5, 99)).Distinct().Order();
 
     private IEnumerable<int> ClearChoices()
-        => ClearBase.Append(detClearAfter).Where(s => s >= 5 && s <= 86400).Distinct().Order();
+        => ClearBase.Append(detClearAfter).Where(s => s >= DetectionSpec.MinClearAfterSeconds && s <= DetectionSpec.MaxClearAfterSeconds).Distinct().Order();
 
     private IEnumerable<int> ClipPreChoices()
-        => ClipPreBase.Append(detClipPre).Where(s => s is >= 0 and <= 30 && s + 5 <= ClipMaxSeconds).Distinct().Order();
+        => ClipPreBase.Append(detClipPre).Where(s => s is >= 0 and <= ClipSpec.MaxPreRollSeconds && s + ClipSpec.MinPostRollSeconds <= ClipMaxSeconds).Distinct().Order();
 
     private IEnumerable<int> ClipPostChoices()
-        => ClipPostBase.Append(detClipPost).Where(s => s is >= 5 and <= 300 && detClipPre + s <= ClipMaxSeconds).Distinct().Order();
+        => ClipPostBase.Append(detClipPost).Where(s => s is >= ClipSpec.MinPostRollSeconds and <= ClipSpec.MaxPostRollSeconds && detClipPre + s <= ClipMaxSeconds).Distinct().Order();
 
     // Keeps the two clip fields on values that can still be chosen once the
     // other has changed: their sum never exceeds the longest clip.
