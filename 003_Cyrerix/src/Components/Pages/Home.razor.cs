@@ -48,7 +48,7 @@ public class Home : ComponentBase, IDisposable
     /// <summary>
     /// Upper bound on sensor cards per place panel; the rest are counted in the "+N more" link.
     /// </summary>
-    private const int SensorsPerSite = 6;
+    private const int SensorsPerSite = DashboardSensors.MaxPerPlace;
 
     private DashboardStats stats = new();
     private List<Site> sites = [];

@@ -38,8 +38,8 @@ public class IncidentDetail : ComponentBase, IDisposable
     [Inject] private SensorDataService DataService { get; set; } = null!;
 
     /// <summary>
-    /// Newest events only, capped by the 500 passed to the timeline query. TimelineTruncated
-    /// compares against the same 500, so change both together.
+    /// Newest events only, capped by the IncidentTimelineLimit passed to the timeline query.
+    /// TimelineTruncated compares against the same limit.
     /// </summary>
     private List<NormalizedEvent> timeline = new();
     /// <summary>
@@ -101,7 +101,7 @@ public class IncidentDetail : ComponentBase, IDisposable
     /// Reaching the cap means older events may be missing, so the header then reads "Newest N
     /// events" instead of a total.
     /// </summary>
-    private bool TimelineTruncated => timeline.Count >= 500;
+    private bool TimelineTruncated => timeline.Count >= SensorDataService.IncidentTimelineLimit;
 
     /// <summary>
     /// Shows the incident number once detail is known, and a plain "Incident" while loading.
@@ -1174,7 +1174,7 @@ public class IncidentDetail : ComponentBase, IDisposable
         var version = Interlocked.Increment(ref _timelineVersion);
         var id = Id;
         var tid = tenantId;
-        return sections.Section("timeline", () => DataService.GetIncidentTimelineAsync(id, tid, 500),
+        return sections.Section("timeline", () => DataService.GetIncidentTimelineAsync(id, tid, SensorDataService.IncidentTimelineLimit),
             t => { if (version == _timelineVersion) { timeline = t; RebuildTimeline(); } },
             () => { if (version == _timelineVersion) { timelineLoaded = true; RebuildTimeline(); } });
     }

@@ -31,7 +31,7 @@ public partial class SensorSettings : ComponentBase, IDisposable
     [Inject] SensorDataService DataService { get; set; } = null!;
     [Inject] TenantAccess Access { get; set; } = null!;
 
-    private const int MinEdgeProtocol = 2;
+    private const int MinEdgeProtocol = AppInfo.MinEdgeProtocol;
     private const int MaxRegions = DetectionSpec.MaxRegions;
     private const int MaxRegionPoints = DetectionSpec.MaxRegionPoints;
 

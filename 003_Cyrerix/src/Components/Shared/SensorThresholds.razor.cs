@@ -147,9 +147,9 @@ public class SensorThresholds : ComponentBase, IDisposable
             builder.AddAttribute(45, "class", "field-help");
             builder.AddContent(46, stats.Count.ToString("N0"));
             builder.AddContent(47, " readings");
-            // The 100000 is the sample size the text reports when the service marks the stats as
+            // StatsSampleCap is the sample size the text reports when the service marks the stats as
             // sampled.
-            builder.AddContent(48, stats.Sampled ? $"; the percentiles are from the newest {100000:N0}" : "");
+            builder.AddContent(48, stats.Sampled ? $"; the percentiles are from the newest {SensorDataService.StatsSampleCap:N0}" : "");
             builder.AddContent(49, ". Readings in another unit than ");
             builder.AddContent(50, string.IsNullOrEmpty(Sensor.Unit) ? "the sensor's" : Sensor.Unit);
             builder.AddContent(51, " are left out.");
