@@ -321,12 +321,12 @@ public class HttpOutputEditor : ComponentBase
         builder.OpenComponent<NumberField>(184);
         builder.AddComponentParameter(185, "Id", Id("timeout"));
         builder.AddComponentParameter(186, "Label", "Give up after (s)");
-        builder.AddComponentParameter(187, "Min", 1d);
-        builder.AddComponentParameter(188, "Max", 30d);
+        builder.AddComponentParameter(187, "Min", (double)HttpOutputProfile.MinTimeoutSeconds);
+        builder.AddComponentParameter(188, "Max", (double)HttpOutputProfile.MaxTimeoutSeconds);
         builder.AddComponentParameter(189, "Step", 1d);
         builder.AddComponentParameter(190, "Compact", true);
         builder.AddComponentParameter(191, "Value", (double?)Profile.TimeoutSeconds);
-        builder.AddComponentParameter(192, "ValueChanged", EventCallback.Factory.Create<double?>(this, v => Profile.TimeoutSeconds = (int)(v ?? 10)));
+        builder.AddComponentParameter(192, "ValueChanged", EventCallback.Factory.Create<double?>(this, v => Profile.TimeoutSeconds = (int)(v ?? HttpOutputProfile.DefaultTimeoutSeconds)));
         builder.CloseComponent();
         builder.CloseElement();
         if (Relays.Count > 0 || Profile.RelayId is not null)
@@ -457,12 +457,12 @@ public class HttpOutputEditor : ComponentBase
             builder.OpenComponent<NumberField>(282);
             builder.AddComponentParameter(283, "Id", Id("state-every"));
             builder.AddComponentParameter(284, "Label", "Every (s)");
-            builder.AddComponentParameter(285, "Min", 5d);
-            builder.AddComponentParameter(286, "Max", 3600d);
+            builder.AddComponentParameter(285, "Min", (double)HttpStateProfile.MinIntervalSeconds);
+            builder.AddComponentParameter(286, "Max", (double)HttpStateProfile.MaxIntervalSeconds);
             builder.AddComponentParameter(287, "Step", 1d);
             builder.AddComponentParameter(288, "Compact", true);
             builder.AddComponentParameter(289, "Value", (double?)state.IntervalSeconds);
-            builder.AddComponentParameter(290, "ValueChanged", EventCallback.Factory.Create<double?>(this, v => state.IntervalSeconds = (int)(v ?? 30)));
+            builder.AddComponentParameter(290, "ValueChanged", EventCallback.Factory.Create<double?>(this, v => state.IntervalSeconds = (int)(v ?? HttpStateProfile.DefaultIntervalSeconds)));
             builder.CloseComponent();
             builder.CloseElement();
             builder.CloseElement();
