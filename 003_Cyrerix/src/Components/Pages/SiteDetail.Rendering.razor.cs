@@ -1355,7 +1355,7 @@ public partial class SiteDetail : ComponentBase, IDisposable
             content.AddAttribute(633, "class", "field-input");
             // The maxlength values (100 for the name, 500 for the description) limit only what the
             // browser lets the user type.
-            content.AddAttribute(634, "maxlength", 100);
+            content.AddAttribute(634, "maxlength", ZoneService.MaxNameLength);
             content.AddAttribute(635, "placeholder", "e.g. Ground floor");
             content.AddAttribute(636, "required");
             content.AddAttribute(637, "aria-required", "true");
@@ -1403,7 +1403,7 @@ public partial class SiteDetail : ComponentBase, IDisposable
             content.AddAttribute(664, "id", "zone-new-description");
             content.AddAttribute(665, "class", "field-input");
             content.AddAttribute(666, "rows", "2");
-            content.AddAttribute(667, "maxlength", 500);
+            content.AddAttribute(667, "maxlength", ZoneService.MaxDescriptionLength);
             content.AddAttribute(668, "value", BindConverter.FormatValue(zDescription));
             content.AddAttribute(669, "oninput", EventCallback.Factory.CreateBinder(this, value => zDescription = value, zDescription));
             content.SetUpdatesAttributeName("value");

@@ -595,7 +595,7 @@ namespace Cyrerix.Components.Shared
                 content.OpenElement(95, "input");
                 content.AddAttribute(96, "id", "profile-name");
                 content.AddAttribute(97, "class", "field-input");
-                content.AddAttribute(98, "maxlength", 100);
+                content.AddAttribute(98, "maxlength", ArmingService.MaxNameLength);
                 content.AddAttribute(99, "placeholder", "e.g. Night");
                 content.AddAttribute(100, "required");
                 content.AddAttribute(101, "aria-required", "true");

@@ -155,7 +155,7 @@ public class ObjectDetectedEditor : RuleNodeEditorBase<ObjectDetectedCondition>
             // Ties the box to the datalist below, so known names are suggested but any name may
             // still be typed.
             builder.AddAttribute(76, "list", Uid + "-regions");
-            builder.AddAttribute(77, "maxlength", 40);
+            builder.AddAttribute(77, "maxlength", DetectionSpec.MaxRegionNameLength);
             builder.AddAttribute(78, "autocomplete", "off");
             builder.AddAttribute(79, "placeholder", "Region name, e.g. Gate");
             builder.AddAttribute(80, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnRegionKey));
