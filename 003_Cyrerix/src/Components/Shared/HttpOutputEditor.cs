@@ -239,7 +239,7 @@ public class HttpOutputEditor : ComponentBase
         builder.AddAttribute(119, "type", "button");
         builder.AddAttribute(120, "class", "btn-ghost");
         builder.AddAttribute(121, "style", "font-size:var(--fs-sm);");
-        builder.AddAttribute(122, "disabled", _headers.Count >= 10);
+        builder.AddAttribute(122, "disabled", _headers.Count >= HttpOutputProfile.MaxHeaders);
         builder.AddAttribute(123, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, AddHeader));
         builder.AddMarkupContent(124, "<i class=\"bi bi-plus-lg me-1\" aria-hidden=\"true\"></i>Add header\r\n        ");
         builder.CloseElement();
