@@ -290,7 +290,7 @@ public static class SchemaMigrator
         IsRead INTEGER NOT NULL DEFAULT 0)", "Incidents");
 
 
-		// Incident lifecycle columns (see docs/plan-incident-lifecycle.md)
+		// Incident lifecycle columns
 		Exec("ALTER TABLE Incidents ADD COLUMN Severity INTEGER NOT NULL DEFAULT 0", "Incidents.Severity");
 		Exec("ALTER TABLE Incidents ADD COLUMN Status INTEGER NOT NULL DEFAULT 0", "Incidents.Status");
 		Exec("ALTER TABLE Incidents ADD COLUMN ResolvedAt TEXT", "Incidents.ResolvedAt");
@@ -413,7 +413,7 @@ public static class SchemaMigrator
 		Exec("CREATE INDEX IF NOT EXISTS IX_NormalizedEvents_SensorId ON NormalizedEvents(SensorId)", "IX_NormalizedEvents_SensorId");
 		Exec("CREATE INDEX IF NOT EXISTS IX_NormalizedEvents_PersonId ON NormalizedEvents(PersonId)", "IX_NormalizedEvents_PersonId");
 
-		// Domain-neutral event columns (alarm-system-integration-plan §1.1) — carry
+		// Domain-neutral event columns — carry
 		// SIA/Contact ID codes on the normalized event so alarm events link to an alert
 		// source like every other integration.
 		Exec("ALTER TABLE NormalizedEvents ADD COLUMN SiaCode TEXT", "NormalizedEvents.SiaCode");
@@ -431,7 +431,7 @@ public static class SchemaMigrator
 		Exec("ALTER TABLE Sites ADD COLUMN Latitude REAL", "Sites.Latitude");
 		Exec("ALTER TABLE Sites ADD COLUMN Longitude REAL", "Sites.Longitude");
 
-		// ── Alarm panels and zone map (plan §1.2) ──────────────────────────
+		// ── Alarm panels and zone map ──────────────────────────
 		// Panels: one row per alarm control panel, identified by the account code it
 		// reports as (indexed unique per tenant).  Zone map binds zone numbers to Sensors.
 		Exec(@"CREATE TABLE IF NOT EXISTS AlarmPanels (
@@ -477,7 +477,7 @@ public static class SchemaMigrator
         SensorId INTEGER)", "AlarmPanelZones");
 		Exec("CREATE UNIQUE INDEX IF NOT EXISTS IX_AlarmPanelZones_PanelZone ON AlarmPanelZones(PanelId, ZoneNumber)", "IX_AlarmPanelZones_PanelZone");
 
-		// ── Current sensor state (plan §3.3) ──────────────────────────────
+		// ── Current sensor state ──────────────────────────────
 		// One row per zone/user currently in an unrestored alarm state, so "what is
 		// unsafe right now?" is a query, not a log replay.
 		Exec(@"CREATE TABLE IF NOT EXISTS SensorStates (
@@ -609,7 +609,7 @@ public static class SchemaMigrator
 		Exec("ALTER TABLE SensorReadings ADD COLUMN Longitude REAL", "SensorReadings.Longitude");
 		Exec("ALTER TABLE SensorReadings ADD COLUMN Unit TEXT", "SensorReadings.Unit");
 
-		// Incident notes (manually added notes on ongoing incidents — see incident-events-plan §B.2).
+		// Incident notes (manually added notes on ongoing incidents).
 		Exec(@"CREATE TABLE IF NOT EXISTS IncidentNotes (
         Id               INTEGER PRIMARY KEY AUTOINCREMENT,
         IncidentId       INTEGER NOT NULL,
@@ -630,7 +630,7 @@ public static class SchemaMigrator
 		Exec("ALTER TABLE IncidentNotes ADD COLUMN EventId INTEGER", "IncidentNotes.EventId");
 		Exec("ALTER TABLE IncidentNotes ADD COLUMN ParentNoteId INTEGER", "IncidentNotes.ParentNoteId");
 
-		// WebAuthn passkeys (auth-plan §M2) — one row per registered credential. Created here
+		// WebAuthn passkeys — one row per registered credential. Created here
 		// so every install (fresh or upgrade) has the table before the first passkey ceremony.
 		Exec(@"CREATE TABLE IF NOT EXISTS UserCredentials (
         Id INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -862,7 +862,7 @@ WHERE TenantId = 0 AND EXISTS (SELECT 1 FROM Rules r WHERE r.Id = Incidents.Rule
 
 		// ── Tenant API keys (external API automation) ────────────────────────
 		// Bearer credentials scoped to one tenant; authorisation flows through the owning
-		// user's TenantUsers membership at request time (api-keys-plan D1).
+		// user's TenantUsers membership at request time.
 		Exec(@"CREATE TABLE IF NOT EXISTS TenantApiKeys (
         Id               INTEGER PRIMARY KEY AUTOINCREMENT,
         TenantId         INTEGER NOT NULL REFERENCES Tenants(Id) ON DELETE CASCADE,
@@ -880,7 +880,7 @@ WHERE TenantId = 0 AND EXISTS (SELECT 1 FROM Rules r WHERE r.Id = Incidents.Rule
 		Exec("CREATE UNIQUE INDEX IF NOT EXISTS IX_TenantApiKeys_KeyId ON TenantApiKeys(KeyId)", "IX_TenantApiKeys_KeyId");
 		Exec("CREATE INDEX IF NOT EXISTS IX_TenantApiKeys_TenantId ON TenantApiKeys(TenantId)", "IX_TenantApiKeys_TenantId");
 
-		// ── Devices and gateways: device model + actuator platform (actuator-platform-plan §3) ──
+		// ── Devices and gateways: device model + actuator platform ──
 		// Plain column adds — never table rebuilds: Sensors is large and the column check
 		// makes the add a no-op on a fresh install.  Devices/Gateways tables are first
 		// created here.
@@ -927,7 +927,7 @@ WHERE TenantId = 0 AND EXISTS (SELECT 1 FROM Rules r WHERE r.Id = Incidents.Rule
 		Exec("CREATE INDEX IF NOT EXISTS IX_Gateways_TenantId ON Gateways(TenantId)", "IX_Gateways_TenantId");
 		Exec("CREATE UNIQUE INDEX IF NOT EXISTS IX_Gateways_Token ON Gateways(Token)", "IX_Gateways_Token");
 
-		// ── Outbound device commands (actuator-platform-plan §9.1) ────────────
+		// ── Outbound device commands ────────────
 		// One row per send: lifecycle parked/sent/succeeded/failed/timedOut, trigger
 		// attribution, and the revert bookkeeping (RevertOfId links an automatic return
 		// to the action that scheduled it).
@@ -958,7 +958,7 @@ WHERE TenantId = 0 AND EXISTS (SELECT 1 FROM Rules r WHERE r.Id = Incidents.Rule
 		Exec("CREATE INDEX IF NOT EXISTS IX_DeviceCommands_RequestedAt ON DeviceCommands(RequestedAt)", "IX_DeviceCommands_RequestedAt");
 		Exec("CREATE INDEX IF NOT EXISTS IX_DeviceCommands_RevertAt ON DeviceCommands(RevertAt)", "IX_DeviceCommands_RevertAt");
 
-		// ── RawRequests purpose split (Client-split-plan §2.2) ────────────────────────
+		// ── RawRequests purpose split ────────────────────────
 		// RemoteIp carried two values via a Method sniff ("ADAPTER" hack), making
 		// "all events from a given caller IP" miss every forwarded Grafana alert.
 		// Client now holds the originating caller (real IP or asset source IP),
@@ -973,7 +973,7 @@ WHERE TenantId = 0 AND EXISTS (SELECT 1 FROM Rules r WHERE r.Id = Incidents.Rule
 		// ── Encryption key per alarm panel ───
 		Exec("ALTER TABLE AlarmPanels ADD COLUMN EncryptionKey TEXT", "AlarmPanels.EncryptionKey");
 
-		// ── Zones (zones-side-plan §1) ──────────────────────────
+		// ── Zones ──────────────────────────
 		// Named containers inside a site, self-referencing via ParentZoneId (subzones).
 		Exec(@"CREATE TABLE IF NOT EXISTS Zones (
         Id           INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -987,7 +987,7 @@ WHERE TenantId = 0 AND EXISTS (SELECT 1 FROM Rules r WHERE r.Id = Incidents.Rule
 		Exec("CREATE UNIQUE INDEX IF NOT EXISTS IX_Zones_Site_Name ON Zones(SiteId, Name)", "IX_Zones_Site_Name");
 		Exec("CREATE INDEX IF NOT EXISTS IX_Zones_TenantId ON Zones(TenantId)", "IX_Zones_TenantId");
 
-		// ── Sensors.ZoneId (zones-side-plan §1) ─────────────────
+		// ── Sensors.ZoneId ─────────────────
 		// Plain column add — never a table rebuild: Sensors is large and this is a
 		// no-op on a fresh install where the table already exists with the column.
 		AddColumnIfMissing("Sensors", "ZoneId", "INTEGER");
@@ -1001,7 +1001,7 @@ WHERE TenantId = 0 AND EXISTS (SELECT 1 FROM Rules r WHERE r.Id = Incidents.Rule
 		AddColumnIfMissing("NormalizedEvents", "LimitValue", "REAL");
 		AddColumnIfMissing("NormalizedEvents", "LimitDirection", "TEXT");
 
-		// ── Camera clips (surveillance-clips-plan phase 1/P7) ──────────────
+		// ── Camera clips ──────────────
 		// Backend-produced video artifacts, built from the already-downloaded frame
 		// primaries.  One row per clip request.
 		Exec(@"CREATE TABLE IF NOT EXISTS CameraClips (
@@ -1030,7 +1030,7 @@ WHERE TenantId = 0 AND EXISTS (SELECT 1 FROM Rules r WHERE r.Id = Incidents.Rule
 		Exec("ALTER TABLE NormalizedEvents ADD COLUMN CameraClipId INTEGER", "NormalizedEvents.CameraClipId");
 		Exec("CREATE INDEX IF NOT EXISTS IX_NormalizedEvents_CameraClipId ON NormalizedEvents(CameraClipId) WHERE CameraClipId IS NOT NULL", "IX_NormalizedEvents_CameraClipId");
 
-		// ── Indexes the one-store rewrite (one-store-plan P1.1) depends on ─
+		// ── Indexes the one-store rewrite depends on ─
 		// Per-subject queries: plotter reads, sensor detail, person timelines.
 		// Redundancy checks probe by SensorReadingId.
 		Exec("CREATE INDEX IF NOT EXISTS IX_NormalizedEvents_SensorId_Timestamp ON NormalizedEvents(SensorId, Timestamp)", "IX_NormalizedEvents_SensorId_Timestamp");
@@ -1042,7 +1042,7 @@ WHERE TenantId = 0 AND EXISTS (SELECT 1 FROM Rules r WHERE r.Id = Incidents.Rule
 		Exec("CREATE INDEX IF NOT EXISTS IX_NormalizedEvents_Tenant_Domain_Timestamp ON NormalizedEvents(TenantId, Domain, Timestamp)", "IX_NormalizedEvents_Tenant_Domain_Timestamp");
 		Exec("CREATE INDEX IF NOT EXISTS IX_NormalizedEvents_Tenant_Source_Timestamp ON NormalizedEvents(TenantId, SourceName, Timestamp)", "IX_NormalizedEvents_Tenant_Source_Timestamp");
 
-		// ── Event-search term index (event-search-rework-plan §P4) ──────────────
+		// ── Event-search term index ──────────────
 		// One (TenantId, Kind, Term) row per distinct source/type value, maintained by
 		// triggers below, so the filter dropdowns read this table instead of scanning
 		// NormalizedEvents.
@@ -1065,11 +1065,11 @@ WHERE TenantId = 0 AND EXISTS (SELECT 1 FROM Rules r WHERE r.Id = Incidents.Rule
 			Exec(EventSearchIndex.Triggers[ti], $"EventSearchTerms.trigger{ti}");
 		}
 
-		// ── Incidents Home queries (incidents-home-plan §I3) ─
+		// ── Incidents Home queries ─
 		Exec("CREATE INDEX IF NOT EXISTS IX_Incidents_Tenant_TriggeredAt ON Incidents(TenantId, TriggeredAt)", "IX_Incidents_Tenant_TriggeredAt");
 		Exec("CREATE INDEX IF NOT EXISTS IX_Incidents_Site_TriggeredAt ON Incidents(SiteId, TriggeredAt)", "IX_Incidents_Site_TriggeredAt");
 
-		// ── Schedules (on/off schedule engine plan) ───────────────────────
+		// ── Schedules (on/off schedule engine) ───────────────────────
 		Exec(@"CREATE TABLE IF NOT EXISTS Schedules (
         Id                 INTEGER PRIMARY KEY AUTOINCREMENT,
         TenantId           INTEGER NOT NULL,
@@ -1082,7 +1082,7 @@ WHERE TenantId = 0 AND EXISTS (SELECT 1 FROM Rules r WHERE r.Id = Incidents.Rule
         EdgeProcessedUntil TEXT)", "Schedules");
 		Exec("CREATE UNIQUE INDEX IF NOT EXISTS IX_Schedules_Tenant_Name ON Schedules(TenantId, Name)", "IX_Schedules_Tenant_Name");
 
-		// ── Arming profiles (alarm-system-integration-plan §3.4) ──────────
+		// ── Arming profiles ──────────
 		Exec(@"CREATE TABLE IF NOT EXISTS ArmingProfiles (
         Id           INTEGER PRIMARY KEY AUTOINCREMENT,
         TenantId     INTEGER NOT NULL,
@@ -1101,7 +1101,7 @@ WHERE TenantId = 0 AND EXISTS (SELECT 1 FROM Rules r WHERE r.Id = Incidents.Rule
         PRIMARY KEY (ProfileId, SensorId))", "ArmingProfileSensors");
 		Exec("CREATE INDEX IF NOT EXISTS IX_ArmingProfileSensors_SensorId ON ArmingProfileSensors(SensorId)", "IX_ArmingProfileSensors_SensorId");
 
-		// ── Outbound delivery queue (integration-delivery-plan §1.2) ───────
+		// ── Outbound delivery queue ───────
 		Exec(@"CREATE TABLE IF NOT EXISTS OutboundDeliveries (
         Id            INTEGER PRIMARY KEY AUTOINCREMENT,
         TenantId      INTEGER NOT NULL,
