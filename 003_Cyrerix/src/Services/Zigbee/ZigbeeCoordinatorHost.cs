@@ -122,7 +122,7 @@ public sealed class ZigbeeCoordinatorHost : BackgroundService, IDeviceTransport
         {
             var row = rows.FirstOrDefault(r => r.Id == id);
             if (row is not null && row.Enabled && row.Host == running.Host
-                && row.SerialPort == running.SerialPort)
+                && (row.SerialPort ?? "") == running.SerialPort)
             {
                 running.Name = row.Name; // Display data updates without a restart.
                 continue;
@@ -161,7 +161,7 @@ public sealed class ZigbeeCoordinatorHost : BackgroundService, IDeviceTransport
             _coordinators[row.Id] = new CoordinatorRuntime
             {
                 Id = row.Id, TenantId = row.TenantId, Name = row.Name,
-                Host = row.Host, SerialPort = "", State = CoordinatorRunState.Stopped,
+                Host = row.Host, SerialPort = row.SerialPort ?? "", State = CoordinatorRunState.Stopped,
                 Error = "Waiting for the edge to connect.",
             };
         }
