@@ -397,7 +397,7 @@ public partial class AshLayer : IDisposable
         byte ctrl = unstuffed[0];
 
         // bit7=0 is DATA; otherwise bits 7-5 select the frame type:
-        //   100 (0x80..0x9F) = ACK, 101 (0xA0..0xBF) = NAK, 0xC0 = RST, 0xC1 = RSTACK.
+        //   100 (0x80..0x9F) = ACK, 101 (0xA0..0xBF) = NAK, 0xC0 = RST, 0xC1 = RSTACK, 0xC2 = ERROR.
         if ((ctrl & 0x80) == 0)
             HandleDataFrame(ctrl, unstuffed[1..^2]);
         else if ((ctrl & 0xE0) == 0x80)    // 0x80..0x9F — ACK
@@ -424,7 +424,7 @@ public partial class AshLayer : IDisposable
             // pending.
             _rstackTcs?.TrySetResult(true);
         }
-        else if ((ctrl & 0xE0) == 0xE0)    // Error frame (0xE0..0xFF)
+        else if (ctrl == 0xC2)             // ERROR from NCP
         {
             _log?.LogError("ASH ← ERROR frame ctrl=0x{C:X2}", ctrl);
             SetState(AshConnectionState.Disconnected);

@@ -95,6 +95,18 @@ public class AshFramingTests
     }
 
     [Fact]
+    public async Task ReadLoop_ErrorFrameFromNcp_DisconnectsTheLink()
+    {
+        var port = new FakeNcp();
+        using var ash = new AshLayer(port);
+        await ash.ConnectAsync(3000);
+
+        port.Feed(FakeNcp.Frame(0xC2, [0x02, 0x51])); // ERROR: version, error code
+
+        await FakeNcp.WaitUntil(() => ash.State == AshConnectionState.Disconnected);
+    }
+
+    [Fact]
     public async Task TrustCenterCallback_TellsAJoinFromALeave()
     {
         var port = new FakeNcp();
