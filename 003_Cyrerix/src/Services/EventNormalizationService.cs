@@ -165,11 +165,11 @@ public class EventNormalizationService
         // Only the exact, case-sensitive string "detected" counts as a start. Any other Kind,
         // including null or "Detected", is handled as a clear.
         var started  = payload.Kind == "detected";
-        // A clear is always Info. A start containing the People group maps to Medium, and any
-        // other start maps to High.
+        // A clear is always Info. A start containing the People group maps to High, and any
+        // other start maps to Medium.
         var severity = !started ? EventSeverity.Info
-                     : payload.Groups.Contains(DetectionGroup.People) ? EventSeverity.Medium
-                     : EventSeverity.High;
+                     : payload.Groups.Contains(DetectionGroup.People) ? EventSeverity.High
+                     : EventSeverity.Medium;
 
         // RawPayload is serialized from the parsed payload rather than taken from source.Body.
         // NumericValue is the highest object score, set only on a start with at least one object,

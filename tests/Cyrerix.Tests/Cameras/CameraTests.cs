@@ -192,6 +192,8 @@ public sealed class CameraTests(CameraServer f) : IClassFixture<CameraServer>
         Assert.Equal("stub-detector", payload.Model);
         // The red cell of the model's 4×4 grid is a person, the four blue ones dogs; the grey rest finds nothing.
         Assert.Equal([DetectionGroup.People, DetectionGroup.Animals], payload.Groups);
+        // A person in the scene ranks the detection above one of animals or vehicles alone.
+        Assert.Equal(EventSeverity.High, detected.Severity);
         var person = Assert.Single(payload.Objects, o => o.Label == "person");
         Assert.All(person.Box, v => Assert.InRange(v, 0, 0.25));
         Assert.Equal(4, payload.Objects.Count(o => o.Label == "dog"));
