@@ -243,9 +243,11 @@ public sealed class CommandTracker(
             await db.DeviceCommands
                     .Where(c => c.Id == t.CommandId)
                     .ExecuteUpdateAsync(s => s
-                        // An interim status never overwrites a verdict: an ack whose write lands
-                        // after the confirmation that finished the command leaves it confirmed.
-                        .SetProperty(c => c.Status, c => completed || c.CompletedAt == null ? status : c.Status)
+                        // An interim status never overwrites a verdict or a later interim status: an
+                        // ack whose write lands after the confirmation that finished the command
+                        // leaves it confirmed, and a Sent write that lands after the ack leaves it
+                        // acknowledged.
+                        .SetProperty(c => c.Status, c => completed || c.CompletedAt == null && c.Status <= status ? status : c.Status)
                         .SetProperty(c => c.Error, c => error ?? c.Error)
                         .SetProperty(c => c.SentAt, c => sent && c.SentAt == null ? now : c.SentAt)
                         .SetProperty(c => c.CompletedAt, c => completed ? now : c.CompletedAt));
