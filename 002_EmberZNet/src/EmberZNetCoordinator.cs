@@ -1549,12 +1549,11 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
         Buffer.BlockCopy(payload, 0, zclPayload, 3, payload.Length);
 
         int payloadLen = zclPayload.Length;
-        var apsFrame = new byte[16 + payloadLen];
+        // 11 bytes of APS frame, then hops, nonmember radius, tag and length, then the payload.
+        var apsFrame = new byte[15 + payloadLen];
         int i = 0;
-        // 0x03 is the multicast message type; the group ID also goes in the destination field and
-        // is sent with the unicast EZSP command.
-        apsFrame[i++] = 0x03; // msgType = multicast
-        EzspEncoding.WriteU16(apsFrame, i, groupId); i += 2;
+        // The multicast EZSP command takes no message type or destination; the group ID in the
+        // APS frame addresses it.
         EzspEncoding.WriteU16(apsFrame, i, 0x0104); i += 2;
         EzspEncoding.WriteU16(apsFrame, i, clusterId); i += 2;
         apsFrame[i++] = 0x01; // source endpoint
@@ -1562,11 +1561,13 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
         EzspEncoding.WriteU16(apsFrame, i, 0); i += 2;       // options
         EzspEncoding.WriteU16(apsFrame, i, groupId); i += 2; // groupId
         apsFrame[i++] = 0x00; // sequence
-        apsFrame[i++] = 0x00; // radius
+        apsFrame[i++] = 0x00; // hops: the stack's default
+        apsFrame[i++] = 0x07; // nonmember radius: 7 and above is unlimited
+        apsFrame[i++] = 0x00; // message tag
         apsFrame[i++] = (byte)payloadLen;
         Buffer.BlockCopy(zclPayload, 0, apsFrame, i, payloadLen);
 
-        var resp = await _ezsp.SendAsync(EzspCmd.SendUnicast, apsFrame,
+        var resp = await _ezsp.SendAsync(EzspCmd.SendMulticast, apsFrame,
             timeoutMs: 3000, ct: ct);
 
         var status = resp.Parameters.Length > 0

@@ -269,9 +269,13 @@ namespace Cyrerix.Stubs
                     if (p.Length < 16 || p.Length < 16 + p[15]) { reply = [0x02, 0x00]; break; }
                     ushort dest = (ushort)(p[1] | p[2] << 8);
                     bool toPlug = _up && _joined && p[0] == 0x00 && dest == _plugNode;
-                    reply = [(byte)(toPlug || p[0] == 0x03 ? 0x00 : 0x66), p[13]];
+                    reply = [(byte)(toPlug ? 0x00 : 0x66), p[13]];
                     if (toPlug)
                         then = () => OnPlugMessage((ushort)(p[3] | p[4] << 8), (ushort)(p[5] | p[6] << 8), p[7], p[8], p[16..(16 + p[15])]);
+                    break;
+                case 0x0038: // sendMulticast: APS frame, hops, nonmember radius, tag, length, message
+                    if (p.Length < 15 || p.Length < 15 + p[14]) { reply = [0x02, 0x00]; break; }
+                    reply = [(byte)(_up ? 0x00 : 0x93), p[10]];
                     break;
                 default:
                     log?.Invoke($"EZSP command 0x{id:X4} not handled");
