@@ -2295,8 +2295,10 @@ public sealed class EmberZNetCoordinator : IAsyncDisposable
         _disposed = true;
         try { _cts.Cancel(); } catch { }
 
-        // Final state flush before tearing down
-        try { await SaveStateAsync(CancellationToken.None).ConfigureAwait(false); }
+        // Final state flush before tearing down; a coordinator that never started has not loaded
+        // the saved state, so it leaves the file as it is.
+        if (_started)
+            try { await SaveStateAsync(CancellationToken.None).ConfigureAwait(false); }
         catch (Exception ex) { _log?.LogDebug("Final state save failed: {M}", ex.Message); }
 
         _ezsp.Dispose();

@@ -113,12 +113,20 @@ public sealed class ZigbeeTests(ZigbeeServer f) : IClassFixture<ZigbeeServer>
             Assert.NotEqual(0xFFFF, formed.PanId);
         }
 
+        // A coordinator disposed before it started leaves the saved network as it is.
+        var saved = File.ReadAllText(state);
+        await new EmberZNetCoordinator(port, stateFilePath: state).DisposeAsync();
+        Assert.Equal(saved, File.ReadAllText(state));
+
         // The radio kept its network: the next start brings it up (networkInit, NETWORK_UP) instead of forming again.
-        await using (var c = new EmberZNetCoordinator(port, stateFilePath: state))
+        await using (var c = new EmberZNetCoordinator(port, f.Get<ILoggerFactory>().CreateLogger("Coordinator"), stateFilePath: state))
         {
             await c.StartAsync();
             var restored = await c.GetNetworkParametersAsync();
             Assert.Equal((formed.PanId, formed.RadioChannel), (restored.PanId, restored.RadioChannel));
+            // A group command goes out as a multicast, which the radio takes.
+            await c.SetGroupOnOffAsync(0x0001, true);
+            Assert.DoesNotContain("SendGroupCommand", f.Log);
 
             // The radio goes away (its end of the stream closes) and another takes its place on the port:
             // the coordinator reconnects and forms its network again with the same channel and PAN.
@@ -177,6 +185,12 @@ public sealed class ZigbeeTests(ZigbeeServer f) : IClassFixture<ZigbeeServer>
             DeviceProtocol.Zigbee), CancellationToken.None);
         Assert.Equal(TransportOutcome.Acknowledged, result.Outcome);
         await Eventually(() => Query(db => db.Sensors.SingleOrDefault(s => s.Id == sensors[1].Id && s.CurrentValue == 1)));
+
+        // A coordinator on an edge keeps the radio the edge attached when the coordinators are reloaded.
+        var (edge, _) = await f.Get<ZigbeeDeviceService>().CreateEdgeCoordinatorAsync(tenantId, "Edge", siteId);
+        Assert.NotNull(host.AttachRemote(edge.Id, f.Get<IZigbeeCoordinatorFactory>().Create("tcp:127.0.0.1:1", Path.Combine(Path.GetTempPath(), "cyrerix-edge-radio.json"))));
+        await host.ReloadAsync();
+        Assert.Equal(CoordinatorRunState.Running, host.All.Single(g => g.Id == edge.Id).State);
     }
 
     private T? Query<T>(Func<ApplicationDbContext, T?> query)
